@@ -1,7 +1,7 @@
 using System;
 using BepInEx.Configuration;
 using TorvoNex.Army;
-using TorvoNex.Hero;
+using TorvoNex.Orders;
 using RoR2;
 using UnityEngine;
 

@@ -220,7 +220,7 @@ namespace TorvoNex.Client
         internal bool ConsumeEscape()
         {
             if (itemCard != null && itemCard.Visible) { itemCard.Hide(); return true; }
-            if (orders != null && orders.Mode != OrderController.TargetMode.None) { orders.CancelMode(); return true; }
+            if (orders != null && orders.Mode != OrderController.Pending.None) { orders.CancelMode(); return true; }
             if (help != null && help.Visible) { help.Hide(); return true; }
             if (inventory != null && inventory.Visible) { inventory.Hide(); return true; }
             if (barracks != null && barracks.Visible) { barracks.Hide(); return true; }

@@ -76,7 +76,7 @@ namespace TorvoNex.Army
             if (!Economy.TrySpend(price)) return StatusText(RecruitStatus.NeedGold, state);
 
             Vector3 at = Formation.GroundNear(run.RallyPoint, 3f, 9f, run.Army.Heroes);
-            Hero hero = run.RecruitHero(def, loadout, at, Quaternion.identity, respawnNow: true);
+            Hero hero = run.RecruitHero(def, loadout, at, Quaternion.identity, withPod: false);
             if (hero == null)
             {
                 Economy.Add(price); // refund if spawn failed

@@ -56,7 +56,7 @@ namespace TorvoNex.UI {
 
             const float slotsX = Width - SlotsW;
             for (int i = 0; i < slots.Length; i++) {
-                slots[i] = new SkillSlot(root, "Ability" + i, SlotSize);
+                slots[i] = new SkillSlot(root, "Ability" + i, SlotSize, false);
                 slots[i].SetPosition(slotsX + i * (SlotSize + SlotGap), LabelRoom);
                 slots[i].SetIcon(HudArt.AbilityIcon(i));
             }
@@ -99,7 +99,7 @@ namespace TorvoNex.UI {
                 float total = CommanderAbilities.Cooldown[i];
                 bool aiming = control.AbilityIndex == i
                     && control.Mode == (CommanderAbilities.NeedsPoint(i)
-                        ? OrderMode.Point : OrderMode.Direction);
+                        ? OrderController.Pending.AbilityPoint : OrderController.Pending.AbilityTarget);
                 bool hovered = slots[i].Refresh(mouse, visible, left, total, 0,
                     null, out bool refilled);
                 slots[i].SetActive(aiming);
@@ -316,7 +316,7 @@ namespace TorvoNex.UI {
             var cell = new Cell { root = UiKit.NewRect("Item", root) };
             cell.root.anchorMin = cell.root.anchorMax = new Vector2(0.5f, 1f);
             cell.root.pivot = new Vector2(0f, 1f);
-            cell.icon = UiKit.NewRawImage("Icon", cell.root);
+            cell.icon = UiKit.NewRawImage("Icon", cell.root, null, Color.white);
             UiKit.Stretch(cell.icon.rectTransform);
             // The stack count, in the corner of the icon.
             cell.stack = UiKit.NewText("Stack", cell.root, "", 18f, Theme.Text,

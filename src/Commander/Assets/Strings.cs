@@ -328,6 +328,7 @@ namespace TorvoNex
             Loc.Add("TORVONEX_ITEMS_OPEN", "who carries what", "у кого что");
             Loc.Add("TORVONEX_KEY_CLICK", "Click", "Клик");
             Loc.Add("TORVONEX_ITEM_CARD", "item card", "карточка предмета");
+            Loc.Add("TORVONEX_ITEM_CARD_CLOSE", "Click or Esc to close", "Клик или Esc — закрыть");
 
             // ---- objectives -------------------------------------------------
             Loc.Add("TORVONEX_OBJ_TP_ACTIVATE", "activate", "запустить");

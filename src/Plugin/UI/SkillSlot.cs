@@ -83,7 +83,7 @@ internal sealed class SkillSlot
         // The auto-switch box sits in the icon's top-left corner.
         if (autoSwitch)
         {
-            checkbox = UiKit.NewImage("Auto", Root, HudArt.CheckboxOn);
+            checkbox = UiKit.NewImage("Auto", Root, HudArt.CheckboxOn, Color.white);
             UiKit.Place(checkbox.rectTransform, new Vector2(0, 1), new Vector2(0.5f, 0.5f),
                         new Vector2(2, -2), new Vector2(CheckboxSize, CheckboxSize));
             checkbox.enabled = false;

@@ -38,8 +38,7 @@ internal sealed class ToastView
         float now = Time.unscaledTime;
 
         // A new message is taken at most every 1.15 seconds.
-        bool fresh = now - born >= 1.15f && Toast.TryTake(out string message, out bool error);
-        if (fresh)
+        if (now - born >= 1.15f && Toast.TryTake(out string message, out bool error))
         {
             text.text = message;
             text.color = error ? Theme.Death : Theme.Text;

@@ -85,7 +85,7 @@ namespace TorvoNex.Army
         }
 
         /// <summary>Grants any pickup to the pool - items and equipment always land, since nobody is collecting.</summary>
-        internal static bool Grant(UniquePickup pickup, Vector3? at)
+        internal static bool Grant(UniquePickup pickup, Vector3? at = null)
         {
             if (!NetworkServer.active || !pickup.isValid) return false;
 

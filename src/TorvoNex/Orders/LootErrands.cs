@@ -68,7 +68,7 @@ namespace TorvoNex.Orders
             {
                 Kind = OrderKind.Interact, Target = chest.gameObject, Point = chest.transform.position,
                 auto = true, walkBudget = budget,
-            }, seek: false);
+            }, queued: false);
             if (Settings.VerboseLog.Value)
                 Plugin.Log.LogInfo($"{brain.Hero}: seeking a chest (${chest.cost}) at {chest.transform.position:0}");
             return true;
@@ -109,7 +109,7 @@ namespace TorvoNex.Orders
             {
                 Kind = OrderKind.Interact, Target = best.gameObject,
                 Point = best.transform.position, auto = true,
-            }, seek: false);
+            }, queued: false);
             if (Settings.VerboseLog.Value)
                 Plugin.Log.LogInfo($"{brain.Hero}: opening a barrel at {best.transform.position:0}");
             return true;
@@ -142,7 +142,7 @@ namespace TorvoNex.Orders
             {
                 Kind = OrderKind.Interact, Target = best.gameObject,
                 Point = best.transform.position, auto = true,
-            }, seek: false);
+            }, queued: false);
             if (Settings.VerboseLog.Value)
                 Plugin.Log.LogInfo($"{brain.Hero}: opening a chest (${best.cost}) at {best.transform.position:0}");
             return true;

@@ -342,7 +342,7 @@ internal sealed class RosterPanel
 
     // The hero's own portrait. The body is null while he is down, so a fallen card
     // asks the survivor's body prefab for the same icon instead.
-    private static Texture PortraitOf(Hero hero)
+    internal static Texture PortraitOf(Hero hero)
     {
         var body = hero.Body;
         if (body && body.portraitIcon) return body.portraitIcon;
@@ -457,7 +457,7 @@ internal sealed class RosterPanel
 
         // A double click brings the camera to the hero.
         if (doubleClick && ClientRoot.Instance && ClientRoot.Instance.Camera)
-            ClientRoot.Instance.Camera.FocusOn(hero.Position, jump: false);
+            ClientRoot.Instance.Camera.FocusOn(hero.Position, snap: false);
     }
 
     private void ShowTooltip(Hero hero, int revivePrice)

@@ -1829,7 +1829,7 @@ namespace TorvoNex.UI
                 bar.trail = BarFill("Trail", inner, TrailColor, cut);
                 bar.health = BarFill("Health", inner, HeroHigh, cut);
                 bar.shield = BarFill("Shield", inner, ShieldColor, cut);
-                bar.ticks = UiKit.NewRawImage("Ticks", inner, TickTexture);
+                bar.ticks = UiKit.NewRawImage("Ticks", inner, TickTexture, Color.white);
                 bar.ticks.raycastTarget = false;
                 UiKit.Stretch(bar.ticks.rectTransform, 0f, 0f, 0f, 0f);
                 bar.ticks.enabled = false;

@@ -1,0 +1,64 @@
+// Stand-in for Risk of Rain 2 (RoR2): Util, the game's grab-bag of helpers (sounds, rolls, network lookups).
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    public static partial class Util
+    {
+        public static uint PlaySound(string soundString, GameObject gameObject) => 0u;
+
+        public static uint PlaySound(string soundString, GameObject gameObject, string RTPCstring, float RTPCvalue) => 0u;
+
+        public static bool IsChatWindowOpen() => false;
+
+        public static GameObject FindNetworkObject(NetworkInstanceId networkInstanceId) => NetworkServer.FindLocalObject(networkInstanceId);
+
+        public static bool CheckRoll(float percentChance, float luck = 0f, CharacterMaster effectOriginMaster = null) {
+            if (percentChance <= 0f) return false;
+            return UnityEngine.Random.Range(0f, 100f) < percentChance;
+        }
+
+        public static bool CheckRoll(float percentChance, CharacterMaster master) => CheckRoll(percentChance, master ? master.luck : 0f, master);
+
+        public static string GetBestBodyName(GameObject bodyObject) {
+            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
+            return body ? body.GetDisplayName() : "???";
+        }
+
+        public static string GetBestMasterName(CharacterMaster characterMaster) {
+            if (!characterMaster) return "Null Master";
+            CharacterBody body = characterMaster.GetBody();
+            return body ? body.GetUserName() : characterMaster.name;
+        }
+
+        public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) {
+            return outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
+        }
+    }
+}
+
+namespace RoR2
+{
+    public static partial class TeleportHelper
+    {
+        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition, bool forceOutOfVehicle) {
+            if (!body) return;
+            if (forceOutOfVehicle && body.currentVehicle) body.currentVehicle = null;
+            body.transform.position = targetFootPosition;
+            if (body.characterMotor) body.characterMotor.velocity = Vector3.zero;
+        }
+
+        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition) {
+            if (gameObject) gameObject.transform.position = newPosition;
+        }
+    }
+}
+
+namespace RoR2
+{
+    public static partial class LegacyResourcesAPI
+    {
+        public static T Load<T>(string path) where T : UnityEngine.Object => Resources.Load<T>(path);
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Text;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TorvoNex.Tests;
+
+/// <summary>
+/// Boots the stand-in game once, as the example does (the game, then the plug-in on a
+/// GameObject), runs its frames and submits console lines, keeping what they print.
+/// </summary>
+internal static class Host {
+    static readonly StringBuilder printed = new StringBuilder();
+    static bool booted;
+
+    internal static string Printed => printed.ToString();
+
+    internal static void Boot() {
+        if (booted)
+            return;
+        booted = true;
+        Console.SetOut(new Tee());
+        StandIn.Game.Boot();
+        var manager = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(manager);
+        manager.AddComponent<Plugin>();
+        Frames(5);
+    }
+
+    internal static void Frames(int count) {
+        for (int i = 0; i < count; i++)
+            StandIn.Engine.Step(1f / 60f);
+    }
+
+    /// <summary>Submits a console line, runs a frame, and returns what was printed meanwhile.</summary>
+    internal static string Run(string line, int frames = 1) {
+        Boot();
+        int mark = printed.Length;
+        RoR2.Console.instance.SubmitCmd(null, line);
+        Frames(frames);
+        return printed.ToString(mark, printed.Length - mark);
+    }
+
+    sealed class Tee : StringWriter {
+        public override void Write(char value) { lock (printed) printed.Append(value); }
+        public override void Write(string value) { lock (printed) printed.Append(value); }
+        public override void WriteLine(string value) { lock (printed) printed.Append(value).Append('\n'); }
+    }
+}
