@@ -8,16 +8,12 @@ using UnityEngine.UI;
 namespace TMPro {
     public enum TextAlignmentOptions {
         TopLeft,
-        Top,
         TopRight,
         Left,
         Center,
         Right,
         BottomLeft,
-        Bottom,
-        BottomRight,
         MidlineLeft,
-        Midline,
         MidlineRight,
         CaplineLeft
     }
@@ -106,16 +102,8 @@ namespace TMPro {
             }
         }
 
-        public Vector2 GetPreferredValues() {
-            return GetPreferredValues(text);
-        }
-
         public Vector2 GetPreferredValues(string text) {
             return Measure(text, 0f);
-        }
-
-        public Vector2 GetPreferredValues(float width, float height) {
-            return GetPreferredValues(text, width, height);
         }
 
         public Vector2 GetPreferredValues(string text, float width, float height) {

@@ -6,7 +6,7 @@ using System.Text;
 namespace TorvoNex.Orders
 {
     /// <summary>
-    /// The little JSON the hero profiles need. <see cref="Parse"/> gives
+    /// The little JSON the hero profiles need (with // comments). <see cref="Parse"/> gives
     /// Dictionary&lt;string, object&gt; for objects, List&lt;object&gt; for arrays,
     /// double, string, bool or null for values, and throws
     /// <see cref="FormatException"/> on a malformed document.
@@ -165,9 +165,16 @@ namespace TorvoNex.Orders
             return true;
         }
 
+        // White space and // comments (the profile file explains itself in them).
         private static void Skip(string s, ref int i)
         {
-            while (i < s.Length && char.IsWhiteSpace(s[i])) i++;
+            while (i < s.Length)
+            {
+                if (char.IsWhiteSpace(s[i])) i++;
+                else if (s[i] == '/' && i + 1 < s.Length && s[i + 1] == '/')
+                    while (i < s.Length && s[i] != '\n') i++;
+                else return;
+            }
         }
 
         private static FormatException Bad(string s, int i, string what)

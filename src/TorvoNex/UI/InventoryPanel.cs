@@ -104,7 +104,7 @@ internal sealed class InventoryPanel
         spareLabel.fontSizeMax = Theme.SizeBody;
         hint = UiKit.NewText("Hint", window.Body, "", 16f, Theme.TextSub, TextAlignmentOptions.MidlineLeft);
         hint.enableWordWrapping = true;
-        auto = new MenuButton(window.Body, "Auto", new Vector2(AutoW, FootH), 20f);
+        auto = new MenuButton(window.Body, "AutoDistribute", new Vector2(AutoW, FootH), 20f);
 
         hoverHost = UiKit.NewRect("Hover", window.Body);
         hover = HoverOutline.ForIcon(hoverHost);

@@ -17,25 +17,21 @@ namespace RoR2 {
     }
 
     public static partial class InstanceTracker {
-        static class Store<T> {
-            public static readonly List<T> list = new List<T>();
+        static readonly Dictionary<Type, System.Collections.IList> lists = new Dictionary<Type, System.Collections.IList>();
+
+        static List<T> Of<T>() where T : MonoBehaviour {
+            if (!lists.TryGetValue(typeof(T), out System.Collections.IList list)) lists[typeof(T)] = list = new List<T>();
+            return (List<T>)list;
         }
 
         public static void Add<T>(T instance) where T : MonoBehaviour {
-            if (!Store<T>.list.Contains(instance)) Store<T>.list.Add(instance);
+            List<T> list = Of<T>();
+            if (!list.Contains(instance)) list.Add(instance);
         }
 
-        public static void Remove<T>(T instance) where T : MonoBehaviour {
-            Store<T>.list.Remove(instance);
-        }
-
-        public static List<T> GetInstancesList<T>() where T : MonoBehaviour {
-            return Store<T>.list;
-        }
-
-        public static bool Any<T>() where T : MonoBehaviour {
-            return Store<T>.list.Count > 0;
-        }
+        public static void Remove<T>(T instance) where T : MonoBehaviour { Of<T>().Remove(instance); }
+        public static List<T> GetInstancesList<T>() where T : MonoBehaviour { return Of<T>(); }
+        public static bool Any<T>() where T : MonoBehaviour { return Of<T>().Count > 0; }
     }
 
     public static partial class InterfaceInstanceTracker<T> where T : class {

@@ -1,9 +1,5 @@
-// Stand-in for Unity (UnityEngine.EventSystems): the UI behaviour base and the event system.
+// Stand-in for Unity (UnityEngine.EventSystems): the base of the UI components.
 namespace UnityEngine.EventSystems {
     public partial class UIBehaviour : MonoBehaviour {
-    }
-
-    public partial class EventSystem : UIBehaviour {
-        public static EventSystem current { get; set; }
     }
 }

@@ -1,6 +1,4 @@
 // Stand-in for Unity (UnityEngine UI module): canvases, canvas groups and the UI value types.
-using System;
-
 namespace UnityEngine {
     public enum RenderMode {
         ScreenSpaceOverlay,
@@ -23,7 +21,6 @@ namespace UnityEngine {
             }
         }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public bool pixelPerfect { get; set; }
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
@@ -51,7 +48,6 @@ namespace UnityEngine {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public partial class CanvasRenderer : Component {
@@ -59,13 +55,9 @@ namespace UnityEngine {
 
     public partial struct UIVertex {
         public Vector3 position;
-        public Vector3 normal;
         public Color32 color;
         public Vector2 uv0;
 
-        public static UIVertex simpleVert = new UIVertex {
-            normal = new Vector3(0f, 0f, -1f),
-            color = new Color32(255, 255, 255, 255)
-        };
+        public static UIVertex simpleVert = new UIVertex { color = new Color32(255, 255, 255, 255) };
     }
 }

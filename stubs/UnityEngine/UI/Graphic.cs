@@ -21,40 +21,28 @@ namespace UnityEngine.UI {
             OnPopulateMesh(vertexHelper);
         }
 
-        public virtual void SetAllDirty() {
-            SetVerticesDirty();
-        }
-
         protected virtual void OnPopulateMesh(VertexHelper vh) {
             vh.Clear();
         }
     }
 
     public partial class MaskableGraphic : Graphic {
-        public bool maskable { get; set; } = true;
     }
 
     public partial class Image : MaskableGraphic {
         public enum Type {
             Simple,
             Sliced,
-            Tiled,
             Filled
         }
 
         public enum FillMethod {
-            Horizontal,
-            Vertical,
-            Radial90,
-            Radial180,
             Radial360
         }
 
         public enum Origin360 {
             Bottom,
-            Right,
-            Top,
-            Left
+            Top
         }
 
         public Sprite sprite { get; set; }
@@ -93,9 +81,6 @@ namespace UnityEngine.UI {
     public partial class VertexHelper {
         private readonly List<UIVertex> vertices = new List<UIVertex>();
         private readonly List<int> indices = new List<int>();
-
-        public int currentVertCount => vertices.Count;
-        public int currentIndexCount => indices.Count;
 
         public void Clear() {
             vertices.Clear();

@@ -16,9 +16,7 @@ namespace UnityEngine.UI {
     public partial class Selectable : UIBehaviour {
         public enum Transition {
             None,
-            ColorTint,
-            SpriteSwap,
-            Animation
+            ColorTint
         }
 
         public Transition transition { get; set; }
