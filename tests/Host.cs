@@ -35,6 +35,26 @@ internal static class Host {
             StandIn.Engine.Step(1f / 60f);
     }
 
+    /// <summary>Runs frames until the condition holds (at most <paramref name="max"/>); returns whether it did.</summary>
+    internal static bool FramesUntil(Func<bool> condition, int max = 600) {
+        for (int i = 0; i < max; i++) {
+            if (condition())
+                return true;
+            StandIn.Engine.Step(1f / 60f);
+        }
+        return condition();
+    }
+
+    /// <summary>Starts a TorvoNex run with `hc_start` unless one is going.</summary>
+    internal static void EnsureRun() {
+        Boot();
+        if (Mode.TorvoNexRun.IsActive && Mode.TorvoNexRun.Instance.Army.AliveCount > 0)
+            return;
+        Run("hc_start");
+        Assert.True(FramesUntil(() => Mode.TorvoNexRun.IsActive && Mode.TorvoNexRun.Instance.Army.AliveCount > 0), "the run did not start");
+        Frames(10);
+    }
+
     /// <summary>Submits a console line, runs a frame, and returns what was printed meanwhile.</summary>
     internal static string Run(string line, int frames = 1) {
         Boot();

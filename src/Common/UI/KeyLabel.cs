@@ -19,7 +19,7 @@ internal sealed class KeyLabel
 
     internal KeyLabel(Transform parent, float fontSize, float min)
     {
-        height = Mathf.Max(Theme.KeyLabelH, fontSize + 2f);
+        height = Mathf.Max(Theme.KeyLabelH, fontSize);
         Root = UiKit.Sliced("Key", parent, HudArt.CleanButton, Theme.PlateBlack).rectTransform;
         UiKit.Place(Root, new Vector2(1, 0), new Vector2(1, 0), Vector2.zero, new Vector2(height, height));
 
