@@ -50,6 +50,8 @@ internal static class Host {
         Boot();
         if (Mode.TorvoNexRun.IsActive && Mode.TorvoNexRun.Instance.Army.AliveCount > 0)
             return;
+        if (RoR2.Run.instance)
+            Run("run_end", 5);
         Run("hc_start");
         Assert.True(FramesUntil(() => Mode.TorvoNexRun.IsActive && Mode.TorvoNexRun.Instance.Army.AliveCount > 0), "the run did not start");
         Frames(10);

@@ -34,7 +34,7 @@ namespace StandIn {
         };
         public static readonly Vector3 PlayerSpawnPosition = new Vector3(0f, 0f, 0f);
         public static readonly Vector3 TeleporterPosition = new Vector3(50f, 0f, 50f);
-        public const float GridHalfSize = 80f, GridSpacing = 8f;
+        public const float GridHalfSize = 80f, GridSpacing = 4f;
 
         static T Asset<T>(string name) where T : ScriptableObject {
             T asset = ScriptableObject.CreateInstance<T>();
@@ -72,28 +72,30 @@ namespace StandIn {
         }
 
         static void MakeItems() {
-            ItemDefs.Add(Item("Syringe", ItemTier.Tier1));
-            ItemDefs.Add(Item("Hoof", ItemTier.Tier1));
-            ItemDefs.Add(Item("Crowbar", ItemTier.Tier1));
-            ItemDefs.Add(Item("Feather", ItemTier.Tier2));
-            ItemDefs.Add(Item("Missile", ItemTier.Tier2));
-            ItemDefs.Add(Item("Behemoth", ItemTier.Tier3));
-            ItemDefs.Add(Item("Knurl", ItemTier.Boss));
+            ItemDefs.Add(Item("Syringe", ItemTier.Tier1, ItemTag.Damage));
+            ItemDefs.Add(Item("Hoof", ItemTier.Tier1, ItemTag.Utility));
+            ItemDefs.Add(Item("Crowbar", ItemTier.Tier1, ItemTag.Damage));
+            ItemDefs.Add(Item("Feather", ItemTier.Tier2, ItemTag.Utility));
+            ItemDefs.Add(Item("Missile", ItemTier.Tier2, ItemTag.Damage));
+            ItemDefs.Add(Item("Behemoth", ItemTier.Tier3, ItemTag.Damage));
+            ItemDefs.Add(Item("Knurl", ItemTier.Boss, ItemTag.Healing));
             ItemDefs.Add(Item("ShieldOnly", ItemTier.Lunar));
             EquipmentDefs.Add(Equipment("Blackhole", false));
             EquipmentDefs.Add(Equipment("CommandMissile", false));
             EquipmentDefs.Add(Equipment("Meteor", true));
         }
 
-        static ItemDef Item(string name, ItemTier tier) {
+        static ItemDef Item(string name, ItemTier tier, params ItemTag[] tags) {
             ItemDef def = Asset<ItemDef>(name);
             def.tier = tier;
+            def.tags = tags;
             string token = "ITEM_" + name.ToUpperInvariant();
             def.nameToken = token + "_NAME";
             def.pickupToken = token + "_PICKUP";
             def.descriptionToken = token + "_DESC";
             Language.english.SetStringByToken(def.nameToken, name);
             Language.english.SetStringByToken(def.pickupToken, name + " (stand-in item).");
+            Language.english.SetStringByToken(def.descriptionToken, name + ": a stand-in item with no effect of its own.");
             return def;
         }
 
@@ -106,6 +108,7 @@ namespace StandIn {
             def.descriptionToken = token + "_DESC";
             Language.english.SetStringByToken(def.nameToken, name);
             Language.english.SetStringByToken(def.pickupToken, name + " (stand-in equipment).");
+            Language.english.SetStringByToken(def.descriptionToken, name + ": a stand-in equipment with no effect of its own.");
             return def;
         }
 
@@ -151,8 +154,8 @@ namespace StandIn {
             return skill;
         }
 
-        static GameObject MakeAiMaster(string name, GameObject bodyPrefab, TeamIndex team) {
-            GameObject master = Prefab(name + "MonsterMaster");
+        static GameObject MakeAiMaster(string name, GameObject bodyPrefab, TeamIndex team, string suffix = "MonsterMaster") {
+            GameObject master = Prefab(name + suffix);
             master.AddComponent<NetworkIdentity>();
             master.AddComponent<Inventory>();
             CharacterMaster cm = master.AddComponent<CharacterMaster>();
@@ -194,7 +197,7 @@ namespace StandIn {
         static void MakeMonster(string name) {
             GameObject body = MakeBody(name, TeamIndex.Monster, 80f, 6f);
             BodyPrefabs.Add(body);
-            GameObject master = MakeAiMaster(name, body, TeamIndex.Monster);
+            GameObject master = MakeAiMaster(name, body, TeamIndex.Monster, "Master");
             MonsterCard = Asset<CharacterSpawnCard>("csc" + name);
             MonsterCard.prefab = master;
             MonsterCard.directorCreditCost = 10;
@@ -296,8 +299,10 @@ namespace StandIn {
             List<SurvivorDef> survivors = new List<SurvivorDef>(SurvivorDefs);
             List<SceneDef> scenes = new List<SceneDef>(StageScenes);
             List<Run> runs = new List<Run>();
+            List<BuffDef> buffs = new List<BuffDef>();
             foreach (GameObject r in RunPrefabs) runs.Add(r.GetComponent<Run>());
             foreach (ContentPack pack in LoadedPacks) {
+                buffs.AddRange(pack.buffDefs);
                 items.AddRange(pack.itemDefs);
                 equipment.AddRange(pack.equipmentDefs);
                 bodies.AddRange(pack.bodyPrefabs);
@@ -313,6 +318,7 @@ namespace StandIn {
             SurvivorCatalog.SetSurvivorDefs(survivors.ToArray());
             SceneCatalog.SetSceneDefs(scenes.ToArray());
             GameModeCatalog.SetGameModes(runs);
+            BuffCatalog.SetBuffDefs(buffs.ToArray());
         }
 
         // One instance of a stage: the ground nodes, the spawn point, the teleporter and the

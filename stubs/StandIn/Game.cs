@@ -74,10 +74,14 @@ namespace StandIn {
             }
         }
 
-        public static CarouselController.Choice[] StockGameModeChoices() {
-            return new[] {
+        // The game's modes, followed by the choices already on the picker that are not among them.
+        public static CarouselController.Choice[] StockGameModeChoices(CarouselController.Choice[] present = null) {
+            List<CarouselController.Choice> choices = new List<CarouselController.Choice> {
                 new CarouselController.Choice { suboptionDisplayToken = "GAMEMODE_CLASSIC_RUN_NAME", convarValue = "ClassicRun" },
             };
+            foreach (CarouselController.Choice c in present ?? new CarouselController.Choice[0])
+                if (!choices.Exists(s => s.convarValue == c.convarValue)) choices.Add(c);
+            return choices.ToArray();
         }
 
         // ---------- the title menu ----------
@@ -327,6 +331,13 @@ namespace StandIn {
             controller.runReport = report;
             Debug.Log("Game over: " + (report.gameEnding ? report.gameEnding.cachedName : "no ending") + " after "
                 + report.stageClearCount + " stage(s), " + report.runStopwatch.ToString("0") + " s.");
+            // The end screen's scoreboard: each player's stat sheet.
+            foreach (RunReport.PlayerInfo player in report.players) {
+                if (player.statSheet == null) continue;
+                var text = new System.Text.StringBuilder("  " + player.name + ":");
+                foreach (var stat in player.statSheet.values) text.Append(' ').Append(stat.Key.name).Append('=').Append(stat.Value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+                Debug.Log(text.ToString());
+            }
         }
 
         static void FillDropLists(Run run) {

@@ -214,7 +214,7 @@ namespace UnityEngine {
                 StandIn.Engine.EnabledChanged(this);
             }
         }
-        public bool isActiveAndEnabled => m_Enabled && !isDestroyed && m_GameObject != null && m_GameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => m_Enabled && !isDestroyed && m_GameObject != null && m_GameObject.Live; // a prefab's components never got OnEnable
     }
 
     public partial class MonoBehaviour : Behaviour {

@@ -83,7 +83,8 @@ namespace UnityEngine {
     public static partial class Application {
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isFocused { get; set; } = true;
+        // Batch mode: no window, so nothing has focus (the device-less mouse is not over the game).
+        public static bool isFocused { get; set; } = false;
         public static bool isBatchMode => true;
         public static bool runInBackground { get; set; } = true;
         public static string version { get; set; } = "1.3.9";

@@ -153,7 +153,7 @@ namespace RoR2
             if (!body || body.gameObject != bodyInstanceObject) return;
             deathFootPosition = body.footPosition;
             lostBodyToDeath = true;
-            bodyInstanceObject = null;
+            // The dead body stays this master's until it is destroyed (at the end of the frame).
             foreach (BaseAI ai in AiComponents) {
                 if (ai) ai.OnBodyDeath(body);
             }

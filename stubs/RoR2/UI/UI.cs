@@ -116,7 +116,18 @@ namespace RoR2.UI {
                 objectiveTrackers.Add(fresh);
             }
             foreach (ObjectiveTracker t in objectiveTrackers) t.UpdateText();
+            // Each entry's text on a label of its own under the panel (nothing is drawn; a dump shows it).
+            for (int i = 0; i < objectiveTrackers.Count; i++) {
+                if (labels.Count <= i) {
+                    var label = new GameObject("Objective", typeof(RectTransform)).AddComponent<HGTextMeshProUGUI>();
+                    label.transform.SetParent(objectiveTrackerContainer ? objectiveTrackerContainer : transform, false);
+                    labels.Add(label);
+                }
+                labels[i].text = objectiveTrackers[i].cachedString;
+            }
+            for (int i = labels.Count - 1; i >= objectiveTrackers.Count; i--) { Destroy(labels[i].gameObject); labels.RemoveAt(i); }
         }
+        readonly List<TextMeshProUGUI> labels = new List<TextMeshProUGUI>();
     }
 
     public partial class HealthBarStyle : ScriptableObject {
@@ -306,7 +317,7 @@ namespace RoR2.UI.MainMenu {
         public CarouselController gameModePicker;
         public override void OnEnter(MainMenuController mainMenuController) { base.OnEnter(mainMenuController); BuildGameModeChoices(); }
         public void BuildGameModeChoices() {
-            if (gameModePicker) gameModePicker.choices = StandIn.Game.StockGameModeChoices();
+            if (gameModePicker) gameModePicker.choices = StandIn.Game.StockGameModeChoices(gameModePicker.choices);
         }
     }
 
@@ -314,7 +325,7 @@ namespace RoR2.UI.MainMenu {
         public CarouselController gameModePicker;
         public override void OnEnter(MainMenuController mainMenuController) { base.OnEnter(mainMenuController); BuildGameModeChoices(); }
         public void BuildGameModeChoices() {
-            if (gameModePicker) gameModePicker.choices = StandIn.Game.StockGameModeChoices();
+            if (gameModePicker) gameModePicker.choices = StandIn.Game.StockGameModeChoices(gameModePicker.choices);
         }
     }
 }

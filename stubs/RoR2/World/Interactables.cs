@@ -143,6 +143,29 @@ namespace RoR2 {
                 NetworkUser user = UserOf(context.activator);
                 if (user) user.DeductLunarCoins((uint)Mathf.Max(0, context.cost));
             };
+            // An item cost (a printer's): the activator's items of the tier, taken oldest first.
+            CostTypeDef white = all[(int)CostTypeIndex.WhiteItem];
+            white.itemTier = ItemTier.Tier1;
+            white.isAffordable = (def, cost, activator) => {
+                CharacterMaster master = MasterOf(activator);
+                return master && master.inventory && master.inventory.GetTotalItemCountOfTier(def.itemTier) >= cost;
+            };
+            white.payCost = (def, context, results) => {
+                CharacterMaster master = context.activatorMaster ? context.activatorMaster : MasterOf(context.activator);
+                Inventory inventory = master ? master.inventory : null;
+                int left = context.cost;
+                foreach (ItemIndex item in inventory ? inventory.itemAcquisitionOrder.ToArray() : new ItemIndex[0]) {
+                    ItemDef itemDef = ItemCatalog.GetItemDef(item);
+                    if (left <= 0 || !itemDef || itemDef.tier != def.itemTier || item == context.avoidedItemIndex) continue;
+                    int take = Mathf.Min(left, inventory.GetItemCountPermanent(item));
+                    if (take <= 0) continue;
+                    inventory.RemoveItemPermanent(item, take);
+                    left -= take;
+                    for (int i = 0; i < take; i++) results.itemsTaken.Add(item);
+                    results.itemStacksTaken.Add(new Inventory.ItemAndStackValues {
+                        itemIndex = item, stackValues = new Inventory.ItemStackValues { permanentStacks = take, totalStacks = take } });
+                }
+            };
             CostTypeDef health = all[(int)CostTypeIndex.PercentHealth];
             health.costStringFormatToken = "COST_PERCENTHEALTH_FORMAT";
             health.isAffordable = (def, cost, activator) => {

@@ -1,0 +1,252 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using RoR2;
+using TorvoNex.Army;
+using TorvoNex.Mode;
+using TorvoNex.Orders;
+using UnityEngine;
+using Xunit;
+
+namespace TorvoNex.Tests;
+
+/// <summary>Hero AI (jobs 38, 39, 51), the purse, item sharing, run statistics and interactables (42–46).</summary>
+public class AiEconomyTests {
+    static ArmyManager Army => TorvoNexRun.Instance.Army;
+    static string Monster => StandIn.Game.MonsterCard.prefab.name;
+
+    // A fresh stage-free setup: a running army that cannot die, no enemies left.
+    static void Ready() {
+        Host.EnsureRun();
+        Host.Run("hc_kill_enemies; hc_invulnerable true; hc_order stop", 5);
+    }
+
+    static void Done() => Host.Run("hc_kill_enemies; hc_invulnerable false; hc_order stop", 2);
+
+    static Hero First => Army.Heroes.First(h => h.IsAlive);
+
+    static GameObject SpawnChest(Vector3 offset) {
+        GameObject chest = StandIn.Game.ChestCard.DoSpawn(First.Body.footPosition + offset, Quaternion.identity);
+        Host.Frames(2);
+        return chest;
+    }
+
+    [Fact]
+    public void OrdersRunPerKindAndStance() {
+        Ready();
+        try {
+            var brain = First.Brain;
+            Assert.Contains("order Move", Host.Run("hc_order move 12 0"));
+            Assert.True(Host.FramesUntil(() => brain.Current == null && brain.DebugState == "idle", 900), brain.DebugState);
+            Vector3 anchor = brain.Anchor;
+            Assert.True((First.Body.footPosition - anchor).magnitude < 4.5f);
+
+            Host.Run("hc_order hold", 20);
+            Assert.Equal(OrderKind.Hold, brain.Current.Kind);
+            Assert.Equal("hold", brain.DebugState);
+            Host.Run($"hc_spawn_at 1 {Monster} 14 0", 1);
+            Assert.True(Host.FramesUntil(() => brain.DebugState == "hold: fighting", 300), brain.DebugState);
+
+            Host.Run("hc_order attack", 20);
+            Assert.Equal(OrderKind.Attack, brain.Current.Kind);
+            Assert.Equal(BrainMode.Fight, brain.Mode);
+            Assert.True(Host.FramesUntil(() => brain.DebugState == "attack: done" || brain.Current == null, 1800), brain.DebugState);
+
+            // A passive hero stays where it stands and answers only what attacks it.
+            Host.Run("hc_kill_enemies");
+            OrderService.Execute(new OrderCommand { HeroIds = Army.Heroes.Select(h => h.Id).ToArray(), NewStance = Stance.Passive });
+            Assert.Equal(Stance.Passive, brain.Stance);
+            Host.Run($"hc_spawn_at 1 {Monster} 18 0", 60);
+            Assert.NotEqual("idle: fighting", brain.DebugState);
+
+            if (Army.AliveCount > 1) {
+                Host.Run("hc_order follow", 30);
+                var follower = Army.Heroes.Where(h => h.IsAlive).Skip(1).First().Brain;
+                Assert.Equal(OrderKind.Follow, follower.Current.Kind);
+                Assert.StartsWith("follow", follower.DebugState);
+            }
+        } finally {
+            OrderService.Execute(new OrderCommand { HeroIds = Army.Heroes.Select(h => h.Id).ToArray(), NewStance = Stance.Aggressive });
+            Done();
+        }
+    }
+
+    [Fact]
+    public void HurtHeroFleesAndFightsWithSkills() {
+        Ready();
+        try {
+            Host.Run("hc_ai reset");
+            Host.Run($"hc_spawn_at 3 {Monster} 12 0", 1);
+            var brain = First.Brain;
+            Assert.True(Host.FramesUntil(() => brain.Mode == BrainMode.Fight, 300), brain.DebugState);
+            Assert.Contains("hero(es) at 10 % health", Host.Run("hc_hurt 0.1 " + First.Id, 1));
+            // One landed hit through the game's damage path: hurt and under attack.
+            First.Health.godMode = false;
+            First.Health.TakeDamage(new DamageInfo { damage = 1f, attacker = brain.Enemy ? brain.Enemy.gameObject : null });
+            First.Health.godMode = true;
+            Assert.True(Host.FramesUntil(() => brain.Fleeing, 300), brain.DebugState);
+            Assert.Equal("fleeing", brain.DebugState);
+            Assert.Equal(BrainMode.Go, brain.Mode);
+            Host.Frames(240);
+            Assert.Matches(@"skills \[[1-9]\d*,", Host.Run("hc_ai"));
+        } finally { Done(); }
+    }
+
+    [Fact]
+    public void HeroBuysFromThePurseAndIsRefusedWhenShort() {
+        Ready();
+        try {
+            GameObject chest = SpawnChest(new Vector3(12f, 0f, 12f));
+            int price = chest.GetComponent<PurchaseInteraction>().cost;
+            Host.Run("hc_gold set 0");
+            Assert.Contains("affordable=False", Host.Run("hc_find chest"));
+            Host.Run("hc_click_found", 2);
+            Assert.Contains(Texts(), t => t.Contains("Not enough gold: $" + price));
+            Host.Run("hc_gold set 200");
+            Host.Run("hc_find chest");
+            Host.Run("hc_click_found", 2);
+            Host.Run("hc_gold set 0");   // the purse empties while the hero walks
+            Assert.True(Host.FramesUntil(() => Texts().Any(t => t.Contains("not enough gold ($" + price + ")")), 900), "no refusal toast");
+            Assert.True(chest.GetComponent<PurchaseInteraction>().available);
+
+            Host.Run("hc_gold set 200");
+            Host.Run("hc_find chest");
+            Host.Run("hc_click_found", 2);
+            Assert.True(Host.FramesUntil(() => !chest.GetComponent<PurchaseInteraction>().available, 900), "the chest was not bought");
+            Assert.Equal(200u - (uint)price, Economy.Gold);
+        } finally { Done(); }
+    }
+
+    static System.Collections.Generic.IEnumerable<string> Texts()
+        => Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().Select(t => t.text ?? "");
+
+    [Fact]
+    public void ItemPaidFromAHeroLeavesThePool() {
+        Ready();
+        Host.Run("hc_drop Hoof", 3);
+        Inventory pool = LootService.Pool;
+        ItemIndex hoof = ItemCatalog.FindItemIndex("Hoof");
+        Hero holder = Army.Heroes.First(h => h.Master.inventory.GetItemCountPermanent(hoof) > 0);
+        int inPool = pool.GetItemCountPermanent(hoof), held = holder.Master.inventory.GetItemCountPermanent(hoof);
+        var printer = new GameObject("Printer");
+        var pi = printer.AddComponent<PurchaseInteraction>();
+        pi.costType = CostTypeIndex.WhiteItem;
+        pi.cost = 1;
+        holder.Body.GetComponent<Interactor>().AttemptInteraction(printer);
+        Assert.Equal(held - 1, holder.Master.inventory.GetItemCountPermanent(hoof));
+        Assert.Equal(inPool - 1, pool.GetItemCountPermanent(hoof));
+        Object.Destroy(printer);
+        Done();
+    }
+
+    [Fact]
+    public void ItemsAreSplitByRoleOrMirrored() {
+        Ready();
+        string was = Settings.ItemSharing.Value.ToString();
+        try {
+            Host.Run("hc_sharing split");
+            foreach (var h in Army.Heroes) foreach (var i in h.Master.inventory.itemAcquisitionOrder.ToArray())
+                h.Master.inventory.RemoveItemPermanent(i, h.Master.inventory.GetItemCountPermanent(i));
+            Hero engi = Army.Heroes.FirstOrDefault(h => h.Survivor.cachedName == "Engi");
+            if (engi != null && Army.Heroes.Count > 1) {
+                Host.Run("hc_drop Hoof", 3);    // utility: the summoner's
+                Assert.Equal(1, engi.Master.inventory.GetItemCount(ItemCatalog.FindItemIndex("Hoof")));
+                Host.Run("hc_drop Crowbar", 3); // damage: the ranged hero's
+                Assert.Equal(0, engi.Master.inventory.GetItemCount(ItemCatalog.FindItemIndex("Crowbar")));
+            }
+            Assert.Contains("item sharing is Mirror", Host.Run("hc_sharing mirror"));
+            Host.Run("hc_drop Missile", 3);
+            ItemIndex missile = ItemCatalog.FindItemIndex("Missile");
+            Assert.All(Army.Heroes, h => Assert.True(h.Master.inventory.GetItemCount(missile) >= 1, h + " has no copy"));
+        } finally {
+            Host.Run("hc_sharing " + was.ToLowerInvariant());
+            Done();
+        }
+    }
+
+    [Fact]
+    public void RebalanceGivesARecruitAShare() {
+        Ready();
+        bool was = Settings.RebalanceOnRecruit.Value;
+        try {
+            Assert.Contains("rebalance on recruit is True", Host.Run("hc_rebalance on"));
+            Host.Run("hc_sharing split; hc_drop Syringe; hc_drop Syringe; hc_drop Hoof; hc_drop Crowbar; hc_gold 2000", 3);
+            string name = StandIn.Game.SurvivorNames.First(n => Army.Heroes.All(h => h.Survivor.cachedName != n));
+            Host.Run("hc_recruit " + name, 30);
+            Hero recruit = Army.Heroes.Last();
+            Assert.Equal(name, recruit.Survivor.cachedName);
+            Assert.True(recruit.Master.inventory.itemAcquisitionOrder.Sum(i => recruit.Master.inventory.GetItemCount(i)) > 0, "the recruit got no share");
+        } finally {
+            Host.Run("hc_rebalance " + (was ? "on" : "off"));
+            Done();
+        }
+    }
+
+    [Fact]
+    public void InteractablesAreCountedAndFoundByKind() {
+        Host.EnsureRun();
+        Assert.Matches(@"TorvoNex interactables:.* Chest1x\d", Host.Run("hc_interactables"));
+        Assert.Contains("kind=Teleporter", Host.Run("hc_find kind:Teleporter"));
+        Assert.Contains("no usable 'shrine'", Host.Run("hc_find shrine"));
+        string chest = Host.Run("hc_find kind:Chest");
+        if (!chest.Contains("no usable")) Assert.Matches(@"price=Money:\d+", chest);
+        Assert.Matches(@"chests=\d+/\d+ barrels=\d+/\d+", Host.Run("hc_loot"));
+    }
+
+    [Fact]
+    public void TestCommandsActOnTheArmy() {
+        Ready();
+        try {
+            int alive = Army.AliveCount;
+            Assert.Contains($"spawned 2/2 x {Monster}", Host.Run($"hc_spawn_at 2 {Monster} 30 0"));
+            Assert.Contains("Unknown master", Host.Run("hc_spawn_at 1 NoSuchMaster 0 0"));
+            Host.Run("hc_hurt 0.5");
+            Assert.All(Army.Heroes.Where(h => h.IsAlive), h => Assert.Equal(0.5f, h.Health.health / h.Health.fullHealth, 2));
+            Assert.Contains($"{alive} hero(es) got 50 % barrier", Host.Run("hc_barrier 0.5"));
+            Assert.True(First.Health.barrier > 0f);
+            Assert.Contains($"Blackhole given to {alive} hero(es)", Host.Run("hc_equip Blackhole"));
+            Assert.Equal("Blackhole", EquipmentCatalog.GetEquipmentDef(First.Master.inventory.currentEquipmentIndex).name);
+            Assert.Contains("Unknown equipment", Host.Run("hc_equip Nothing"));
+            Assert.Contains("moved to the teleporter", Host.Run("hc_warp tp", 2));
+            Assert.True((First.Body.footPosition - StandIn.Game.TeleporterPosition).magnitude < 15f);
+            Assert.Contains("Unknown order", Host.Run("hc_order dance"));
+            Host.Run("hc_ai trace on");
+            Assert.Matches(@"hc_ai trace t=.*\n.*Hero#\d+\(\w+\) mode=", Host.Run("hc_ai", 90));
+            Host.Run("hc_ai trace off");
+            Assert.Matches(@"hc_ai report: .*\n.*skills \[", Host.Run("hc_ai report"));
+        } finally { Done(); }
+    }
+
+    [Fact]
+    public void EquipmentIsCastOnCommand() {
+        Ready();
+        int fired = 0;
+        System.Action<EquipmentSlot, EquipmentIndex> count = (slot, e) => { if (HeroMarker.Of(slot.characterBody) != null) fired++; };
+        EquipmentSlot.onServerEquipmentActivated += count;
+        try {
+            Host.Run("hc_equip CommandMissile; hc_select all", 30);
+            fired = 0;
+            Host.Run("hc_key Y", 2);
+            Assert.Equal(OrderKind.Cast, First.Brain.Current?.Kind ?? OrderKind.Cast);
+            Assert.True(Host.FramesUntil(() => fired > 0, 120), First.Brain.DebugState);
+            Assert.True(Host.FramesUntil(() => First.Brain.Current == null, 240), First.Brain.DebugState);
+        } finally {
+            EquipmentSlot.onServerEquipmentActivated -= count;
+            Done();
+        }
+    }
+
+    [Fact]
+    public void GameOverWritesTheArmyStatistics() {
+        Host.EnsureRun();
+        Host.Run("hc_invulnerable false");
+        Host.Run($"hc_spawn_at 1 {Monster} 10 0", 1);
+        Assert.True(Host.FramesUntil(() => Regex.IsMatch(Host.Run("hc_ai report", 0), @"kills [1-9]"), 1800), "no kill");
+        Host.Run("hc_gold set 0; hc_kill_heroes", 1);
+        Assert.True(Host.FramesUntil(() => Run.instance == null || Run.instance.isGameOverServer, 3600), "no game over" + Host.Run("hc_flow") + Host.Run("hc_status"));
+        var sheet = StandIn.Game.LastRunReport.players.First().statSheet;
+        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalKills) >= 1);
+        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalDeaths) >= 1);
+        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalDamageDealt) > 0);
+        Host.FramesUntil(() => !TorvoNexRun.IsActive, 1200);
+    }
+}

@@ -1,0 +1,256 @@
+using System.Linq;
+using RoR2;
+using TorvoNex.Army;
+using TorvoNex.Client;
+using TorvoNex.Mode;
+using TorvoNex.Orders;
+using UnityEngine;
+using Xunit;
+
+namespace TorvoNex.Tests;
+
+/// <summary>Jobs 13, 15, 17, 18, 19: camera, right-click, hotkey and card orders, commander abilities, upgrades.</summary>
+public class ControlTests {
+    static RtsCamera Cam => RtsCamera.Instance;
+    static OrderController Oc => ClientRoot.Instance.Orders;
+    static Hero[] Heroes => TorvoNexRun.Instance.Army.Heroes.Where(h => h.IsAlive && h.Body).ToArray();
+    // The players' orders (a loot errand the brain takes up itself is not one).
+    static OrderKind?[] Kinds => Heroes.Select(h => h.Brain.Current is { Errand: false } o ? o.Kind : (OrderKind?)null).ToArray();
+
+    // A run, the whole army selected, nothing armed, the camera over the army and no enemies left.
+    static void Ready() {
+        Host.EnsureRun();
+        Host.Run("hc_input_end; hc_kill_enemies; hc_gold set 0; hc_select all; hc_cam army", 2);
+        Oc.CancelMode();
+        Cam.FollowTarget = null;
+        Host.Run("hc_key E", 60);
+    }
+
+    static void Clean() {
+        Host.Run("hc_input_end; hc_kill_enemies; hc_key E", 3);
+        Oc.CancelMode();
+    }
+
+    [Fact]
+    public void CameraPansZoomsTurnsTiltsResetsAndJumps() {
+        Ready();
+        Vector3 still = Cam.Focus;
+        Host.Frames(60);
+        Assert.True(Vector3.Distance(still, Cam.Focus) < 0.1f); // no device: the pointer is nowhere, nothing scrolls
+
+        Vector3 right = Quaternion.Euler(0f, Cam.Yaw, 0f) * Vector3.right;
+        Host.Run("hc_mouse 0 540", 30); // left screen edge
+        Assert.True(Vector3.Dot(Cam.Focus - still, right) < -3f);
+        Host.Run("hc_mouse 960 540", 30);
+        float far = Cam.Distance;
+        Host.Run("hc_scroll 3", 60);
+        Assert.True(Cam.Distance < far * 0.75f);
+        float yaw = Cam.Yaw, pitch = Cam.Pitch;
+        Host.Run("hc_key RightBracket", 30);
+        Host.Run("hc_key PageUp", 30);
+        Assert.True(Cam.Yaw > yaw && Cam.Pitch < pitch);
+        yaw = Cam.Yaw;
+        Host.Run("hc_drag 900 500 1000 400 mid", 60); // middle drag: turn right, tilt down
+        Assert.InRange(Cam.Yaw - yaw, 15f, 30f);
+        Host.Run("hc_key Home", 90);
+        Assert.Equal(48f, Cam.Distance, 1f);
+        Assert.Equal(25f, Cam.Yaw, 1f);
+        Assert.Equal(Settings.CameraPitch.Value, Cam.Pitch, 1f);
+
+        // Space: the selection's centre; twice quickly: follow it. Backspace: the last alert.
+        Vector3 center = ClientRoot.Instance.Selection.Center().Value;
+        Host.Run("hc_cam at 40 40; hc_key Space", 60);
+        Assert.True(Vector2.Distance(new Vector2(Cam.Focus.x, Cam.Focus.z), new Vector2(center.x, center.z)) < 4f);
+        Host.Run("hc_key Space", 5);
+        Host.Run("hc_key Space", 5);
+        Assert.True(Cam.IsFollowing);
+        Host.Run("hc_key W", 2);
+        Assert.False(Cam.IsFollowing);
+        Hero hurt = Heroes[0];
+        Host.Run("hc_invulnerable true; hc_hurt 0.1 " + hurt.Id, 3);
+        Host.Run("hc_cam at -40 -40; hc_key Backspace", 60);
+        Assert.True(Vector2.Distance(new Vector2(Cam.Focus.x, Cam.Focus.z), new Vector2(hurt.Body.corePosition.x, hurt.Body.corePosition.z)) < 6f);
+        Host.Run("hc_hurt 1; hc_invulnerable false", 1);
+
+        // Follow ground: panned away from the heroes it was put on, the view comes down to the ground.
+        Settings.FollowGround.Value = true;
+        try {
+            Host.Run("hc_cam army", 60);
+            Assert.Equal(1f, Cam.Focus.y, 0.1f);
+            Host.Run("hc_mouse 0 540", 150);
+            Host.Run("hc_mouse 960 540", 60);
+            Assert.Contains("follows ground", Host.Run("hc_cam info"));
+            Assert.True(Cam.Focus.y < 0.3f);
+        } finally { Settings.FollowGround.Value = false; }
+        Clean();
+    }
+
+    [Fact]
+    public void RightClickMovesAttacksFollowsInteractsQueuesAndUsesTheMinimap() {
+        Ready();
+        Host.Run("hc_mouse 960 900", 3);
+        Assert.Contains("glyph=Move", Host.Run("hc_cursor"));
+        Host.Run("hc_click 960 900 1", 6);
+        Assert.All(Kinds, k => Assert.Equal(OrderKind.Move, k));
+        Host.Run("hc_click 700 850 1 shift", 6);
+        Assert.All(Heroes, h => Assert.Equal(1, h.Brain.QueuedCount));
+
+        Host.Run("hc_spawn_at 1 LemurianMaster 0 8", 10);
+        Host.Run("hc_mouse_enemy", 3);
+        Assert.Contains("glyph=Attack", Host.Run("hc_cursor"));
+        Host.Run("hc_click_enemy 1", 6);
+        Assert.All(Heroes, h => Assert.Equal("LemurianBody", h.Brain.Current?.Target?.name));
+        Host.Run("hc_kill_enemies", 3);
+
+        Hero lead = Heroes[0], other = Heroes[1];
+        Host.Run("hc_select " + lead.Id + "; hc_click_hero " + other.Id + " 1", 6);
+        Assert.Equal(OrderKind.Follow, lead.Brain.Current?.Kind);
+        Assert.Equal(other.Body.gameObject, lead.Brain.Current.Target);
+
+        Host.Run("hc_select all; hc_gold 100; hc_find chest", 30);
+        Host.Run("hc_click_found 1 hover", 3);
+        Assert.Contains("glyph=Interact", Host.Run("hc_cursor"));
+        Host.Run("hc_click_found", 6);
+        Assert.Contains(Heroes, h => h.Brain.Current?.Kind == OrderKind.Interact);
+
+        // The minimap's middle is the middle of the map.
+        Host.Run("hc_cam army; hc_input_end", 30);
+        Vector3 middle = MapInfo.Minimap01ToWorld(new Vector2(0.5f, 0.5f));
+        Host.Run("hc_click 150 150 1", 6);
+        Assert.All(Heroes, h => Assert.Equal(OrderKind.Move, h.Brain.Current?.Kind));
+        Vector3 mean = Heroes.Aggregate(Vector3.zero, (s, h) => s + h.Brain.Current.Point) / Heroes.Length;
+        Assert.True(new Vector2(mean.x - middle.x, mean.z - middle.z).magnitude < 12f, "minimap move went to " + mean);
+        Clean();
+    }
+
+    [Fact]
+    public void HotkeysAndTheCommandCardGiveEveryOrder() {
+        Ready();
+        Host.Run("hc_mouse 960 300", 3);
+        Host.Run("hc_key R", 4);
+        Assert.All(Kinds, k => Assert.Equal(OrderKind.Hold, k));
+        Host.Run("hc_key E", 4);
+        Assert.All(Kinds, k => Assert.Null(k));
+        Host.Run("hc_key G", 3);
+        Host.Run("hc_click 400 850", 6);
+        Assert.True(Oc.RallyPoint.HasValue && Oc.Mode == OrderController.Pending.None);
+        Host.Run("hc_key V", 4);
+        Assert.All(Kinds, k => Assert.Equal(OrderKind.Retreat, k));
+        Host.Run("hc_key Q", 3);
+        Assert.Equal(OrderController.Pending.AttackMove, Oc.Mode);
+        Host.Run("hc_click 960 900", 6);
+        Assert.All(Kinds, k => Assert.Equal(OrderKind.AttackMove, k));
+        Host.Run("hc_key T", 3);
+        Host.Run("hc_click 1000 300", 6);
+        Assert.All(Kinds, k => Assert.Equal(OrderKind.Patrol, k));
+        Host.Run("hc_key K", 4);
+        Assert.All(Kinds, k => Assert.Equal(OrderKind.SeekEnemies, k));
+        Host.Run("hc_key L", 4); // no chest the purse can pay for: refused
+        Assert.All(Kinds, k => Assert.Equal(OrderKind.SeekEnemies, k));
+        Host.Run("hc_gold 100; hc_key L", 4);
+        Assert.All(Kinds, k => Assert.Equal(OrderKind.SeekChests, k));
+        Host.Run("hc_gold set 0", 1);
+        Host.Run("hc_key Z", 3);
+        Host.Run("hc_click 960 300", 6);
+        Assert.All(Heroes, h => Assert.Equal(1, h.Brain.Current?.Slot));
+
+        Host.Run("hc_spawn_at 1 LemurianMaster 0 8", 10);
+        Host.Run("hc_mouse_enemy", 3);
+        Host.Run("hc_key F", 4);
+        Assert.All(Heroes, h => Assert.True(h.Brain.Current?.Kind == OrderKind.Attack && h.Brain.Current.Focus));
+        Host.Run("hc_kill_enemies; hc_mouse 960 300", 3);
+
+        Host.Run("hc_key F3", 4);
+        Assert.All(Heroes, h => Assert.Equal(Stance.Defensive, h.Brain.Stance));
+        byte formation = Oc.Formation;
+        Host.Run("hc_key N", 3);
+        Assert.Equal((formation + 1) % 3, Oc.Formation);
+        Host.Run("hc_key Z alt", 30);
+        Assert.All(Heroes, h => Assert.False(h.Brain.AutoSlot[1]));
+        Host.Run("hc_key Z alt", 30);
+        Assert.All(Heroes, h => Assert.True(h.Brain.AutoSlot[1]));
+
+        // The command card: the same orders by a click.
+        Host.Run("hc_key R; hc_click_ui Order_TORVONEX_CMD_STOP", 8);
+        Assert.All(Kinds, k => Assert.Null(k));
+        Host.Run("hc_click_ui Order_TORVONEX_CMD_STANCE_AGGRESSIVE", 8);
+        Assert.All(Heroes, h => Assert.Equal(Stance.Aggressive, h.Brain.Stance));
+        Host.Run("hc_key N; hc_key N", 6);
+        Clean();
+    }
+
+    [Fact]
+    public void CommanderAbilitiesHealRallyMarkAndStrikeThenRecharge() {
+        Ready();
+        var state = HcState.Instance;
+        for (int i = 0; i < 4; i++) state.ServerSetAbilityReady(i, 0f);
+        try {
+            Host.Run("hc_invulnerable true; hc_hurt 0.5", 2);
+            Host.Run("hc_key F6", 4); // medic
+            Assert.All(Heroes, h => Assert.True(h.Body.healthComponent.health > 0.8f * h.Body.healthComponent.fullHealth && h.Body.healthComponent.barrier > 0f));
+            Assert.Contains("recharging", Host.Run("hc_ability 1"));
+            Host.Run("hc_click_ui Ability2", 6); // war cry from the ability bar
+            Assert.All(Heroes, h => Assert.True(h.Body.HasBuff(RoR2Content.Buffs.WarCryBuff)));
+
+            Assert.Contains("ability 3 -> Click on an enemy", Host.Run("hc_ability 3")); // nobody to mark
+            Assert.Equal(0f, CommanderAbilities.Remaining(state, 3));
+            Host.Run("hc_spawn_at 1 LemurianMaster 0 8", 10);
+            CharacterBody enemy = TeamComponent.GetTeamMembers(TeamIndex.Monster).First(m => m.body).body;
+            Host.Run("hc_key F8", 3);
+            Assert.Equal(OrderController.Pending.AbilityTarget, Oc.Mode);
+            Host.Run("hc_click_enemy 0", 6);
+            Assert.True(enemy.HasBuff(RoR2Content.Buffs.DeathMark));
+            Assert.All(Heroes, h => Assert.True(h.Brain.Current?.Target == enemy.gameObject && h.Brain.Current.Focus));
+
+            float hp = enemy.healthComponent.health;
+            Host.Run("hc_key F5", 3);
+            Assert.Equal(OrderController.Pending.AbilityPoint, Oc.Mode);
+            Host.Run("hc_click_enemy 0", 150);
+            Assert.True(!enemy.healthComponent.alive || enemy.healthComponent.health < hp);
+            Assert.All(Enumerable.Range(0, 4), i => Assert.True(CommanderAbilities.Remaining(state, i) > 1f));
+        } finally {
+            for (int i = 0; i < 4; i++) state.ServerSetAbilityReady(i, 0f);
+            Host.Run("hc_invulnerable false; hc_hurt 1", 1);
+            Clean();
+        }
+    }
+
+    [Fact]
+    public void UpgradesAndVeteranRanksRaiseTheHeroesStats() {
+        Ready();
+        Hero hero = Heroes[0];
+        CharacterBody body = hero.Body;
+        float Damage() { body.RecalculateStats(); return body.damage; }
+        float Armor() { body.RecalculateStats(); return body.armor; }
+        int weapons = ArmyUpgrades.Levels[ArmyUpgrades.Weapons], armor = ArmyUpgrades.Levels[ArmyUpgrades.Armor];
+        float baseDamage = Damage() / (1f + 0.1f * weapons + 0.1f * hero.Rank);
+
+        Host.Run("hc_gold set 0", 1);
+        Assert.Contains("Not enough gold", Host.Run("hc_upgrade 0"));
+        Host.Run("hc_gold 5000", 1);
+        if (weapons < ArmyUpgrades.MaxLevel[0]) {
+            Assert.Contains("upgrade -> ok", Host.Run("hc_upgrade 0"));
+            Assert.Equal(baseDamage * (1f + 0.1f * (weapons + 1) + 0.1f * hero.Rank), Damage(), 0.05f);
+        }
+        if (armor < ArmyUpgrades.MaxLevel[1]) { // from the barracks window
+            float before = Armor();
+            Host.Run("hc_key B", 3);
+            Host.Run("hc_click_ui Upgrade_1", 6);
+            Host.Run("hc_key B", 3);
+            Assert.Equal(armor + 1, ArmyUpgrades.Levels[1]);
+            Assert.Equal(before + 8f, Armor(), 0.05f);
+        }
+        if (hero.Rank < ArmyUpgrades.RankKills.Length) {
+            int rank = hero.Rank;
+            float before = Damage();
+            Assert.Contains($"rank={rank + 1}", Host.Run("hc_veteran " + hero.Id));
+            Assert.Equal(before + baseDamage * 0.1f, Damage(), 0.05f);
+        }
+        int logistics = ArmyUpgrades.Levels[3];
+        ArmyUpgrades.Levels[3] = ArmyUpgrades.MaxLevel[3];
+        try { Assert.Contains("upgrade -> Fully upgraded", Host.Run("hc_upgrade 3")); }
+        finally { ArmyUpgrades.Levels[3] = logistics; }
+        Clean();
+    }
+
+}

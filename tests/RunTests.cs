@@ -1,0 +1,256 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using RoR2;
+using RoR2.UI.MainMenu;
+using TorvoNex.Army;
+using TorvoNex.Mode;
+using TorvoNex.Orders;
+using UnityEngine;
+using Xunit;
+
+namespace TorvoNex.Tests;
+
+/// <summary>The game mode from its start (jobs 2–9) and issue 6: a run played from the start.</summary>
+public class RunTests {
+    static TorvoNexRun R => TorvoNexRun.Instance;
+    static HcState State => R.State;
+    static Hero[] Alive => R.Army.Heroes.Where(h => h.IsAlive && h.Body).ToArray();
+
+    // A run of its own: the starting army, fresh cooldowns and purse.
+    static void FreshRun() {
+        Host.Boot();
+        if (Run.instance) Host.Run("run_end", 3);
+        Host.EnsureRun();
+        Host.Frames(30);
+    }
+
+    static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0f; return (a - b).magnitude; }
+
+    [Fact]
+    public void ModeIsChosenInTheMenusAndTheArmySpawnsWithItsHud() {
+        Host.Boot();
+        if (Run.instance) Host.Run("run_end", 3);
+        var menu = MainMenuController.instance;
+        menu.SetDesiredMenuScreen(menu.multiplayerMenuScreen);
+        Assert.Contains(((MultiplayerMenuController)menu.multiplayerMenuScreen).gameModePicker.choices, c => c.convarValue == "TorvoNexRun");
+        menu.SetDesiredMenuScreen(menu.localMultiplayerMenuScreen);
+        Assert.Contains(((LocalMultiplayerMenuController)menu.localMultiplayerMenuScreen).gameModePicker.choices, c => c.convarValue == "TorvoNexRun");
+        menu.SetDesiredMenuScreen(menu.titleMenuScreen);
+
+        Host.Run("hc_menu_extra", 2);
+        Host.Run("hc_menu_extra click", 2);
+        Assert.True(Host.FramesUntil(() => TorvoNexRun.IsActive && R.Army.AliveCount > 0, 300), "the run did not start");
+        Assert.Equal("TorvoNexRun", Run.instance.name);
+        Assert.True(R.Army.Count >= 2);
+        Assert.All(R.Army.Heroes, h => Assert.True(h.Body && Flat(h.Body.footPosition, StandIn.Game.PlayerSpawnPosition) < 12f));
+        string dump = Host.Run("hc_dump_run");
+        Assert.Matches(@"Live run:(.|\n)*TorvoNex\.Mode\.RunFlow\n.*TorvoNex\.Mode\.EnemyHunt", dump);
+        string hud = Host.Run("hc_dump_ui live:TorvoNex.Client x 4");
+        Assert.Contains("Purse [on]", hud);
+        Assert.Contains("CommandCard [on]", hud);
+        Assert.Contains("AbilityBar [on]", hud);
+    }
+
+    [Fact]
+    public void LobbyRulesSetLimitPriceAndSharingAndForceDropInOff() {
+        Host.EnsureRun();
+        try {
+            Assert.Contains("rule TorvoNex.ArmyLimit = 3", Host.Run("hc_rule TorvoNex.ArmyLimit 3; hc_rule TorvoNex.HeroPrice 2; hc_rule TorvoNex.ItemSharing Mirror"));
+            Assert.Equal(3, State.ArmyLimit);
+            Assert.Equal(2f, State.PriceMultiplier);
+            Assert.True(State.ItemMirror);
+            Assert.Matches(@"limit=3 priceMult=2\.00 mirror=True", Host.Run("hc_flow"));
+            Assert.Equal("Off", Run.instance.ruleBook.GetRuleChoice(RuleCatalog.FindRuleDef("Misc.AllowDropIn")).localName);
+            Assert.Contains("Unknown choice", Host.Run("hc_rule TorvoNex.ArmyLimit 7"));
+        } finally {
+            Host.Run("hc_rule TorvoNex.ArmyLimit Config; hc_rule TorvoNex.HeroPrice Config; hc_rule TorvoNex.ItemSharing Config");
+        }
+        Assert.Equal(1f, State.PriceMultiplier);
+    }
+
+    [Fact]
+    public void RecruitSpendsThePriceAndIsRefusedWhenPurseOrLimitForbids() {
+        FreshRun();
+        bool duplicates = Settings.AllowDuplicates.Value;
+        try {
+            Host.Run("hc_gold set 0");
+            Assert.Contains("recruit failed: Not enough gold", Host.Run("hc_recruit Huntress"));
+            Host.Run("hc_gold set 1000");
+            int price = State.NextHeroPrice(), count = R.Army.Count;
+            Assert.Contains("recruited Huntress", Host.Run("hc_recruit Huntress", 0));
+            Assert.Equal(count + 1, R.Army.Count);
+            Assert.Equal(1000u - (uint)price, State.Gold);
+            Assert.True(R.Army.Heroes.Last().Body);
+            Assert.Contains($"gold=1000 bought=1", Host.Run("hc_gold set 1000; hc_economy"));
+            Assert.Contains("In the army", Host.Run("hc_recruit Huntress"));
+            Host.Run("hc_rule TorvoNex.ArmyLimit 3; hc_cfg AllowDuplicates true");
+            Assert.Contains("Army is full", Host.Run("hc_recruit Commando"));
+        } finally {
+            Host.Run($"hc_cfg AllowDuplicates {duplicates}; hc_rule TorvoNex.ArmyLimit Config; run_end", 3);
+        }
+    }
+
+    [Fact]
+    public void MoveOrderWalksTheHeroesThereInFormation() {
+        Host.EnsureRun();
+        Host.Run("hc_kill_enemies; hc_invulnerable true", 30);
+        try {
+            Host.Run("hc_order move 15 0", 2);
+            Hero[] heroes = Alive;
+            Assert.True(Host.FramesUntil(() => heroes.All(h => h.Brain.Current != null && h.Brain.Current.Kind == OrderKind.Move), 60));
+            Vector3[] spots = heroes.Select(h => h.Brain.Current.Point).ToArray();
+            Vector3 mark = heroes[0].Brain.Current.Mark;
+            Assert.Equal(spots.Length, spots.Distinct().Count());
+            Assert.All(spots, s => Assert.True(Flat(s, mark) < 6f));
+            Assert.True(Host.FramesUntil(() => heroes.All(h => h.Brain.Anchor == spots[Array.IndexOf(heroes, h)]), 1200), "the heroes did not arrive");
+            Assert.All(heroes, h => Assert.True(Flat(h.Body.footPosition, h.Brain.Anchor) < 3f));
+        } finally { Host.Run("hc_invulnerable false"); }
+    }
+
+    [Fact]
+    public void AttackOrderPointsEveryBrainAtTheEnemy() {
+        Host.EnsureRun();
+        Host.Run("hc_kill_enemies; hc_invulnerable true", 2);
+        try {
+            Assert.Contains("spawned 2/2", Host.Run("hc_spawn 2", 2));
+            Assert.Contains("order Attack", Host.Run("hc_order attack", 1));
+            Hero[] heroes = Alive;
+            GameObject target = heroes[0].Brain.Queue.Concat(new[] { heroes[0].Brain.Current }).First(o => o != null).Target;
+            Assert.True(target && target.GetComponent<CharacterBody>().teamComponent.teamIndex == TeamIndex.Monster);
+            Assert.True(Host.FramesUntil(() => heroes.All(h => h.Brain.Enemy && h.Brain.Enemy.gameObject == target), 120), "the brains did not take the target");
+            Assert.All(heroes, h => Assert.Equal(BrainMode.Fight, h.Brain.Mode));
+        } finally { Host.Run("hc_kill_enemies; hc_invulnerable false; hc_order stop", 2); }
+    }
+
+    [Fact]
+    public void FallenHeroComesBackForTheRevivePriceAndNotWithoutIt() {
+        Host.EnsureRun();
+        Hero hero = Alive[0];
+        Host.Run("hc_gold set 0");
+        Assert.Contains("killed 1 hero", Host.Run($"hc_kill_heroes {hero.Id}", 2));
+        Assert.False(hero.IsAlive);
+        Assert.DoesNotContain("revive -> ok", Host.Run($"hc_revive {hero.Id}", 2));
+        Assert.False(hero.IsAlive);
+        Host.Run("hc_gold set 500");
+        int price = State.RevivePrice();
+        Assert.Contains("revive -> ok", Host.Run($"hc_revive {hero.Id}", 2));
+        Assert.True(Host.FramesUntil(() => hero.IsAlive && hero.Body, 120));
+        Assert.Equal(500u - (uint)price, State.Gold);
+        Assert.True(Flat(hero.Body.footPosition, R.RallyPoint) < 15f);
+        Assert.Contains("Nobody has fallen", Host.Run($"hc_revive {hero.Id}"));
+    }
+
+    [Fact]
+    public void AbilitiesStartTheirCooldownsAndAnUpgradeSpendsGoldOnStats() {
+        FreshRun();
+        Host.Run("hc_gold set 1000; hc_spawn 1", 2);
+        for (int i = 0; i < 4; i++) {
+            Assert.Contains($"ability {i} -> ok", Host.Run($"hc_ability {i}"));
+            Assert.True(State.AbilityReadyAt[i] > Run.instance.GetRunStopwatch() + 15f);
+        }
+        Assert.Contains("ability 0 -> Ability is recharging", Host.Run("hc_ability 0"));
+
+        Hero hero = Alive[0];
+        float damage = hero.Body.damage;
+        string bought = Host.Run("hc_upgrade 0", 2);
+        int price = int.Parse(Regex.Match(bought, @"Upgrade 0 bought: level \d+ for \$(\d+)").Groups[1].Value);
+        Assert.Contains("upgrade -> ok", bought);
+        Assert.Equal(1000u - (uint)price, State.Gold);
+        Assert.True(hero.Body.damage > damage);
+        Host.Run("hc_gold set 0");
+        Assert.Contains("upgrade -> Not enough gold", Host.Run("hc_upgrade 0"));
+        Host.Run("hc_kill_enemies");
+    }
+
+    [Fact]
+    public void DroppedItemReachesTheHeroesAsTheSharingModeSays() {
+        Host.EnsureRun();
+        var sharing = Settings.ItemSharing.Value;
+        ItemIndex syringe = ItemCatalog.FindItemIndex("Syringe");
+        PickupIndex fed = PickupIndex.none;
+        Action<PickupIndex, int> feed = (p, n) => fed = p;
+        HcState.ItemGained += feed;
+        int Held(Hero h) => h.Master.inventory.GetItemCountPermanent(syringe);
+        try {
+            Hero[] heroes = R.Army.Heroes.ToArray();
+            int pool = LootService.Pool.GetItemCountPermanent(syringe), total = heroes.Sum(Held);
+            Assert.Contains("drop granted", Host.Run("hc_sharing split; hc_drop Syringe", 3));
+            Assert.Equal(PickupCatalog.FindPickupIndex(syringe), fed);
+            Assert.Equal(pool + 1, LootService.Pool.GetItemCountPermanent(syringe));
+            Assert.Equal(total + 1, heroes.Sum(Held));
+
+            int[] before = heroes.Select(Held).ToArray();
+            Host.Run("hc_sharing mirror; hc_drop Syringe", 3);
+            Assert.Equal(before.Select(n => n + 1), heroes.Select(Held));
+            Assert.Contains($"Syringex{Held(heroes[0])}", Host.Run("hc_inventory"));
+        } finally {
+            HcState.ItemGained -= feed;
+            Host.Run("hc_sharing " + sharing.ToString().ToLowerInvariant());
+        }
+    }
+
+    [Fact]
+    public void NetCommandsTravelThroughTheChannelAndReplyAsToasts() {
+        Host.EnsureRun();
+        try {
+            Host.Run("hc_netcmds on; hc_select all");
+            Assert.Contains("CommandChannel: Order from Commander -> ok", Host.Run("hc_click 960 540 1", 3));
+            Assert.Contains(Alive, h => h.Brain.Current != null && h.Brain.Current.Kind == OrderKind.Move);
+
+            string reply = Regex.Match(Host.Run("hc_gold set 0; hc_recruit Huntress", 2), @"CommandChannel: Recruit from Commander -> (.+)").Groups[1].Value;
+            Assert.False(string.IsNullOrEmpty(reply));
+            Assert.True(Host.FramesUntil(() => Host.Run("hc_dump_ui live:Toast", 0).Contains("text='" + reply), 60), "no toast for " + reply);
+        } finally { Host.Run("hc_netcmds off; hc_order stop", 2); }
+    }
+
+    [Fact]
+    public void RightClickOnAChestSendsOneHeroThatPaysAndOpensIt() {
+        Host.EnsureRun();
+        bool chests = Settings.AutoOpenChests.Value, barrels = Settings.AutoOpenBarrels.Value;
+        Host.Run("hc_cfg autochests false; hc_cfg autobarrels false; hc_kill_enemies; hc_order stop; hc_gold set 500; hc_select all", 2);
+        try {
+            GameObject chest = StandIn.Game.ChestCard.DoSpawn(Alive[0].Body.footPosition + new Vector3(6f, 0f, 6f), Quaternion.identity);
+            Host.Frames(2);
+            int price = int.Parse(Regex.Match(Host.Run("hc_find chest"), @"Chest1\(Clone\) kind=Chest .* price=Money:(\d+)").Groups[1].Value);
+            Assert.Contains("picked=Chest1(Clone)", Host.Run("hc_click_found", 3));
+            Hero runner = OrderService.LastRunner;
+            Assert.NotNull(runner);
+            Assert.Single(Alive, h => h.Brain.Current?.Target == chest || h.Brain.Queue.Any(o => o.Target == chest));
+            var purchase = chest.GetComponent<PurchaseInteraction>();
+            Assert.True(Host.FramesUntil(() => !purchase.available, 1200), "the chest did not open");
+            Assert.Equal(500u - (uint)price, State.Gold);
+        } finally { Host.Run($"hc_cfg autochests {chests}; hc_cfg autobarrels {barrels}"); }
+    }
+
+    [Fact]
+    public void NextStageBringsTheArmyOntoItAndSelectsIt() {
+        Host.EnsureRun();
+        string before = Stage.instance.sceneDef.cachedName;
+        int cleared = Run.instance.stageClearCount;
+        Assert.Contains("advancing to", Host.Run("hc_next_stage", 2));
+        Assert.True(Host.FramesUntil(() => Stage.instance && Stage.instance.sceneDef.cachedName != before && Alive.Length > 0, 300));
+        Host.Frames(30);
+        Assert.Equal(cleared + 1, Run.instance.stageClearCount);
+        Assert.All(Alive, h => Assert.True(Flat(h.Body.footPosition, StandIn.Game.PlayerSpawnPosition) < 15f, h + " at " + h.Body.footPosition));
+        Assert.True(Flat(R.RallyPoint, StandIn.Game.PlayerSpawnPosition) < 10f);
+        Assert.Equal(Alive.Length, Client.ClientRoot.Instance.Selection.Count);
+    }
+
+    [Fact]
+    public void FallenArmyIsRevivedWithGoldAndTheRunIsLostWithout() {
+        Host.EnsureRun();
+        Host.Run("hc_gold set 1000; hc_kill_heroes", 2);
+        Assert.Equal(0, R.Army.AliveCount);
+        Assert.True(Host.FramesUntil(() => R.Army.AliveCount > 0, 1200), "no automatic revive");
+        Assert.Contains("was revived automatically", Host.Printed);
+
+        Host.Run("hc_gold set 0; hc_kill_heroes", 2);
+        Assert.True(Host.FramesUntil(() => State.DefeatSeconds > 0f, 900), "no defeat countdown");
+        Assert.Matches(@"defeatIn=[0-9.]+s canRevive=False", Host.Run("hc_flow"));
+        Assert.True(Host.FramesUntil(() => Run.instance == null || Run.instance.isGameOverServer, 900), "the run was not lost");
+        var sheet = StandIn.Game.LastRunReport.players.First().statSheet;
+        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalDeaths) >= 3);
+        Assert.True(Host.FramesUntil(() => !TorvoNexRun.IsActive, 900));
+    }
+}
