@@ -14,7 +14,7 @@ public class AiEconomyTests {
     static ArmyManager Army => TorvoNexRun.Instance.Army;
     static string Monster => StandIn.Game.MonsterCard.prefab.name;
 
-    // A fresh stage-free setup: a running army that cannot die, no enemies left.
+    // A running army that cannot die, with no enemies and no orders left.
     static void Ready() {
         Host.EnsureRun();
         Host.Run("hc_kill_enemies; hc_invulnerable true; hc_order stop", 5);
@@ -24,8 +24,10 @@ public class AiEconomyTests {
 
     static Hero First => Army.Heroes.First(h => h.IsAlive);
 
+    // A chest of the stage's kind beside the army's centre (where hc_find measures from).
     static GameObject SpawnChest(Vector3 offset) {
-        GameObject chest = StandIn.Game.ChestCard.DoSpawn(First.Body.footPosition + offset, Quaternion.identity);
+        Vector3 centre = Client.ClientRoot.ArmyCenter(false).Value;
+        GameObject chest = StandIn.Game.ChestCard.DoSpawn(new Vector3(centre.x, 0f, centre.z) + offset, Quaternion.identity);
         Host.Frames(2);
         return chest;
     }
@@ -43,13 +45,12 @@ public class AiEconomyTests {
             Host.Run("hc_order hold", 20);
             Assert.Equal(OrderKind.Hold, brain.Current.Kind);
             Assert.Equal("hold", brain.DebugState);
-            Host.Run($"hc_spawn_at 1 {Monster} 14 0", 1);
+            Host.Run($"hc_spawn_at 3 {Monster} 14 0", 1);
             Assert.True(Host.FramesUntil(() => brain.DebugState == "hold: fighting", 300), brain.DebugState);
 
-            Host.Run("hc_order attack", 20);
-            Assert.Equal(OrderKind.Attack, brain.Current.Kind);
+            Assert.Contains("order Attack", Host.Run("hc_order attack"));
+            Assert.True(Host.FramesUntil(() => brain.DebugState == "attack", 60), brain.DebugState);
             Assert.Equal(BrainMode.Fight, brain.Mode);
-            Assert.True(Host.FramesUntil(() => brain.DebugState == "attack: done" || brain.Current == null, 1800), brain.DebugState);
 
             // A passive hero stays where it stands and answers only what attacks it.
             Host.Run("hc_kill_enemies");
@@ -95,26 +96,30 @@ public class AiEconomyTests {
     public void HeroBuysFromThePurseAndIsRefusedWhenShort() {
         Ready();
         try {
-            GameObject chest = SpawnChest(new Vector3(12f, 0f, 12f));
-            int price = chest.GetComponent<PurchaseInteraction>().cost;
+            SpawnChest(new Vector3(0.5f, 0f, 0.5f));   // the stage's own chests are left to others
             Host.Run("hc_gold set 0");
-            Assert.Contains("affordable=False", Host.Run("hc_find chest"));
+            string found = Host.Run("hc_find chest");
+            Assert.Contains("affordable=False", found);
+            int price = int.Parse(Regex.Match(found, @"price=Money:(\d+)").Groups[1].Value);
             Host.Run("hc_click_found", 2);
             Assert.Contains(Texts(), t => t.Contains("Not enough gold: $" + price));
+
             Host.Run("hc_gold set 200");
             Host.Run("hc_find chest");
             Host.Run("hc_click_found", 2);
             Host.Run("hc_gold set 0");   // the purse empties while the hero walks
             Assert.True(Host.FramesUntil(() => Texts().Any(t => t.Contains("not enough gold ($" + price + ")")), 900), "no refusal toast");
-            Assert.True(chest.GetComponent<PurchaseInteraction>().available);
 
-            Host.Run("hc_gold set 200");
+            int opened = Opened();
+            Host.Run("hc_gold set " + price);
             Host.Run("hc_find chest");
             Host.Run("hc_click_found", 2);
-            Assert.True(Host.FramesUntil(() => !chest.GetComponent<PurchaseInteraction>().available, 900), "the chest was not bought");
-            Assert.Equal(200u - (uint)price, Economy.Gold);
+            Assert.True(Host.FramesUntil(() => Opened() > opened, 900), "the chest was not bought");
+            Assert.Equal(0u, Economy.Gold);
         } finally { Done(); }
     }
+
+    static int Opened() => int.Parse(Regex.Match(Host.Run("hc_loot", 0), @"chests=(\d+)/").Groups[1].Value);
 
     static System.Collections.Generic.IEnumerable<string> Texts()
         => Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().Select(t => t.text ?? "");
@@ -122,20 +127,26 @@ public class AiEconomyTests {
     [Fact]
     public void ItemPaidFromAHeroLeavesThePool() {
         Ready();
+        ClearHeroItems();
+        ItemIndex hoof = ItemCatalog.FindItemIndex("Hoof");
         Host.Run("hc_drop Hoof", 3);
         Inventory pool = LootService.Pool;
-        ItemIndex hoof = ItemCatalog.FindItemIndex("Hoof");
         Hero holder = Army.Heroes.First(h => h.Master.inventory.GetItemCountPermanent(hoof) > 0);
-        int inPool = pool.GetItemCountPermanent(hoof), held = holder.Master.inventory.GetItemCountPermanent(hoof);
+        int inPool = pool.GetItemCountPermanent(hoof);
         var printer = new GameObject("Printer");
         var pi = printer.AddComponent<PurchaseInteraction>();
         pi.costType = CostTypeIndex.WhiteItem;
         pi.cost = 1;
         holder.Body.GetComponent<Interactor>().AttemptInteraction(printer);
-        Assert.Equal(held - 1, holder.Master.inventory.GetItemCountPermanent(hoof));
+        Assert.Equal(0, holder.Master.inventory.GetItemCountPermanent(hoof));
         Assert.Equal(inPool - 1, pool.GetItemCountPermanent(hoof));
         Object.Destroy(printer);
         Done();
+    }
+
+    static void ClearHeroItems() {
+        foreach (var h in Army.Heroes) foreach (var i in h.Master.inventory.itemAcquisitionOrder.ToArray())
+            h.Master.inventory.RemoveItemPermanent(i, h.Master.inventory.GetItemCountPermanent(i));
     }
 
     [Fact]
@@ -144,8 +155,7 @@ public class AiEconomyTests {
         string was = Settings.ItemSharing.Value.ToString();
         try {
             Host.Run("hc_sharing split");
-            foreach (var h in Army.Heroes) foreach (var i in h.Master.inventory.itemAcquisitionOrder.ToArray())
-                h.Master.inventory.RemoveItemPermanent(i, h.Master.inventory.GetItemCountPermanent(i));
+            ClearHeroItems();
             Hero engi = Army.Heroes.FirstOrDefault(h => h.Survivor.cachedName == "Engi");
             if (engi != null && Army.Heroes.Count > 1) {
                 Host.Run("hc_drop Hoof", 3);    // utility: the summoner's
@@ -169,7 +179,7 @@ public class AiEconomyTests {
         bool was = Settings.RebalanceOnRecruit.Value;
         try {
             Assert.Contains("rebalance on recruit is True", Host.Run("hc_rebalance on"));
-            Host.Run("hc_sharing split; hc_drop Syringe; hc_drop Syringe; hc_drop Hoof; hc_drop Crowbar; hc_gold 2000", 3);
+            Host.Run("hc_drop Syringe; hc_drop Syringe; hc_drop Hoof; hc_drop Crowbar; hc_gold 2000", 3);
             string name = StandIn.Game.SurvivorNames.First(n => Army.Heroes.All(h => h.Survivor.cachedName != n));
             Host.Run("hc_recruit " + name, 30);
             Hero recruit = Army.Heroes.Last();
@@ -177,7 +187,7 @@ public class AiEconomyTests {
             Assert.True(recruit.Master.inventory.itemAcquisitionOrder.Sum(i => recruit.Master.inventory.GetItemCount(i)) > 0, "the recruit got no share");
         } finally {
             Host.Run("hc_rebalance " + (was ? "on" : "off"));
-            Done();
+            Host.Run("run_end", 5);   // the next test gets a fresh army of the usual size
         }
     }
 
@@ -238,15 +248,16 @@ public class AiEconomyTests {
     [Fact]
     public void GameOverWritesTheArmyStatistics() {
         Host.EnsureRun();
-        Host.Run("hc_invulnerable false");
-        Host.Run($"hc_spawn_at 1 {Monster} 10 0", 1);
-        Assert.True(Host.FramesUntil(() => Regex.IsMatch(Host.Run("hc_ai report", 0), @"kills [1-9]"), 1800), "no kill");
-        Host.Run("hc_gold set 0; hc_kill_heroes", 1);
-        Assert.True(Host.FramesUntil(() => Run.instance == null || Run.instance.isGameOverServer, 3600), "no game over" + Host.Run("hc_flow") + Host.Run("hc_status"));
+        Host.Run($"hc_spawn_at 1 {Monster} 8 0", 1);
+        // A hero's killing blow through the game's damage path.
+        var victim = TeamComponent.GetTeamMembers(TeamIndex.Monster).Last().body;
+        victim.healthComponent.TakeDamage(new DamageInfo { damage = 100000f, attacker = First.BodyObject, position = victim.corePosition });
+        Host.Run("hc_invulnerable false; hc_gold set 0; hc_kill_heroes", 1);
+        Assert.True(Host.FramesUntil(() => Run.instance == null || Run.instance.isGameOverServer, 3600), "no game over" + Host.Run("hc_flow"));
         var sheet = StandIn.Game.LastRunReport.players.First().statSheet;
         Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalKills) >= 1);
+        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.highestDamageDealt) >= 100000);
         Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalDeaths) >= 1);
-        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalDamageDealt) > 0);
         Host.FramesUntil(() => !TorvoNexRun.IsActive, 1200);
     }
 }

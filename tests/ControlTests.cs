@@ -26,7 +26,26 @@ public class ControlTests {
         Host.Run("hc_key E", 60);
     }
 
+    // Other tests may have opened the stage's chests: a fresh one stands 12 m ahead of the army
+    // (Clean takes it away again.)
+    static GameObject chest;
+    static void AChestAhead() {
+        Vector3 at = ClientRoot.ArmyCenter().Value;
+        chest = StandIn.Game.ChestCard.DoSpawn(new Vector3(at.x + 4f, 0f, at.z + 12f), Quaternion.identity);
+    }
+
+    // A lemurian 40 m ahead of the army, out of its reach, the camera over it.
+    static CharacterBody AnEnemyAfar() {
+        string said = Host.Run("hc_spawn_at 1 LemurianMaster 0 40", 1);
+        CharacterBody body = TeamComponent.GetTeamMembers(TeamIndex.Monster).Select(m => m.body).FirstOrDefault(b => b && b.healthComponent.alive);
+        Assert.True(body, said);
+        Cam.FocusOn(body.corePosition, true);
+        Host.Frames(5);
+        return body;
+    }
+
     static void Clean() {
+        if (chest) Object.Destroy(chest);
         Host.Run("hc_input_end; hc_kill_enemies; hc_key E", 3);
         Oc.CancelMode();
     }
@@ -95,11 +114,12 @@ public class ControlTests {
         Host.Run("hc_click 700 850 1 shift", 6);
         Assert.All(Heroes, h => Assert.Equal(1, h.Brain.QueuedCount));
 
-        Host.Run("hc_spawn_at 1 LemurianMaster 0 8", 10);
+        CharacterBody enemy = AnEnemyAfar();
         Host.Run("hc_mouse_enemy", 3);
         Assert.Contains("glyph=Attack", Host.Run("hc_cursor"));
-        Host.Run("hc_click_enemy 1", 6);
-        Assert.All(Heroes, h => Assert.Equal("LemurianBody", h.Brain.Current?.Target?.name));
+        string said = Host.Run("hc_click_enemy 1", 6);
+        said += string.Join(";", Heroes.Select(h => h.Brain.Current + " e=" + h.Brain.Current?.Errand + " q=" + h.Brain.QueuedCount)) + " alive=" + (enemy && enemy.healthComponent.alive) + Host.Run("hc_status");
+        Assert.True(Heroes.All(h => h.Brain.Current?.Target == enemy.gameObject), said);
         Host.Run("hc_kill_enemies", 3);
 
         Hero lead = Heroes[0], other = Heroes[1];
@@ -107,11 +127,13 @@ public class ControlTests {
         Assert.Equal(OrderKind.Follow, lead.Brain.Current?.Kind);
         Assert.Equal(other.Body.gameObject, lead.Brain.Current.Target);
 
+        AChestAhead();
         Host.Run("hc_select all; hc_gold 100; hc_find chest", 30);
         Host.Run("hc_click_found 1 hover", 3);
         Assert.Contains("glyph=Interact", Host.Run("hc_cursor"));
         Host.Run("hc_click_found", 6);
         Assert.Contains(Heroes, h => h.Brain.Current?.Kind == OrderKind.Interact);
+        Object.Destroy(chest);
 
         // The minimap's middle is the middle of the map.
         Host.Run("hc_cam army; hc_input_end", 30);
@@ -145,19 +167,22 @@ public class ControlTests {
         Assert.All(Kinds, k => Assert.Equal(OrderKind.Patrol, k));
         Host.Run("hc_key K", 4);
         Assert.All(Kinds, k => Assert.Equal(OrderKind.SeekEnemies, k));
+        AChestAhead();
         Host.Run("hc_key L", 4); // no chest the purse can pay for: refused
         Assert.All(Kinds, k => Assert.Equal(OrderKind.SeekEnemies, k));
-        Host.Run("hc_gold 100; hc_key L", 4);
-        Assert.All(Kinds, k => Assert.Equal(OrderKind.SeekChests, k));
+        Host.Run("hc_gold 100; hc_key L", 4); // (one may be off to the chest already, the order waiting behind)
+        Assert.Contains(Heroes, h => h.Brain.Queue.Prepend(h.Brain.Current).Any(o => o?.Kind == OrderKind.SeekChests));
+        Object.Destroy(chest);
         Host.Run("hc_gold set 0", 1);
         Host.Run("hc_key Z", 3);
         Host.Run("hc_click 960 300", 6);
         Assert.All(Heroes, h => Assert.Equal(1, h.Brain.Current?.Slot));
 
-        Host.Run("hc_spawn_at 1 LemurianMaster 0 8", 10);
-        Host.Run("hc_mouse_enemy", 3);
-        Host.Run("hc_key F", 4);
-        Assert.All(Heroes, h => Assert.True(h.Brain.Current?.Kind == OrderKind.Attack && h.Brain.Current.Focus));
+        AnEnemyAfar();
+        string dbg = Host.Run("hc_mouse_enemy", 3);
+        dbg += Host.Run("hc_key F", 4);
+        dbg += string.Join(";", Heroes.Select(h => h.Brain.Current + " f=" + h.Brain.Current?.Focus + " e=" + h.Brain.Current?.Errand + " q=" + h.Brain.QueuedCount)) + " mode=" + Oc.Mode + Host.Run("hc_cursor");
+        Assert.True(Heroes.All(h => h.Brain.Current?.Kind == OrderKind.Attack && h.Brain.Current.Focus), dbg);
         Host.Run("hc_kill_enemies; hc_mouse 960 300", 3);
 
         Host.Run("hc_key F3", 4);
@@ -165,6 +190,18 @@ public class ControlTests {
         byte formation = Oc.Formation;
         Host.Run("hc_key N", 3);
         Assert.Equal((formation + 1) % 3, Oc.Formation);
+        int fired = 0;
+        System.Action<EquipmentSlot, EquipmentIndex> count = (_, _) => fired++;
+        EquipmentSlot.onServerEquipmentActivated += count;
+        try {
+            Host.Run("hc_equip CommandMissile", 10);
+            Assert.Equal(0, fired);
+            Host.Run("hc_key Y", 30);
+            Assert.Equal(Heroes.Length, fired);
+        } finally {
+            EquipmentSlot.onServerEquipmentActivated -= count;
+            foreach (var h in Heroes) { var slot = h.Master.inventory.activeEquipmentLocation; h.Master.inventory.SetEquipmentIndex(EquipmentIndex.None, ref slot); }
+        }
         Host.Run("hc_key Z alt", 30);
         Assert.All(Heroes, h => Assert.False(h.Brain.AutoSlot[1]));
         Host.Run("hc_key Z alt", 30);
@@ -192,25 +229,27 @@ public class ControlTests {
             Host.Run("hc_click_ui Ability2", 6); // war cry from the ability bar
             Assert.All(Heroes, h => Assert.True(h.Body.HasBuff(RoR2Content.Buffs.WarCryBuff)));
 
-            Assert.Contains("ability 3 -> Click on an enemy", Host.Run("hc_ability 3")); // nobody to mark
+            Assert.Contains("ability 3 -> Click on an enemy", Host.Run("hc_kill_enemies; hc_ability 3")); // nobody to mark
             Assert.Equal(0f, CommanderAbilities.Remaining(state, 3));
-            Host.Run("hc_spawn_at 1 LemurianMaster 0 8", 10);
-            CharacterBody enemy = TeamComponent.GetTeamMembers(TeamIndex.Monster).First(m => m.body).body;
-            Host.Run("hc_key F8", 3);
-            Assert.Equal(OrderController.Pending.AbilityTarget, Oc.Mode);
-            Host.Run("hc_click_enemy 0", 6);
-            Assert.True(enemy.HasBuff(RoR2Content.Buffs.DeathMark));
-            Assert.All(Heroes, h => Assert.True(h.Brain.Current?.Target == enemy.gameObject && h.Brain.Current.Focus));
-
-            float hp = enemy.healthComponent.health;
+            Host.Run("hc_key F4", 3); // passive: the heroes leave the targets to the commander
+            CharacterBody enemy = AnEnemyAfar();
             Host.Run("hc_key F5", 3);
             Assert.Equal(OrderController.Pending.AbilityPoint, Oc.Mode);
-            Host.Run("hc_click_enemy 0", 150);
+            float hp = enemy.healthComponent.health;
+            Host.Run("hc_click_enemy 0", 120);
             Assert.True(!enemy.healthComponent.alive || enemy.healthComponent.health < hp);
+
+            Host.Run("hc_kill_enemies; hc_input_end", 2); // (no enemy under the pointer: F8 arms)
+            enemy = AnEnemyAfar();
+            Host.Run("hc_key F8", 3);
+            Assert.Equal(OrderController.Pending.AbilityTarget, Oc.Mode);
+            Host.Run("hc_click_enemy 0", 3);
+            Assert.True(enemy.HasBuff(RoR2Content.Buffs.DeathMark));
+            Assert.All(Heroes, h => Assert.True(h.Brain.Current?.Target == enemy.gameObject && h.Brain.Current.Focus));
             Assert.All(Enumerable.Range(0, 4), i => Assert.True(CommanderAbilities.Remaining(state, i) > 1f));
         } finally {
             for (int i = 0; i < 4; i++) state.ServerSetAbilityReady(i, 0f);
-            Host.Run("hc_invulnerable false; hc_hurt 1", 1);
+            Host.Run("hc_invulnerable false; hc_hurt 1; hc_key F2", 3);
             Clean();
         }
     }
@@ -252,5 +291,4 @@ public class ControlTests {
         finally { ArmyUpgrades.Levels[3] = logistics; }
         Clean();
     }
-
 }

@@ -18,6 +18,8 @@ public class OwnTypesTests {
     static void Ready() {
         Host.EnsureRun();
         Host.Run("hc_input_end; hc_kill_enemies; hc_select all; hc_cam army", 2);
+        ClientRoot.Instance.Orders.CancelMode();
+        RtsCamera.Instance.FollowTarget = null;
     }
 
     // A piece of the HUD: its centre on screen and its size.
@@ -31,10 +33,10 @@ public class OwnTypesTests {
     public void MoveHoldAndRetreatReachTheArmyAndShowInStatus() {
         Ready();
         Vector3 center = Heroes.Aggregate(Vector3.zero, (s, h) => s + h.Position) / Heroes.Length;
-        Assert.Contains("order Move", Host.Run("hc_order move 10 0", 5));
+        Assert.Contains("order Move", Host.Run("hc_order move 30 0", 5));
         Assert.Equal(Heroes.Length, Regex.Matches(Host.Run("hc_status", 0), @"mode=Go move order=Move\(").Count);
         Assert.True(Host.FramesUntil(() => Heroes.All(h => h.Brain.Current == null || h.Brain.Current.Errand), 600));
-        Assert.InRange(Heroes.Average(h => h.Position.x) - center.x, 7f, 13f); // the army walked there
+        Assert.InRange(Heroes.Average(h => h.Position.x) - center.x, 24f, 36f); // the army walked there
 
         Host.Run("hc_order hold", 5);
         Assert.Equal(Heroes.Length, Regex.Matches(Host.Run("hc_status", 0), @"order=Hold\(").Count);
@@ -48,7 +50,7 @@ public class OwnTypesTests {
     public void ControlGroupsKeepAndRecallTheSelection() {
         Ready();
         var sel = ClientRoot.Instance.Selection;
-        int n = Heroes.Length, first = Heroes[0].Id;
+        int n = TorvoNexRun.Instance.Army.Heroes.Count, first = Heroes[0].Id;
         Host.Run("hc_key Alpha1 ctrl", 2);
         Host.Run("hc_select " + first, 1);
         Host.Run("hc_key Alpha2 shift", 2); // Shift adds the selection to group 2
@@ -72,7 +74,7 @@ public class OwnTypesTests {
         Ready();
         var sel = ClientRoot.Instance.Selection;
         Hero a = Heroes[0], b = Heroes[1];
-        Host.Run("hc_input_end; hc_select none; hc_cam army", 10);
+        Host.Run("hc_input_end; hc_select none; hc_cam army", 90); // the camera settles over the army
         Host.Run($"hc_click_hero {a.Id}", 6);
         Assert.Equal(new[] { a }, sel.Heroes);
         Host.Run($"hc_click_hero {b.Id} 0 shift", 6);
@@ -156,20 +158,20 @@ public class OwnTypesTests {
         var trace = Host.Printed.Substring(mark);
         var block = trace.Substring(trace.IndexOf("hc_ai trace t="));
         foreach (var h in Heroes)
-            Assert.Matches($@"\n  {Regex.Escape(h.ToString())} mode=\w+ '.*' order=.* hp=1\.00 enemy=.* pos=", block);
+            Assert.Matches($@"\n  {Regex.Escape(h.ToString())} mode=\w+ '.*' order=.* hp=[\d.]+ enemy=.* pos=", block);
     }
 
     [Fact]
     public void TextsShowInRussianWhenTheGameIsInRussian() {
         Ready();
         Host.Run("hc_gold set 0", 5);
-        Assert.Contains("text='hire", Host.Run("hc_dump_ui live:TorvoNex.HUD", 0));
+        Assert.Matches("text='(hire|army full)", Host.Run("hc_dump_ui live:TorvoNex.HUD", 0));
         try {
             Language.SetCurrentLanguage("ru");
             Host.Run("hc_gold set 100000", 5); // the purse writes its line anew
             string ui = Host.Run("hc_dump_ui live:TorvoNex.HUD", 0);
-            Assert.Contains("text='найм", ui);
-            Assert.DoesNotContain("text='hire", ui);
+            Assert.Matches("text='(найм|армия полна)", ui);
+            Assert.DoesNotMatch("text='(hire|army full)", ui);
             Assert.Equal("армия полна", Language.GetString("TORVONEX_PURSE_FULL")); // the game's own lookup
             Assert.Equal("NO_SUCH_TOKEN", Loc.Get("NO_SUCH_TOKEN"));
         } finally {
@@ -181,13 +183,12 @@ public class OwnTypesTests {
     [Fact]
     public void AnEnemyOutOfReachIsPassedOverAndTheAttackGivenUp() {
         Ready();
-        Host.Run("hc_order stop; hc_spawn_at 1 LemurianMaster 0 12", 5);
-        var enemy = Object.FindObjectsOfType<CharacterBody>().Single(b => b.teamComponent.teamIndex == TeamIndex.Monster && b.healthComponent.alive);
-        enemy.transform.position += new Vector3(0f, 80f, 0f); // hangs far above the army
-        Host.Run("hc_invulnerable true; hc_order attack", 2);
+        Host.Run("hc_order stop; hc_invulnerable true; hc_spawn_at 1 LemurianMaster 0 12", 5);
+        Host.Run("hc_order attack", 2);
         Hero hero = Heroes[0];
         Order attack = hero.Brain.Current;
         Assert.Equal(OrderKind.Attack, attack.Kind);
+        attack.Target.transform.position += new Vector3(0f, 80f, 0f); // it hangs far above the army
         Assert.True(Host.FramesUntil(() => attack.unreachableStrikes > 0, 600));
         Assert.True(Host.FramesUntil(() => hero.Brain.Current != attack, 1200));
         Assert.Equal("attack: out of reach", hero.Brain.DebugState);

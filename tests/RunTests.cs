@@ -138,22 +138,23 @@ public class RunTests {
         Assert.True(Host.FramesUntil(() => hero.IsAlive && hero.Body, 120));
         Assert.Equal(500u - (uint)price, State.Gold);
         Assert.True(Flat(hero.Body.footPosition, R.RallyPoint) < 15f);
-        Assert.Contains("Nobody has fallen", Host.Run($"hc_revive {hero.Id}"));
+        Assert.Contains("The hero is alive", Host.Run($"hc_revive {hero.Id}"));
     }
 
     [Fact]
     public void AbilitiesStartTheirCooldownsAndAnUpgradeSpendsGoldOnStats() {
         FreshRun();
-        Host.Run("hc_gold set 1000; hc_spawn 1", 2);
+        Host.Run("hc_spawn 1", 2);
         for (int i = 0; i < 4; i++) {
             Assert.Contains($"ability {i} -> ok", Host.Run($"hc_ability {i}"));
             Assert.True(State.AbilityReadyAt[i] > Run.instance.GetRunStopwatch() + 15f);
         }
         Assert.Contains("ability 0 -> Ability is recharging", Host.Run("hc_ability 0"));
 
+        Host.Run("hc_kill_enemies; hc_gold set 1000", 2);
         Hero hero = Alive[0];
         float damage = hero.Body.damage;
-        string bought = Host.Run("hc_upgrade 0", 2);
+        string bought = Host.Run("hc_upgrade 0", 0);
         int price = int.Parse(Regex.Match(bought, @"Upgrade 0 bought: level \d+ for \$(\d+)").Groups[1].Value);
         Assert.Contains("upgrade -> ok", bought);
         Assert.Equal(1000u - (uint)price, State.Gold);
@@ -251,6 +252,6 @@ public class RunTests {
         Assert.True(Host.FramesUntil(() => Run.instance == null || Run.instance.isGameOverServer, 900), "the run was not lost");
         var sheet = StandIn.Game.LastRunReport.players.First().statSheet;
         Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalDeaths) >= 3);
-        Assert.True(Host.FramesUntil(() => !TorvoNexRun.IsActive, 900));
+        Assert.True(Host.FramesUntil(() => !Run.instance, 900), "the game over did not end the run");
     }
 }

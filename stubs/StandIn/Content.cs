@@ -196,6 +196,7 @@ namespace StandIn {
 
         static void MakeMonster(string name) {
             GameObject body = MakeBody(name, TeamIndex.Monster, 80f, 6f);
+            body.AddComponent<DeathRewards>().goldReward = 10;
             BodyPrefabs.Add(body);
             GameObject master = MakeAiMaster(name, body, TeamIndex.Monster, "Master");
             MonsterCard = Asset<CharacterSpawnCard>("csc" + name);

@@ -314,6 +314,7 @@ namespace StandIn {
                 UnityEngine.Object.Destroy(run.gameObject);
                 foreach (CharacterMaster m in run.userMasters) if (m) UnityEngine.Object.Destroy(m.gameObject);
             }
+            if (GameOverController.instance) UnityEngine.Object.Destroy(GameOverController.instance.gameObject);
             if (CameraRig) UnityEngine.Object.Destroy(CameraRig.gameObject);
             if (Hud) UnityEngine.Object.Destroy(Hud.gameObject);
             if (LocalUser != null) LocalUser.cameraRigController = null;

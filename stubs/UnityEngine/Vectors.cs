@@ -216,4 +216,13 @@ namespace UnityEngine {
         public override string ToString() => ToString("F2");
         public string ToString(string format) => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ", " + w.ToString(format, CultureInfo.InvariantCulture) + ")";
     }
+
+    // As in Unity, a format in an interpolated string (`{point:0}`) reaches the components.
+    public partial struct Vector2 : IFormattable {
+        public string ToString(string format, IFormatProvider formatProvider) => ToString(string.IsNullOrEmpty(format) ? "F2" : format);
+    }
+
+    public partial struct Vector3 : IFormattable {
+        public string ToString(string format, IFormatProvider formatProvider) => ToString(string.IsNullOrEmpty(format) ? "F2" : format);
+    }
 }

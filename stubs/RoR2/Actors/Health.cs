@@ -341,6 +341,9 @@ namespace RoR2
         public void OnKilledServer(DamageReport damageReport) {
             if (damageReport == null) return;
             TeamIndex team = damageReport.attackerTeamIndex;
+            // No attacker (a suicide): the gold goes to the team that the victim fights.
+            if (team == TeamIndex.None && !damageReport.attacker)
+                team = damageReport.victimTeamIndex == TeamIndex.Player ? TeamIndex.Monster : TeamIndex.Player;
             if (goldReward > 0 && team != TeamIndex.None && team != damageReport.victimTeamIndex) {
                 TeamManager.instance.GiveTeamMoney(team, goldReward);
             }
