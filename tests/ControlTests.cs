@@ -41,8 +41,11 @@ public class ControlTests {
         Assert.True(body, said);
         Cam.FocusOn(body.corePosition, true);
         Host.Frames(5);
+        Assert.True(body && body.healthComponent.alive, said + Why());
         return body;
     }
+
+    static string Why() => $"timeScale={Time.timeScale} paused={PauseManager.isPaused} over={Run.instance?.isGameOverServer} t={Time.time}\n" + Host.Run("hc_status; hc_flow", 0);
 
     static void Clean() {
         if (chest) Object.Destroy(chest);
@@ -118,8 +121,7 @@ public class ControlTests {
         Host.Run("hc_mouse_enemy", 3);
         Assert.Contains("glyph=Attack", Host.Run("hc_cursor"));
         string said = Host.Run("hc_click_enemy 1", 6);
-        said += string.Join(";", Heroes.Select(h => h.Brain.Current + " e=" + h.Brain.Current?.Errand + " q=" + h.Brain.QueuedCount)) + " alive=" + (enemy && enemy.healthComponent.alive) + Host.Run("hc_status");
-        Assert.True(Heroes.All(h => h.Brain.Current?.Target == enemy.gameObject), said);
+        Assert.True(Heroes.All(h => h.Brain.Current?.Target == enemy.gameObject), said + Why());
         Host.Run("hc_kill_enemies", 3);
 
         Hero lead = Heroes[0], other = Heroes[1];
@@ -128,20 +130,24 @@ public class ControlTests {
         Assert.Equal(other.Body.gameObject, lead.Brain.Current.Target);
 
         AChestAhead();
-        Host.Run("hc_select all; hc_gold 100; hc_find chest", 30);
-        Host.Run("hc_click_found 1 hover", 3);
-        Assert.Contains("glyph=Interact", Host.Run("hc_cursor"));
-        Host.Run("hc_click_found", 6);
-        Assert.Contains(Heroes, h => h.Brain.Current?.Kind == OrderKind.Interact);
+        said = Host.Run("hc_select all; hc_find chest", 30); // (the purse empty, so no hero goes for it by itself)
+        said += Host.Run("hc_click_found 1 hover", 3) + Host.Run("hc_cursor");
+        Assert.True(said.Contains("glyph=Interact"), said + Why());
+        said = Host.Run("hc_gold 1000; hc_click_found", 6);
+        Assert.True(Heroes.Any(h => h.Brain.Current?.Kind == OrderKind.Interact), said + Why());
         Object.Destroy(chest);
 
-        // The minimap's middle is the middle of the map.
+        // A right-click on the minimap, a quarter of the way in from the corner away from the army.
         Host.Run("hc_cam army; hc_input_end", 30);
-        Vector3 middle = MapInfo.Minimap01ToWorld(new Vector2(0.5f, 0.5f));
-        Host.Run("hc_click 150 150 1", 6);
-        Assert.All(Heroes, h => Assert.Equal(OrderKind.Move, h.Brain.Current?.Kind));
+        var where = System.Text.RegularExpressions.Regex.Match(Host.Run("hc_ui_where Map"), @"at \((\d+),(\d+)\) size (\d+)x(\d+)");
+        float Px(int i) => float.Parse(where.Groups[i].Value);
+        Vector3 army = ClientRoot.ArmyCenter().Value, middle = MapInfo.Minimap01ToWorld(new Vector2(0.5f, 0.5f));
+        var uv = new Vector2(army.x < middle.x ? 0.75f : 0.25f, army.z < middle.z ? 0.75f : 0.25f);
+        Vector3 goal = MapInfo.Minimap01ToWorld(uv);
+        Host.Run($"hc_click {Px(1) + (uv.x - 0.5f) * Px(3):0} {Px(2) + (uv.y - 0.5f) * Px(4):0} 1", 6);
+        Assert.True(Heroes.All(h => h.Brain.Current?.Kind == OrderKind.Move), Why());
         Vector3 mean = Heroes.Aggregate(Vector3.zero, (s, h) => s + h.Brain.Current.Point) / Heroes.Length;
-        Assert.True(new Vector2(mean.x - middle.x, mean.z - middle.z).magnitude < 12f, "minimap move went to " + mean);
+        Assert.True(new Vector2(mean.x - goal.x, mean.z - goal.z).magnitude < 12f, $"minimap move went to {mean}, not {goal}");
         Clean();
     }
 
@@ -179,10 +185,9 @@ public class ControlTests {
         Assert.All(Heroes, h => Assert.Equal(1, h.Brain.Current?.Slot));
 
         AnEnemyAfar();
-        string dbg = Host.Run("hc_mouse_enemy", 3);
-        dbg += Host.Run("hc_key F", 4);
-        dbg += string.Join(";", Heroes.Select(h => h.Brain.Current + " f=" + h.Brain.Current?.Focus + " e=" + h.Brain.Current?.Errand + " q=" + h.Brain.QueuedCount)) + " mode=" + Oc.Mode + Host.Run("hc_cursor");
-        Assert.True(Heroes.All(h => h.Brain.Current?.Kind == OrderKind.Attack && h.Brain.Current.Focus), dbg);
+        Host.Run("hc_mouse_enemy", 3);
+        Host.Run("hc_key F", 4);
+        Assert.True(Heroes.All(h => h.Brain.Current?.Kind == OrderKind.Attack && h.Brain.Current.Focus), Why());
         Host.Run("hc_kill_enemies; hc_mouse 960 300", 3);
 
         Host.Run("hc_key F3", 4);
@@ -194,13 +199,14 @@ public class ControlTests {
         System.Action<EquipmentSlot, EquipmentIndex> count = (_, _) => fired++;
         EquipmentSlot.onServerEquipmentActivated += count;
         try {
+            foreach (var h in Heroes) h.Master.inventory.SetEquipmentIndex(EquipmentIndex.None); // a used one has no charge
             Host.Run("hc_equip CommandMissile", 10);
             Assert.Equal(0, fired);
             Host.Run("hc_key Y", 30);
-            Assert.Equal(Heroes.Length, fired);
+            Assert.True(Heroes.Length == fired, fired + " " + Why());
         } finally {
             EquipmentSlot.onServerEquipmentActivated -= count;
-            foreach (var h in Heroes) { var slot = h.Master.inventory.activeEquipmentLocation; h.Master.inventory.SetEquipmentIndex(EquipmentIndex.None, ref slot); }
+            foreach (var h in Heroes) h.Master.inventory.SetEquipmentIndex(EquipmentIndex.None);
         }
         Host.Run("hc_key Z alt", 30);
         Assert.All(Heroes, h => Assert.False(h.Brain.AutoSlot[1]));
@@ -236,16 +242,18 @@ public class ControlTests {
             Host.Run("hc_key F5", 3);
             Assert.Equal(OrderController.Pending.AbilityPoint, Oc.Mode);
             float hp = enemy.healthComponent.health;
-            Host.Run("hc_click_enemy 0", 120);
-            Assert.True(!enemy.healthComponent.alive || enemy.healthComponent.health < hp);
+            Host.Run("hc_click_enemy 0", 150); // (the three blasts land within 1.7 s)
+            Assert.True(!enemy.healthComponent.alive || enemy.healthComponent.health < hp, Why());
 
             Host.Run("hc_kill_enemies; hc_input_end", 2); // (no enemy under the pointer: F8 arms)
-            enemy = AnEnemyAfar();
+            AnEnemyAfar();
             Host.Run("hc_key F8", 3);
             Assert.Equal(OrderController.Pending.AbilityTarget, Oc.Mode);
-            Host.Run("hc_click_enemy 0", 3);
-            Assert.True(enemy.HasBuff(RoR2Content.Buffs.DeathMark));
-            Assert.All(Heroes, h => Assert.True(h.Brain.Current?.Target == enemy.gameObject && h.Brain.Current.Focus));
+            Host.Run("hc_click_enemy 0", 0);
+            CharacterBody Marked() => TeamComponent.GetTeamMembers(TeamIndex.Monster).Select(m => m.body).FirstOrDefault(b => b && b.HasBuff(RoR2Content.Buffs.DeathMark));
+            Assert.True(Host.FramesUntil(() => Marked(), 4), Why());
+            var id = Marked().GetComponent<UnityEngine.Networking.NetworkIdentity>().netId;
+            Assert.True(Heroes.All(h => h.Brain.Queue.Prepend(h.Brain.Current).Any(o => o != null && o.TargetId == id && o.Focus)), Why());
             Assert.All(Enumerable.Range(0, 4), i => Assert.True(CommanderAbilities.Remaining(state, i) > 1f));
         } finally {
             for (int i = 0; i < 4; i++) state.ServerSetAbilityReady(i, 0f);

@@ -38,8 +38,7 @@ public class DevToolTests {
             Assert.True(hero.IsAlive);
             Assert.True(ToastShows("Revived: " + hero.DisplayName));
 
-            Host.Run("hc_select " + hero.Id + "; hc_key R", 4);
-            Assert.Contains("CommandChannel: Order from Commander -> ok", Host.Printed.Substring(Host.Printed.Length - 2000));
+            Assert.Contains("CommandChannel: Order from Commander -> ok", Host.Run("hc_select " + hero.Id + "; hc_key R", 4));
             Assert.Equal(OrderKind.Hold, hero.Brain.Current.Kind);
         } finally {
             Host.Run("hc_netcmds off; hc_key E; hc_select all", 4);

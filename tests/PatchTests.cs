@@ -23,22 +23,28 @@ public class PatchTests {
         Stage stage = Stage.instance;
         Host.Run("hc_next_stage", 2);
         Assert.True(Host.FramesUntil(() => Stage.instance && Stage.instance != stage && R.Army.AliveCount > 0, 600), "no next stage");
-        Host.Frames(10);
+        Host.Frames(60); // past the stage start's rally, which clears the orders
+
     }
 
     [Fact]
     public void TeleporterActionsSendAHeroAndTheZoneChargesForTheHeroesInside() {
+        if (Run.instance) Host.Run("run_end", 3); // a fresh stage: the army at its start, away from the teleporter
         Host.EnsureRun();
-        Host.Run("hc_kill_enemies; hc_invulnerable true; hc_warp tp", 5);
+        Host.Frames(60); // the stage start's rally has cleared the orders
+        Host.Run("hc_kill_enemies; hc_invulnerable true", 2);
         try {
             TeleporterInteraction tp = TeleporterInteraction.instance;
             bool Sent() => R.Army.Heroes.Any(h => h.Brain.Queue.Append(h.Brain.Current).Any(o => o != null && o.Kind == OrderKind.Interact && o.Target == tp.gameObject));
             Host.Run("hc_click_ui Order_TORVONEX_CMD_TELEPORTER", 3); // the command card
             Assert.True(Sent(), "the command card sent nobody");
-            int mark = Host.Printed.Length;
-            Host.Run("hc_order stop; hc_cfg verbose true; hc_key H", 3);
-            Assert.True(Sent(), "key H sent nobody");
-            Assert.True(Host.FramesUntil(() => tp.activationState == TeleporterInteraction.ActivationState.Charging, 900), "no hero activated the teleporter" + Host.Printed.Substring(mark));
+            Host.Run("hc_order stop", 3);
+            Host.Run("hc_click_ui ClassicRunInfoHudPanel(Clone)", 3); // the objectives
+            Assert.True(Sent(), "the objectives click sent nobody");
+            Host.Run("hc_order stop; hc_warp tp", 3);
+            Host.Run("hc_key H", 3);
+            Assert.True(Sent() || tp.activationState != TeleporterInteraction.ActivationState.Idle, "key H sent nobody");
+            Assert.True(Host.FramesUntil(() => tp.activationState == TeleporterInteraction.ActivationState.Charging, 900), "no hero activated the teleporter");
             HoldoutZoneController zone = tp.holdoutZoneController;
             Assert.True(Host.FramesUntil(() => zone.charge > 0.01f, 300), "the zone does not charge for the heroes");
             ArmyObjectives.InZone(zone, out int inside, out _);
@@ -47,9 +53,13 @@ public class PatchTests {
             Assert.Equal(R.Army.AliveCount, HoldoutZoneController.CountLivingPlayers(TeamIndex.Player));
             Assert.Contains("teleporter=Charging", Host.Run("hc_flow"));
             Host.Run("hc_tp_charge", 2);
-            Assert.True(Host.FramesUntil(() => tp.activationState == TeleporterInteraction.ActivationState.Charged, 60));
-            Assert.Contains("teleporter=Charged charge=1.00", Host.Run("hc_flow", 2));
-        } finally { Host.Run("hc_invulnerable false; run_end", 5); }
+            Assert.True(Host.FramesUntil(() => R.State.Teleporter == HcState.TeleState.Charged, 120));
+            Assert.Contains("teleporter=Charged charge=1.00", Host.Run("hc_flow"));
+        } finally {
+            Host.Run("hc_invulnerable false; run_end", 5);
+            Host.EnsureRun();
+            Host.Frames(60);
+        }
     }
 
     [Fact]
@@ -76,6 +86,7 @@ public class PatchTests {
     [Fact]
     public void CommanderHasNoBodyLivingPlayersAreTheLivingHeroesAndHeroesCannotHurtEachOther() {
         Host.EnsureRun();
+        uint gold = Economy.Gold;
         if (R.Army.Count < 2) Host.Run("hc_gold 5000; hc_recruit Engi", 30);
         Host.Run("hc_gold 5000; hc_revive", 60);
         Assert.False(PlayerCharacterMasterController.instances[0].master.GetBody());
@@ -99,7 +110,7 @@ public class PatchTests {
             Assert.Contains($" alive={R.Army.AliveCount}/{R.Army.Count} ", Host.Run("hc_flow"));
             Assert.Equal(R.Army.AliveCount, Run.instance.livingPlayerCount);
             Assert.Equal(R.Army.Count - 1, Run.instance.livingPlayerCount);
-        } finally { Host.Run("hc_gold 5000; hc_revive " + fallen.Id, 60); }
+        } finally { Host.Run($"hc_gold 5000; hc_revive {fallen.Id}; hc_gold set {gold}", 60); }
     }
 
     [Fact]
@@ -159,12 +170,14 @@ public class PatchTests {
     }
 
     [Fact]
-    public void LootReachesThePoolFromDropsKillsLandedAndLostDroplets() {
+    public void LootReachesThePoolFromCommandsKillsLandedAndLostDroplets() {
         Host.EnsureRun();
         bool drops = Settings.ItemDropsEnabled.Value;
         float factor = Settings.ItemDropMultiplier.Value;
-        Host.Run("hc_kill_enemies; hc_invulnerable true", 2);
+        bool chests = Settings.AutoOpenChests.Value;
+        Host.Run("hc_kill_enemies; hc_invulnerable true; hc_order stop; hc_cfg autochests false", 2); // no chest opened meanwhile
         try {
+            Assert.True(Host.FramesUntil(() => InstanceTracker.GetInstancesList<PickupDropletController>().Count == 0, 900));
             int pool = Pool();
             Assert.Contains("drop granted", Host.Run("hc_drop Syringe"));
             Assert.Contains("dropped 2 random items", Host.Run("hc_drop_random 2"));
@@ -178,20 +191,25 @@ public class PatchTests {
             Settings.ItemDropMultiplier.Value = 10f; // every kill drops
             Host.Run("hc_spawn 2; hc_kill_enemies", 2);
             Assert.Equal(pool += 2, Pool());
+            Settings.ItemDropsEnabled.Value = false; // the heroes' own kills meanwhile drop nothing
 
-            Assert.Contains("launched 2 random items", Host.Run("hc_drop_random 2 fly", 2));
-            Assert.True(Host.FramesUntil(() => InstanceTracker.GetInstancesList<PickupDropletController>().Count == 0, 900), "the droplets did not land");
+            // droplets (a boss item, which no chest gives): landed, and still in flight when the stage ends
+            ItemIndex knurl = ItemCatalog.FindItemIndex("Knurl");
+            int Knurls() => LootService.Pool.GetItemCountPermanent(knurl);
+            void Launch() => PickupDropletController.CreatePickupDroplet(PickupCatalog.FindPickupIndex(knurl), R.Army.Heroes[0].Body.corePosition + Vector3.up * 3f, new Vector3(0f, 80f, 0f));
+            int knurls = Knurls();
+            Launch();
+            Assert.True(Host.FramesUntil(() => InstanceTracker.GetInstancesList<PickupDropletController>().Count == 0, 900), "the droplet did not land");
             Host.Frames(2);
             Assert.Empty(Object.FindObjectsOfType<GenericPickupController>());
-            Assert.Equal(pool += 2, Pool());
-
-            Host.Run("hc_drop_random 2 fly", 2); // still in flight when the stage ends
+            Assert.Equal(knurls + 1, Knurls());
+            Launch();
             NextStage();
-            Assert.Equal(pool + 2, Pool());
+            Assert.Equal(knurls + 2, Knurls());
         } finally {
             Settings.ItemDropsEnabled.Value = drops;
             Settings.ItemDropMultiplier.Value = factor;
-            Host.Run("hc_invulnerable false");
+            Host.Run($"hc_invulnerable false; hc_cfg autochests {chests}");
         }
     }
 

@@ -320,6 +320,9 @@ namespace StandIn {
             if (LocalUser != null) LocalUser.cameraRigController = null;
             if (LocalNetworkUser) UnityEngine.Object.Destroy(LocalNetworkUser.gameObject);
             LocalNetworkUser = null;
+            // The session ends: the masters kept across stages (the AI allies) go with it.
+            foreach (CharacterMaster kept in UnityEngine.Object.FindObjectsOfType<CharacterMaster>())
+                if (kept && kept.GetComponent<SetDontDestroyOnLoad>()) UnityEngine.Object.Destroy(kept.gameObject);
             UnloadStage();
             Engine.LoadScene("title", BuildTitleMenu);
         }
