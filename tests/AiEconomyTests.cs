@@ -96,7 +96,7 @@ public class AiEconomyTests {
     public void HeroBuysFromThePurseAndIsRefusedWhenShort() {
         Ready();
         try {
-            SpawnChest(new Vector3(0.5f, 0f, 0.5f));   // the stage's own chests are left to others
+            SpawnChest(new Vector3(6f, 0f, 6f));   // a walk away (the stage's own chests are left to others)
             Host.Run("hc_gold set 0");
             string found = Host.Run("hc_find chest");
             Assert.Contains("affordable=False", found);

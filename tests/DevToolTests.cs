@@ -194,7 +194,7 @@ public class DevToolTests {
         Host.Run("hc_perf");
         Host.Frames(119);
         string report = Host.Run("hc_perf");
-        Assert.Matches(@"hc_perf: window 2\.0s, 60 fps = 16\.6\d ms/frame \(worst frame 17 ms\) \| gc0 x\d+, mono [\d.]+ MB \| per second: brains [\d.]+ ms", report);
+        Assert.Matches(@"hc_perf: window 2\.0s, 60 fps = 16\.6[67] ms/frame \(worst frame 17 ms\) \| gc0 x\d+, mono [\d.]+ MB \| per second: brains [\d.]+ ms", report);
         Assert.Contains($"| heroes={R.Army.Count} enemies=0", report);
     }
 }

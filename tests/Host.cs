@@ -23,6 +23,7 @@ internal static class Host {
             return;
         booted = true;
         Console.SetOut(new Tee());
+        StandIn.Game.RunSeed = 1; // every run rolls the same chests, drops and stages
         StandIn.Game.Boot();
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
@@ -45,16 +46,20 @@ internal static class Host {
         return condition();
     }
 
-    /// <summary>Starts a TorvoNex run with `hc_start` unless one is going.</summary>
+    /// <summary>
+    /// Starts a fresh TorvoNex run with `hc_start` (the one going, if any, ends first), so that each test
+    /// finds the same known state whatever ran before it: the starting army (the same survivors, the
+    /// random source reseeded), purse, cooldowns, the stage's chests, no enemies, no orders.
+    /// </summary>
     internal static void EnsureRun() {
         Boot();
-        if (Mode.TorvoNexRun.IsActive && Mode.TorvoNexRun.Instance.Army.AliveCount > 0)
-            return;
         if (RoR2.Run.instance)
             Run("run_end", 5);
+        Run("hc_input_end", 0);
+        UnityEngine.Random.InitState(1);
         Run("hc_start");
         Assert.True(FramesUntil(() => Mode.TorvoNexRun.IsActive && Mode.TorvoNexRun.Instance.Army.AliveCount > 0), "the run did not start");
-        Frames(10);
+        Frames(40); // past the stage start's rally (after 0.5 s), which clears the heroes' orders
     }
 
     /// <summary>Submits a console line, runs a frame, and returns what was printed meanwhile.</summary>

@@ -74,16 +74,17 @@ public class RunTests {
         FreshRun();
         bool duplicates = Settings.AllowDuplicates.Value;
         try {
+            string name = StandIn.Game.SurvivorNames.First(n => R.Army.Heroes.All(h => h.Survivor.cachedName != n));
             Host.Run("hc_gold set 0");
-            Assert.Contains("recruit failed: Not enough gold", Host.Run("hc_recruit Huntress"));
+            Assert.Contains("recruit failed: Not enough gold", Host.Run("hc_recruit " + name));
             Host.Run("hc_gold set 1000");
             int price = State.NextHeroPrice(), count = R.Army.Count;
-            Assert.Contains("recruited Huntress", Host.Run("hc_recruit Huntress", 0));
+            Assert.Contains("recruited " + name, Host.Run("hc_recruit " + name, 0));
             Assert.Equal(count + 1, R.Army.Count);
             Assert.Equal(1000u - (uint)price, State.Gold);
             Assert.True(R.Army.Heroes.Last().Body);
             Assert.Contains($"gold=1000 bought=1", Host.Run("hc_gold set 1000; hc_economy"));
-            Assert.Contains("In the army", Host.Run("hc_recruit Huntress"));
+            Assert.Contains("In the army", Host.Run("hc_recruit " + name));
             Host.Run("hc_rule TorvoNex.ArmyLimit 3; hc_cfg AllowDuplicates true");
             Assert.Contains("Army is full", Host.Run("hc_recruit Commando"));
         } finally {

@@ -76,9 +76,6 @@ public class ScreenTests : System.IDisposable {
         Assert.True(Host.FramesUntil(() => Text("Card_" + pick.cachedName).Contains("In the army")));
         Host.Run("hc_key B", 30);
         Assert.Contains("barracks=False", Ui);
-        // The stand-in has three survivors: the run ends, so that the next test finds one to recruit.
-        Host.Run("hc_gold set 0; hc_kill_heroes", 2);
-        Assert.True(Host.FramesUntil(() => !Run.instance, 2400), "the run did not end");
     }
 
     [Fact]

@@ -34,6 +34,7 @@ namespace StandIn {
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly List<PendingInvoke> invokes = new List<PendingInvoke>();
         private static float fixedAccumulator;
+        private static double clock, unscaledClock, fixedClock;
 
         private class PendingInvoke {
             public MonoBehaviour owner;
@@ -49,9 +50,10 @@ namespace StandIn {
             Time.s_FrameCount++;
             Time.s_UnscaledDeltaTime = deltaTime;
             Time.s_DeltaTime = deltaTime * Time.s_TimeScale;
-            Time.s_Time += Time.s_DeltaTime;
-            Time.s_UnscaledTime += deltaTime;
-            Time.s_RealtimeSinceStartup += deltaTime;
+            // The clocks add up in double, as Unity's do, and are read as float: a float sum drifts.
+            Time.s_Time = (float)(clock += Time.s_DeltaTime);
+            Time.s_UnscaledTime = (float)(unscaledClock += deltaTime);
+            Time.s_RealtimeSinceStartup = Time.s_UnscaledTime;
             Time.s_FrameStartTime = Time.s_Time;
 
             RunStarts();
@@ -65,7 +67,7 @@ namespace StandIn {
             int guard = 0;
             while (fdt > 0f && fixedAccumulator >= fdt && guard++ < 100000) {
                 fixedAccumulator -= fdt;
-                Time.s_FixedTime += fdt;
+                Time.s_FixedTime = (float)(fixedClock += fdt);
                 Time.s_InFixedTimeStep = true;
                 float saved = Time.s_DeltaTime;
                 Time.s_DeltaTime = fdt;

@@ -20,6 +20,8 @@ namespace StandIn {
         public static NetworkUser LocalNetworkUser { get; private set; }
         public static GameObject StageRoot { get; private set; }
         public static readonly List<ContentPack> LoadedPacks = new List<ContentPack>();
+        // The seed of the runs started from now on (as the game's pre-game seed); null: the clock's.
+        public static ulong? RunSeed { get; set; }
 
         static GameObject appObject;
         static readonly Dictionary<Run, bool> started = new Dictionary<Run, bool>();
@@ -207,7 +209,7 @@ namespace StandIn {
             PreGameController pre = pregame.AddComponent<PreGameController>();
             Run prefabRun = runPrefab.GetComponent<Run>();
             pre.gameModeIndex = prefabRun ? prefabRun.gameModeIndex : GameModeIndex.Invalid;
-            ulong seed = (ulong)DateTime.UtcNow.Ticks;
+            ulong seed = RunSeed ?? (ulong)DateTime.UtcNow.Ticks;
 
             RuleChoiceMask include = new RuleChoiceMask();
             RuleChoiceMask exclude = new RuleChoiceMask();
