@@ -187,7 +187,6 @@ public class AiEconomyTests {
             Assert.True(recruit.Master.inventory.itemAcquisitionOrder.Sum(i => recruit.Master.inventory.GetItemCount(i)) > 0, "the recruit got no share");
         } finally {
             Host.Run("hc_rebalance " + (was ? "on" : "off"));
-            Host.Run("run_end", 5);   // the next test gets a fresh army of the usual size
         }
     }
 

@@ -29,8 +29,7 @@ public class PatchTests {
 
     [Fact]
     public void TeleporterActionsSendAHeroAndTheZoneChargesForTheHeroesInside() {
-        if (Run.instance) Host.Run("run_end", 3); // a fresh stage: the army at its start, away from the teleporter
-        Host.EnsureRun();
+        Host.EnsureRun(); // a fresh stage: the army at its start, away from the teleporter
         Host.Frames(60); // the stage start's rally has cleared the orders
         Host.Run("hc_kill_enemies; hc_invulnerable true", 2);
         try {

@@ -19,8 +19,6 @@ public class RunTests {
 
     // A run of its own: the starting army, fresh cooldowns and purse.
     static void FreshRun() {
-        Host.Boot();
-        if (Run.instance) Host.Run("run_end", 3);
         Host.EnsureRun();
         Host.Frames(30);
     }
