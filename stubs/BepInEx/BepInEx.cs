@@ -49,10 +49,7 @@ namespace BepInEx {
     }
 
     public static partial class Paths {
-        public static string GameRootPath => Environment.CurrentDirectory;
-        public static string BepInExRootPath => Folder(Path.Combine(Environment.CurrentDirectory, "BepInEx"));
         public static string ConfigPath => Folder(Path.Combine(Environment.CurrentDirectory, "BepInEx", "config"));
-        public static string PluginPath => Path.Combine(Environment.CurrentDirectory, "BepInEx", "plugins");
 
         private static string Folder(string path) {
             Directory.CreateDirectory(path);

@@ -54,7 +54,6 @@ namespace BepInEx.Configuration {
         }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -74,28 +73,9 @@ namespace BepInEx.Configuration {
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T))
             + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
-    }
-
-    public partial class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T> {
-        public T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) {
-            if (acceptableValues == null || acceptableValues.Length == 0)
-                throw new ArgumentException("At least one acceptable value is needed.");
-            AcceptableValues = acceptableValues;
-        }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))));
     }
 
     public partial struct KeyboardShortcut {
@@ -108,11 +88,6 @@ namespace BepInEx.Configuration {
         }
 
         public KeyCode MainKey => keys != null && keys.Length > 0 ? keys[0] : KeyCode.None;
-        public IEnumerable<KeyCode> Modifiers => keys != null ? keys.Skip(1) : Enumerable.Empty<KeyCode>();
-
-        public bool IsDown() => false;
-        public bool IsPressed() => false;
-        public bool IsUp() => false;
 
         public string Serialize() =>
             MainKey == KeyCode.None ? "None" : string.Join(" + ", keys.Select(k => k.ToString()));
@@ -175,9 +150,6 @@ namespace BepInEx.Configuration {
             }
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
-
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
 
         private static string Escape(string s) {
             var sb = new StringBuilder(s.Length);
@@ -331,39 +303,9 @@ namespace BepInEx.Configuration {
             else if (saveOnInit) Save();
         }
 
-        protected internal Dictionary<ConfigDefinition, ConfigEntryBase> Entries => entries;
-        public Dictionary<ConfigDefinition, string> OrphanedEntries => orphaned;
         public ICollection<ConfigDefinition> Keys => entries.Keys;
-        public int Count => entries.Count;
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-        public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
-
-        public IEnumerable<ConfigEntryBase> GetConfigEntries() => entries.Values.ToArray();
-
-        public bool Remove(ConfigDefinition key) {
-            if (!entries.Remove(key)) return false;
-            if (SaveOnConfigSet) Save();
-            return true;
-        }
-
-        public void Clear() {
-            entries.Clear();
-            if (SaveOnConfigSet) Save();
-        }
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry) {
-            if (entries.TryGetValue(configDefinition, out ConfigEntryBase e) && e is ConfigEntry<T> typed) {
-                entry = typed;
-                return true;
-            }
-            entry = null;
-            return false;
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
-            TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null) {
             if (!TomlTypeConverter.CanConvert(typeof(T)))

@@ -5,14 +5,9 @@ using System.Collections.Generic;
 namespace BepInEx.Logging {
     [Flags]
     public enum LogLevel {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Info = 16
     }
 
     public partial class ManualLogSource {
@@ -30,16 +25,9 @@ namespace BepInEx.Logging {
             LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
-
-        public void Dispose() {
-            Logger.Sources.Remove(this);
-        }
     }
 
     public partial class LogEventArgs : EventArgs {

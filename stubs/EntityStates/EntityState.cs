@@ -13,10 +13,6 @@ namespace EntityStates
         public float age;
 
         public GameObject gameObject => outer ? outer.gameObject : null;
-        public Transform transform => outer ? outer.transform : null;
-        public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
-        public HealthComponent healthComponent => gameObject ? gameObject.GetComponent<HealthComponent>() : null;
-        public bool isAuthority => true;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -26,8 +22,7 @@ namespace EntityStates
         protected T GetComponent<T>() where T : Component => gameObject ? gameObject.GetComponent<T>() : null;
     }
 
-    public partial class Idle : EntityState {
-    }
+    public partial class Idle : EntityState { }
 
     [Serializable]
     public partial struct SerializableEntityStateType
@@ -36,10 +31,6 @@ namespace EntityStates
 
         public SerializableEntityStateType(Type stateType) {
             this.stateType = stateType;
-        }
-
-        public SerializableEntityStateType(string typeName) {
-            stateType = Type.GetType(typeName);
         }
     }
 
@@ -75,10 +66,6 @@ namespace RoR2
 
         public void SetNextState(EntityState newNextState) {
             nextState = newNextState;
-        }
-
-        public void SetNextStateToMain() {
-            SetNextState(EntityStateCatalog.InstantiateState(mainStateType) ?? new Idle());
         }
 
         public void SetState(EntityState newState) {

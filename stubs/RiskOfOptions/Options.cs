@@ -23,11 +23,9 @@ namespace RiskOfOptions.Options {
         public string ModName { get; internal set; }
         public string Name => config.name;
         public string Category => config.category;
-        public string Description => config.description;
         public string Identifier => $"{ModGuid}.{Category}.{Name}.{OptionTypeName}".Replace(" ", "_").ToUpperInvariant();
 
         public ConfigEntryBase GetConfigEntry() => entry;
-        public BaseOptionConfig GetConfig() => config;
 
         public object Value {
             get => entry.BoxedValue;
@@ -39,14 +37,11 @@ namespace RiskOfOptions.Options {
             else entry.BoxedValue = value;
         }
 
-        public string GetSerializedValue() => entry.GetSerializedValue();
-
         public override string ToString() => $"{OptionTypeName} {Category}/{Name} = {entry.GetSerializedValue()}";
     }
 
     public partial class CheckBoxOption : BaseOption {
         public CheckBoxOption(ConfigEntry<bool> configEntry) : this(configEntry, new CheckBoxConfig()) { }
-        public CheckBoxOption(ConfigEntry<bool> configEntry, bool restartRequired) : this(configEntry, new CheckBoxConfig { restartRequired = restartRequired }) { }
         public CheckBoxOption(ConfigEntry<bool> configEntry, CheckBoxConfig config) : base(configEntry, config ?? new CheckBoxConfig()) { }
 
         public override string OptionTypeName { get; protected set; } = "checkbox";
@@ -54,7 +49,6 @@ namespace RiskOfOptions.Options {
 
     public partial class SliderOption : BaseOption {
         public SliderOption(ConfigEntry<float> configEntry) : this(configEntry, null) { }
-        public SliderOption(ConfigEntry<float> configEntry, bool restartRequired) : this(configEntry, new SliderConfig { restartRequired = restartRequired }) { }
         public SliderOption(ConfigEntry<float> configEntry, SliderConfig config) : base(configEntry, config ?? RangeOf(configEntry)) { }
 
         public override string OptionTypeName { get; protected set; } = "slider";
@@ -71,30 +65,8 @@ namespace RiskOfOptions.Options {
                 : new SliderConfig();
     }
 
-    public partial class StepSliderOption : BaseOption {
-        public StepSliderOption(ConfigEntry<float> configEntry) : this(configEntry, null) { }
-        public StepSliderOption(ConfigEntry<float> configEntry, StepSliderConfig config)
-            : base(configEntry, config ?? StepOf(configEntry)) { }
-
-        public override string OptionTypeName { get; protected set; } = "step_slider";
-        public StepSliderConfig Config => (StepSliderConfig)config;
-
-        public override void SetValue(object value) {
-            float v = value is string s ? float.Parse(s, System.Globalization.CultureInfo.InvariantCulture) : Convert.ToSingle(value);
-            v = Math.Clamp(v, Config.min, Config.max);
-            if (Config.increment > 0f) v = Config.min + (float)Math.Round((v - Config.min) / Config.increment) * Config.increment;
-            entry.BoxedValue = Math.Clamp(v, Config.min, Config.max);
-        }
-
-        private static StepSliderConfig StepOf(ConfigEntry<float> e) {
-            SliderConfig r = SliderOption.RangeOf(e);
-            return new StepSliderConfig { min = r.min, max = r.max };
-        }
-    }
-
     public partial class IntSliderOption : BaseOption {
         public IntSliderOption(ConfigEntry<int> configEntry) : this(configEntry, null) { }
-        public IntSliderOption(ConfigEntry<int> configEntry, bool restartRequired) : this(configEntry, new IntSliderConfig { restartRequired = restartRequired }) { }
         public IntSliderOption(ConfigEntry<int> configEntry, IntSliderConfig config)
             : base(configEntry, config ?? (configEntry.Description.AcceptableValues is AcceptableValueRange<int> r
                 ? new IntSliderConfig { min = r.MinValue, max = r.MaxValue }
@@ -111,15 +83,12 @@ namespace RiskOfOptions.Options {
 
     public partial class ChoiceOption : BaseOption {
         public ChoiceOption(ConfigEntryBase configEntry) : this(configEntry, new ChoiceConfig()) { }
-        public ChoiceOption(ConfigEntryBase configEntry, bool restartRequired) : this(configEntry, new ChoiceConfig { restartRequired = restartRequired }) { }
         public ChoiceOption(ConfigEntryBase configEntry, ChoiceConfig config) : base(configEntry, config ?? new ChoiceConfig()) {
             if (!configEntry.SettingType.IsEnum)
                 throw new ArgumentException("A choice option needs an enum setting; " + configEntry.Definition + " is " + configEntry.SettingType.Name + ".");
         }
 
         public override string OptionTypeName { get; protected set; } = "choice";
-
-        public string[] Choices => Enum.GetNames(entry.SettingType);
 
         public override void SetValue(object value) {
             if (value is int index) entry.BoxedValue = Enum.ToObject(entry.SettingType, Enum.GetValues(entry.SettingType).GetValue(index));
@@ -129,17 +98,8 @@ namespace RiskOfOptions.Options {
 
     public partial class StringInputFieldOption : BaseOption {
         public StringInputFieldOption(ConfigEntry<string> configEntry) : this(configEntry, new InputFieldConfig()) { }
-        public StringInputFieldOption(ConfigEntry<string> configEntry, bool restartRequired) : this(configEntry, new InputFieldConfig { restartRequired = restartRequired }) { }
         public StringInputFieldOption(ConfigEntry<string> configEntry, InputFieldConfig config) : base(configEntry, config ?? new InputFieldConfig()) { }
 
         public override string OptionTypeName { get; protected set; } = "string_input_field";
-    }
-
-    public partial class KeyBindOption : BaseOption {
-        public KeyBindOption(ConfigEntry<KeyboardShortcut> configEntry) : this(configEntry, new KeyBindConfig()) { }
-        public KeyBindOption(ConfigEntry<KeyboardShortcut> configEntry, bool restartRequired) : this(configEntry, new KeyBindConfig { restartRequired = restartRequired }) { }
-        public KeyBindOption(ConfigEntry<KeyboardShortcut> configEntry, KeyBindConfig config) : base(configEntry, config ?? new KeyBindConfig()) { }
-
-        public override string OptionTypeName { get; protected set; } = "key_bind";
     }
 }

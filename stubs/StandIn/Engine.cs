@@ -85,20 +85,6 @@ namespace StandIn {
             ProcessDestroys();
         }
 
-        // Runs an IEnumerator to its end at once (nested enumerators too; waits are not waited).
-        public static void RunToEnd(IEnumerator routine) {
-            if (routine == null) return;
-            var stack = new Stack<IEnumerator>();
-            stack.Push(routine);
-            int guard = 0;
-            while (stack.Count > 0 && guard++ < 10000000) {
-                IEnumerator top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
-                object cur = top.Current;
-                if (cur is IEnumerator nested && !(cur is CustomYieldInstruction)) stack.Push(nested);
-            }
-        }
-
         private static bool Runs(MonoBehaviour b) => !b.isDestroyed && b.m_Enabled && b.m_GameObject.Live;
 
         private static List<MonoBehaviour> Snapshot() {
@@ -194,10 +180,6 @@ namespace StandIn {
 
         internal static void RegisterGameObject(GameObject go) { gameObjects.Add(go); }
         internal static void RegisterAsset(Object o) { assets.Add(o); }
-
-        internal static IEnumerable<GameObject> LiveGameObjects() {
-            foreach (GameObject go in gameObjects.ToArray()) if (go.Live) yield return go;
-        }
 
         internal static int RootIndex(Transform t) {
             int handle = t.m_GameObject.m_Scene, i = 0;
@@ -303,11 +285,6 @@ namespace StandIn {
         internal static List<Collider> LiveColliders() {
             var list = new List<Collider>();
             foreach (Collider c in colliders) if (!c.isDestroyed && c.m_GameObject.Live) list.Add(c);
-            return list;
-        }
-        internal static List<Camera> LiveCameras() {
-            var list = new List<Camera>();
-            foreach (Camera c in cameras) if (!c.isDestroyed && c.m_GameObject.Live) list.Add(c);
             return list;
         }
 
@@ -583,12 +560,6 @@ namespace StandIn {
             return c;
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine routine, IEnumerator enumerator) {
-            if (owner.m_Coroutines == null) return;
-            foreach (Coroutine c in owner.m_Coroutines.ToArray())
-                if ((routine != null && ReferenceEquals(c, routine)) || (enumerator != null && ReferenceEquals(c.root, enumerator))) Finish(c);
-        }
-
         internal static void StopAllCoroutines(MonoBehaviour owner) {
             if (owner.m_Coroutines == null) return;
             foreach (Coroutine c in owner.m_Coroutines.ToArray()) Finish(c);
@@ -677,15 +648,8 @@ namespace StandIn {
 
         // ---------- Invoke ----------
 
-        internal static void ScheduleInvoke(MonoBehaviour owner, string method, float delay, float repeat) {
-            invokes.Add(new PendingInvoke { owner = owner, method = method, due = Time.s_Time + Math.Max(0f, delay), repeat = repeat });
-        }
         internal static void CancelInvoke(MonoBehaviour owner, string method) {
             invokes.RemoveAll(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
-        }
-        internal static bool IsInvoking(MonoBehaviour owner, string method) {
-            foreach (PendingInvoke i in invokes) if (ReferenceEquals(i.owner, owner) && (method == null || i.method == method)) return true;
-            return false;
         }
         private static void RunInvokes() {
             if (invokes.Count == 0) return;
@@ -702,13 +666,6 @@ namespace StandIn {
 
         internal static string SceneName(int handle) => sceneNames.TryGetValue(handle, out string n) ? n : "";
         internal static bool SceneLoaded(int handle) => handle != 0 && sceneNames.ContainsKey(handle);
-
-        internal static GameObject[] RootObjects(int handle) {
-            var list = new List<GameObject>();
-            foreach (GameObject go in gameObjects)
-                if (!go.isDestroyed && go.m_Transform.m_Parent is null && go.m_Scene == handle) list.Add(go);
-            return list.ToArray();
-        }
 
         // Switches the active scene: destroys every object not kept by DontDestroyOnLoad (nor HideFlags.DontSave, nor an asset), makes a new
         // scene of that name active, lets populate fill it, then fires activeSceneChanged and sceneLoaded.
@@ -734,8 +691,6 @@ namespace StandIn {
             SceneManager.RaiseActiveSceneChanged(old, scene);
             SceneManager.RaiseLoaded(scene, LoadSceneMode.Single);
         }
-
-        public static string ActiveSceneName => SceneName(ActiveSceneHandle);
 
         // ---------- Assets (Addressables, Resources) ----------
 
@@ -764,8 +719,6 @@ namespace StandIn {
             if (asset is GameObject go && go.m_Transform.m_Parent is null && go.m_Scene != 0) MakePrefab(go);
             namedAssets[key] = asset;
         }
-
-        public static bool HasAsset(string key) => key != null && namedAssets.ContainsKey(key);
 
         internal static Object LoadAsset(object keyObject, Type type) {
             string key = keyObject?.ToString() ?? "";

@@ -25,7 +25,6 @@ namespace TMPro {
 
     [Flags]
     public enum FontStyles {
-        Normal = 0,
         Bold = 1
     }
 
@@ -38,8 +37,7 @@ namespace TMPro {
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
     }
 
-    public partial class TMP_Character {
-    }
+    public partial class TMP_Character { }
 
     public partial class TMP_Style {
         public string name { get; set; }
@@ -92,16 +90,6 @@ namespace TMPro {
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; }
 
-        public float preferredWidth => GetPreferredValues(text).x;
-
-        public float preferredHeight {
-            get {
-                RectTransform rt = rectTransform;
-                float width = enableWordWrapping && rt != null ? rt.rect.width : 0f;
-                return GetPreferredValues(text, width, 0f).y;
-            }
-        }
-
         public Vector2 GetPreferredValues(string text) {
             return Measure(text, 0f);
         }
@@ -136,6 +124,5 @@ namespace TMPro {
         }
     }
 
-    public partial class TextMeshProUGUI : TMP_Text {
-    }
+    public partial class TextMeshProUGUI : TMP_Text { }
 }

@@ -5,10 +5,7 @@ using System.Collections.Generic;
 namespace UnityEngine {
     public enum CameraClearFlags {
         Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        Depth = 3
     }
 
     public partial class Camera : Behaviour {
@@ -20,7 +17,6 @@ namespace UnityEngine {
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public bool allowHDR { get; set; }
@@ -30,21 +26,6 @@ namespace UnityEngine {
         public int pixelWidth => targetTexture ? targetTexture.width : (int)pixelRect.width;
         public int pixelHeight => targetTexture ? targetTexture.height : (int)pixelRect.height;
         public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
-
-        public static Camera main {
-            get {
-                foreach (Camera c in AllLive()) if (c.CompareTag("MainCamera")) return c;
-                return null;
-            }
-        }
-        public static Camera current => main;
-        public static Camera[] allCameras => AllLive().ToArray();
-        public static int allCamerasCount => AllLive().Count;
-        private static List<Camera> AllLive() {
-            List<Camera> list = StandIn.Engine.LiveCameras();
-            list.RemoveAll(c => !c.enabled);
-            return list;
-        }
 
         private float TanHalf => (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
@@ -79,7 +60,6 @@ namespace UnityEngine {
             float halfH = z * TanHalf, halfW = halfH * aspect;
             return FromCameraSpace(new Vector3((v.x * 2f - 1f) * halfW, (v.y * 2f - 1f) * halfH, z));
         }
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(ScreenToViewportPoint(s));
         public Ray ViewportPointToRay(Vector3 v) {
             if (orthographic) {
                 Vector3 o = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
@@ -90,22 +70,5 @@ namespace UnityEngine {
             return new Ray(transform.position + dir * nearClipPlane, dir);
         }
         public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(ScreenToViewportPoint(s));
-        public Ray ScreenPointToRay(Vector2 s) => ScreenPointToRay(new Vector3(s.x, s.y, 0f));
-
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 projectionMatrix {
-            get {
-                var m = new Matrix4x4();
-                float f = 1f / TanHalf, n = nearClipPlane, fa = farClipPlane;
-                m.m00 = f / aspect; m.m11 = f;
-                m.m22 = -(fa + n) / (fa - n); m.m23 = -2f * fa * n / (fa - n);
-                m.m32 = -1f;
-                return m;
-            }
-            set { }
-        }
-        public void Render() { }
-        public void ResetProjectionMatrix() { }
     }
 }

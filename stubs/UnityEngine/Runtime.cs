@@ -5,187 +5,61 @@ using System.IO;
 namespace UnityEngine {
     public static partial class Time {
         internal static float s_Time, s_DeltaTime, s_UnscaledTime, s_UnscaledDeltaTime, s_RealtimeSinceStartup, s_FixedTime, s_FrameStartTime;
-        internal static float s_FixedDeltaTime = 0.02f, s_TimeScale = 1f, s_MaximumDeltaTime = 0.3333333f;
+        internal static float s_FixedDeltaTime = 0.02f, s_TimeScale = 1f;
         internal static int s_FrameCount;
         internal static bool s_InFixedTimeStep;
 
         public static float time => s_InFixedTimeStep ? s_FixedTime : s_Time;
-        public static double timeAsDouble => time;
         public static float deltaTime => s_DeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
         public static float unscaledTime => s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
         public static float realtimeSinceStartup => s_RealtimeSinceStartup;
-        public static double realtimeSinceStartupAsDouble => s_RealtimeSinceStartup;
-        public static float timeSinceLevelLoad => s_Time;
         public static float fixedTime => s_FixedTime;
-        public static float fixedUnscaledTime => s_FixedTime;
-        public static float fixedUnscaledDeltaTime => s_FixedDeltaTime;
         public static float fixedDeltaTime { get => s_FixedDeltaTime; set => s_FixedDeltaTime = value; }
-        public static float maximumDeltaTime { get => s_MaximumDeltaTime; set => s_MaximumDeltaTime = value; }
         public static float timeScale { get => s_TimeScale; set => s_TimeScale = Math.Max(0f, value); }
         public static int frameCount => s_FrameCount;
-        public static int renderedFrameCount => s_FrameCount;
-        public static bool inFixedTimeStep => s_InFixedTimeStep;
-    }
-
-    public enum LogType {
-        Error = 0,
-        Assert = 1,
-        Warning = 2,
-        Log = 3,
-        Exception = 4
     }
 
     public static partial class Debug {
-        public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
-
         internal static void Write(string level, object message) {
             string text = message == null ? "Null" : message is Object o && !o ? "null" : message.ToString();
             Console.Out.WriteLine(level == null ? text : level + text);
             Console.Out.Flush();
         }
         public static void Log(object message) { Write(null, message); }
-        public static void Log(object message, Object context) { Write(null, message); }
-        public static void LogFormat(string format, params object[] args) { Write(null, string.Format(format, args)); }
-        public static void LogFormat(Object context, string format, params object[] args) { Write(null, string.Format(format, args)); }
         public static void LogWarning(object message) { Write("Warning: ", message); }
-        public static void LogWarning(object message, Object context) { Write("Warning: ", message); }
-        public static void LogWarningFormat(string format, params object[] args) { Write("Warning: ", string.Format(format, args)); }
-        public static void LogWarningFormat(Object context, string format, params object[] args) { Write("Warning: ", string.Format(format, args)); }
         public static void LogError(object message) { Write("Error: ", message); }
-        public static void LogError(object message, Object context) { Write("Error: ", message); }
-        public static void LogErrorFormat(string format, params object[] args) { Write("Error: ", string.Format(format, args)); }
-        public static void LogErrorFormat(Object context, string format, params object[] args) { Write("Error: ", string.Format(format, args)); }
         public static void LogException(Exception exception) { Write("Exception: ", exception); }
         public static void LogException(Exception exception, Object context) { Write("Exception: ", exception); }
-        public static void LogAssertion(object message) { Write("Assertion: ", message); }
-        public static void Assert(bool condition) { if (!condition) Write("Assertion failed", ""); }
-        public static void Assert(bool condition, object message) { if (!condition) Write("Assertion failed: ", message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void Break() { }
-    }
-
-    public enum RuntimePlatform {
-        OSXEditor = 0,
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        WindowsEditor = 7,
-        LinuxPlayer = 13,
-        LinuxEditor = 16
     }
 
     public static partial class Application {
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
         // Batch mode: no window, so nothing has focus (the device-less mouse is not over the game).
         public static bool isFocused { get; set; } = false;
-        public static bool isBatchMode => true;
-        public static bool runInBackground { get; set; } = true;
-        public static string version { get; set; } = "1.3.9";
-        public static string unityVersion => "2021.3.33f1";
-        public static string productName { get; set; } = "Risk of Rain 2";
-        public static string companyName { get; set; } = "Hopoo Games";
-        public static string identifier => "com.hopoogames.ror2";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static int targetFrameRate { get; set; } = -1;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static string dataPath => Path.Combine(Environment.CurrentDirectory, "Risk of Rain 2_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath => Path.Combine(Environment.CurrentDirectory, "persistent");
-        public static string temporaryCachePath => Path.GetTempPath();
         public static event Action quitting;
-        public static event Action<bool> focusChanged;
-        public static event Action onBeforeRender;
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static void Quit() { Quit(0); }
         public static void Quit(int exitCode) {
             if (StandIn.Engine.QuitRequested) return;
             StandIn.Engine.QuitRequested = true;
             quitting?.Invoke();
         }
-        public static void OpenURL(string url) { }
-    }
-
-    public enum SystemLanguage {
-        English = 10,
-        Russian = 30,
-        Unknown = 42
-    }
-
-    public partial struct Resolution {
-        public int width, height;
-        public int refreshRate;
-        public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
-    }
-
-    public enum FullScreenMode {
-        ExclusiveFullScreen = 0,
-        FullScreenWindow = 1,
-        MaximizedWindow = 2,
-        Windowed = 3
     }
 
     public static partial class Screen {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; } = true;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
-        public static Rect safeArea => new Rect(0f, 0f, width, height);
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
-    }
-
-    public enum CursorLockMode {
-        None = 0,
-        Locked = 1,
-        Confined = 2
-    }
-
-    public enum CursorMode {
-        Auto = 0,
-        ForceSoftware = 1
-    }
-
-    public static partial class Cursor {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
     }
 
     // No device is attached: nothing is held, the mouse stays at the origin.
     public static partial class Input {
         public static Vector3 mousePosition => Vector3.zero;
         public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static bool mousePresent => false;
-        public static bool anyKey => false;
-        public static bool anyKeyDown => false;
-        public static string inputString => "";
-        public static int touchCount => 0;
         public static bool GetKey(KeyCode key) => false;
-        public static bool GetKey(string name) => false;
         public static bool GetKeyDown(KeyCode key) => false;
-        public static bool GetKeyDown(string name) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
-        public static bool GetKeyUp(string name) => false;
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
         public static bool GetMouseButtonUp(int button) => false;
-        public static bool GetButton(string name) => false;
-        public static bool GetButtonDown(string name) => false;
-        public static bool GetButtonUp(string name) => false;
-        public static float GetAxis(string name) => 0f;
         public static float GetAxisRaw(string name) => 0f;
-        public static void ResetInputAxes() { }
     }
 
     public enum KeyCode {
@@ -285,25 +159,10 @@ namespace UnityEngine {
     }
 
     public partial struct LayerMask {
-        private int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int mask) => new LayerMask { m_Mask = mask };
         private static readonly string[] names = new string[32];
         static LayerMask() {
             names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI";
         }
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
-        public static int NameToLayer(string layerName) {
-            for (int i = 0; i < 32; i++) if (names[i] == layerName) return i;
-            return -1;
-        }
-        public static int GetMask(params string[] layerNames) {
-            int mask = 0;
-            foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) mask |= 1 << l; }
-            return mask;
-        }
-        // Lets the stand-in game name its layers (RoR2's LayerIndex).
-        public static void SetLayerName(int layer, string name) { if (layer >= 0 && layer < 32) names[layer] = name; }
     }
 }

@@ -12,11 +12,9 @@ namespace EntityStates.AI
         protected CharacterBody body => ai ? ai.body : null;
         protected Transform bodyTransform => ai ? ai.bodyTransform : null;
         protected InputBankTest bodyInputBank => ai ? ai.bodyInputBank : null;
-        protected CharacterMotor bodyCharacterMotor => body ? body.characterMotor : null;
         protected SkillLocator bodySkillLocator => ai ? ai.bodySkillLocator : null;
         protected BaseAI.BodyInputs bodyInputs;
         protected bool isInJump;
-        protected Vector3? jumpLockedMoveVector;
 
         public override void OnEnter() {
             base.OnEnter();

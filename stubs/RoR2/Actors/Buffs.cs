@@ -14,22 +14,14 @@ namespace RoR2
     public partial class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex { get; set; } = BuffIndex.None;
-        public Color buffColor = Color.white;
-        public Sprite iconSprite;
         public bool canStack;
         public bool isDebuff;
-        public bool isCooldown;
         public bool isHidden;
         public bool isElite;
-        public EliteDef eliteDef;
-        public bool isDOT;
     }
 
     public partial class EliteDef : ScriptableObject
     {
-        public EquipmentDef eliteEquipmentDef;
-        public string modifierToken = "";
-        public Color color = Color.white;
     }
 
     public static partial class BuffCatalog
@@ -37,20 +29,6 @@ namespace RoR2
         private static readonly List<BuffDef> buffDefs = new List<BuffDef>();
         private static readonly Dictionary<string, BuffIndex> nameToIndex = new Dictionary<string, BuffIndex>();
         private static int builtInCount = -1;
-
-        public static int buffCount {
-            get {
-                EnsureBuiltIns();
-                return buffDefs.Count;
-            }
-        }
-
-        public static BuffDef[] buffDefsArray {
-            get {
-                EnsureBuiltIns();
-                return buffDefs.ToArray();
-            }
-        }
 
         private static void EnsureBuiltIns() {
             if (builtInCount >= 0) return;
@@ -82,11 +60,6 @@ namespace RoR2
             EnsureBuiltIns();
             int i = (int)buffIndex;
             return i >= 0 && i < buffDefs.Count ? buffDefs[i] : null;
-        }
-
-        public static BuffIndex FindBuffIndex(string buffName) {
-            EnsureBuiltIns();
-            return buffName != null && nameToIndex.TryGetValue(buffName, out BuffIndex index) ? index : BuffIndex.None;
         }
 
         internal static BuffDef NewBuiltIn(string name, bool canStack = false, bool isDebuff = false, bool isElite = false, bool isHidden = false) {

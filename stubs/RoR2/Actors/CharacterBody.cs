@@ -39,7 +39,6 @@ namespace RoR2
 
         public BodyIndex bodyIndex { get; set; } = BodyIndex.None;
         public string baseNameToken = "";
-        public string subtitleNameToken = "";
         public Texture portraitIcon;
         public Color bodyColor = Color.white;
         public HullClassification hullClassification;
@@ -81,7 +80,6 @@ namespace RoR2
         public float armor { get; private set; }
         public float outOfCombatStopwatch { get; private set; }
         public float outOfDangerStopwatch { get; private set; }
-        public bool outOfCombat => outOfCombatStopwatch >= 5f;
         public bool outOfDanger => outOfDangerStopwatch >= 7f;
 
         public HealthComponent healthComponent { get; private set; }
@@ -116,11 +114,9 @@ namespace RoR2
         public bool isElite => HasBuffWithElite();
         public bool isBoss;
         public bool isFlying => !characterMotor || characterMotor.isFlying;
-        public bool hasEffectiveAuthority => true;
 
         public Vector3 footPosition => transform.position;
         public Vector3 corePosition => transform.position + Vector3.up * (height * 0.5f);
-        public Vector3 aimOrigin => inputBank ? inputBank.aimOrigin : corePosition;
         public Vector3 temporaryPathfindingFootpositionDoNotUseWillBePatchedOut => footPosition;
 
         private void Awake() {
@@ -234,11 +230,6 @@ namespace RoR2
             if (healthComponent && healthComponent.health > maxHealth) healthComponent.Networkhealth = maxHealth;
         }
 
-        public void SetLevel(float newLevel) {
-            level = Mathf.Max(1f, newLevel);
-            MarkAllStatsDirty();
-        }
-
         // ---- buffs ----
 
         private bool HasBuffWithElite() {
@@ -253,7 +244,6 @@ namespace RoR2
         }
 
         public int GetBuffCount(BuffIndex buffType) => buffs.TryGetValue(buffType, out int count) ? count : 0;
-        public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
         public bool HasBuff(BuffIndex buffType) => GetBuffCount(buffType) > 0;
         public bool HasBuff(BuffDef buffDef) => buffDef && HasBuff(buffDef.buffIndex);
 
@@ -263,19 +253,11 @@ namespace RoR2
             statsDirty = true;
         }
 
-        public void AddBuff(BuffDef buffDef) {
-            if (buffDef) AddBuff(buffDef.buffIndex);
-        }
-
         public void RemoveBuff(BuffIndex buffType) {
             int count = GetBuffCount(buffType);
             if (count <= 0) return;
             if (count == 1) buffs.Remove(buffType); else buffs[buffType] = count - 1;
             statsDirty = true;
-        }
-
-        public void RemoveBuff(BuffDef buffDef) {
-            if (buffDef) RemoveBuff(buffDef.buffIndex);
         }
 
         public void AddTimedBuff(BuffDef buffDef, float duration) {
@@ -293,19 +275,6 @@ namespace RoR2
             timedBuffs.Add(new TimedBuff { buffIndex = buffDef.buffIndex, timer = duration });
         }
 
-        public void AddTimedBuff(BuffIndex buffType, float duration) {
-            AddTimedBuff(BuffCatalog.GetBuffDef(buffType), duration);
-        }
-
-        public void ClearTimedBuffs(BuffDef buffDef) {
-            if (!buffDef) return;
-            for (int i = timedBuffs.Count - 1; i >= 0; i--) {
-                if (timedBuffs[i].buffIndex != buffDef.buffIndex) continue;
-                timedBuffs.RemoveAt(i);
-                RemoveBuff(buffDef.buffIndex);
-            }
-        }
-
         // ---- the rest ----
 
         public VisibilityLevel GetVisibilityLevel(TeamIndex observerTeam) {
@@ -319,19 +288,9 @@ namespace RoR2
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
 
-        public string GetSubtitle() => Language.GetString(subtitleNameToken);
-
-        public string GetUserName() {
-            PlayerCharacterMasterController controller = master ? master.GetComponent<PlayerCharacterMasterController>() : null;
-            return controller ? controller.GetDisplayName() : GetDisplayName();
-        }
-
         public void OnSkillActivated(GenericSkill skill) {
             onSkillActivatedAuthority?.Invoke(skill);
             if (NetworkServer.active) onSkillActivatedServer?.Invoke(skill);
-        }
-
-        public void SetBodyStateToPreferredInitialState() {
         }
     }
 
@@ -341,9 +300,7 @@ namespace RoR2
         public Vector3 velocity;
         public Vector3 rootMotion;
         public bool isFlying;
-        public float mass = 100f;
         public bool isGrounded => !isFlying;
-        public bool Motor => true;
 
         private void Awake() {
             body = GetComponent<CharacterBody>();
@@ -363,24 +320,12 @@ namespace RoR2
             if (!isFlying && position.y < 0f) position.y = 0f;
             transform.position = position;
         }
-
-        public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false) {
-        }
-
-        public void Jump(float horizontalMultiplier, float verticalMultiplier, bool vault = false) {
-        }
     }
 
     public partial class CharacterDirection : MonoBehaviour
     {
         public Vector3 forward = Vector3.forward;
         public Vector3 moveVector;
-        public Transform targetTransform;
-        public float turnSpeed = 360f;
-        public float yaw {
-            get => Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
-            set => forward = Quaternion.Euler(0f, value, 0f) * Vector3.forward;
-        }
 
         private void FixedUpdate() {
             InputBankTest inputBank = GetComponent<InputBankTest>();
@@ -402,7 +347,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
 
             public void PushState(bool newState) {
                 wasDown = down;
@@ -416,11 +360,9 @@ namespace RoR2
         public ButtonState skill2;
         public ButtonState skill3;
         public ButtonState skill4;
-        public ButtonState interact;
         public ButtonState jump;
         public ButtonState sprint;
         public ButtonState activateEquipment;
-        public ButtonState ping;
 
         public Vector3 aimDirection {
             get => _aimDirection;
@@ -433,50 +375,20 @@ namespace RoR2
                 return body ? body.corePosition : transform.position;
             }
         }
-
-        public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
     }
 
     public partial class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform;
-        public Transform modelBaseTransform;
-        public bool dontDetatchFromParent;
-        public bool autoUpdateModelTransform = true;
-    }
-
-    public partial class CharacterModel : MonoBehaviour
-    {
-        public CharacterBody body;
-        public bool isDoppelganger;
-        public int invisibilityCount;
     }
 
     public partial class HurtBox : MonoBehaviour
     {
-        public enum DamageModifier {
-            Normal,
-            SniperTarget,
-            Weak,
-            Barrier
-        }
-
-        public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye;
-        public bool isSniperTarget;
-        public short indexInGroup = -1;
-        public DamageModifier damageModifier;
-        public TeamIndex teamIndex = TeamIndex.None;
-        public Collider collider => GetComponent<Collider>();
-        public Vector3 randomVolumePoint => transform.position;
     }
 
     public partial class HurtBoxGroup : MonoBehaviour
     {
-        public HurtBox[] hurtBoxes = Array.Empty<HurtBox>();
         public HurtBox mainHurtBox;
-        public int bullseyeCount;
     }
 
     public partial class MinionOwnership : MonoBehaviour

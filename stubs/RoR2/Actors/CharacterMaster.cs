@@ -26,7 +26,6 @@ namespace RoR2
         public GameObject bodyPrefab;
         public bool spawnOnStart;
         public bool destroyOnBodyDeath = true;
-        public bool preventGameOver = true;
         public uint money;
         public float luck;
         public bool lostBodyToDeath { get; private set; }
@@ -60,15 +59,8 @@ namespace RoR2
         }
 
         public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
-        public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public bool isPlayerControlled => GetComponent<PlayerCharacterMasterController>();
         public bool hasBody => bodyInstanceObject;
-        public NetworkInstanceId bodyInstanceId {
-            get {
-                NetworkIdentity identity = bodyInstanceObject ? bodyInstanceObject.GetComponent<NetworkIdentity>() : null;
-                return identity ? identity.netId : NetworkInstanceId.Invalid;
-            }
-        }
 
         private void Awake() {
             if (!GetComponent<Inventory>()) gameObject.AddComponent<Inventory>();
@@ -173,10 +165,6 @@ namespace RoR2
             Destroy(bodyObject);
         }
 
-        public bool IsDeadAndOutOfLivesServer() => !hasBody && lostBodyToDeath;
-
-        public bool IsExtraLifePendingServer() => false;
-
         private void OnDestroy() {
             instancesList.Remove(this);
         }
@@ -195,7 +183,6 @@ namespace RoR2
         public Action<CharacterMaster> preSpawnSetupCallback;
         public Loadout loadout;
         public bool? useAmbientLevel;
-        public bool summonerIsPlayer;
 
         public CharacterMaster Perform() {
             if (!NetworkServer.active || !masterPrefab) return null;
@@ -237,20 +224,6 @@ namespace RoR2
             if (dest == null) return;
             dest.skillVariants = (uint[])skillVariants.Clone();
         }
-
-        public Loadout Clone() {
-            var copy = new Loadout();
-            Copy(copy);
-            return copy;
-        }
-
-        public bool ValueEquals(Loadout other) {
-            if (other == null) return false;
-            for (int i = 0; i < skillVariants.Length; i++) {
-                if (i >= other.skillVariants.Length || skillVariants[i] != other.skillVariants[i]) return false;
-            }
-            return true;
-        }
     }
 
     public partial class SetDontDestroyOnLoad : MonoBehaviour
@@ -265,9 +238,6 @@ namespace RoR2
         private static GameObject[] bodyPrefabs = Array.Empty<GameObject>();
         private static readonly Dictionary<string, BodyIndex> nameToIndex = new Dictionary<string, BodyIndex>();
 
-        public static int bodyCount => bodyPrefabs.Length;
-        public static IEnumerable<GameObject> allBodyPrefabs => bodyPrefabs;
-
         public static void SetBodyPrefabs(GameObject[] newBodyPrefabs) {
             bodyPrefabs = newBodyPrefabs ?? Array.Empty<GameObject>();
             nameToIndex.Clear();
@@ -277,32 +247,6 @@ namespace RoR2
                 if (bodyPrefabs[i]) nameToIndex[bodyPrefabs[i].name] = (BodyIndex)i;
             }
         }
-
-        public static GameObject GetBodyPrefab(BodyIndex bodyIndex) {
-            int i = (int)bodyIndex;
-            return i >= 0 && i < bodyPrefabs.Length ? bodyPrefabs[i] : null;
-        }
-
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex bodyIndex) {
-            GameObject prefab = GetBodyPrefab(bodyIndex);
-            return prefab ? prefab.GetComponent<CharacterBody>() : null;
-        }
-
-        public static string GetBodyName(BodyIndex bodyIndex) {
-            GameObject prefab = GetBodyPrefab(bodyIndex);
-            return prefab ? prefab.name : null;
-        }
-
-        public static BodyIndex FindBodyIndex(string bodyName) {
-            return bodyName != null && nameToIndex.TryGetValue(bodyName, out BodyIndex index) ? index : BodyIndex.None;
-        }
-
-        public static BodyIndex FindBodyIndex(GameObject bodyObject) {
-            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body ? body.bodyIndex : BodyIndex.None;
-        }
-
-        public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
     }
 
     public static partial class MasterCatalog
@@ -321,30 +265,10 @@ namespace RoR2
             public override bool Equals(object obj) => obj is MasterIndex other && Equals(other);
             public override int GetHashCode() => i;
             public static explicit operator int(MasterIndex masterIndex) => masterIndex.i;
-            public static explicit operator MasterIndex(int value) => new MasterIndex(value);
-            public static bool operator ==(MasterIndex a, MasterIndex b) => a.i == b.i;
-            public static bool operator !=(MasterIndex a, MasterIndex b) => a.i != b.i;
         }
 
         private static GameObject[] masterPrefabs = Array.Empty<GameObject>();
         private static readonly Dictionary<string, MasterIndex> nameToIndex = new Dictionary<string, MasterIndex>();
-
-        public static int masterCount => masterPrefabs.Length;
-        public static IEnumerable<CharacterMaster> allMasters {
-            get {
-                foreach (GameObject prefab in masterPrefabs) {
-                    CharacterMaster master = prefab ? prefab.GetComponent<CharacterMaster>() : null;
-                    if (master) yield return master;
-                }
-            }
-        }
-        public static IEnumerable<CharacterMaster> allAiMasters {
-            get {
-                foreach (CharacterMaster master in allMasters) {
-                    if (master.GetComponent<BaseAI>()) yield return master;
-                }
-            }
-        }
 
         public static void SetEntries(GameObject[] newMasterPrefabs) {
             masterPrefabs = newMasterPrefabs ?? Array.Empty<GameObject>();
@@ -368,11 +292,6 @@ namespace RoR2
             return masterName != null && nameToIndex.TryGetValue(masterName, out MasterIndex index) ? index : MasterIndex.none;
         }
 
-        public static MasterIndex FindMasterIndex(GameObject masterObject) {
-            if (!masterObject) return MasterIndex.none;
-            return FindMasterIndex(masterObject.name);
-        }
-
         public static GameObject FindMasterPrefab(string masterName) => GetMasterPrefab(FindMasterIndex(masterName));
 
         public static MasterIndex FindAiMasterIndexForBody(BodyIndex bodyIndex) {
@@ -394,9 +313,6 @@ namespace RoR2
 
     public partial class UnlockableDef : ScriptableObject
     {
-        public string cachedName = "";
-        public string nameToken = "";
-        public bool hidden;
     }
 
     public partial class SurvivorDef : ScriptableObject
@@ -406,9 +322,6 @@ namespace RoR2
         public UnlockableDef unlockableDef;
         public string displayNameToken = "";
         public string descriptionToken = "";
-        public string outroFlavorToken = "";
-        public string mainEndingEscapeFailureFlavorToken = "";
-        public Color primaryColor = Color.white;
         public float desiredSortPosition;
         public bool hidden;
         public SurvivorIndex survivorIndex { get; set; } = SurvivorIndex.None;
@@ -421,7 +334,6 @@ namespace RoR2
 
         public bool CheckRequiredExpansionEnabled(NetworkUser networkUser = null) => true;
         public bool CheckLocalUserHasRequiredEntitlement() => true;
-        public bool CheckUserHasRequiredEntitlement(NetworkUser networkUser) => true;
     }
 
     public static partial class SurvivorCatalog
@@ -429,7 +341,6 @@ namespace RoR2
         private static SurvivorDef[] survivorDefs = Array.Empty<SurvivorDef>();
         private static SurvivorDef[] ordered = Array.Empty<SurvivorDef>();
 
-        public static int survivorCount => survivorDefs.Length;
         public static IEnumerable<SurvivorDef> allSurvivorDefs => survivorDefs;
         public static IEnumerable<SurvivorDef> orderedSurvivorDefs => ordered;
         public static SurvivorDef defaultSurvivor { get; set; }
@@ -456,31 +367,12 @@ namespace RoR2
             return null;
         }
 
-        public static SurvivorIndex FindSurvivorIndex(string survivorName) {
-            SurvivorDef def = FindSurvivorDef(survivorName);
-            return def ? def.survivorIndex : SurvivorIndex.None;
-        }
-
         public static SurvivorDef FindSurvivorDefFromBody(GameObject body) {
             if (!body) return null;
             foreach (SurvivorDef def in survivorDefs) {
                 if (def.bodyPrefab == body || (def.bodyPrefab && def.bodyPrefab.name == body.name)) return def;
             }
             return null;
-        }
-
-        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex bodyIndex) {
-            foreach (SurvivorDef def in survivorDefs) {
-                CharacterBody body = def.bodyPrefab ? def.bodyPrefab.GetComponent<CharacterBody>() : null;
-                if (body && body.bodyIndex == bodyIndex) return def.survivorIndex;
-            }
-            return SurvivorIndex.None;
-        }
-
-        public static BodyIndex GetBodyIndexFromSurvivorIndex(SurvivorIndex survivorIndex) {
-            SurvivorDef def = GetSurvivorDef(survivorIndex);
-            CharacterBody body = def && def.bodyPrefab ? def.bodyPrefab.GetComponent<CharacterBody>() : null;
-            return body ? body.bodyIndex : BodyIndex.None;
         }
     }
 }

@@ -10,12 +10,7 @@ namespace RoR2
     public enum DamageType : uint {
         Generic = 0,
         NonLethal = 1,
-        BypassArmor = 2,
-        BypassOneShotProtection = 4,
-        BypassBlock = 8,
-        Silent = 16,
-        FallDamage = 32,
-        VoidDeath = 64
+        BypassArmor = 2
     }
 
     public partial struct DamageTypeCombo
@@ -27,13 +22,8 @@ namespace RoR2
         }
 
         public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType);
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) => new DamageTypeCombo(a.damageType | b);
-        public static DamageTypeCombo operator &(DamageTypeCombo a, DamageType b) => new DamageTypeCombo(a.damageType & b);
-        public static bool operator ==(DamageTypeCombo a, DamageType b) => a.damageType == b;
-        public static bool operator !=(DamageTypeCombo a, DamageType b) => a.damageType != b;
         public override bool Equals(object obj) => obj is DamageTypeCombo other && other.damageType == damageType;
         public override int GetHashCode() => (int)damageType;
-        public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic);
     }
 
     public enum DamageColorIndex : byte {
@@ -44,13 +34,11 @@ namespace RoR2
         Bleed,
         Item,
         WeakPoint,
-        DeathMark,
-        Count
+        DeathMark
     }
 
     public partial struct ProcChainMask
     {
-        public uint mask;
     }
 
     public partial class DamageInfo
@@ -66,7 +54,6 @@ namespace RoR2
         public float procCoefficient = 1f;
         public DamageTypeCombo damageType = DamageType.Generic;
         public DamageColorIndex damageColorIndex;
-        public bool canRejectForce = true;
     }
 
     public partial class DamageReport
@@ -88,7 +75,6 @@ namespace RoR2
         public readonly TeamIndex attackerTeamIndex = TeamIndex.None;
         public readonly float damageDealt;
         public readonly float combinedHealthBeforeDamage;
-        public bool isFallDamage => damageInfo != null && (damageInfo.damageType.damageType & DamageType.FallDamage) != 0;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage) {
             this.damageInfo = damageInfo;
@@ -140,11 +126,9 @@ namespace RoR2
 
         public CharacterBody body { get; private set; }
         public bool godMode;
-        public float globalDeathEventChanceCoefficient = 1f;
         public GameObject lastHitAttacker { get; private set; }
         public float timeSinceLastHit => Time.fixedTime - lastHitTime;
         public bool alive => _health > 0f;
-        public bool isInFrozenState;
 
         public float health => _health;
         public float shield => _shield;
@@ -211,10 +195,6 @@ namespace RoR2
         public void AddBarrier(float value) {
             if (!alive) return;
             _barrier = Mathf.Min(fullBarrier, _barrier + value);
-        }
-
-        public void RechargeShieldFull() {
-            _shield = fullShield;
         }
 
         private bool Invulnerable() {
@@ -335,8 +315,6 @@ namespace RoR2
     public partial class DeathRewards : MonoBehaviour, IOnKilledServerReceiver
     {
         public uint goldReward;
-        public uint expReward;
-        public PickupDropTable bossDropTable;
 
         public void OnKilledServer(DamageReport damageReport) {
             if (damageReport == null) return;
@@ -348,11 +326,6 @@ namespace RoR2
                 TeamManager.instance.GiveTeamMoney(team, goldReward);
             }
         }
-    }
-
-    public partial class PickupDropTable : ScriptableObject
-    {
-        public virtual PickupIndex GenerateDrop(Xoroshiro128Plus rng) => PickupIndex.none;
     }
 
     public partial class BlastAttack
@@ -383,7 +356,6 @@ namespace RoR2
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public AttackerFiltering attackerFiltering;
-        public bool canRejectForce = true;
 
         public Result Fire() {
             var hit = new List<HealthComponent>();
@@ -416,9 +388,7 @@ namespace RoR2
 
     public enum AttackerFiltering {
         Default,
-        AlwaysHit,
-        NeverHitSelf,
-        AlwaysHitSelf
+        AlwaysHit
     }
 
     public partial class EffectData
@@ -426,19 +396,11 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
-        public Vector3 start;
-        public GameObject rootObject;
-        public uint genericUInt;
-        public float genericFloat;
     }
 
     public static partial class EffectManager
     {
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit) {
-        }
-
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit) {
         }
     }
 }

@@ -16,31 +16,6 @@ namespace RoR2
         Count
     }
 
-    public partial struct TeamMask
-    {
-        public byte a;
-
-        public static readonly TeamMask none = default(TeamMask);
-        public static readonly TeamMask all = new TeamMask { a = 0x1F };
-        public static readonly TeamMask allButNeutral = new TeamMask { a = 0x1E };
-
-        public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
-
-        public void AddTeam(TeamIndex teamIndex) {
-            if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a |= (byte)(1 << (int)teamIndex);
-        }
-
-        public void RemoveTeam(TeamIndex teamIndex) {
-            if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= (byte)~(1 << (int)teamIndex);
-        }
-
-        public static TeamMask GetEnemyTeams(TeamIndex teamIndex) {
-            TeamMask mask = allButNeutral;
-            mask.RemoveTeam(teamIndex);
-            return mask;
-        }
-    }
-
     public partial class TeamComponent : MonoBehaviour
     {
         private static readonly List<TeamComponent>[] members = NewLists();
@@ -49,7 +24,6 @@ namespace RoR2
 
         private TeamIndex _teamIndex = TeamIndex.None;
 
-        public bool hideAllyCardDisplay;
         public CharacterBody body { get; private set; }
 
         private static List<TeamComponent>[] NewLists() {
@@ -130,24 +104,15 @@ namespace RoR2
             uint share = (uint)Mathf.CeilToInt(money / (float)receivers.Count);
             foreach (CharacterMaster master in receivers) master.GiveMoney(share);
         }
-
-        public static bool IsTeamEnemy(TeamIndex teamA, TeamIndex teamB) => teamA != teamB;
     }
 
     public static partial class FriendlyFireManager
     {
         public enum FriendlyFireMode {
             Off,
-            FriendlyFire,
-            FreeForAll
+            FriendlyFire
         }
 
         public static FriendlyFireMode friendlyFireMode = FriendlyFireMode.Off;
-
-        public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex) {
-            if (!victim || !victim.body || !victim.body.teamComponent) return true;
-            TeamIndex victimTeam = victim.body.teamComponent.teamIndex;
-            return victimTeam != attackerTeamIndex || friendlyFireMode != FriendlyFireMode.Off;
-        }
     }
 }

@@ -8,8 +8,6 @@ namespace RoR2
     {
         public static uint PlaySound(string soundString, GameObject gameObject) => 0u;
 
-        public static uint PlaySound(string soundString, GameObject gameObject, string RTPCstring, float RTPCvalue) => 0u;
-
         public static bool IsChatWindowOpen() => false;
 
         public static GameObject FindNetworkObject(NetworkInstanceId networkInstanceId) => NetworkServer.FindLocalObject(networkInstanceId);
@@ -20,21 +18,6 @@ namespace RoR2
         }
 
         public static bool CheckRoll(float percentChance, CharacterMaster master) => CheckRoll(percentChance, master ? master.luck : 0f, master);
-
-        public static string GetBestBodyName(GameObject bodyObject) {
-            CharacterBody body = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return body ? body.GetDisplayName() : "???";
-        }
-
-        public static string GetBestMasterName(CharacterMaster characterMaster) {
-            if (!characterMaster) return "Null Master";
-            CharacterBody body = characterMaster.GetBody();
-            return body ? body.GetUserName() : characterMaster.name;
-        }
-
-        public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) {
-            return outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
-        }
     }
 }
 
@@ -47,10 +30,6 @@ namespace RoR2
             if (forceOutOfVehicle && body.currentVehicle) body.currentVehicle = null;
             body.transform.position = targetFootPosition;
             if (body.characterMotor) body.characterMotor.velocity = Vector3.zero;
-        }
-
-        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition) {
-            if (gameObject) gameObject.transform.position = newPosition;
         }
     }
 }

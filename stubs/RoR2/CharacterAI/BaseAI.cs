@@ -64,7 +64,6 @@ namespace RoR2.CharacterAI
             public HurtBox bestHurtBox;
             public bool hasLoS;
             public Vector3? lastKnownBullseyePosition;
-            public bool unset => !_gameObject;
 
             public Target(BaseAI owner) {
                 this.owner = owner;
@@ -115,11 +114,8 @@ namespace RoR2.CharacterAI
 
         public SerializableEntityStateType scanState;
         public bool fullVision;
-        public bool neverRetaliateFriendlies;
         public float enemyAttentionDuration = 5f;
         public float enemyAttention;
-        public float aimVectorDampTime = 0.1f;
-        public float aimVectorMaxSpeed = 180f;
         public float aimVectorDampTimeOverride = -1f;
         public float aimVectorMaxSpeedOverride = -1f;
         public bool hasAimConfirmation;
@@ -142,7 +138,6 @@ namespace RoR2.CharacterAI
         public HealthComponent bodyHealthComponent { get; private set; }
         public SkillLocator bodySkillLocator { get; private set; }
         public EntityStateMachine stateMachine { get; private set; }
-        public bool isHealer;
 
         public event OnBeginSkillDriverDelegate onBeginSkillDriver;
 
@@ -352,10 +347,6 @@ namespace RoR2.CharacterAI
             if (goalTarget != null && goalTarget.GetBullseyePosition(out Vector3 p)) position = p;
             broadNavigationAgent.goalPosition = position;
         }
-
-        public void ForceAcquireNearestEnemyIfNoCurrentEnemy() {
-            if (!currentEnemy.gameObject) AcquireNearestEnemy(float.PositiveInfinity);
-        }
     }
 
     public partial class LocalNavigator
@@ -365,7 +356,6 @@ namespace RoR2.CharacterAI
         public bool allowWalkOffCliff = true;
         public Vector3 moveVector { get; private set; }
         public bool wasObstructedLastUpdate { get; private set; }
-        public float avoidanceTimer;
 
         public void SetBody(CharacterBody newBody) {
             body = newBody;
@@ -418,7 +408,6 @@ namespace RoR2.CharacterAI
         public SkillSlot skillSlot = SkillSlot.None;
         public SkillDef requiredSkill;
         public bool requireSkillReady;
-        public bool requireEquipmentReady;
         public float minUserHealthFraction = float.NegativeInfinity;
         public float maxUserHealthFraction = float.PositiveInfinity;
         public float minTargetHealthFraction = float.NegativeInfinity;
@@ -426,28 +415,19 @@ namespace RoR2.CharacterAI
         public float minDistance;
         public float maxDistance = float.PositiveInfinity;
         public bool selectionRequiresTargetLoS;
-        public bool selectionRequiresOnGround;
-        public bool selectionRequiresAimTarget;
-        public int maxTimesSelected = -1;
         public TargetType moveTargetType;
         public bool activationRequiresTargetLoS;
         public bool activationRequiresAimTargetLoS;
         public bool activationRequiresAimConfirmation;
         public MovementType movementType = MovementType.ChaseMoveTarget;
-        public float moveInputScale = 1f;
         public AimType aimType = AimType.AtMoveTarget;
-        public bool ignoreNodeGraph;
         public bool shouldSprint;
         public bool shouldFireEquipment;
         public bool shouldJump;
         public ButtonPressType buttonPressType;
-        public float driverUpdateTimerOverride = -1f;
-        public bool resetCurrentEnemyOnNextDriverSelection;
-        public bool noRepeat;
         public bool buttonEnsureReleasedForOneSample;
         public float aimVectorDampTimeOverride = -1f;
         public float aimVectorMaxSpeedOverride = -1f;
-        public AISkillDriver nextHighPriorityOverride;
         public int timesSelected { get; private set; }
 
         public void OnSelected() {

@@ -7,11 +7,7 @@ namespace RoR2 {
     [Flags]
     public enum ConVarFlags {
         None = 0,
-        ExecuteOnServer = 1,
-        SenderMustBeServer = 2,
-        Archive = 4,
-        Cheat = 8,
-        Engine = 16
+        Archive = 4
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
@@ -32,12 +28,6 @@ namespace RoR2 {
         public string commandName;
 
         public int Count => userArgs != null ? userArgs.Count : 0;
-        public string this[int i] => userArgs[i];
-
-        public void CheckArgumentCount(int count) {
-            if (Count < count)
-                throw new ConCommandException($"{count} argument(s) required, {Count} argument(s) provided.");
-        }
 
         public string TryGetArgString(int index) => index >= 0 && index < Count ? userArgs[index] : null;
 
@@ -55,14 +45,6 @@ namespace RoR2 {
         public int GetArgInt(int index) =>
             TryGetArgInt(index) ?? throw new ConCommandException($"Argument {index} ({TryGetArgString(index) ?? "missing"}) is not a valid integer.");
 
-        public ulong? TryGetArgULong(int index) {
-            string s = TryGetArgString(index);
-            return s != null && ulong.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out ulong v) ? v : (ulong?)null;
-        }
-
-        public ulong GetArgULong(int index) =>
-            TryGetArgULong(index) ?? throw new ConCommandException($"Argument {index} ({TryGetArgString(index) ?? "missing"}) is not a valid unsigned integer.");
-
         public float? TryGetArgFloat(int index) {
             string s = TryGetArgString(index);
             return s != null && float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : (float?)null;
@@ -70,21 +52,5 @@ namespace RoR2 {
 
         public float GetArgFloat(int index) =>
             TryGetArgFloat(index) ?? throw new ConCommandException($"Argument {index} ({TryGetArgString(index) ?? "missing"}) is not a valid number.");
-
-        public bool? TryGetArgBool(int index) {
-            string s = TryGetArgString(index);
-            if (s == null) return null;
-            if (int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i)) return i != 0;
-            if (bool.TryParse(s, out bool b)) return b;
-            return null;
-        }
-
-        public bool GetArgBool(int index) =>
-            TryGetArgBool(index) ?? throw new ConCommandException($"Argument {index} ({TryGetArgString(index) ?? "missing"}) is not a valid boolean.");
-
-        public T GetArgEnum<T>(int index) where T : struct {
-            if (Enum.TryParse(GetArgString(index), true, out T v)) return v;
-            throw new ConCommandException($"Argument {index} is not a valid {typeof(T).Name}.");
-        }
     }
 }

@@ -38,20 +38,9 @@ namespace RoR2 {
             if (_instance == this) _instance = null;
         }
 
-        public static IEnumerable<string> CommandNames {
-            get {
-                Scan();
-                return commands.Keys.ToArray();
-            }
-        }
-
         public BaseConVar FindConVar(string name) {
             Scan();
             return name != null && conVars.TryGetValue(name, out BaseConVar v) ? v : null;
-        }
-
-        public void RegisterConVarInternal(BaseConVar conVar) {
-            if (conVar?.name != null) conVars[conVar.name] = conVar;
         }
 
         public void SubmitCmd(NetworkUser sender, string cmd, bool recordSubmit = false) {
@@ -201,9 +190,6 @@ namespace RoR2 {
                 } catch (Exception) { }
             }
         }
-
-        public static string GetHelpText(string commandName) =>
-            commandInfo.TryGetValue(commandName, out ConCommandAttribute a) ? a.helpText : null;
     }
 
     internal static partial class ConsoleBuiltins {

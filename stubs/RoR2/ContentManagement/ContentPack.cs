@@ -12,10 +12,6 @@ namespace RoR2.ContentManagement
     {
         private readonly List<TAsset> assets = new List<TAsset>();
 
-        public int Length => assets.Count;
-        public int Count => assets.Count;
-        public TAsset this[int i] => assets[i];
-
         public void Add(TAsset asset) {
             assets.Add(asset);
         }
@@ -24,15 +20,11 @@ namespace RoR2.ContentManagement
             if (newAssets != null) assets.AddRange(newAssets);
         }
 
-        public void Clear() => assets.Clear();
-
         public void CopyFrom(NamedAssetCollection<TAsset> other) {
             assets.Clear();
             if (other != null) assets.AddRange(other.assets);
         }
 
-        public bool Contains(TAsset asset) => assets.Contains(asset);
-        public TAsset[] ToArray() => assets.ToArray();
         public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -40,10 +32,6 @@ namespace RoR2.ContentManagement
     public partial class ContentPack
     {
         private string _identifier = "";
-        public string identifier {
-            get => _identifier;
-            set => _identifier = value;
-        }
 
         public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
@@ -104,7 +92,6 @@ namespace RoR2.ContentManagement
     public partial class GetContentPackAsyncArgs
     {
         public ContentPack output;
-        public int retriesRemaining;
         public float progress { get; private set; }
 
         public void ReportProgress(float newProgress) {

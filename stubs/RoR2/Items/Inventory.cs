@@ -27,7 +27,6 @@ namespace RoR2
         public readonly Run.FixedTimeStamp chargeFinishTime;
         public readonly byte charges;
         public readonly EquipmentDef equipmentDef;
-        public bool isPerformingRecharge => charges == 0;
 
         public static readonly EquipmentState empty = new EquipmentState(EquipmentIndex.None, Run.FixedTimeStamp.negativeInfinity, 0);
 
@@ -50,17 +49,11 @@ namespace RoR2
             }
 
             public static FixedTimeStamp now => new FixedTimeStamp(Time.fixedTime);
-            public static readonly FixedTimeStamp positiveInfinity = new FixedTimeStamp(float.PositiveInfinity);
             public static readonly FixedTimeStamp negativeInfinity = new FixedTimeStamp(float.NegativeInfinity);
             public float timeUntil => t - Time.fixedTime;
-            public float timeSince => Time.fixedTime - t;
             public float timeUntilClamped => Mathf.Max(timeUntil, 0f);
-            public float timeSinceClamped => Mathf.Max(timeSince, 0f);
             public bool hasPassed => t <= Time.fixedTime;
-            public bool isInfinity => float.IsInfinity(t);
             public static FixedTimeStamp operator +(FixedTimeStamp a, float b) => new FixedTimeStamp(a.t + b);
-            public static FixedTimeStamp operator -(FixedTimeStamp a, float b) => new FixedTimeStamp(a.t - b);
-            public static float operator -(FixedTimeStamp a, FixedTimeStamp b) => a.t - b.t;
         }
     }
 
@@ -69,7 +62,6 @@ namespace RoR2
         public partial struct ItemStackValues
         {
             public int permanentStacks;
-            public int temporaryStacks;
             public int totalStacks;
         }
 
@@ -93,7 +85,6 @@ namespace RoR2
 
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
         public byte activeEquipmentSlot { get; private set; }
-        public uint infusionBonus;
 
         public event Action onInventoryChanged;
         public static event Action<Inventory, ItemIndex, int> onServerItemGiven;
@@ -103,7 +94,6 @@ namespace RoR2
         public EquipmentLocation activeEquipmentLocation => new EquipmentLocation(activeEquipmentSlot, GetActiveEquipmentSetInSlot(activeEquipmentSlot));
         public EquipmentIndex currentEquipmentIndex => currentEquipmentState.equipmentIndex;
         public EquipmentState currentEquipmentState => GetEquipment(activeEquipmentSlot);
-        public EquipmentIndex alternateEquipmentIndex => GetEquipment(1).equipmentIndex;
 
         private void HandleInventoryChanged() {
             onInventoryChanged?.Invoke();
@@ -113,10 +103,7 @@ namespace RoR2
         // ---- items ----
 
         public int GetItemCountPermanent(ItemIndex itemIndex) => stacks.TryGetValue(itemIndex, out int count) ? count : 0;
-        public int GetItemCountPermanent(ItemDef itemDef) => itemDef ? GetItemCountPermanent(itemDef.itemIndex) : 0;
         public int GetItemCount(ItemIndex itemIndex) => GetItemCountPermanent(itemIndex);
-        public int GetItemCount(ItemDef itemDef) => GetItemCountPermanent(itemDef);
-        public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCountPermanent(itemIndex);
 
         public void GiveItemPermanent(ItemIndex itemIndex, int count = 1) {
             if (count <= 0 || !ItemCatalog.IsIndexValid(itemIndex)) return;
@@ -127,13 +114,6 @@ namespace RoR2
             HandleInventoryChanged();
         }
 
-        public void GiveItemPermanent(ItemDef itemDef, int count = 1) {
-            if (itemDef) GiveItemPermanent(itemDef.itemIndex, count);
-        }
-
-        public void GiveItem(ItemIndex itemIndex, int count = 1) => GiveItemPermanent(itemIndex, count);
-        public void GiveItem(ItemDef itemDef, int count = 1) => GiveItemPermanent(itemDef, count);
-
         public void RemoveItemPermanent(ItemIndex itemIndex, int count = 1) {
             int before = GetItemCountPermanent(itemIndex);
             if (count <= 0 || before <= 0) return;
@@ -143,26 +123,6 @@ namespace RoR2
                 itemAcquisitionOrder.Remove(itemIndex);
             } else {
                 stacks[itemIndex] = after;
-            }
-            HandleInventoryChanged();
-        }
-
-        public void RemoveItemPermanent(ItemDef itemDef, int count = 1) {
-            if (itemDef) RemoveItemPermanent(itemDef.itemIndex, count);
-        }
-
-        public void RemoveItem(ItemIndex itemIndex, int count = 1) => RemoveItemPermanent(itemIndex, count);
-        public void RemoveItem(ItemDef itemDef, int count = 1) => RemoveItemPermanent(itemDef, count);
-
-        public void ResetItemPermanent(ItemIndex itemIndex) => RemoveItemPermanent(itemIndex, GetItemCountPermanent(itemIndex));
-
-        public void CopyItemsFrom(Inventory other) {
-            if (!other) return;
-            stacks.Clear();
-            itemAcquisitionOrder.Clear();
-            foreach (ItemIndex index in other.itemAcquisitionOrder) {
-                stacks[index] = other.GetItemCountPermanent(index);
-                itemAcquisitionOrder.Add(index);
             }
             HandleInventoryChanged();
         }
@@ -200,8 +160,6 @@ namespace RoR2
             return state.equipmentDef == null && state.equipmentIndex == 0 && state.charges == 0 ? EquipmentState.empty : state;
         }
 
-        public EquipmentIndex GetEquipmentIndex() => currentEquipmentIndex;
-
         public EquipmentIndex GetEquipmentIndex(ref EquipmentLocation location) => GetEquipment(location.slot, location.set).equipmentIndex;
 
         public void SetEquipment(EquipmentState equipmentState, uint slot, uint set = 0) {
@@ -226,11 +184,6 @@ namespace RoR2
 
         public void SetEquipmentIndex(EquipmentIndex newEquipmentIndex) {
             EquipmentLocation location = activeEquipmentLocation;
-            SetEquipmentIndex(newEquipmentIndex, ref location);
-        }
-
-        public void SetEquipmentIndexForSlot(EquipmentIndex newEquipmentIndex, uint slot) {
-            EquipmentLocation location = new EquipmentLocation(slot, GetActiveEquipmentSetInSlot(slot));
             SetEquipmentIndex(newEquipmentIndex, ref location);
         }
 

@@ -27,8 +27,7 @@ namespace RoR2
         VoidTier1,
         VoidTier2,
         VoidTier3,
-        VoidBoss,
-        AssignedAtRuntime
+        VoidBoss
     }
 
     public enum ItemTag {
@@ -49,8 +48,7 @@ namespace RoR2
         InteractableRelated,
         CannotCopy,
         CannotSteal,
-        CannotDuplicate,
-        Count
+        CannotDuplicate
     }
 
     public static partial class ColorCatalog
@@ -78,11 +76,6 @@ namespace RoR2
                 default: return Color.gray;
             }
         }
-
-        public static string GetColorHexString(ColorIndex colorIndex) {
-            Color32 c = GetColor(colorIndex);
-            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
-        }
     }
 
     public partial class ItemDef : ScriptableObject
@@ -93,17 +86,11 @@ namespace RoR2
         public string nameToken = "";
         public string pickupToken = "";
         public string descriptionToken = "";
-        public string loreToken = "";
         public Sprite pickupIconSprite;
         public AssetReferenceT<Sprite> pickupIconSpriteReference;
         public GameObject pickupModelPrefab;
         public bool hidden;
-        public bool canRemove = true;
-        public ColorCatalog.ColorIndex colorIndex => ColorCatalog.ColorIndex.None;
         public Texture pickupIconTexture => pickupIconSprite ? pickupIconSprite.texture : null;
-
-        public bool ContainsTag(ItemTag tag) => Array.IndexOf(tags ?? Array.Empty<ItemTag>(), tag) >= 0;
-        public bool DoesNotContainTag(ItemTag tag) => !ContainsTag(tag);
     }
 
     public partial class EquipmentDef : ScriptableObject
@@ -112,19 +99,14 @@ namespace RoR2
         public string nameToken = "";
         public string pickupToken = "";
         public string descriptionToken = "";
-        public string loreToken = "";
         public float cooldown = 45f;
         public Sprite pickupIconSprite;
         public AssetReferenceT<Sprite> pickupIconSpriteReference;
         public GameObject pickupModelPrefab;
         public bool canDrop = true;
-        public bool enigmaCompatible = true;
         public bool isBoss;
         public bool isLunar;
-        public bool appearsInSinglePlayer = true;
-        public bool appearsInMultiPlayer = true;
         public BuffDef passiveBuffDef;
-        public ColorCatalog.ColorIndex colorIndex = ColorCatalog.ColorIndex.Equipment;
         public Texture pickupIconTexture => pickupIconSprite ? pickupIconSprite.texture : null;
     }
 
@@ -170,7 +152,6 @@ namespace RoR2
 
         public static int equipmentCount => equipmentDefs.Length;
         public static EquipmentDef[] allEquipmentDefs => equipmentDefs;
-        public static IEnumerable<EquipmentIndex> allEquipment => equipmentList;
 
         public static void SetEquipmentDefs(EquipmentDef[] newEquipmentDefs) {
             var list = new List<EquipmentDef>(newEquipmentDefs ?? Array.Empty<EquipmentDef>());

@@ -25,8 +25,6 @@ namespace RoR2
 
         public bool isValid => value >= 0 && value < PickupCatalog.pickupCount;
         public PickupDef pickupDef => PickupCatalog.GetPickupDef(this);
-        public ItemIndex itemIndex => pickupDef?.itemIndex ?? ItemIndex.None;
-        public EquipmentIndex equipmentIndex => pickupDef?.equipmentIndex ?? EquipmentIndex.None;
 
         public bool Equals(PickupIndex other) => value == other.value;
         public override bool Equals(object obj) => obj is PickupIndex other && Equals(other);
@@ -41,7 +39,6 @@ namespace RoR2
     {
         public PickupIndex pickupIndex;
         public float decayValue;
-        public static readonly UniquePickup none = new UniquePickup(PickupIndex.none);
 
         public UniquePickup(PickupIndex pickupIndex) {
             this.pickupIndex = pickupIndex;
@@ -65,15 +62,12 @@ namespace RoR2
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
         public MiscPickupIndex miscPickupIndex = MiscPickupIndex.None;
         public ItemTier itemTier = ItemTier.NoTier;
-        public uint coinValue;
         public bool isLunar;
         public bool isBoss;
         public Sprite iconSprite;
         public Texture iconTexture;
         public AssetReferenceT<Sprite> iconSpriteReference;
         public GameObject displayPrefab;
-        public GameObject dropletDisplayPrefab;
-        public string interactContextToken = "";
 
         public AssetOrDirectReference<Sprite> GetIconAODR(bool loadImmediately, Action<Sprite> onLoaded, MonoBehaviour coroutineRunner) {
             return new AssetOrDirectReference<Sprite> { directRef = iconSprite, address = iconSpriteReference };
@@ -88,7 +82,6 @@ namespace RoR2
         private static readonly Dictionary<string, PickupIndex> nameToPickup = new Dictionary<string, PickupIndex>();
 
         public static int pickupCount => entries.Length;
-        public static IEnumerable<PickupDef> allPickups => entries;
 
         public static void Build() {
             var list = new List<PickupDef>();
@@ -161,10 +154,6 @@ namespace RoR2
             int i = (int)equipmentIndex;
             return i >= 0 && i < equipmentToPickup.Length ? equipmentToPickup[i] : PickupIndex.none;
         }
-
-        public static PickupIndex FindPickupIndex(string pickupName) {
-            return pickupName != null && nameToPickup.TryGetValue(pickupName, out PickupIndex index) ? index : PickupIndex.none;
-        }
     }
 
     public partial class PickupDropletController : MonoBehaviour
@@ -172,7 +161,6 @@ namespace RoR2
         public UniquePickup pickup;
         public bool alive = true;
         public Vector3 velocity;
-        public Vector3 createPickupInfoPosition;
 
         private const float Gravity = 30f;
 
@@ -231,15 +219,9 @@ namespace RoR2
             public Vector3 position;
             public Quaternion rotation;
             public UniquePickup pickup;
-            public PickupIndex pickupIndex {
-                get => pickup.pickupIndex;
-                set => pickup = new UniquePickup(value);
-            }
         }
 
         public UniquePickup pickup;
-        public bool Networkconsumed;
-        public PickupIndex pickupIndex => pickup.pickupIndex;
 
         private void OnEnable() {
             InstanceTracker.Add(this);
@@ -258,16 +240,6 @@ namespace RoR2
             pickupObject.AddComponent<NetworkIdentity>();
             if (NetworkServer.active) NetworkServer.Spawn(pickupObject);
             return controller;
-        }
-
-        public void AttemptGrant(CharacterBody body) {
-            if (!NetworkServer.active || Networkconsumed || !body || !body.inventory) return;
-            PickupDef def = PickupCatalog.GetPickupDef(pickup.pickupIndex);
-            if (def == null) return;
-            if (def.itemIndex != ItemIndex.None) body.inventory.GiveItemPermanent(def.itemIndex, 1);
-            else if (def.equipmentIndex != EquipmentIndex.None) body.inventory.SetEquipmentIndex(def.equipmentIndex);
-            Networkconsumed = true;
-            Destroy(gameObject);
         }
     }
 }

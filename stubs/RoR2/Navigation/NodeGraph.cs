@@ -9,16 +9,12 @@ namespace RoR2
     public enum HullClassification {
         Human,
         Golem,
-        BeetleQueen,
-        Count
+        BeetleQueen
     }
 
     [Flags]
     public enum HullMask {
-        None = 0,
-        Human = 1,
-        Golem = 2,
-        BeetleQueen = 4
+        Human = 1
     }
 }
 
@@ -26,12 +22,8 @@ namespace RoR2.Navigation
 {
     [Flags]
     public enum NodeFlags : byte {
-        None = 0,
         NoCeiling = 1,
-        TeleporterOK = 2,
-        NoCharacterSpawn = 4,
-        NoChestSpawn = 8,
-        NoShrineSpawn = 16
+        TeleporterOK = 2
     }
 
     public partial class NodeGraph : ScriptableObject
@@ -57,7 +49,6 @@ namespace RoR2.Navigation
         public partial struct LinkIndex
         {
             public int linkIndex;
-            public static readonly LinkIndex invalid = new LinkIndex { linkIndex = -1 };
         }
 
         [Serializable]
@@ -85,7 +76,6 @@ namespace RoR2.Navigation
             public HullClassification hullClassification;
             public float maxJumpHeight;
             public float maxSpeed;
-            public float maxSlope;
         }
 
         public Node[] nodes = Array.Empty<Node>();
@@ -121,8 +111,6 @@ namespace RoR2.Navigation
             return true;
         }
 
-        public NodeFlags GetNodeFlags(NodeIndex nodeIndex) => Valid(nodeIndex) ? nodes[nodeIndex.nodeIndex].flags : NodeFlags.None;
-
         public NodeIndex FindClosestNode(Vector3 position, HullClassification hullClassification, float maxDistance = float.PositiveInfinity) {
             int best = -1;
             float bestSqr = maxDistance * maxDistance;
@@ -152,11 +140,6 @@ namespace RoR2.Navigation
         public NodeIndex GetLinkEndNode(LinkIndex linkIndex) {
             if (linkIndex.linkIndex < 0 || linkIndex.linkIndex >= links.Length) return NodeIndex.invalid;
             return links[linkIndex.linkIndex].nodeIndexB;
-        }
-
-        public NodeIndex GetLinkStartNode(LinkIndex linkIndex) {
-            if (linkIndex.linkIndex < 0 || linkIndex.linkIndex >= links.Length) return NodeIndex.invalid;
-            return links[linkIndex.linkIndex].nodeIndexA;
         }
 
         public PathTask ComputePath(PathRequest pathRequest) {
@@ -228,7 +211,6 @@ namespace RoR2.Navigation
         {
             public Vector3? nextPosition;
             public bool targetReachable;
-            public float desiredJumpVelocity;
             public float lastPathUpdate;
             public PathState pathState;
         }
@@ -236,8 +218,7 @@ namespace RoR2.Navigation
         public enum PathState {
             Idle,
             ComputingPath,
-            FollowingPath,
-            PathFailed
+            FollowingPath
         }
 
         protected internal partial class AgentData
@@ -246,10 +227,6 @@ namespace RoR2.Navigation
             public Vector3? currentPosition;
             public Vector3? goalPosition;
             public NodeGraph nodeGraph;
-            public HullClassification hullClassification;
-            public float maxJumpHeight;
-            public float maxSlopeAngle;
-            public float maxWalkSpeed;
             public bool pathInvalid = true;
         }
 
@@ -263,8 +240,6 @@ namespace RoR2.Navigation
                 this.data = data;
             }
 
-            public static readonly Agent invalid = default(Agent);
-
             public Vector3? currentPosition {
                 get => data?.currentPosition;
                 set { if (data != null) data.currentPosition = value; }
@@ -273,21 +248,6 @@ namespace RoR2.Navigation
             public Vector3? goalPosition {
                 get => data?.goalPosition;
                 set { if (data != null) data.goalPosition = value; }
-            }
-
-            public float maxJumpHeight {
-                get => data != null ? data.maxJumpHeight : 0f;
-                set { if (data != null) data.maxJumpHeight = value; }
-            }
-
-            public float maxWalkSpeed {
-                get => data != null ? data.maxWalkSpeed : 0f;
-                set { if (data != null) data.maxWalkSpeed = value; }
-            }
-
-            public HullClassification hullClassification {
-                get => data != null ? data.hullClassification : HullClassification.Human;
-                set { if (data != null) data.hullClassification = value; }
             }
 
             public AgentOutput output {
@@ -304,13 +264,6 @@ namespace RoR2.Navigation
 
             public void InvalidatePath() {
                 if (data != null) data.pathInvalid = true;
-            }
-
-            public void ConfigureFromBody(CharacterBody body) {
-                if (data == null || !body) return;
-                data.hullClassification = body.hullClassification;
-                data.maxJumpHeight = body.maxJumpHeight;
-                data.maxWalkSpeed = body.moveSpeed;
             }
 
             public void Dispose() {

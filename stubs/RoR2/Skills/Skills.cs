@@ -12,17 +12,12 @@ namespace RoR2.Skills
         public string skillName = "";
         public string skillNameToken = "";
         public string skillDescriptionToken = "";
-        public string[] keywordTokens = Array.Empty<string>();
         public Sprite icon;
-        public string activationStateMachineName = "Weapon";
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1;
         public int rechargeStock = 1;
         public int requiredStock = 1;
         public int stockToConsume = 1;
-        public bool beginSkillCooldownOnSkillEnd;
-        public bool isCombatSkill = true;
-        public bool mustKeyPress;
         public bool hideStockCount;
         public bool hideCooldown;
         public float damageCoefficient = 1f;
@@ -35,7 +30,6 @@ namespace RoR2.Skills
         public partial struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
         }
 
         public Variant[] variants = Array.Empty<Variant>();
@@ -59,7 +53,6 @@ namespace RoR2
         private SkillDef _skillDef;
         public string skillName = "";
         public SkillFamily _skillFamily;
-        public bool hideInCharacterSelect;
         public int stock;
         public float rechargeStopwatch;
         public float cooldownScale = 1f;
@@ -90,7 +83,6 @@ namespace RoR2
         public Sprite icon => skillDef ? skillDef.icon : null;
         public string skillNameToken => skillDef ? skillDef.skillNameToken : "";
         public string skillDescriptionToken => skillDef ? skillDef.skillDescriptionToken : "";
-        public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
 
         private void Awake() {
             characterBody = GetComponent<CharacterBody>();
@@ -100,8 +92,6 @@ namespace RoR2
         public float CalculateFinalRechargeInterval() => Mathf.Max(0.5f, baseRechargeInterval * cooldownScale - flatCooldownReduction);
 
         public bool IsReady() => skillDef && stock >= (skillDef ? skillDef.requiredStock : 1);
-
-        public bool CanExecute() => IsReady();
 
         public bool ExecuteIfReady() {
             if (!IsReady()) return false;
@@ -163,11 +153,6 @@ namespace RoR2
                 stock = Mathf.Min(maxStock, stock + (skillDef ? skillDef.rechargeStock : 1));
             }
         }
-
-        public void Reset() {
-            stock = maxStock;
-            rechargeStopwatch = 0f;
-        }
     }
 
     public partial class SkillLocator : MonoBehaviour
@@ -176,8 +161,6 @@ namespace RoR2
         public GenericSkill secondary;
         public GenericSkill utility;
         public GenericSkill special;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        public int skillSlotCount => allSkills.Length;
 
         public GenericSkill GetSkill(SkillSlot skillSlot) {
             switch (skillSlot) {
@@ -196,22 +179,6 @@ namespace RoR2
             if (skillComponent == utility) return SkillSlot.Utility;
             if (skillComponent == special) return SkillSlot.Special;
             return SkillSlot.None;
-        }
-
-        public GenericSkill FindSkill(string skillName) {
-            foreach (GenericSkill skill in allSkills) {
-                if (skill.skillName == skillName) return skill;
-            }
-            return null;
-        }
-
-        public GenericSkill GetSkillAtIndex(int index) {
-            GenericSkill[] skills = allSkills;
-            return index >= 0 && index < skills.Length ? skills[index] : null;
-        }
-
-        public void ResetSkills() {
-            foreach (GenericSkill skill in allSkills) skill.Reset();
         }
 
         private void FixedUpdate() {
@@ -233,9 +200,6 @@ namespace RoR2
         public Inventory inventory => characterBody ? characterBody.inventory : null;
         public EquipmentIndex equipmentIndex => inventory ? inventory.currentEquipmentIndex : EquipmentIndex.None;
         public int stock => inventory ? inventory.currentEquipmentState.charges : 0;
-        public byte activeEquipmentSlot => inventory ? inventory.activeEquipmentSlot : (byte)0;
-        public float cooldownTimer => inventory ? inventory.currentEquipmentState.chargeFinishTime.timeUntilClamped : 0f;
-        public int maxStock => 1;
 
         private void Awake() {
             characterBody = GetComponent<CharacterBody>();

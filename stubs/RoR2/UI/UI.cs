@@ -10,13 +10,9 @@ namespace RoR2.UI {
     public partial class HUD : MonoBehaviour {
         static readonly List<HUD> instances = new List<HUD>();
         public static readonly ReadOnlyCollection<HUD> readOnlyInstanceList = instances.AsReadOnly();
-        public GameObject mainContainer;
-        public GameObject mainUIPanel;
         public Canvas canvas;
         public LocalUser localUserViewer;
         public CameraRigController cameraRigController;
-        public GameObject targetBodyObject;
-        public CharacterMaster targetMaster;
         void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
         void OnDisable() { instances.Remove(this); }
     }
@@ -46,7 +42,6 @@ namespace RoR2.UI {
                 cachedString = GenerateString();
             }
 
-            public virtual bool IsSourceValid() { return sourceDescriptor.source; }
             public void Retire() { retired = true; }
 
             public static ObjectiveTracker Instantiate(ObjectiveSourceDescriptor descriptor) {
@@ -156,9 +151,6 @@ namespace RoR2.UI {
         [SerializeField] HealthBarStyle _style;
         [SerializeField] HealthBarStyle _allyStyle;
         public HealthComponent source;
-        public GameObject viewerObject;
-        public RectTransform barContainer;
-        public HealthBarStyle style { get { return _style; } set { _style = value; } }
     }
 
     public partial class UISkinData : ScriptableObject {
@@ -203,19 +195,11 @@ namespace RoR2.UI {
         public ScrollRectStyle scrollRectStyle;
     }
 
-    public partial class CursorOpener : MonoBehaviour {
-        public bool forceCursorForGamePad;
-    }
+    public partial class CursorOpener : MonoBehaviour { }
 
-    public partial class MPButton : Button {
-        public bool allowAllEventSystems = true;
-        public bool disablePointerClick;
-    }
+    public partial class MPButton : Button { }
 
-    public partial class HGButton : MPButton {
-        public TextMeshProUGUI hoverLanguageTextMeshController;
-        public string hoverToken = "";
-    }
+    public partial class HGButton : MPButton { }
 
     public partial class LanguageTextMeshController : MonoBehaviour {
         [SerializeField] string _token = "";
@@ -238,8 +222,6 @@ namespace RoR2.UI {
         }
 
         public Choice[] choices = new Choice[0];
-        public string settingName = "";
-        public int selectionIndex;
     }
 
     public partial class PingIndicator : MonoBehaviour {
@@ -257,11 +239,6 @@ namespace RoR2.UI {
         public static ConsoleWindow instance { get; private set; }
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
-    }
-
-    public partial class GameEndReportPanelController : MonoBehaviour {
-        public RunReport currentReport;
-        public void SetDisplayData(RunReport report) { currentReport = report; }
     }
 }
 
@@ -301,16 +278,6 @@ namespace RoR2.UI.MainMenu {
             MainMenuController c = Controller;
             if (c) c.SetDesiredMenuScreen(c.extraGameModeMenuScreen);
         }
-
-        public void OnMultiplayerButtonPressed() {
-            MainMenuController c = Controller;
-            if (c) c.SetDesiredMenuScreen(c.multiplayerMenuScreen);
-        }
-
-        public void OnLocalMultiplayerButtonPressed() {
-            MainMenuController c = Controller;
-            if (c) c.SetDesiredMenuScreen(c.localMultiplayerMenuScreen);
-        }
     }
 
     public partial class MultiplayerMenuController : BaseMainMenuScreen {
@@ -331,25 +298,11 @@ namespace RoR2.UI.MainMenu {
 }
 
 namespace RoR2.HudOverlay {
-    public partial class OverlayCreationParams {
-        public GameObject prefab;
-        public string childLocatorEntry = "";
-    }
-
-    public partial class OverlayController {
-        public GameObject[] instancesList = new GameObject[0];
-    }
-
-    public static partial class HudOverlayManager {
-        public static OverlayController AddGlobalOverlay(OverlayCreationParams overlayCreationParams) { return new OverlayController(); }
-        public static void RemoveGlobalOverlay(OverlayController overlayController) { }
-    }
+    public partial class OverlayController { }
 }
 
 namespace RoR2.UI {
-    public partial class MPEventSystemProvider : MonoBehaviour {
-        public bool fallBackToMainEventSystem = true;
-    }
+    public partial class MPEventSystemProvider : MonoBehaviour { }
 
     public partial class MPEventSystemLocator : MonoBehaviour { }
 
@@ -361,6 +314,5 @@ namespace RoR2.UI {
         public HealthBar healthBar;
         public TextMeshProUGUI nameLabel;
         public RawImage portraitIconImage;
-        public CharacterMaster sourceMaster;
     }
 }

@@ -13,8 +13,6 @@ namespace RoR2 {
 
     public partial interface ICameraStateProvider {
         void GetCameraState(CameraRigController cameraRigController, ref CameraState cameraState);
-        bool IsUserLookAllowed(CameraRigController cameraRigController);
-        bool IsUserControlAllowed(CameraRigController cameraRigController);
         bool IsHudAllowed(CameraRigController cameraRigController);
     }
 
@@ -23,7 +21,6 @@ namespace RoR2 {
         public static readonly ReadOnlyCollection<CameraRigController> readOnlyInstancesList = instances.AsReadOnly();
 
         public Camera sceneCam;
-        public Camera uiCam;
         public LocalUser localUserViewer;
         public GameObject target;
         public float baseFov = 60f;
@@ -31,9 +28,6 @@ namespace RoR2 {
         public bool hudAllowed = true;
         ICameraStateProvider overrideCam;
         float overrideLerp;
-
-        public ICameraStateProvider overrideCamProvider { get { return overrideCam; } }
-        public bool isControlAllowed { get { return overrideCam == null || overrideCam.IsUserControlAllowed(this); } }
 
         void OnEnable() { if (!instances.Contains(this)) instances.Add(this); }
         void OnDisable() { instances.Remove(this); }
@@ -96,12 +90,9 @@ namespace RoR2.Stats {
         public void PushStatValue(StatDef statDef, ulong statValue) { values[statDef] = statValue; }
         public void PushStatValue(StatDef statDef, double statValue) { values[statDef] = statValue; }
         public ulong GetStatValueULong(StatDef statDef) { return values.TryGetValue(statDef, out double v) ? (ulong)v : 0UL; }
-        public double GetStatValueDouble(StatDef statDef) { return values.TryGetValue(statDef, out double v) ? v : 0.0; }
-        public string GetStatDisplayValue(StatDef statDef) { return GetStatValueDouble(statDef).ToString(System.Globalization.CultureInfo.InvariantCulture); }
     }
 
     public partial class PlayerStatsComponent : MonoBehaviour {
         public StatSheet currentStats = new StatSheet();
-        public CharacterMaster characterMaster { get { return GetComponent<CharacterMaster>(); } }
     }
 }

@@ -8,12 +8,8 @@ namespace RoR2 {
     public enum Interactability { Disabled, ConditionsNotMet, Available }
 
     public partial interface IInteractable {
-        string GetContextString(Interactor activator);
         Interactability GetInteractability(Interactor activator);
         void OnInteractionBegin(Interactor activator);
-        bool ShouldIgnoreSpherecastForInteractibility(Interactor activator);
-        bool ShouldShowOnScanner();
-        bool ShouldProximityHighlight();
     }
 
     public static partial class InstanceTracker {
@@ -31,7 +27,6 @@ namespace RoR2 {
 
         public static void Remove<T>(T instance) where T : MonoBehaviour { Of<T>().Remove(instance); }
         public static List<T> GetInstancesList<T>() where T : MonoBehaviour { return Of<T>(); }
-        public static bool Any<T>() where T : MonoBehaviour { return Of<T>().Count > 0; }
     }
 
     public static partial class InterfaceInstanceTracker<T> where T : class {
@@ -51,8 +46,6 @@ namespace RoR2 {
     }
 
     public partial class Interactor : MonoBehaviour {
-        public float maxInteractionDistance = 6f;
-
         public void AttemptInteraction(GameObject interactableObject) {
             if (!interactableObject) return;
             IInteractable interactable = interactableObject.GetComponent<IInteractable>();
@@ -71,10 +64,7 @@ namespace RoR2 {
     public partial class CostTypeDef {
         public string name = "";
         public string costStringFormatToken = "";
-        public bool saturateWorldStyledCostString = true;
-        public bool darkenWorldStyledCostString = true;
         public ItemTier itemTier = ItemTier.NoTier;
-        public Color32 colorIndex = new Color32(255, 255, 255, 255);
 
         public partial class PayCostContext {
             public CostTypeDef costTypeDef;
@@ -90,7 +80,6 @@ namespace RoR2 {
         public partial class PayCostResults {
             public List<ItemIndex> itemsTaken = new List<ItemIndex>();
             public List<Inventory.ItemAndStackValues> itemStacksTaken = new List<Inventory.ItemAndStackValues>();
-            public List<EquipmentIndex> equipmentTaken = new List<EquipmentIndex>();
         }
 
         public Func<CostTypeDef, int, Interactor, bool> isAffordable;
@@ -187,8 +176,6 @@ namespace RoR2 {
             return NetworkUser.readOnlyLocalPlayersList.Count > 0 ? NetworkUser.readOnlyLocalPlayersList[0] : null;
         }
 
-        public static int costTypeCount { get { return defs.Length; } }
-
         public static CostTypeDef GetCostTypeDef(CostTypeIndex costTypeIndex) {
             int i = (int)costTypeIndex;
             return i >= 0 && i < defs.Length ? defs[i] : null;
@@ -197,7 +184,6 @@ namespace RoR2 {
 
     public partial class PurchaseInteraction : NetworkBehaviour, IInteractable {
         public static event Action<CostTypeDef.PayCostContext, CostTypeDef.PayCostResults> onPurchaseGlobalServer;
-        public static event Action<PurchaseInteraction, Interactor> onItemSpentOnPurchase;
 
         public string displayNameToken = "";
         public string contextToken = "";
@@ -206,23 +192,15 @@ namespace RoR2 {
         public int cost;
         public bool automaticallyScaleCostWithDifficulty = true;
         public bool isShrine;
-        public bool isGoldShrine;
         public bool isDrone;
-        public bool setUnavailableOnTeleporterActivated;
-        public bool ignoreSpherecastForInteractability;
         public Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
         public PurchaseEvent onPurchase = new PurchaseEvent();
         public GameObject lastActivator;
 
         public partial class PurchaseEvent {
             readonly List<Action<Interactor>> listeners = new List<Action<Interactor>>();
-            public void AddListener(Action<Interactor> call) { listeners.Add(call); }
-            public void RemoveListener(Action<Interactor> call) { listeners.Remove(call); }
             public void Invoke(Interactor activator) { foreach (Action<Interactor> l in listeners.ToArray()) l(activator); }
         }
-
-        public bool Networkavailable { get { return available; } set { available = value; } }
-        public int Networkcost { get { return cost; } set { cost = value; } }
 
         void OnEnable() {
             InstanceTracker.Add(this);
@@ -238,9 +216,6 @@ namespace RoR2 {
             if (NetworkServer.active && automaticallyScaleCostWithDifficulty && costType == CostTypeIndex.Money && Run.instance)
                 cost = Run.GetDifficultyScaledCost(cost);
         }
-
-        public string GetDisplayName() { return Language.GetString(displayNameToken); }
-        public string GetContextString(Interactor activator) { return Language.GetString(contextToken); }
 
         public Interactability GetInteractability(Interactor activator) {
             if (!available) return Interactability.Disabled;
@@ -272,9 +247,6 @@ namespace RoR2 {
         }
 
         public void SetAvailable(bool newAvailable) { available = newAvailable; }
-        public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) { return ignoreSpherecastForInteractability; }
-        public bool ShouldShowOnScanner() { return available; }
-        public bool ShouldProximityHighlight() { return true; }
     }
 
     public partial class Run {
@@ -288,7 +260,6 @@ namespace RoR2 {
     }
 
     public partial class ChestBehavior : NetworkBehaviour {
-        public PickupDropTable dropTable;
         public PickupIndex dropPickup = PickupIndex.none;
         public int dropCount = 1;
         public Transform dropTransform;
@@ -317,8 +288,6 @@ namespace RoR2 {
 
     public partial class BarrelInteraction : NetworkBehaviour, IInteractable {
         public int goldReward = 8;
-        public uint expReward = 2;
-        public string displayNameToken = "BARREL1_NAME";
         public string contextToken = "BARREL1_CONTEXT";
         public bool opened;
 
@@ -334,7 +303,6 @@ namespace RoR2 {
             InterfaceInstanceTracker<IInteractable>.Remove(this);
         }
 
-        public string GetContextString(Interactor activator) { return Language.GetString(contextToken); }
         public Interactability GetInteractability(Interactor activator) { return opened ? Interactability.Disabled : Interactability.Available; }
 
         public void OnInteractionBegin(Interactor activator) {
@@ -343,19 +311,11 @@ namespace RoR2 {
             CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
             if (body && body.master) body.master.GiveMoney((uint)Run.GetDifficultyScaledCost(goldReward));
         }
-
-        public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) { return false; }
-        public bool ShouldShowOnScanner() { return !opened; }
-        public bool ShouldProximityHighlight() { return !opened; }
     }
 
     public partial class ShopTerminalBehavior : NetworkBehaviour {
         public PickupIndex pickupIndex = PickupIndex.none;
-        public bool hidden;
         public bool hasBeenPurchased;
-        public PickupIndex CurrentPickupIndex() { return pickupIndex; }
-        public void SetPickupIndex(PickupIndex newPickupIndex, bool newHidden = false) { pickupIndex = newPickupIndex; hidden = newHidden; }
-        public void SetHasBeenPurchased(bool value) { hasBeenPurchased = value; }
         public void DropPickup() {
             if (!NetworkServer.active || pickupIndex == PickupIndex.none) return;
             hasBeenPurchased = true;
@@ -363,45 +323,12 @@ namespace RoR2 {
         }
     }
 
-    public partial class MultiShopController : NetworkBehaviour {
-        public GameObject[] terminalGameObjects = new GameObject[0];
-        public bool available = true;
-        public int cost;
-    }
-
-    public partial class SummonMasterBehavior : NetworkBehaviour {
-        public GameObject masterPrefab;
-        public bool destroyAfterSummoning = true;
-    }
+    public partial class SummonMasterBehavior : NetworkBehaviour { }
 
     public partial class RouletteChestController : NetworkBehaviour { }
     public partial class OptionChestBehavior : NetworkBehaviour { }
     public partial class ScrapperController : NetworkBehaviour { }
     public partial class PickupPickerController : NetworkBehaviour { }
 
-    public partial class ShrineChanceBehavior : NetworkBehaviour {
-        public int maxPurchaseCount = 2;
-        public int successfulPurchaseCount;
-    }
-
-    public partial class ShrineBloodBehavior : NetworkBehaviour { }
-    public partial class ShrineHealingBehavior : NetworkBehaviour { }
-    public partial class ShrineBossBehavior : NetworkBehaviour { }
-    public partial class ShrineCombatBehavior : NetworkBehaviour { }
-    public partial class ShrineRestackBehavior : NetworkBehaviour { }
-
-    public partial class PurchaseAvailabilityIndicator : MonoBehaviour {
-        public GameObject indicatorObject;
-    }
-
-    public partial class VehicleSeat : NetworkBehaviour {
-        public CharacterBody currentPassengerBody;
-        public bool hasPassenger { get { return currentPassengerBody; } }
-        public void EjectPassenger() { currentPassengerBody = null; }
-    }
-
-    public partial class GenericDisplayNameProvider : MonoBehaviour {
-        public string displayToken = "";
-        public string GetDisplayName() { return Language.GetString(displayToken); }
-    }
+    public partial class VehicleSeat : NetworkBehaviour { }
 }

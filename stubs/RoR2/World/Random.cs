@@ -7,7 +7,6 @@ namespace RoR2 {
         ulong s0, s1;
 
         public Xoroshiro128Plus(ulong seed) { ResetSeed(seed); }
-        public Xoroshiro128Plus(Xoroshiro128Plus other) { s0 = other.s0; s1 = other.s1; }
 
         static ulong SplitMix(ref ulong x) {
             ulong z = x += 0x9E3779B97F4A7C15UL;
@@ -34,8 +33,6 @@ namespace RoR2 {
         }
 
         public ulong nextUlong { get { return Next(); } }
-        public uint nextUint { get { return (uint)(Next() >> 32); } }
-        public bool nextBool { get { return (Next() & 1UL) == 1UL; } }
         public float nextNormalizedFloat { get { return (Next() >> 40) * (1f / (1 << 24)); } }
 
         public float RangeFloat(float minInclusive, float maxInclusive) { return minInclusive + (maxInclusive - minInclusive) * nextNormalizedFloat; }
@@ -46,7 +43,5 @@ namespace RoR2 {
         }
 
         public T NextElementUniform<T>(List<T> list) { return list[RangeInt(0, list.Count)]; }
-        public T NextElementUniform<T>(T[] array) { return array[RangeInt(0, array.Length)]; }
-        public T NextElementUniform<T>(IList<T> list) { return list[RangeInt(0, list.Count)]; }
     }
 }

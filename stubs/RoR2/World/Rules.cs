@@ -14,7 +14,6 @@ namespace RoR2 {
         public Func<bool> hiddenTest;
         public RuleCatalog.RuleCategoryType ruleCategoryType;
         public readonly List<RuleDef> children = new List<RuleDef>();
-        public bool isHidden { get { return hiddenTest != null && hiddenTest(); } }
     }
 
     public partial class RuleDef {
@@ -24,7 +23,6 @@ namespace RoR2 {
         public RuleCategoryDef category;
         public readonly List<RuleChoiceDef> choices = new List<RuleChoiceDef>();
         public int defaultChoiceIndex;
-        public bool forceLobbyDisplay;
 
         public RuleDef(string globalName, string displayToken) {
             this.globalName = globalName;
@@ -64,12 +62,8 @@ namespace RoR2 {
         public string tooltipNameToken = "";
         public string tooltipBodyToken = "";
         public Color tooltipNameColor = Color.white;
-        public Color tooltipBodyColor = Color.white;
         public bool onlyShowInGameBrowserIfNonDefault;
-        public bool availableInMultiPlayer = true;
-        public bool availableInSinglePlayer = true;
         public DifficultyIndex difficultyIndex = DifficultyIndex.Invalid;
-        public bool isDefaultChoice { get { return ruleDef != null && ruleDef.defaultChoiceIndex == localIndex; } }
     }
 
     public partial class RuleChoiceMask {
@@ -83,14 +77,6 @@ namespace RoR2 {
                 bits[index] = value;
             }
         }
-
-        public bool this[RuleChoiceDef choiceDef] {
-            get { return this[choiceDef.globalIndex]; }
-            set { this[choiceDef.globalIndex] = value; }
-        }
-
-        public void SetAll(bool value) { for (int i = 0; i < RuleCatalog.choiceCount; i++) this[i] = value; }
-        public void Clear() { bits = new bool[0]; }
     }
 
     public partial class RuleBook {
@@ -102,14 +88,10 @@ namespace RoR2 {
                 ? ruleDef.choices[local] : ruleDef.defaultChoice;
         }
 
-        public RuleChoiceDef GetRuleChoice(int ruleIndex) { return GetRuleChoice(RuleCatalog.GetRuleDef(ruleIndex)); }
-
         public void ApplyChoice(RuleChoiceDef choiceDef) {
             if (choiceDef == null || choiceDef.ruleDef == null) return;
             chosen[choiceDef.ruleDef.globalIndex] = choiceDef.localIndex;
         }
-
-        public bool IsChoiceActive(RuleChoiceDef choiceDef) { return choiceDef != null && GetRuleChoice(choiceDef.ruleDef) == choiceDef; }
 
         public void SetToDefaults() { chosen.Clear(); }
 
@@ -149,11 +131,8 @@ namespace RoR2 {
         public static bool availability { get; private set; }
         public static int ruleCount { get { return allRuleDefs.Count; } }
         public static int choiceCount { get { return allChoicesDefs.Count; } }
-        public static int categoryCount { get { return allCategoryDefs.Count; } }
 
         public static RuleDef GetRuleDef(int ruleDefIndex) { return ruleDefIndex >= 0 && ruleDefIndex < allRuleDefs.Count ? allRuleDefs[ruleDefIndex] : null; }
-        public static RuleChoiceDef GetChoiceDef(int choiceDefIndex) { return choiceDefIndex >= 0 && choiceDefIndex < allChoicesDefs.Count ? allChoicesDefs[choiceDefIndex] : null; }
-        public static RuleCategoryDef GetCategoryDef(int index) { return index >= 0 && index < allCategoryDefs.Count ? allCategoryDefs[index] : null; }
 
         public static RuleDef FindRuleDef(string ruleName) {
             return ruleName != null && ruleDefsByGlobalName.TryGetValue(ruleName, out RuleDef def) ? def : null;

@@ -16,7 +16,6 @@ namespace RoR2 {
         public GameModeIndex gameModeIndex = GameModeIndex.Invalid;
         public SceneCollection startingSceneGroup;
         public GameObject gameOverPrefab;
-        public GameObject lobbyBackgroundPrefab;
         public GameObject uiPrefab;
         public SceneDef[] startingScenes = new SceneDef[0];
 
@@ -38,10 +37,8 @@ namespace RoR2 {
         public bool isRunStopwatchPaused;
         public bool spawnWithPod = true;
         public bool isGameOverServer { get; private set; }
-        public uint money;
         public float fixedTime;
         public float time;
-        public bool shutdown;
         public List<PickupIndex> availableTier1DropList = new List<PickupIndex>();
         public List<PickupIndex> availableTier2DropList = new List<PickupIndex>();
         public List<PickupIndex> availableTier3DropList = new List<PickupIndex>();
@@ -56,7 +53,6 @@ namespace RoR2 {
         public int livingPlayerCount { get { return CountPlayers(true); } }
         public int participatingPlayerCount { get { return CountPlayers(false); } }
         public int effectiveStageClearCount { get { return stageClearCount; } }
-        public int loopClearCount { get { return stageClearCount / 5; } }
 
         int CountPlayers(bool living) {
             int n = 0;
@@ -71,7 +67,6 @@ namespace RoR2 {
 
         public float GetRunStopwatch() { return runStopwatch; }
         public float GetEffectiveRunStopwatch() { return runStopwatch; }
-        public void SetRunStopwatch(float t) { runStopwatch = t; }
 
         protected virtual void Awake() {
             ruleBook = new RuleBook();
@@ -145,9 +140,6 @@ namespace RoR2 {
             StandIn.Game.LoadStage(this, nextScene);
         }
 
-        public virtual void BeginStage() { }
-        public virtual void EndStage() { }
-
         public void BeginGameOver(GameEndingDef gameEndingDef) {
             if (isGameOverServer) return;
             isGameOverServer = true;
@@ -172,9 +164,6 @@ namespace RoR2 {
         public void UnregisterUi(GameObject uiInstance) {
             uiInstances.Remove(uiInstance);
         }
-
-        public bool IsItemAvailable(ItemIndex itemIndex) { return true; }
-        public bool IsEquipmentAvailable(EquipmentIndex equipmentIndex) { return true; }
     }
 
     public partial class SceneCollection : ScriptableObject {
@@ -187,7 +176,6 @@ namespace RoR2 {
         public int Count { get { return values.Count; } }
         public float totalWeight { get; private set; }
         public void AddChoice(T value, float weight) { values.Add(value); weights.Add(weight); totalWeight += weight; }
-        public void Clear() { values.Clear(); weights.Clear(); totalWeight = 0f; }
         public T Evaluate(float normalizedIndex) {
             if (values.Count == 0) return default(T);
             float target = normalizedIndex * totalWeight;
@@ -213,9 +201,6 @@ namespace RoR2 {
             public RoR2.Stats.StatSheet statSheet;
         }
 
-        public int playerInfoCount { get { return players.Count; } }
-        public PlayerInfo GetPlayerInfo(int i) { return players[i]; }
-
         public static RunReport Generate(Run run, GameEndingDef ending) {
             RunReport report = new RunReport { gameEnding = ending };
             if (run) {
@@ -236,7 +221,6 @@ namespace RoR2 {
     public partial class GameOverController : MonoBehaviour {
         public static GameOverController instance { get; private set; }
         public RunReport runReport;
-        public bool shouldDisplayGameEndReportPanels = true;
         public float secondsUntilMenu = 5f;
         void OnEnable() { instance = this; }
         void Update() {
@@ -247,16 +231,10 @@ namespace RoR2 {
     }
 
     public partial class GameEndingDef : ScriptableObject {
-        public GameEndingIndex gameEndingIndex;
         public string cachedName = "";
         public string endingTextToken = "";
         public bool isWin;
-        public bool showCredits;
-        public Color backgroundColor = Color.black;
-        public Color foregroundColor = Color.white;
     }
-
-    public enum GameEndingIndex { Invalid = -1 }
 
     public static partial class RoR2Content {
         public static partial class GameEndings {
@@ -291,18 +269,13 @@ namespace RoR2 {
             return null;
         }
 
-        public static GameModeIndex FindGameModeIndex(string name) {
-            Run r = FindGameModePrefabComponent(name);
-            return r ? r.gameModeIndex : GameModeIndex.Invalid;
-        }
-
         public static string GetGameModeName(GameModeIndex index) {
             Run r = GetGameModePrefabComponent(index);
             return r ? r.name : "";
         }
     }
 
-    public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard, Count }
+    public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard }
 
     public partial class DifficultyDef {
         public float scalingValue;

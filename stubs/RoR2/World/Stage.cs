@@ -66,7 +66,6 @@ namespace RoR2 {
     public partial class SpawnPoint : MonoBehaviour {
         static readonly List<SpawnPoint> instances = new List<SpawnPoint>();
         public static readonly ReadOnlyCollection<SpawnPoint> readOnlyInstancesList = instances.AsReadOnly();
-        public bool consumed;
         void OnEnable() { instances.Add(this); }
         void OnDisable() { instances.Remove(this); }
     }
@@ -76,20 +75,11 @@ namespace RoR2 {
         public SceneDef sceneDef;
         public NodeGraph groundNodes;
         public NodeGraph airNodes;
-        public NodeGraph railNodes;
-        public bool countsAsStage = true;
-        public NodeGraph GetNodeGraph(MapNodeGroup.GraphType type) {
-            return type == MapNodeGroup.GraphType.Air ? airNodes : type == MapNodeGroup.GraphType.Rail ? railNodes : groundNodes;
-        }
         void OnEnable() { instance = this; }
         void OnDisable() { if (instance == this) instance = null; }
     }
 
-    public partial class MapNodeGroup : MonoBehaviour {
-        public enum GraphType { Ground, Air, Rail }
-    }
-
-    public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission, TemporaryDialog }
+    public enum SceneType { Invalid = -1, Menu, Stage }
     public enum SceneIndex { Invalid = -1 }
 
     public partial class SceneDef : ScriptableObject {
@@ -97,20 +87,10 @@ namespace RoR2 {
         public string cachedName = "";
         public string baseSceneNameOverride = "";
         public string nameToken = "";
-        public string subtitleToken = "";
-        public string loreToken = "";
         public SceneType sceneType = SceneType.Stage;
         public int stageOrder = 1;
-        public bool isOfflineScene;
         public bool suppressNpcEntry;
-        public bool suppressPlayerEntry;
-        public bool blockOrbitalSkills;
-        public bool shouldIncludeInLogbook = true;
-        public Texture previewTexture;
-        public Sprite portalSelectionMessageSprite;
         public SceneDef[] destinations = new SceneDef[0];
-        public SceneCollection destinationsGroup;
-        public Action<GameObject> build;
         public string baseSceneName { get { return string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride; } }
     }
 
@@ -120,7 +100,6 @@ namespace RoR2 {
         public static IEnumerable<SceneDef> allStageSceneDefs {
             get { foreach (SceneDef d in defs) if (d && d.sceneType == SceneType.Stage) yield return d; }
         }
-        public static int sceneDefCount { get { return defs.Count; } }
         public static SceneDef mostRecentSceneDef { get; set; }
         public static event Action<SceneDef> onMostRecentSceneDefChanged;
 
@@ -142,13 +121,6 @@ namespace RoR2 {
             foreach (SceneDef d in defs) if (d && (d.cachedName == name || d.baseSceneName == name)) return d;
             return null;
         }
-
-        public static SceneDef GetSceneDef(SceneIndex index) {
-            int i = (int)index;
-            return i >= 0 && i < defs.Count ? defs[i] : null;
-        }
-
-        public static SceneDef GetSceneDefForCurrentScene() { return mostRecentSceneDef; }
     }
 
     public partial class SceneExitController : MonoBehaviour {
@@ -156,7 +128,6 @@ namespace RoR2 {
         public bool useRunNextStageScene = true;
         public SceneDef destinationScene;
         public ExitState exitState;
-        public bool isColossusPortal;
 
         public void Begin() {
             if (!NetworkServer.active || exitState != ExitState.Idle) return;
@@ -183,10 +154,7 @@ namespace RoR2 {
     public partial class SpawnCard : ScriptableObject {
         public GameObject prefab;
         public bool sendOverNetwork = true;
-        public HullClassification hullSize;
-        public MapNodeGroup.GraphType nodeGraphType;
         public int directorCreditCost = 1;
-        public bool occupyPosition;
 
         public virtual GameObject DoSpawn(Vector3 position, Quaternion rotation) {
             if (!prefab) return null;
@@ -197,16 +165,10 @@ namespace RoR2 {
     }
 
     public partial class InteractableSpawnCard : SpawnCard {
-        public bool orientToFloor = true;
-        public bool skipSpawnWhenSacrificeArtifactEnabled;
-        public float weightScalarWhenSacrificeArtifactEnabled = 1f;
         public int maxSpawnsPerStage = -1;
     }
 
     public partial class CharacterSpawnCard : SpawnCard {
-        public bool noElites;
-        public bool forbiddenAsBoss;
-
         public override GameObject DoSpawn(Vector3 position, Quaternion rotation) {
             if (!prefab) return null;
             CharacterMaster master = new MasterSummon {
@@ -224,7 +186,6 @@ namespace RoR2 {
         public SpawnCard spawnCard;
         public int selectionWeight = 1;
         public int minimumStageCompletions;
-        public bool preventOverhead;
         public int cost { get { return spawnCard ? spawnCard.directorCreditCost : 0; } }
         public bool IsAvailable() { return spawnCard && (!Run.instance || Run.instance.stageClearCount >= minimumStageCompletions); }
     }
@@ -255,14 +216,6 @@ namespace RoR2 {
             c.cards = grown;
             categories[categoryIndex] = c;
             return grown.Length - 1;
-        }
-
-        public void RemoveCardsThatFailFilter(Predicate<DirectorCard> predicate) {
-            for (int i = 0; i < categories.Length; i++) {
-                List<DirectorCard> kept = new List<DirectorCard>();
-                foreach (DirectorCard card in categories[i].cards) if (predicate(card)) kept.Add(card);
-                categories[i].cards = kept.ToArray();
-            }
         }
 
         public WeightedSelection<DirectorCard> GenerateDirectorCardWeightedSelection() {
@@ -297,12 +250,6 @@ namespace RoR2 {
             onPostPopulateSceneServer?.Invoke(this);
         }
 
-        public WeightedSelection<DirectorCard> GenerateInteractableCardSelection() {
-            ClassicStageInfo info = ClassicStageInfo.instance;
-            if (!info || !info.interactableCategories) return new WeightedSelection<DirectorCard>();
-            return info.interactableCategories.GenerateDirectorCardWeightedSelection();
-        }
-
         public void PopulateScene() {
             ClassicStageInfo info = ClassicStageInfo.instance;
             if (!info || !info.interactableCategories) return;
@@ -329,8 +276,6 @@ namespace RoR2 {
     public partial class CombatDirector : MonoBehaviour {
         static readonly List<CombatDirector> instances = new List<CombatDirector>();
         public static readonly ReadOnlyCollection<CombatDirector> instancesList = instances.AsReadOnly();
-        public float monsterCredit;
-        public float creditMultiplier = 1f;
         public GameObject currentSpawnTarget;
         public DirectorCard currentMonsterCard;
         public TeamIndex teamIndex = TeamIndex.Monster;

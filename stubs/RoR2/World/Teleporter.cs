@@ -15,8 +15,6 @@ namespace RoR2 {
 
         public HoldoutZoneController holdoutZoneController;
         public SceneExitController sceneExitController;
-        public string beginContextString = "TELEPORTER_BEGIN_CONTEXT";
-        public string exitContextString = "TELEPORTER_END_CONTEXT";
         public bool locked;
         ActivationState state = ActivationState.Idle;
 
@@ -25,13 +23,8 @@ namespace RoR2 {
             set { state = value; }
         }
 
-        public bool isIdle { get { return state == ActivationState.Idle; } }
-        public bool isIdleToCharging { get { return state == ActivationState.IdleToCharging; } }
-        public bool isInFinalSequence { get { return state == ActivationState.Finished; } }
         public bool isCharging { get { return state == ActivationState.Charging || state == ActivationState.IdleToCharging; } }
         public bool isCharged { get { return state >= ActivationState.Charged; } }
-        public float chargeFraction { get { return holdoutZoneController ? holdoutZoneController.charge : 0f; } }
-        public int chargePercent { get { return holdoutZoneController ? holdoutZoneController.displayChargePercent : 0; } }
 
         void Awake() {
             if (!holdoutZoneController) holdoutZoneController = GetComponent<HoldoutZoneController>();
@@ -64,10 +57,6 @@ namespace RoR2 {
             }
         }
 
-        public string GetContextString(Interactor activator) {
-            return Language.GetString(state == ActivationState.Idle ? beginContextString : exitContextString);
-        }
-
         public Interactability GetInteractability(Interactor activator) {
             if (locked) return Interactability.Disabled;
             return state == ActivationState.Idle || state == ActivationState.Charged ? Interactability.Available : Interactability.Disabled;
@@ -90,10 +79,6 @@ namespace RoR2 {
                 }
             }
         }
-
-        public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) { return false; }
-        public bool ShouldShowOnScanner() { return true; }
-        public bool ShouldProximityHighlight() { return true; }
     }
 
     public partial class HoldoutZoneController : MonoBehaviour {
@@ -111,7 +96,6 @@ namespace RoR2 {
         float _charge;
 
         public float charge { get { return _charge; } set { _charge = Mathf.Clamp01(value); } }
-        public float Network_charge { get { return _charge; } set { charge = value; } }
         public int displayChargePercent { get { return Mathf.FloorToInt(_charge * 100f); } }
         public bool isAnyoneCharging { get; private set; }
 

@@ -20,11 +20,8 @@ namespace RoR2 {
         public GameObject masterObject;
         public LocalUser localUser;
         public NetworkLoadout networkLoadout = new NetworkLoadout();
-        public BodyIndex bodyIndexPreference = BodyIndex.None;
 
         public CharacterMaster master { get { return masterObject ? masterObject.GetComponent<CharacterMaster>() : null; } }
-        public PlayerCharacterMasterController masterController { get { return masterObject ? masterObject.GetComponent<PlayerCharacterMasterController>() : null; } }
-        public bool isLocalPlayer { get { return localUser != null; } }
 
         public CharacterBody GetCurrentBody() {
             CharacterMaster m = master;
@@ -33,7 +30,6 @@ namespace RoR2 {
 
         public void DeductLunarCoins(uint count) { lunarCoins = count > lunarCoins ? 0u : lunarCoins - count; }
         public void AwardLunarCoins(uint count) { lunarCoins += count; }
-        public string GetNetworkPlayerName() { return userName; }
 
         void OnEnable() {
             if (!instancesList.Contains(this)) instancesList.Add(this);
@@ -59,7 +55,6 @@ namespace RoR2 {
     public partial class NetworkLoadout : NetworkBehaviour {
         public readonly Loadout loadout = new Loadout();
         public void CopyLoadout(Loadout dest) { if (dest != null) loadout.Copy(dest); }
-        public void SetLoadout(Loadout src) { if (src != null) src.Copy(loadout); }
     }
 
     public partial class UserProfile {
@@ -67,8 +62,6 @@ namespace RoR2 {
         public readonly HashSet<UnlockableDef> unlocks = new HashSet<UnlockableDef>();
         public bool unlockAll = true;
         public bool HasUnlockable(UnlockableDef unlockableDef) { return unlockableDef == null || unlockAll || unlocks.Contains(unlockableDef); }
-        public bool HasUnlockable(string unlockableName) { return true; }
-        public void GrantUnlockable(UnlockableDef unlockableDef) { if (unlockableDef != null) unlocks.Add(unlockableDef); }
     }
 
     public partial class LocalUser {
@@ -77,20 +70,15 @@ namespace RoR2 {
         public NetworkUser currentNetworkUser;
         public CameraRigController cameraRigController;
         public GameObject pauseScreenController;
-        public bool isUIFocused;
-        public CharacterMaster cachedMaster { get { return currentNetworkUser ? currentNetworkUser.master : null; } }
         public CharacterBody cachedBody { get { return currentNetworkUser ? currentNetworkUser.GetCurrentBody() : null; } }
-        public PlayerCharacterMasterController cachedMasterController { get { return currentNetworkUser ? currentNetworkUser.masterController : null; } }
     }
 
     public static partial class LocalUserManager {
         static readonly List<LocalUser> users = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = users.AsReadOnly();
         public static event Action<LocalUser> onUserSignIn;
-        public static bool isAnyUserSignedIn { get { return users.Count > 0; } }
 
         public static LocalUser GetFirstLocalUser() { return users.Count > 0 ? users[0] : null; }
-        public static LocalUser FindLocalUser(int localUserId) { foreach (LocalUser u in users) if (u.id == localUserId) return u; return null; }
 
         public static LocalUser AddUser(UserProfile profile) {
             LocalUser user = new LocalUser { id = users.Count + 1, userProfile = profile ?? new UserProfile() };
@@ -98,8 +86,6 @@ namespace RoR2 {
             onUserSignIn?.Invoke(user);
             return user;
         }
-
-        public static void ClearUsers() { users.Clear(); }
     }
 
     public partial class PlayerCharacterMasterController : NetworkBehaviour {
@@ -107,13 +93,9 @@ namespace RoR2 {
         public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instances = list.AsReadOnly();
 
         public NetworkUser networkUser;
-        public GameObject networkUserObject { get { return networkUser ? networkUser.gameObject : null; } }
         CharacterMaster cachedMaster;
 
         public CharacterMaster master { get { return cachedMaster ? cachedMaster : (cachedMaster = GetComponent<CharacterMaster>()); } }
-        public CharacterBody body { get { return master ? master.GetBody() : null; } }
-        public bool isConnected { get { return networkUser; } }
-        public string GetDisplayName() { return networkUser ? networkUser.userName : ""; }
 
         void OnEnable() { if (!list.Contains(this)) list.Add(this); }
         void OnDisable() { list.Remove(this); }
@@ -122,15 +104,10 @@ namespace RoR2 {
     public partial class RoR2Application : MonoBehaviour {
         public static RoR2Application instance { get; private set; }
         public static bool loadFinished { get; set; }
-        public static bool isInSinglePlayer = true;
-        public static bool isInMultiPlayer;
-        public static bool isInLocalMultiPlayer;
         public static event Action onUpdate;
         public static event Action onFixedUpdate;
         public static event Action onLateUpdate;
         public static event Action onLoad;
-        public static readonly Xoroshiro128Plus rng = new Xoroshiro128Plus(1UL);
-        public static string steamBuildId = "standin";
 
         public static string GetBuildId() { return "StandIn-1.0"; }
 
@@ -167,8 +144,6 @@ namespace RoR2 {
             return lang;
         }
 
-        public static Language FindLanguageByName(string name) { return Find(name); }
-
         public static void SetCurrentLanguage(string name) {
             currentLanguage = Find(name);
             onCurrentLanguageChanged?.Invoke();
@@ -182,21 +157,10 @@ namespace RoR2 {
         }
 
         public void SetStringByToken(string token, string value) { strings[token] = value; }
-        public bool TokenIsRegistered(string token) { return token != null && strings.ContainsKey(token); }
 
         public static string GetString(string token) {
             return (currentLanguage ?? english).GetLocalizedStringByToken(token);
         }
-
-        public static string GetString(string token, string language) {
-            return Find(language).GetLocalizedStringByToken(token);
-        }
-
-        public static string GetStringFormatted(string token, params object[] args) {
-            return string.Format(GetString(token), args);
-        }
-
-        public static bool IsTokenInvalid(string token) { return string.IsNullOrEmpty(token); }
     }
 
     public partial class PauseManager : MonoBehaviour {
@@ -273,29 +237,12 @@ namespace RoR2 {
 
         public LayerIndex(int layer) { intVal = layer; }
 
-        public static readonly LayerIndex invalidLayer = new LayerIndex(-1);
-        public static readonly LayerIndex defaultLayer = new LayerIndex(0);
-        public static readonly LayerIndex transparentFX = new LayerIndex(1);
-        public static readonly LayerIndex ignoreRaycast = new LayerIndex(2);
         public static readonly LayerIndex ui = new LayerIndex(5);
-        public static readonly LayerIndex postProcess = new LayerIndex(8);
-        public static readonly LayerIndex entityPrecise = new LayerIndex(9);
-        public static readonly LayerIndex debris = new LayerIndex(10);
         public static readonly LayerIndex world = new LayerIndex(11);
-        public static readonly LayerIndex ragdoll = new LayerIndex(12);
         public static readonly LayerIndex pickups = new LayerIndex(13);
-        public static readonly LayerIndex projectile = new LayerIndex(14);
-        public static readonly LayerIndex fakeActor = new LayerIndex(15);
         public static readonly LayerIndex interactable = new LayerIndex(16);
-        public static readonly LayerIndex collideWithCharacterHullOnly = new LayerIndex(17);
-        public static readonly LayerIndex noCollision = new LayerIndex(18);
-        public static readonly LayerIndex playerBody = new LayerIndex(19);
-        public static readonly LayerIndex enemyBody = new LayerIndex(20);
-        public static readonly LayerIndex triggerZone = new LayerIndex(21);
 
         public static partial class CommonMasks {
-            public static readonly int bullet = world.mask | entityPrecise.mask;
-            public static readonly int characterBodiesOrDefault = playerBody.mask | enemyBody.mask | defaultLayer.mask;
             public static readonly int interactable = LayerIndex.interactable.mask | pickups.mask;
         }
     }
@@ -306,17 +253,10 @@ namespace RoR2 {
 
     public partial class ObjectScaleCurve : MonoBehaviour {
         public float timeMax = 1f;
-        public float time;
         public bool useOverallCurveOnly;
-        public Vector3 baseScale = Vector3.one;
     }
 }
 
 namespace RoR2.Networking {
-    public partial class NetworkManagerSystem : MonoBehaviour {
-        public static NetworkManagerSystem singleton { get; private set; }
-        public bool isHost { get { return UnityEngine.Networking.NetworkServer.active; } }
-        void OnEnable() { singleton = this; }
-        void OnDisable() { if (singleton == this) singleton = null; }
-    }
+    public partial class NetworkManagerSystem : MonoBehaviour { }
 }

@@ -4,46 +4,16 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Events {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     public abstract partial class UnityEventBase {
         public int GetPersistentEventCount() => 0;
         public Object GetPersistentTarget(int index) => null;
         public string GetPersistentMethodName(int index) => "";
-        public void SetPersistentListenerState(int index, UnityEventCallState state) { }
-    }
-
-    public enum UnityEventCallState {
-        Off = 0,
-        EditorAndRuntime = 1,
-        RuntimeOnly = 2
     }
 
     public partial class UnityEvent : UnityEventBase {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
-        public int listenerCount => listeners.Count;
         public void Invoke() { foreach (UnityAction a in listeners.ToArray()) a(); }
-    }
-
-    public partial class UnityEvent<T0> : UnityEventBase {
-        private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
-        public int listenerCount => listeners.Count;
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in listeners.ToArray()) a(arg0); }
-    }
-
-    public partial class UnityEvent<T0, T1> : UnityEventBase {
-        private readonly List<UnityAction<T0, T1>> listeners = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0, T1> call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
-        public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> a in listeners.ToArray()) a(arg0, arg1); }
     }
 }

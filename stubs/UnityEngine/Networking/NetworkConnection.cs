@@ -3,41 +3,18 @@ using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Networking {
-    public partial class PlayerController {
-        public short playerControllerId = -1;
-        public NetworkIdentity unetView;
-        public GameObject gameObject;
-
-        public PlayerController() { }
-
-        public PlayerController(GameObject go, short playerControllerId) {
-            gameObject = go;
-            unetView = go ? go.GetComponent<NetworkIdentity>() : null;
-            this.playerControllerId = playerControllerId;
-        }
-
-        public bool IsValid => playerControllerId != -1;
-    }
-
     // The game is host and local client at once: a message sent on the client's connection reaches the server's
     // handlers (with the server's connection to that client), and one sent on the server's connection reaches the
     // local client's handlers. Delivery is immediate.
     public partial class NetworkConnection {
         public int hostId = -1;
         public int connectionId;
-        public string address = "localhost";
         public bool isReady = true;
         public float lastMessageTime;
-        public bool logNetworkMessages;
 
         internal bool toServer;
         internal NetworkClient client;
 
-        private readonly List<PlayerController> m_PlayerControllers = new List<PlayerController>();
-        private readonly HashSet<NetworkInstanceId> m_ClientOwnedObjects = new HashSet<NetworkInstanceId>();
-
-        public List<PlayerController> playerControllers => m_PlayerControllers;
-        public HashSet<NetworkInstanceId> clientOwnedObjects => m_ClientOwnedObjects;
         public bool isConnected { get; internal set; } = true;
 
         public NetworkConnection() { }
@@ -51,29 +28,11 @@ namespace UnityEngine.Networking {
 
         public virtual bool Send(short msgType, MessageBase msg) => SendByChannel(msgType, msg, Channels.DefaultReliable);
 
-        public virtual bool SendUnreliable(short msgType, MessageBase msg) => SendByChannel(msgType, msg, Channels.DefaultUnreliable);
-
         public virtual bool SendByChannel(short msgType, MessageBase msg, int channelId) {
             var writer = new NetworkWriter();
             msg?.Serialize(writer);
             return Deliver(msgType, writer.ToArray(), channelId);
         }
-
-        // The writer holds a whole message: a 2-byte length, a 2-byte message id, then the body.
-        public virtual bool SendWriter(NetworkWriter writer, int channelId) {
-            var reader = new NetworkReader(writer.ToArray());
-            reader.ReadUInt16();
-            short msgType = reader.ReadInt16();
-            return Deliver(msgType, reader.ReadBytes(reader.Length - reader.Position), channelId);
-        }
-
-        public virtual bool SendBytes(byte[] bytes, int numBytes, int channelId) {
-            var writer = new NetworkWriter();
-            writer.Write(bytes, numBytes);
-            return SendWriter(writer, channelId);
-        }
-
-        public bool InvokeHandlerNoData(short msgType) => Deliver(msgType, new byte[0], 0);
 
         internal bool Deliver(short msgType, byte[] body, int channelId) {
             if (!isConnected) return false;
@@ -105,11 +64,6 @@ namespace UnityEngine.Networking {
                 Debug.LogError($"Message handler for id {msgType} failed: {e}");
             }
             return true;
-        }
-
-        public void Disconnect() {
-            isConnected = false;
-            isReady = false;
         }
 
         public override string ToString() =>

@@ -7,7 +7,6 @@ namespace UnityEngine.Networking {
     [Serializable]
     public partial struct NetworkInstanceId : IEquatable<NetworkInstanceId> {
         public static readonly NetworkInstanceId Invalid = new NetworkInstanceId(0);
-        internal static readonly NetworkInstanceId Zero = new NetworkInstanceId(0);
 
         private readonly uint m_Value;
 
@@ -25,24 +24,6 @@ namespace UnityEngine.Networking {
 
         public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value == b.m_Value;
         public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value != b.m_Value;
-    }
-
-    [Serializable]
-    public partial struct NetworkSceneId : IEquatable<NetworkSceneId> {
-        private readonly uint m_Value;
-
-        public NetworkSceneId(uint value) {
-            m_Value = value;
-        }
-
-        public uint Value => m_Value;
-        public bool IsEmpty() => m_Value == 0;
-        public bool Equals(NetworkSceneId other) => m_Value == other.m_Value;
-        public override bool Equals(object obj) => obj is NetworkSceneId other && Equals(other);
-        public override int GetHashCode() => (int)m_Value;
-        public override string ToString() => m_Value.ToString(CultureInfo.InvariantCulture);
-        public static bool operator ==(NetworkSceneId a, NetworkSceneId b) => a.m_Value == b.m_Value;
-        public static bool operator !=(NetworkSceneId a, NetworkSceneId b) => a.m_Value != b.m_Value;
     }
 
     // 128 bits kept as two halves; byte i of the hex text is byte i of the id.
@@ -78,13 +59,6 @@ namespace UnityEngine.Networking {
             }
         }
 
-        public void Reset() {
-            high = 0;
-            low = 0;
-        }
-
-        public bool IsValid() => high != 0 || low != 0;
-
         public override string ToString() {
             var sb = new StringBuilder(32);
             for (int i = 0; i < 16; i++) sb.Append(GetByte(i).ToString("x2", CultureInfo.InvariantCulture));
@@ -94,7 +68,5 @@ namespace UnityEngine.Networking {
         public bool Equals(NetworkHash128 other) => high == other.high && low == other.low;
         public override bool Equals(object obj) => obj is NetworkHash128 other && Equals(other);
         public override int GetHashCode() => (high ^ low).GetHashCode();
-        public static bool operator ==(NetworkHash128 a, NetworkHash128 b) => a.Equals(b);
-        public static bool operator !=(NetworkHash128 a, NetworkHash128 b) => !a.Equals(b);
     }
 }

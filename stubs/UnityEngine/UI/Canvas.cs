@@ -6,9 +6,7 @@ namespace UnityEngine {
         WorldSpace
     }
 
-    public enum TextAnchor {
-        UpperLeft
-    }
+    public enum TextAnchor { }
 
     public partial class Canvas : Behaviour {
         private RenderMode mode;
@@ -38,10 +36,6 @@ namespace UnityEngine {
                 return root;
             }
         }
-
-        private void Awake() {
-            if (transform is RectTransform rt) rt.SyncScreenCanvas();
-        }
     }
 
     public partial class CanvasGroup : Behaviour {
@@ -50,8 +44,7 @@ namespace UnityEngine {
         public bool blocksRaycasts { get; set; } = true;
     }
 
-    public partial class CanvasRenderer : Component {
-    }
+    public partial class CanvasRenderer : Component { }
 
     public partial struct UIVertex {
         public Vector3 position;

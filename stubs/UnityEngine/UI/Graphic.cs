@@ -26,8 +26,7 @@ namespace UnityEngine.UI {
         }
     }
 
-    public partial class MaskableGraphic : Graphic {
-    }
+    public partial class MaskableGraphic : Graphic { }
 
     public partial class Image : MaskableGraphic {
         public enum Type {
@@ -72,9 +71,6 @@ namespace UnityEngine.UI {
     public partial class Shadow : UIBehaviour {
         public Color effectColor { get; set; }
         public Vector2 effectDistance { get; set; }
-    }
-
-    public partial class Outline : Shadow {
     }
 
     // Holds the vertices and triangle indices a graphic writes in OnPopulateMesh.

@@ -190,10 +190,6 @@ namespace UnityEngine {
     // camera a caller passes for such a canvas is not needed: a screen point is the world point (x, y, 0),
     // cast along +z onto the rect's plane.
     public static partial class RectTransformUtility {
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) {
-            return RectangleContainsScreenPoint(rect, screenPoint, null);
-        }
-
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) {
             if (rect == null) return false;
             return ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local) && rect.rect.Contains(local);

@@ -14,19 +14,14 @@ namespace UnityEngine.UI {
     }
 
     public partial class Selectable : UIBehaviour {
-        public enum Transition {
-            None,
-            ColorTint
-        }
+        public enum Transition { }
 
         public Transition transition { get; set; }
         public ColorBlock colors { get; set; }
-        public bool interactable { get; set; } = true;
     }
 
     public partial class Button : Selectable {
-        public partial class ButtonClickedEvent : UnityEvent {
-        }
+        public partial class ButtonClickedEvent : UnityEvent { }
 
         private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
 
