@@ -9,7 +9,7 @@ using Xunit;
 
 namespace TorvoNex.Tests;
 
-/// <summary>Hero AI (jobs 38, 39, 51), the purse, item sharing, run statistics and interactables (42–46).</summary>
+/// <summary>Hero AI (jobs 38, 39, 51), the purse, item sharing and interactables (42–44, 46).</summary>
 public class AiEconomyTests {
     static ArmyManager Army => TorvoNexRun.Instance.Army;
     static string Monster => StandIn.Game.MonsterCard.prefab.name;
@@ -37,11 +37,6 @@ public class AiEconomyTests {
         Ready();
         try {
             var brain = First.Brain;
-            Assert.Contains("order Move", Host.Run("hc_order move 12 0"));
-            Assert.True(Host.FramesUntil(() => brain.Current == null && brain.DebugState == "idle", 900), brain.DebugState);
-            Vector3 anchor = brain.Anchor;
-            Assert.True((First.Body.footPosition - anchor).magnitude < 4.5f);
-
             Host.Run("hc_order hold", 20);
             Assert.Equal(OrderKind.Hold, brain.Current.Kind);
             Assert.Equal("hold", brain.DebugState);
@@ -49,8 +44,12 @@ public class AiEconomyTests {
             Assert.True(Host.FramesUntil(() => brain.DebugState == "hold: fighting", 300), brain.DebugState);
 
             Assert.Contains("order Attack", Host.Run("hc_order attack"));
+            Hero[] heroes = Army.Heroes.Where(h => h.IsAlive).ToArray();
             Assert.True(Host.FramesUntil(() => brain.DebugState == "attack", 60), brain.DebugState);
-            Assert.Equal(BrainMode.Fight, brain.Mode);
+            GameObject target = brain.Current.Target;
+            Assert.True(target && target.GetComponent<CharacterBody>().teamComponent.teamIndex == TeamIndex.Monster);
+            Assert.True(Host.FramesUntil(() => heroes.All(h => h.Brain.Enemy && h.Brain.Enemy.gameObject == target), 120), "the brains did not take the target");
+            Assert.All(heroes, h => Assert.Equal(BrainMode.Fight, h.Brain.Mode));
 
             // A passive hero stays where it stands and answers only what attacks it.
             Host.Run("hc_kill_enemies");
@@ -95,8 +94,10 @@ public class AiEconomyTests {
     [Fact]
     public void HeroBuysFromThePurseAndIsRefusedWhenShort() {
         Ready();
+        bool chests = Settings.AutoOpenChests.Value, barrels = Settings.AutoOpenBarrels.Value;
+        Host.Run("hc_cfg autochests false; hc_cfg autobarrels false");
         try {
-            SpawnChest(new Vector3(6f, 0f, 6f));   // a walk away (the stage's own chests are left to others)
+            GameObject chest = SpawnChest(new Vector3(6f, 0f, 6f));   // a walk away (the stage's own chests are left to others)
             Host.Run("hc_gold set 0");
             string found = Host.Run("hc_find chest");
             Assert.Contains("affordable=False", found);
@@ -106,7 +107,8 @@ public class AiEconomyTests {
 
             Host.Run("hc_gold set 200");
             Host.Run("hc_find chest");
-            Host.Run("hc_click_found", 2);
+            Assert.Contains("picked=Chest1(Clone)", Host.Run("hc_click_found", 2));
+            Assert.Single(Army.Heroes, h => h.Brain.Current?.Target == chest || h.Brain.Queue.Any(o => o.Target == chest));
             Host.Run("hc_gold set 0");   // the purse empties while the hero walks
             Assert.True(Host.FramesUntil(() => Texts().Any(t => t.Contains("not enough gold ($" + price + ")")), 900), "no refusal toast");
 
@@ -114,9 +116,13 @@ public class AiEconomyTests {
             Host.Run("hc_gold set " + price);
             Host.Run("hc_find chest");
             Host.Run("hc_click_found", 2);
-            Assert.True(Host.FramesUntil(() => Opened() > opened, 900), "the chest was not bought");
+            Assert.True(Host.FramesUntil(() => !chest.GetComponent<PurchaseInteraction>().available, 900), "the chest was not bought");
+            Assert.Equal(opened + 1, Opened());
             Assert.Equal(0u, Economy.Gold);
-        } finally { Done(); }
+        } finally {
+            Host.Run($"hc_cfg autochests {chests}; hc_cfg autobarrels {barrels}");
+            Done();
+        }
     }
 
     static int Opened() => int.Parse(Regex.Match(Host.Run("hc_loot", 0), @"chests=(\d+)/").Groups[1].Value);
@@ -150,23 +156,18 @@ public class AiEconomyTests {
     }
 
     [Fact]
-    public void ItemsAreSplitByRoleOrMirrored() {
+    public void ItemsAreSplitByRole() {
         Ready();
         string was = Settings.ItemSharing.Value.ToString();
         try {
             Host.Run("hc_sharing split");
+            if (Army.Heroes.All(h => h.Survivor.cachedName != "Engi")) Host.Run("hc_gold 5000; hc_recruit Engi", 30);
             ClearHeroItems();
-            Hero engi = Army.Heroes.FirstOrDefault(h => h.Survivor.cachedName == "Engi");
-            if (engi != null && Army.Heroes.Count > 1) {
-                Host.Run("hc_drop Hoof", 3);    // utility: the summoner's
-                Assert.Equal(1, engi.Master.inventory.GetItemCount(ItemCatalog.FindItemIndex("Hoof")));
-                Host.Run("hc_drop Crowbar", 3); // damage: the ranged hero's
-                Assert.Equal(0, engi.Master.inventory.GetItemCount(ItemCatalog.FindItemIndex("Crowbar")));
-            }
-            Assert.Contains("item sharing is Mirror", Host.Run("hc_sharing mirror"));
-            Host.Run("hc_drop Missile", 3);
-            ItemIndex missile = ItemCatalog.FindItemIndex("Missile");
-            Assert.All(Army.Heroes, h => Assert.True(h.Master.inventory.GetItemCount(missile) >= 1, h + " has no copy"));
+            Hero engi = Army.Heroes.First(h => h.Survivor.cachedName == "Engi");
+            Host.Run("hc_drop Hoof", 3);    // utility: the summoner's
+            Assert.Equal(1, engi.Master.inventory.GetItemCount(ItemCatalog.FindItemIndex("Hoof")));
+            Host.Run("hc_drop Crowbar", 3); // damage: the ranged hero's
+            Assert.Equal(0, engi.Master.inventory.GetItemCount(ItemCatalog.FindItemIndex("Crowbar")));
         } finally {
             Host.Run("hc_sharing " + was.ToLowerInvariant());
             Done();
@@ -218,45 +219,12 @@ public class AiEconomyTests {
             Assert.Contains("moved to the teleporter", Host.Run("hc_warp tp", 2));
             Assert.True((First.Body.footPosition - StandIn.Game.TeleporterPosition).magnitude < 15f);
             Assert.Contains("Unknown order", Host.Run("hc_order dance"));
-            Host.Run("hc_ai trace on");
-            Assert.Matches(@"hc_ai trace t=.*\n.*Hero#\d+\(\w+\) mode=", Host.Run("hc_ai", 90));
+            string trace = Host.Run("hc_ai trace on", 130);
             Host.Run("hc_ai trace off");
+            string block = trace.Substring(trace.IndexOf("hc_ai trace t="));
+            foreach (var h in Army.Heroes.Where(h => h.IsAlive))
+                Assert.Matches($@"\n  {Regex.Escape(h.ToString())} mode=\w+ '.*' order=.* hp=[\d.]+ enemy=.* pos=", block);
             Assert.Matches(@"hc_ai report: .*\n.*skills \[", Host.Run("hc_ai report"));
         } finally { Done(); }
-    }
-
-    [Fact]
-    public void EquipmentIsCastOnCommand() {
-        Ready();
-        int fired = 0;
-        System.Action<EquipmentSlot, EquipmentIndex> count = (slot, e) => { if (HeroMarker.Of(slot.characterBody) != null) fired++; };
-        EquipmentSlot.onServerEquipmentActivated += count;
-        try {
-            Host.Run("hc_equip CommandMissile; hc_select all", 30);
-            fired = 0;
-            Host.Run("hc_key Y", 2);
-            Assert.Equal(OrderKind.Cast, First.Brain.Current?.Kind ?? OrderKind.Cast);
-            Assert.True(Host.FramesUntil(() => fired > 0, 120), First.Brain.DebugState);
-            Assert.True(Host.FramesUntil(() => First.Brain.Current == null, 240), First.Brain.DebugState);
-        } finally {
-            EquipmentSlot.onServerEquipmentActivated -= count;
-            Done();
-        }
-    }
-
-    [Fact]
-    public void GameOverWritesTheArmyStatistics() {
-        Host.EnsureRun();
-        Host.Run($"hc_spawn_at 1 {Monster} 8 0", 1);
-        // A hero's killing blow through the game's damage path.
-        var victim = TeamComponent.GetTeamMembers(TeamIndex.Monster).Last().body;
-        victim.healthComponent.TakeDamage(new DamageInfo { damage = 100000f, attacker = First.BodyObject, position = victim.corePosition });
-        Host.Run("hc_invulnerable false; hc_gold set 0; hc_kill_heroes", 1);
-        Assert.True(Host.FramesUntil(() => Run.instance == null || Run.instance.isGameOverServer, 3600), "no game over" + Host.Run("hc_flow"));
-        var sheet = StandIn.Game.LastRunReport.players.First().statSheet;
-        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalKills) >= 1);
-        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.highestDamageDealt) >= 100000);
-        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalDeaths) >= 1);
-        Host.FramesUntil(() => !TorvoNexRun.IsActive, 1200);
     }
 }

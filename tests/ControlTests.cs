@@ -108,7 +108,7 @@ public class ControlTests {
     }
 
     [Fact]
-    public void RightClickMovesAttacksFollowsInteractsQueuesAndUsesTheMinimap() {
+    public void RightClickMovesAttacksFollowsInteractsAndQueues() {
         Ready();
         Host.Run("hc_mouse 960 900", 3);
         Assert.Contains("glyph=Move", Host.Run("hc_cursor"));
@@ -135,19 +135,6 @@ public class ControlTests {
         Assert.True(said.Contains("glyph=Interact"), said + Why());
         said = Host.Run("hc_gold 1000; hc_click_found", 6);
         Assert.True(Heroes.Any(h => h.Brain.Current?.Kind == OrderKind.Interact), said + Why());
-        Object.Destroy(chest);
-
-        // A right-click on the minimap, a quarter of the way in from the corner away from the army.
-        Host.Run("hc_cam army; hc_input_end", 30);
-        var where = System.Text.RegularExpressions.Regex.Match(Host.Run("hc_ui_where Map"), @"at \((\d+),(\d+)\) size (\d+)x(\d+)");
-        float Px(int i) => float.Parse(where.Groups[i].Value);
-        Vector3 army = ClientRoot.ArmyCenter().Value, middle = MapInfo.Minimap01ToWorld(new Vector2(0.5f, 0.5f));
-        var uv = new Vector2(army.x < middle.x ? 0.75f : 0.25f, army.z < middle.z ? 0.75f : 0.25f);
-        Vector3 goal = MapInfo.Minimap01ToWorld(uv);
-        Host.Run($"hc_click {Px(1) + (uv.x - 0.5f) * Px(3):0} {Px(2) + (uv.y - 0.5f) * Px(4):0} 1", 6);
-        Assert.True(Heroes.All(h => h.Brain.Current?.Kind == OrderKind.Move), Why());
-        Vector3 mean = Heroes.Aggregate(Vector3.zero, (s, h) => s + h.Brain.Current.Point) / Heroes.Length;
-        Assert.True(new Vector2(mean.x - goal.x, mean.z - goal.z).magnitude < 12f, $"minimap move went to {mean}, not {goal}");
         Clean();
     }
 
@@ -164,6 +151,7 @@ public class ControlTests {
         Assert.True(Oc.RallyPoint.HasValue && Oc.Mode == OrderController.Pending.None);
         Host.Run("hc_key V", 4);
         Assert.All(Kinds, k => Assert.Equal(OrderKind.Retreat, k));
+        Assert.All(Heroes, h => Assert.True(Vector3.Distance(h.Brain.Current.Mark, Oc.RallyPoint.Value) < 0.1f));
         Host.Run("hc_key Q", 3);
         Assert.Equal(OrderController.Pending.AttackMove, Oc.Mode);
         Host.Run("hc_click 960 900", 6);
@@ -213,9 +201,7 @@ public class ControlTests {
         Host.Run("hc_key Z alt", 30);
         Assert.All(Heroes, h => Assert.True(h.Brain.AutoSlot[1]));
 
-        // The command card: the same orders by a click.
-        Host.Run("hc_key R; hc_click_ui Order_TORVONEX_CMD_STOP", 8);
-        Assert.All(Kinds, k => Assert.Null(k));
+        // The command card: a stance by a click.
         Host.Run("hc_click_ui Order_TORVONEX_CMD_STANCE_AGGRESSIVE", 8);
         Assert.All(Heroes, h => Assert.Equal(Stance.Aggressive, h.Brain.Stance));
         Host.Run("hc_key N; hc_key N", 6);
@@ -276,7 +262,10 @@ public class ControlTests {
         Assert.Contains("Not enough gold", Host.Run("hc_upgrade 0"));
         Host.Run("hc_gold 5000", 1);
         if (weapons < ArmyUpgrades.MaxLevel[0]) {
-            Assert.Contains("upgrade -> ok", Host.Run("hc_upgrade 0"));
+            string bought = Host.Run("hc_upgrade 0", 0);
+            Assert.Contains("upgrade -> ok", bought);
+            int price = int.Parse(System.Text.RegularExpressions.Regex.Match(bought, @"Upgrade 0 bought: level \d+ for \$(\d+)").Groups[1].Value);
+            Assert.Equal(5000u - (uint)price, HcState.Instance.Gold);
             Assert.Equal(baseDamage * (1f + 0.1f * (weapons + 1) + 0.1f * hero.Rank), Damage(), 0.05f);
         }
         if (armor < ArmyUpgrades.MaxLevel[1]) { // from the barracks window

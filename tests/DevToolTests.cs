@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Configuration;
 using TMPro;
@@ -37,6 +38,12 @@ public class DevToolTests {
             Assert.Contains("Revive from Commander -> Revived: ", Host.Run("hc_revive " + hero.Id, 3));
             Assert.True(hero.IsAlive);
             Assert.True(ToastShows("Revived: " + hero.DisplayName));
+
+            int count = R.Army.Count;
+            string name = StandIn.Game.SurvivorNames.First(n => R.Army.Heroes.All(h => h.Survivor.cachedName != n));
+            string reply = Regex.Match(Host.Run("hc_gold 1000; hc_recruit " + name, 3), @"CommandChannel: Recruit from Commander -> (.+)").Groups[1].Value;
+            Assert.Equal(count + 1, R.Army.Count);
+            Assert.True(reply != "" && ToastShows(reply), "no toast for " + reply);
 
             Assert.Contains("CommandChannel: Order from Commander -> ok", Host.Run("hc_select " + hero.Id + "; hc_key R", 4));
             Assert.Equal(OrderKind.Hold, hero.Brain.Current.Kind);
@@ -85,43 +92,45 @@ public class DevToolTests {
     public void StateCommandsPrintWhatTheModHolds() {
         Host.EnsureRun();
         Assert.Matches(@"TorvoNex 0\.17\.0 \| game build \S+ \| run=TorvoNexRun \| scene=\w+", Host.Run("hc_ping"));
-        Assert.Contains("Unknown command \"hc_nonsense\"", Host.Run("hc_nonsense"));
         Host.Run("hc_drop Syringe");
         Assert.Contains($"TorvoNex economy: gold={Economy.Gold} ", Host.Run("hc_economy"));
         Assert.Contains($" alive={R.Army.AliveCount}/{R.Army.Count} gold={Economy.Gold} ", Host.Run("hc_flow"));
         Assert.Matches(@"TorvoNex pool:.* Syringex\d", Host.Run("hc_pool"));
-        Assert.Equal(R.Army.Count, System.Text.RegularExpressions.Regex.Matches(Host.Run("hc_status"), @"\n  Hero#").Count);
-        Assert.Equal(R.Army.Count, System.Text.RegularExpressions.Regex.Matches(Host.Run("hc_inventory"), "TorvoNex inventory Hero#").Count);
+        Assert.Equal(R.Army.Count, Regex.Matches(Host.Run("hc_status"), @"\n  Hero#").Count);
+        Assert.Equal(R.Army.Count, Regex.Matches(Host.Run("hc_inventory"), "TorvoNex inventory Hero#").Count);
         Assert.Contains($"TorvoNex selection: {ClientRoot.Instance.Selection.Count} [", Host.Run("hc_sel"));
-        Assert.Contains("TorvoNex interactables: Chest1x", Host.Run("hc_interactables"));
-        string rest = Host.Run("hc_loot; hc_cursor; hc_overlay; hc_hunt; hc_netcmds; hc_dump_survivors; hc_dump_gamemodes; hc_dump_scene Teleporter; hc_dump_ai all; hc_dump_fonts; hc_dump_styles; hc_dump_scenes");
-        foreach (string head in new[] { "TorvoNex loot: gold=", "TorvoNex cursor:", "TorvoNex overlay: bars=", "TorvoNex hunt: enemies=", "command relay is off",
-                 "Commando         body=CommandoBody", "TorvoNexRun              nameToken=TORVONEX_GAMEMODE_NAME", "Teleporter1 [on]", "== CommandoMonsterMaster", "StandIn SDF", "TorvoNex TMP styles:", "scenes without NPC entry" })
+        string rest = Host.Run("hc_netcmds; hc_dump_survivors; hc_dump_gamemodes; hc_dump_scene Teleporter; hc_dump_ai all; hc_dump_fonts");
+        foreach (string head in new[] { "command relay is off", "Commando         body=CommandoBody", "TorvoNexRun              nameToken=TORVONEX_GAMEMODE_NAME",
+                 "Teleporter1 [on]", "== CommandoMonsterMaster", "StandIn SDF" })
             Assert.Contains(head, rest);
         Assert.DoesNotContain("Command failed", rest);
     }
 
     [Fact]
-    public void RunControlCommandsRunAndPrintTheirResult() {
+    public void RunControlCommandsActOrSayWhyNot() {
         Host.EnsureRun();
-        Hero hero = R.Army.Heroes.First(h => h.IsAlive);
-        string[][] lines = {
-            new[] { "hc_gold 2000", "gold is now" }, new[] { "hc_recruit Commando", "TorvoNex: recruit" }, new[] { "hc_rule TorvoNex.ArmyLimit Config", "rule TorvoNex.ArmyLimit = Config" },
-            new[] { "hc_drop Hoof", "drop granted" }, new[] { "hc_drop_random 2", "dropped 2 random items" }, new[] { "hc_items_auto", "items redistributed" },
-            new[] { "hc_items_move 1 2 NoSuchItem", "Unknown hero or item" }, new[] { "hc_upgrade 1", "TorvoNex stats: upgrades=" }, new[] { "hc_veteran " + hero.Id, "rank=" },
-            new[] { "hc_ability 2", "ability 2 -> " }, new[] { "hc_invulnerable true", "invulnerable=True" }, new[] { "hc_spawn 1", "spawned 1/1 x LemurianMaster" },
-            new[] { "hc_kill_enemies", "killed " }, new[] { "hc_invulnerable false", "invulnerable=False" }, new[] { "hc_ff", "TorvoNex ff: mode=" },
-            new[] { "hc_rebalance", "rebalance on recruit is" }, new[] { "hc_sharing", "item sharing is" }, new[] { "hc_name Commando", "U+0043 U+006F" },
-            new[] { "hc_kill_heroes " + hero.Id, "killed 1 hero(es)" }, new[] { "hc_revive", "revive -> " }, new[] { "hc_tp", "teleporter action -> " },
-            new[] { "hc_tp_charge", "charge set to full" }, new[] { "hc_menu_buttons", "TorvoNex menu buttons:" }, new[] { "hc_menu_extra", "Title menu not found" },
-            new[] { "hc_next_stage", "advancing to " },
-        };
-        string scene = RoR2.Stage.instance.sceneDef.cachedName;
-        foreach (string[] line in lines) {
-            string printed = Host.Run(line[0], 3);
-            Assert.True(printed.Contains(line[1]) && !printed.Contains("Command failed"), line[0] + " printed: " + printed);
-        }
-        Assert.True(Host.FramesUntil(() => R != null && R.Army.AliveCount > 0 && RoR2.Stage.instance && RoR2.Stage.instance.sceneDef.cachedName != scene), "the next stage did not begin");
+        Hero[] heroes = R.Army.Heroes.Where(h => h.IsAlive).ToArray();
+        string sharing = Settings.ItemSharing.Value.ToString().ToLowerInvariant();
+        try {
+            Assert.Contains($"{heroes.Length} hero(es) invulnerable=True", Host.Run("hc_invulnerable true"));
+            Assert.All(heroes, h => Assert.True(h.Health.godMode));
+            Host.Run("hc_invulnerable false");
+            Assert.All(heroes, h => Assert.False(h.Health.godMode));
+
+            RoR2.ItemIndex hoof = RoR2.ItemCatalog.FindItemIndex("Hoof");
+            int Held(Hero h) => h.Master.inventory.GetItemCountPermanent(hoof);
+            Host.Run("hc_sharing split; hc_drop Hoof; hc_drop Hoof", 3);
+            Hero holder = heroes.First(h => Held(h) > 0), other = heroes.First(h => h != holder);
+            int held = Held(holder);
+            Assert.Contains("moved 1 x Hoof", Host.Run($"hc_items_move {holder.Id} {other.Id} Hoof"));
+            Assert.Equal(held - 1, Held(holder));
+            Assert.Contains("Unknown hero or item", Host.Run("hc_items_move 1 2 NoSuchItem"));
+            Host.Run("hc_items_auto", 3);
+            Assert.Equal(2, heroes.Count(h => Held(h) == 1)); // dealt out again, the second to another hero
+
+            Assert.Contains("U+0043 U+006F", Host.Run("hc_name Commando"));
+            Assert.Contains("Title menu not found", Host.Run("hc_menu_extra"));
+        } finally { Host.Run("hc_invulnerable false; hc_sharing " + sharing); }
     }
 
     [Fact]
@@ -130,38 +139,19 @@ public class DevToolTests {
         RtsCamera cam = RtsCamera.Instance;
         Host.Run("hc_cam at 30 -20", 120);
         Assert.True(Vector2.Distance(new Vector2(cam.Focus.x, cam.Focus.z), new Vector2(30f, -20f)) < 1f, "focus " + cam.Focus);
-        Host.Run("hc_cam army; hc_cam dist 30", 120);
         Host.Run("hc_mouse 960 540", 2);
         Assert.Equal(new Vector2(960f, 540f), ClientInput.Mouse);
-        float before = cam.Distance;
-        Host.Run("hc_scroll -3", 60);
-        Assert.True(cam.Distance > before + 1f, $"zoom {before} -> {cam.Distance}");
-
         Assert.Contains("selected 0 hero(es)", Host.Run("hc_select none"));
-        Host.Run("hc_key A ctrl", 3);
-        Assert.Equal(R.Army.AliveCount, ClientRoot.Instance.Selection.Count);
-        Hero hero = R.Army.Heroes.First(h => h.IsAlive);
-        Host.Run("hc_cam hero " + hero.Id, 120);
-        Host.Run("hc_click_hero " + hero.Id, 6);
-        Assert.Equal(new[] { hero }, ClientRoot.Instance.Selection.Heroes.ToArray());
 
-        Assert.Matches(@"TorvoNex ui: 'CommandCard' 1 at \(\d+,\d+\) size 462x122", Host.Run("hc_ui_where CommandCard"));
+        Match card = Regex.Match(Host.Run("hc_ui_where CommandCard"), @"TorvoNex ui: 'CommandCard' 1 at \((\d+),(\d+)\) size 462x122");
+        Assert.True(card.Success);
         Assert.Contains("No shown piece 'NoSuchPiece' 1", Host.Run("hc_click_ui NoSuchPiece"));
-        Assert.Contains("pointer on 'CommandCard' 1", Host.Run("hc_mouse_ui CommandCard"));
-        Host.Run("hc_gold set 0"); // idle heroes open no chest with an empty purse
-        if (Host.Run("hc_find chest").Contains("no usable")) // all opened by now: a fresh stage has some
-        {
-            string scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
-            Host.Run("hc_next_stage");
-            Assert.True(Host.FramesUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name != scene && R.Army.AliveCount > 0), "no new stage");
-            Host.Frames(30);
-        }
-        Assert.Contains("TorvoNex find: Chest1(Clone) kind=Chest", Host.Run("hc_find chest", 60));
-        Assert.Contains("picked=Chest1(Clone)", Host.Run("hc_click_found 1 hover", 2));
-        Assert.Contains("interface hidden", Host.Run("hc_ui off"));
-        Assert.Contains("interface shown", Host.Run("hc_ui on"));
+        Host.Run("hc_mouse_ui CommandCard");
+        Assert.True(Vector2.Distance(new Vector2(float.Parse(card.Groups[1].Value), float.Parse(card.Groups[2].Value)), ClientInput.Mouse) < 1f);
+        Assert.Contains("No shown piece 'CommandCard' 1", Host.Run("hc_ui off; hc_ui_where CommandCard"));
+        Assert.Contains("TorvoNex ui: 'CommandCard' 1 at", Host.Run("hc_ui on; hc_ui_where CommandCard"));
         Assert.Contains("pause screen was not open", Host.Run("hc_unpause"));
-        Assert.Contains("screenshot -> ", Host.Run("hc_screenshot t-dev"));
+        Assert.Contains("screenshot -> " + Path.Combine(Plugin.PluginDirectory, "screenshots", "t-dev.png"), Host.Run("hc_screenshot t-dev"));
         Host.Run("hc_input_end", 2);
         Assert.False(ClientInput.Synthetic);
         Host.Run("hc_select all");

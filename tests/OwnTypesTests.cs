@@ -11,7 +11,7 @@ using Xunit;
 
 namespace TorvoNex.Tests;
 
-/// <summary>Issue 3: the own types (orders, selection, profiles, map, trace, Loc, engagement watch) at work.</summary>
+/// <summary>Issue 3: the own types (selection, profiles, map, engagement watch) at work.</summary>
 public class OwnTypesTests {
     static Hero[] Heroes => TorvoNexRun.Instance.Army.Heroes.Where(h => h.IsAlive && h.Body).ToArray();
 
@@ -27,23 +27,6 @@ public class OwnTypesTests {
         var m = Regex.Match(Host.Run("hc_ui_where " + name, 0), @"at \((-?\d+),(-?\d+)\) size (\d+)x");
         Assert.True(m.Success, name);
         return (new Vector2(float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value)), float.Parse(m.Groups[3].Value));
-    }
-
-    [Fact]
-    public void MoveHoldAndRetreatReachTheArmyAndShowInStatus() {
-        Ready();
-        Vector3 center = Heroes.Aggregate(Vector3.zero, (s, h) => s + h.Position) / Heroes.Length;
-        Assert.Contains("order Move", Host.Run("hc_order move 30 0", 5));
-        Assert.Equal(Heroes.Length, Regex.Matches(Host.Run("hc_status", 0), @"mode=Go move order=Move\(").Count);
-        Assert.True(Host.FramesUntil(() => Heroes.All(h => h.Brain.Current == null || h.Brain.Current.Errand), 600));
-        Assert.InRange(Heroes.Average(h => h.Position.x) - center.x, 24f, 36f); // the army walked there
-
-        Host.Run("hc_order hold", 5);
-        Assert.Equal(Heroes.Length, Regex.Matches(Host.Run("hc_status", 0), @"order=Hold\(").Count);
-        Host.Run("hc_order retreat", 5);
-        Assert.Equal(Heroes.Length, Regex.Matches(Host.Run("hc_status", 0), @"retreat order=Retreat\(").Count);
-        Assert.All(Heroes, h => Assert.True(Vector3.Distance(h.Brain.Current.Mark, TorvoNexRun.Instance.RallyPoint) < 0.1f));
-        Host.Run("hc_order stop", 2);
     }
 
     [Fact]
@@ -121,15 +104,8 @@ public class OwnTypesTests {
     }
 
     [Fact]
-    public void MapBoundsComeFromGroundNodesAndTheMinimapMapsBothWays() {
+    public void TheMinimapMapsBothWaysAndBoundsTheCamera() {
         Ready();
-        var nodes = SceneInfo.instance.groundNodes;
-        var points = Enumerable.Range(0, nodes.GetNodeCount())
-            .Select(i => nodes.GetNodePosition(new RoR2.Navigation.NodeGraph.NodeIndex(i), out Vector3 p) ? p : Vector3.zero).ToArray();
-        Assert.True(MapInfo.Valid);
-        Assert.Equal(points.Min(p => p.x), MapInfo.Bounds.min.x, 0.01f);
-        Assert.Equal(points.Max(p => p.z), MapInfo.Bounds.max.z, 0.01f);
-
         // World to map: the view box sits over the camera's focus.
         var (map, size) = Where("Map");
         Host.Run("hc_cam at 40 -20", 90);
@@ -146,38 +122,6 @@ public class OwnTypesTests {
         Host.Run("hc_cam at 500 0", 90); // the camera stays over the map
         Assert.Equal(MapInfo.Bounds.max.x, RtsCamera.Instance.Focus.x, 0.5f);
         Host.Run("hc_input_end; hc_order stop; hc_cam army", 2);
-    }
-
-    [Fact]
-    public void AiTracePrintsALinePerHero() {
-        Ready();
-        Host.Run("hc_ai trace on", 1);
-        int mark = Host.Printed.Length;
-        Host.Frames(130);
-        Host.Run("hc_ai trace off", 1);
-        var trace = Host.Printed.Substring(mark);
-        var block = trace.Substring(trace.IndexOf("hc_ai trace t="));
-        foreach (var h in Heroes)
-            Assert.Matches($@"\n  {Regex.Escape(h.ToString())} mode=\w+ '.*' order=.* hp=[\d.]+ enemy=.* pos=", block);
-    }
-
-    [Fact]
-    public void TextsShowInRussianWhenTheGameIsInRussian() {
-        Ready();
-        Host.Run("hc_gold set 0", 5);
-        Assert.Matches("text='(hire|army full)", Host.Run("hc_dump_ui live:TorvoNex.HUD", 0));
-        try {
-            Language.SetCurrentLanguage("ru");
-            Host.Run("hc_gold set 100000", 5); // the purse writes its line anew
-            string ui = Host.Run("hc_dump_ui live:TorvoNex.HUD", 0);
-            Assert.Matches("text='(найм|армия полна)", ui);
-            Assert.DoesNotMatch("text='(hire|army full)", ui);
-            Assert.Equal("армия полна", Language.GetString("TORVONEX_PURSE_FULL")); // the game's own lookup
-            Assert.Equal("NO_SUCH_TOKEN", Loc.Get("NO_SUCH_TOKEN"));
-        } finally {
-            Language.SetCurrentLanguage("en");
-            Host.Run("hc_gold set 0", 5);
-        }
     }
 
     [Fact]

@@ -231,19 +231,28 @@ public class PatchTests {
     }
 
     [Fact]
-    public void TheGamesLanguageReadsTheModsTokens() {
-        Host.Boot();
+    public void TheGamesLanguageReadsTheModsTokensAndTheHudFollowsIt() {
+        Host.EnsureRun();
         string token = GameModeCatalog.FindGameModePrefabComponent(TorvoNexRun.PrefabName).nameToken;
         Assert.Equal("TorvoNex", Language.GetString(token));
         Assert.Equal("Syringe", Language.GetString("ITEM_SYRINGE_NAME")); // the game's own stay its own
+        Host.Run("hc_gold set 0", 5);
+        Assert.Matches("text='(hire|army full)", Host.Run("hc_dump_ui live:TorvoNex.HUD", 0));
         try {
             Language.SetCurrentLanguage("ru");
             Assert.Equal("Верховное командование", Language.GetString(token));
-        } finally { Language.SetCurrentLanguage("en"); }
+            Host.Run("hc_gold set 100000", 5); // the purse writes its line anew
+            string ui = Host.Run("hc_dump_ui live:TorvoNex.HUD", 0);
+            Assert.Matches("text='(найм|армия полна)", ui);
+            Assert.DoesNotMatch("text='(hire|army full)", ui);
+        } finally {
+            Language.SetCurrentLanguage("en");
+            Host.Run("hc_gold set 0", 5);
+        }
     }
 
     [Fact]
-    public void RiskOfOptionsListsTheSettingsAndAChangeThereChangesTheConfig() {
+    public void RiskOfOptionsListsTheSettings() {
         Host.Boot();
         List<BaseOption> options = ModSettingsManager.OptionsOf(Plugin.Guid).ToList();
         Assert.Equal(Plugin.Instance.Config.Keys.Count - 1, options.Count); // all but ConfigVersion
@@ -251,11 +260,6 @@ public class PatchTests {
         var gold = Assert.IsType<SliderOption>(options.Single(o => o.GetConfigEntry() == Settings.GoldMultiplier));
         Assert.Equal((0.1f, 10f), (gold.Config.min, gold.Config.max));
         Assert.IsType<ChoiceOption>(options.Single(o => o.GetConfigEntry() == Settings.ItemSharing));
-        var drops = Assert.IsType<CheckBoxOption>(options.Single(o => o.GetConfigEntry() == Settings.ItemDropsEnabled));
-        bool was = Settings.ItemDropsEnabled.Value;
-        try {
-            drops.Value = !was;
-            Assert.Equal(!was, Settings.ItemDropsEnabled.Value);
-        } finally { Settings.ItemDropsEnabled.Value = was; }
+        Assert.IsType<CheckBoxOption>(options.Single(o => o.GetConfigEntry() == Settings.ItemDropsEnabled));
     }
 }

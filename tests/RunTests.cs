@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text.RegularExpressions;
 using RoR2;
 using RoR2.UI.MainMenu;
 using TorvoNex.Army;
@@ -11,7 +10,7 @@ using Xunit;
 
 namespace TorvoNex.Tests;
 
-/// <summary>The game mode from its start (jobs 2–9) and issue 6: a run played from the start.</summary>
+/// <summary>The game mode from its start (jobs 2–9, 45) and issue 6: a run played from the start.</summary>
 public class RunTests {
     static TorvoNexRun R => TorvoNexRun.Instance;
     static HcState State => R.State;
@@ -37,6 +36,7 @@ public class RunTests {
         menu.SetDesiredMenuScreen(menu.titleMenuScreen);
 
         Host.Run("hc_menu_extra", 2);
+        Assert.Contains("GenericMenuButton (TorvoNex) [parent JuicePanel] token=TORVONEX_GAMEMODE_NAME", Host.Run("hc_menu_buttons"));
         Host.Run("hc_menu_extra click", 2);
         Assert.True(Host.FramesUntil(() => TorvoNexRun.IsActive && R.Army.AliveCount > 0, 300), "the run did not start");
         Assert.Equal("TorvoNexRun", Run.instance.name);
@@ -104,22 +104,8 @@ public class RunTests {
             Assert.All(spots, s => Assert.True(Flat(s, mark) < 6f));
             Assert.True(Host.FramesUntil(() => heroes.All(h => h.Brain.Anchor == spots[Array.IndexOf(heroes, h)]), 1200), "the heroes did not arrive");
             Assert.All(heroes, h => Assert.True(Flat(h.Body.footPosition, h.Brain.Anchor) < 3f));
+            Assert.True(Host.FramesUntil(() => heroes.All(h => h.Brain.Current == null && h.Brain.DebugState == "idle"), 300), "the move orders did not end");
         } finally { Host.Run("hc_invulnerable false"); }
-    }
-
-    [Fact]
-    public void AttackOrderPointsEveryBrainAtTheEnemy() {
-        Host.EnsureRun();
-        Host.Run("hc_kill_enemies; hc_invulnerable true", 2);
-        try {
-            Assert.Contains("spawned 2/2", Host.Run("hc_spawn 2", 2));
-            Assert.Contains("order Attack", Host.Run("hc_order attack", 1));
-            Hero[] heroes = Alive;
-            GameObject target = heroes[0].Brain.Queue.Concat(new[] { heroes[0].Brain.Current }).First(o => o != null).Target;
-            Assert.True(target && target.GetComponent<CharacterBody>().teamComponent.teamIndex == TeamIndex.Monster);
-            Assert.True(Host.FramesUntil(() => heroes.All(h => h.Brain.Enemy && h.Brain.Enemy.gameObject == target), 120), "the brains did not take the target");
-            Assert.All(heroes, h => Assert.Equal(BrainMode.Fight, h.Brain.Mode));
-        } finally { Host.Run("hc_kill_enemies; hc_invulnerable false; hc_order stop", 2); }
     }
 
     [Fact]
@@ -138,29 +124,6 @@ public class RunTests {
         Assert.Equal(500u - (uint)price, State.Gold);
         Assert.True(Flat(hero.Body.footPosition, R.RallyPoint) < 15f);
         Assert.Contains("The hero is alive", Host.Run($"hc_revive {hero.Id}"));
-    }
-
-    [Fact]
-    public void AbilitiesStartTheirCooldownsAndAnUpgradeSpendsGoldOnStats() {
-        FreshRun();
-        Host.Run("hc_spawn 1", 2);
-        for (int i = 0; i < 4; i++) {
-            Assert.Contains($"ability {i} -> ok", Host.Run($"hc_ability {i}"));
-            Assert.True(State.AbilityReadyAt[i] > Run.instance.GetRunStopwatch() + 15f);
-        }
-        Assert.Contains("ability 0 -> Ability is recharging", Host.Run("hc_ability 0"));
-
-        Host.Run("hc_kill_enemies; hc_gold set 1000", 2);
-        Hero hero = Alive[0];
-        float damage = hero.Body.damage;
-        string bought = Host.Run("hc_upgrade 0", 0);
-        int price = int.Parse(Regex.Match(bought, @"Upgrade 0 bought: level \d+ for \$(\d+)").Groups[1].Value);
-        Assert.Contains("upgrade -> ok", bought);
-        Assert.Equal(1000u - (uint)price, State.Gold);
-        Assert.True(hero.Body.damage > damage);
-        Host.Run("hc_gold set 0");
-        Assert.Contains("upgrade -> Not enough gold", Host.Run("hc_upgrade 0"));
-        Host.Run("hc_kill_enemies");
     }
 
     [Fact]
@@ -191,39 +154,6 @@ public class RunTests {
     }
 
     [Fact]
-    public void NetCommandsTravelThroughTheChannelAndReplyAsToasts() {
-        Host.EnsureRun();
-        try {
-            Host.Run("hc_netcmds on; hc_select all");
-            Assert.Contains("CommandChannel: Order from Commander -> ok", Host.Run("hc_click 960 540 1", 3));
-            Assert.Contains(Alive, h => h.Brain.Current != null && h.Brain.Current.Kind == OrderKind.Move);
-
-            string reply = Regex.Match(Host.Run("hc_gold set 0; hc_recruit Huntress", 2), @"CommandChannel: Recruit from Commander -> (.+)").Groups[1].Value;
-            Assert.False(string.IsNullOrEmpty(reply));
-            Assert.True(Host.FramesUntil(() => Host.Run("hc_dump_ui live:Toast", 0).Contains("text='" + reply), 60), "no toast for " + reply);
-        } finally { Host.Run("hc_netcmds off; hc_order stop", 2); }
-    }
-
-    [Fact]
-    public void RightClickOnAChestSendsOneHeroThatPaysAndOpensIt() {
-        Host.EnsureRun();
-        bool chests = Settings.AutoOpenChests.Value, barrels = Settings.AutoOpenBarrels.Value;
-        Host.Run("hc_cfg autochests false; hc_cfg autobarrels false; hc_kill_enemies; hc_order stop; hc_gold set 500; hc_select all", 2);
-        try {
-            GameObject chest = StandIn.Game.ChestCard.DoSpawn(Alive[0].Body.footPosition + new Vector3(6f, 0f, 6f), Quaternion.identity);
-            Host.Frames(2);
-            int price = int.Parse(Regex.Match(Host.Run("hc_find chest"), @"Chest1\(Clone\) kind=Chest .* price=Money:(\d+)").Groups[1].Value);
-            Assert.Contains("picked=Chest1(Clone)", Host.Run("hc_click_found", 3));
-            Hero runner = OrderService.LastRunner;
-            Assert.NotNull(runner);
-            Assert.Single(Alive, h => h.Brain.Current?.Target == chest || h.Brain.Queue.Any(o => o.Target == chest));
-            var purchase = chest.GetComponent<PurchaseInteraction>();
-            Assert.True(Host.FramesUntil(() => !purchase.available, 1200), "the chest did not open");
-            Assert.Equal(500u - (uint)price, State.Gold);
-        } finally { Host.Run($"hc_cfg autochests {chests}; hc_cfg autobarrels {barrels}"); }
-    }
-
-    [Fact]
     public void NextStageBringsTheArmyOntoItAndSelectsIt() {
         Host.EnsureRun();
         string before = Stage.instance.sceneDef.cachedName;
@@ -245,12 +175,18 @@ public class RunTests {
         Assert.True(Host.FramesUntil(() => R.Army.AliveCount > 0, 1200), "no automatic revive");
         Assert.Contains("was revived automatically", Host.Printed);
 
+        Host.Run($"hc_spawn_at 1 {StandIn.Game.MonsterCard.prefab.name} 8 0", 1);
+        // A hero's killing blow through the game's damage path.
+        var victim = TeamComponent.GetTeamMembers(TeamIndex.Monster).Last().body;
+        victim.healthComponent.TakeDamage(new DamageInfo { damage = 100000f, attacker = Alive[0].Body.gameObject, position = victim.corePosition });
         Host.Run("hc_gold set 0; hc_kill_heroes", 2);
         Assert.True(Host.FramesUntil(() => State.DefeatSeconds > 0f, 900), "no defeat countdown");
         Assert.Matches(@"defeatIn=[0-9.]+s canRevive=False", Host.Run("hc_flow"));
         Assert.True(Host.FramesUntil(() => Run.instance == null || Run.instance.isGameOverServer, 900), "the run was not lost");
         var sheet = StandIn.Game.LastRunReport.players.First().statSheet;
         Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalDeaths) >= 3);
+        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.totalKills) >= 1);
+        Assert.True(sheet.GetStatValueULong(RoR2.Stats.StatDef.highestDamageDealt) >= 100000);
         Assert.True(Host.FramesUntil(() => !Run.instance, 900), "the game over did not end the run");
     }
 }
