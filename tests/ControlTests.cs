@@ -176,7 +176,7 @@ public class ControlTests {
         Host.Run("hc_mouse_enemy", 3);
         Host.Run("hc_key F", 4);
         Assert.True(Heroes.All(h => h.Brain.Current?.Kind == OrderKind.Attack && h.Brain.Current.Focus), Why());
-        Host.Run("hc_kill_enemies; hc_mouse 960 300", 3);
+        Host.Run("hc_kill_enemies; hc_mouse 960 300", 15); // past the brains' next think, which sees the kill
 
         Host.Run("hc_key F3", 4);
         Assert.All(Heroes, h => Assert.Equal(Stance.Defensive, h.Brain.Stance));

@@ -79,7 +79,11 @@ public class PatchTests {
 
             int players = PlayerCharacterMasterController.instances.Count;
             Assert.Equal(players + Mathf.RoundToInt((R.Army.Count - players) * LobbyRules.ThreatPerExtraHero), Run.instance.participatingPlayerCount);
-        } finally { Host.Run("hc_cfg hunt true; hc_kill_enemies; hc_invulnerable false; hc_order stop", 2); }
+            float difficulty = Run.instance.difficultyCoefficient;
+            Host.Run("hc_cfg AllowDuplicates true; hc_gold 9000; hc_recruit Commando; hc_recruit Commando; hc_recruit Commando", 2);
+            Assert.Equal(5, R.Army.Count);
+            Assert.True(Run.instance.difficultyCoefficient > difficulty + 0.5f, difficulty + " -> " + Run.instance.difficultyCoefficient);
+        } finally { Host.Run("hc_cfg AllowDuplicates false; hc_cfg hunt true; hc_kill_enemies; hc_invulnerable false; hc_order stop", 2); }
     }
 
     [Fact]

@@ -152,6 +152,8 @@ public class ScreenTests : System.IDisposable {
     [Fact]
     public void RosterCardSelectsAHeroAndRevivesAFallenOne() {
         Ready();
+        var bars = GameObject.Find("Roster").GetComponentsInChildren<RoR2.UI.HealthBar>(); // the stock card's
+        Assert.Equal(Alive.Select(h => h.Health).OrderBy(h => h.GetInstanceID()), bars.Select(b => b.source).OrderBy(h => h.GetInstanceID()));
         Host.Run("hc_click_ui hud:Card 2", 6);
         Hero second = TorvoNexRun.Instance.Army.Heroes[1];
         Assert.Equal(1, ClientRoot.Instance.Selection.Count);
@@ -270,6 +272,9 @@ public class ScreenTests : System.IDisposable {
         Assert.True(Host.FramesUntil(() => Host.Printed.IndexOf($"Alert: {hero} is nearly dead", mark) >= 0, 300));
         Assert.Contains($"Alert: {hero} has fallen", Host.Run("hc_kill_heroes " + hero.Id, 2));
         Assert.True(Host.FramesUntil(() => Text("Toast") == hero.DisplayName + " has fallen"), Text("Toast"));
+        Host.Run("hc_cam at 40 40", 3);
+        Host.Run("hc_key Backspace", 1); // the camera glides to where he fell
+        Assert.True(Host.FramesUntil(() => Vector3.Distance(RtsCamera.Instance.Focus, hero.Master.deathFootPosition) < 2f, 120), RtsCamera.Instance.Focus + "");
         Host.Run("hc_gold set 1000; hc_revive " + hero.Id, 2);
     }
 }

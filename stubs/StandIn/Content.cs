@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (RoR2): the stand-in game's own content (survivors, monster, items, stage, run prefab).
+// Stand-in for Risk of Rain 2 (RoR2): the stand-in game's own content (survivors, monster, items, stage, run prefab, ally card).
 using System;
 using System.Collections.Generic;
 using RoR2;
@@ -6,8 +6,10 @@ using RoR2.CharacterAI;
 using RoR2.ContentManagement;
 using RoR2.Navigation;
 using RoR2.Skills;
+using RoR2.UI;
 using UnityEngine;
 using UnityEngine.Networking;
+using UnityEngine.UI;
 
 namespace StandIn {
     public static partial class Game {
@@ -55,6 +57,7 @@ namespace StandIn {
             MakeStages();
             MakeRunPrefab();
             MakeGameEndings();
+            MakeAllyCard();
         }
 
         static void MakeGameEndings() {
@@ -290,6 +293,24 @@ namespace StandIn {
             ClassicRunPrefab = run;
             RunPrefabs.Add(run);
             Engine.SetAsset(ClassicRunKey, run);
+        }
+
+        // The HUD's stock ally card: the portrait, then the name over the health bar.
+        static void MakeAllyCard() {
+            GameObject card = Engine.NewPrefab("AllyCard", typeof(RectTransform), typeof(Image), typeof(HorizontalLayoutGroup), typeof(AllyCardController));
+            GameObject portrait = Engine.NewPrefab("Portrait", typeof(RectTransform), typeof(RawImage), typeof(AspectRatioFitter));
+            GameObject bars = Engine.NewPrefab("Bars", typeof(RectTransform), typeof(VerticalLayoutGroup));
+            GameObject label = Engine.NewPrefab("NameLabel", typeof(RectTransform), typeof(HGTextMeshProUGUI));
+            GameObject health = Engine.NewPrefab("HealthBar", typeof(RectTransform), typeof(HealthBar));
+            portrait.transform.SetParent(card.transform, false);
+            bars.transform.SetParent(card.transform, false);
+            label.transform.SetParent(bars.transform, false);
+            health.transform.SetParent(bars.transform, false);
+            AllyCardController controller = card.GetComponent<AllyCardController>();
+            controller.portraitIconImage = portrait.GetComponent<RawImage>();
+            controller.nameLabel = label.GetComponent<HGTextMeshProUGUI>();
+            controller.healthBar = health.GetComponent<HealthBar>();
+            Engine.SetAsset("RoR2/Base/UI/AllyCard.prefab", card);
         }
 
         static void FillCatalogues() {

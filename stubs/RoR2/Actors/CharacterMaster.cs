@@ -145,7 +145,7 @@ namespace RoR2
             if (!body || body.gameObject != bodyInstanceObject) return;
             deathFootPosition = body.footPosition;
             lostBodyToDeath = true;
-            // The dead body stays this master's until it is destroyed (at the end of the frame).
+            // The dead body stays this master's until it is destroyed (after its death time).
             foreach (BaseAI ai in AiComponents) {
                 if (ai) ai.OnBodyDeath(body);
             }

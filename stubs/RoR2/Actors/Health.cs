@@ -269,10 +269,13 @@ namespace RoR2
 
     public partial class CharacterBody
     {
+        // A dead body stays through its death for this long, as in the game, before it is removed.
+        public const float DeathTime = 2f;
+
         public void OnDeathServer(DamageReport damageReport) {
             CharacterMaster owner = master;
             if (owner) owner.OnBodyDeath(this);
-            Destroy(gameObject);
+            Destroy(gameObject, DeathTime);
         }
     }
 

@@ -115,7 +115,10 @@ namespace RoR2 {
             DifficultyDef def = DifficultyCatalog.GetDifficultyDef(selectedDifficulty);
             float scaling = def != null ? def.scalingValue : 2f;
             float minutes = runStopwatch / 60f;
-            difficultyCoefficient = (1f + 0.0506f * scaling * minutes) * Mathf.Pow(1.15f, stageClearCount);
+            // More players: a higher start and a faster rise.
+            int players = Mathf.Max(1, participatingPlayerCount);
+            float timeFactor = 0.0506f * scaling * Mathf.Pow(players, 0.2f);
+            difficultyCoefficient = (1f + 0.3f * (players - 1) + timeFactor * minutes) * Mathf.Pow(1.15f, stageClearCount);
             compensatedDifficultyCoefficient = difficultyCoefficient;
             ambientLevel = Mathf.Min(1f + (difficultyCoefficient - 1f) * 3f, 99f);
             ambientLevelFloor = Mathf.FloorToInt(ambientLevel);
