@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine.Networking, UNet): messages, message ids, attributes and sync lists.
+// Stand-in for Unity (UnityEngine.Networking, UNet): messages, message ids and attributes.
 using System;
 using System.Collections.ObjectModel;
 
