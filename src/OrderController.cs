@@ -519,9 +519,10 @@ namespace TorvoNex.Client
                 HandleHotkeys(heroes);
             }
 
-            // Only owned while a mode is armed and the pointer is not over the UI, so the game's own
-            // clicks are not stripped for nothing.
-            OrderState.WantsLeftClick = Mode != Pending.None && !ClientInput.PointerOverUi;
+            // Only owned while a mode is armed and the pointer is not over the UI (the minimap aside: a
+            // point there confirms too), so the game's own clicks are not stripped for nothing.
+            OrderState.WantsLeftClick = Mode != Pending.None
+                                        && (!ClientInput.PointerOverUi || minimap.ScreenToWorld(ClientInput.Mouse) != null);
 
             if (Mode != Pending.None)
             {

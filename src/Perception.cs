@@ -139,8 +139,8 @@ namespace TorvoNex.Orders
         internal static float DriverDistance(CharacterBody self, CharacterBody target)
         {
             Vector3 from = self.inputBank ? self.inputBank.aimOrigin : self.corePosition;
-            float gap = (target.corePosition - from).sqrMagnitude - target.radius * target.radius - self.radius * self.radius;
-            return gap <= 0f ? 0f : Mathf.Sqrt(gap);
+            float gap = (target.corePosition - from).magnitude - target.radius - self.radius;
+            return gap <= 0f ? 0f : gap;
         }
 
         /// <summary>Whether a ray from <paramref name="from"/> reaches <paramref name="to"/> without world geometry between.</summary>

@@ -48,6 +48,8 @@ public class AiEconomyTests {
             Assert.True(Host.FramesUntil(() => brain.DebugState == "attack", 60), brain.DebugState);
             GameObject target = brain.Current.Target;
             Assert.True(target && target.GetComponent<CharacterBody>().teamComponent.teamIndex == TeamIndex.Monster);
+            CharacterBody self = First.Body, foe = target.GetComponent<CharacterBody>(); // reach: the gap less both radii
+            Assert.Equal((foe.corePosition - self.inputBank.aimOrigin).magnitude - foe.radius - self.radius, Perception.DriverDistance(self, foe), 0.01f);
             Assert.True(Host.FramesUntil(() => heroes.All(h => h.Brain.Enemy && h.Brain.Enemy.gameObject == target), 120), "the brains did not take the target");
             Assert.All(heroes, h => Assert.Equal(BrainMode.Fight, h.Brain.Mode));
 
@@ -64,6 +66,17 @@ public class AiEconomyTests {
                 Assert.Equal(OrderKind.Follow, follower.Current.Kind);
                 Assert.StartsWith("follow", follower.DebugState);
             }
+
+            // Seeking: a long fight with the prey is no standstill, so it is still sought when it breaks off.
+            Host.Run($"hc_kill_enemies; hc_order stop; hc_spawn_at 1 {Monster} 0 50", 2);
+            CharacterBody prey = TeamComponent.GetTeamMembers(TeamIndex.Monster).Select(m => m.body).First(b => b && b.healthComponent.alive);
+            prey.healthComponent.godMode = true;
+            Host.Run("hc_order seek", 2);
+            Assert.True(Host.FramesUntil(() => brain.DebugState == "seek enemies: fighting", 600), brain.DebugState);
+            Host.Frames(720);
+            prey.transform.position = First.Body.footPosition + new Vector3(0f, 0f, 60f);
+            Assert.True(Host.FramesUntil(() => brain.DebugState.StartsWith("seek enemies: going") || brain.DebugState.Contains("out of reach"), 60));
+            Assert.Equal("seek enemies: going", brain.DebugState);
         } finally {
             OrderService.Execute(new OrderCommand { HeroIds = Army.Heroes.Select(h => h.Id).ToArray(), NewStance = Stance.Aggressive });
             Done();

@@ -190,7 +190,10 @@ public class ControlTests {
             foreach (var h in Heroes) h.Master.inventory.SetEquipmentIndex(EquipmentIndex.None); // a used one has no charge
             Host.Run("hc_equip CommandMissile", 10);
             Assert.Equal(0, fired);
-            Host.Run("hc_key Y", 30);
+            Host.Run("hc_key Y", 0); // a cast aims first (0.2 s): the equipment fires only after that
+            Assert.True(Host.FramesUntil(() => Heroes.All(h => h.Brain.Mode == BrainMode.Cast) || fired > 0, 30) && fired == 0, Why());
+            Assert.False(Host.FramesUntil(() => fired > 0, 9), Why());
+            Host.Frames(30);
             Assert.True(Heroes.Length == fired, fired + " " + Why());
         } finally {
             EquipmentSlot.onServerEquipmentActivated -= count;

@@ -94,11 +94,13 @@ public class OwnTypesTests {
             mark = Host.Printed.Length;
             ProfileStore.Reload();
             Assert.Contains("is unreadable (JSON:", Host.Printed.Substring(mark));
+            Assert.Equal("{ \"version\": 2, \"profiles\": [ { \"survivor\": ", File.ReadAllText(path + ".old")); // the edits are kept
             Assert.Equal(ProfileStore.BuiltIn("Commando").standoff, ProfileStore.For("Commando").standoff);
             Assert.Equal("Summoner", ProfileStore.For("Engi").role);
         } finally {
             if (kept != null) File.WriteAllText(path, kept);
             else File.Delete(path);
+            File.Delete(path + ".old");
             ProfileStore.Reload();
         }
     }
@@ -118,6 +120,9 @@ public class OwnTypesTests {
         Host.Run($"hc_click {expect.x} {expect.y} 1", 8);
         Assert.All(Heroes, h => Assert.Equal(OrderKind.Move, h.Brain.Current.Kind));
         Assert.True(Vector2.Distance(new Vector2(focus.x, focus.z), new Vector2(Heroes[0].Brain.Current.Mark.x, Heroes[0].Brain.Current.Mark.z)) < 2f);
+        Host.Run("hc_key Q", 2); // an armed attack-move: a left click there confirms it
+        Host.Run($"hc_click {expect.x} {expect.y}", 8);
+        Assert.All(Heroes, h => Assert.Equal(OrderKind.AttackMove, h.Brain.Current.Kind));
 
         Host.Run("hc_cam at 500 0", 90); // the camera stays over the map
         Assert.Equal(MapInfo.Bounds.max.x, RtsCamera.Instance.Focus.x, 0.5f);

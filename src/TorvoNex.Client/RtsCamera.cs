@@ -137,9 +137,11 @@ internal sealed class RtsCamera : MonoBehaviour, ICameraStateProvider
                 if (rig && rig.IsOverrideCam(this)) rig.SetOverrideCam(null, 0f);
                 if (rig)
                 {
-                    // Give the rig its own spectate input back.
+                    // Give the rig its own spectate input and audio listener back.
                     var controls = rig.GetComponent<CameraRigControllerSpectateControls>();
                     if (controls) controls.enabled = true;
+                    var listener = rig.sceneCam ? rig.sceneCam.GetComponent<AkAudioListener>() : null;
+                    if (listener) listener.enabled = true;
                 }
             }
         }
@@ -607,7 +609,7 @@ internal sealed class RtsCamera : MonoBehaviour, ICameraStateProvider
         try
         {
             var listener = Rig.sceneCam.GetComponent<AkAudioListener>();
-            if (listener) Destroy(listener);
+            if (listener) listener.enabled = false;
             if (!listenerProxy)
             {
                 listenerProxy = new GameObject("TorvoNex.AudioListener");

@@ -97,7 +97,11 @@ namespace TorvoNex.Army
                     {
                         if (mirror)
                         {
-                            foreach (Hero hero in heroes) Give(hero, idx);
+                            // One that already holds this copy is passed; one that missed it stops the count here.
+                            bool missed = false;
+                            foreach (Hero hero in heroes)
+                                if (hero.Master.inventory.GetItemCountPermanent(idx) <= given && !Give(hero, idx)) missed = true;
+                            if (missed) break;
                             continue;
                         }
 
@@ -301,7 +305,7 @@ namespace TorvoNex.Army
             foreach (ItemDef def in items)
             {
                 Hero best = BestHero(heroes, def);
-                if (best != null) Give(best, def.itemIndex);
+                if (best != null && !Give(best, def.itemIndex)) Forget(def.itemIndex, 1);   // the next pass hands it out
             }
         }
 

@@ -193,8 +193,9 @@ namespace TorvoNex.Dev {
 					copy.Apply();
 					RenderTexture.active = previous;
 					RenderTexture.ReleaseTemporary(rt);
-					File.WriteAllBytes(Path.Combine(dir, tex.name + ".png"), copy.EncodeToPNG());
+					byte[] png = copy.EncodeToPNG();
 					Object.Destroy(copy);
+					File.WriteAllBytes(Path.Combine(dir, tex.name + ".png"), png);
 					saved++;
 				} catch (System.Exception e) { sb.AppendLine("  save " + tex.name + " failed: " + e.Message); }
 			}

@@ -47,6 +47,9 @@ namespace TorvoNex.Orders
 
         internal CharacterBody Prey => prey;
 
+        /// <summary>A fight on the way is no standstill: the next look measures the progress afresh.</summary>
+        internal void Engaged() => best = float.MaxValue;
+
         internal CharacterBody Update(CharacterBody self, Vector3 pos, out bool gaveUp)
         {
             gaveUp = false;

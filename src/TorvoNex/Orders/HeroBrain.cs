@@ -815,7 +815,7 @@ namespace TorvoNex.Orders
         {
             Anchor = pos;
             var found = Pick(self, Search(pos, AiTuning.AttackMoveRange.Value, Tether.Free));
-            if (found) { Fight(found, Tether.Free, false, true, "seek enemies: fighting"); return; }
+            if (found) { seeker.Engaged(); Fight(found, Tether.Free, false, true, "seek enemies: fighting"); return; }
 
             var target = seeker.Update(self, pos, out bool outOfReach);
             if (outOfReach) { Stand("seek enemies: out of reach, next"); return; }

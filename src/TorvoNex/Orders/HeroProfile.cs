@@ -237,6 +237,7 @@ namespace TorvoNex.Orders
 
             List<HeroProfile> profiles = null;
             string path = FilePath;
+            bool broken = false;
             try
             {
                 if (File.Exists(path))
@@ -266,18 +267,20 @@ namespace TorvoNex.Orders
             }
             catch (Exception e)
             {
-                Plugin.Log.LogWarning($"Hero profiles: {path} is unreadable ({e.Message}); built-in defaults are used.");
+                Plugin.Log.LogWarning($"Hero profiles: {path} is unreadable ({e.Message}); it is saved as .old and built-in defaults are used.");
                 profiles = null;
+                broken = true;
             }
 
             if (profiles == null)
             {
-                // No file (or an old or broken one): write the built-in defaults so
-                // there is something to edit.
+                // No file (or an old or broken one, parked as .old): write the built-in
+                // defaults so there is something to edit.
                 profiles = Defaults();
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    if (broken) File.Copy(path, path + ".old", overwrite: true);
                     File.WriteAllText(path, Serialize(profiles));
                 }
                 catch (Exception e)

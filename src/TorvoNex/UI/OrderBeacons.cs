@@ -81,6 +81,7 @@ namespace TorvoNex.UI
                 beacon.OnTarget = (bool)target;
                 beacon.Queued = queued;
                 beacon.Born = Time.unscaledTime;
+                beacon.Alpha = 0f;
                 beacon.Phase = Random.value * 6.28f;
                 beacon.Icon = IconOf(kind, target, out beacon.Outlined);
                 beacons.Add(beacon);

@@ -366,6 +366,7 @@ namespace TorvoNex.UI
             edgeMarksUsed = 0;
             arrowheadsUsed = 0;
             tagsUsed = 0;
+            popupsUsed = 0;
             routeLines.Begin();
             beacons.Begin(camera ? camera.SceneCam : null, layer.lossyScale.x);
             if (camera && camera.SceneCam)
@@ -387,7 +388,7 @@ namespace TorvoNex.UI
             LastRouteVertices = routeLines.Vertices;
             LastBeacons = beacons.Count;
             LastBars = barsUsed;
-            LastRings = ringsUsed;
+            LastRings = arcsUsed / 2;   // each ring is a band over its shadow, from the arc pool
             HideUnused();
             DrawDragRect();
             DrawCursorBadge(cursor);
@@ -1234,7 +1235,6 @@ namespace TorvoNex.UI
         /// </summary>
         private void DrawPopups()
         {
-            popupsUsed = 0;
             float now = Time.unscaledTime;
             List<Feedback.PopupText> ghosts = Feedback.Popups;
             for (int i = ghosts.Count - 1; i >= 0; i--)
@@ -1270,14 +1270,6 @@ namespace TorvoNex.UI
                 color.a = Mathf.Clamp01(1.5f - age * 1.3f);
                 text.color = color;
                 text.rectTransform.position = new Vector3(screen.x, screen.y, 0f);
-            }
-
-            for (int i = popupsUsed; i < popupTexts.Count; i++)
-            {
-                if (popupTexts[i].enabled)
-                {
-                    popupTexts[i].enabled = false;
-                }
             }
         }
 
@@ -1950,6 +1942,14 @@ namespace TorvoNex.UI
                 if (tags[i].text.enabled)
                 {
                     tags[i].text.enabled = false;
+                }
+            }
+
+            for (int i = popupsUsed; i < popupTexts.Count; i++)
+            {
+                if (popupTexts[i].enabled)
+                {
+                    popupTexts[i].enabled = false;
                 }
             }
         }

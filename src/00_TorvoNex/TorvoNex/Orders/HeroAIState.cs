@@ -659,7 +659,16 @@ namespace TorvoNex.Orders
             int slot = brain.CastSlot;
             if (slot == 4)
             {
-                bodyInputs.pressActivateEquipment = !previous.pressActivateEquipment;   // the press edge is the fire
+                if (castPressTime < 0f)
+                {
+                    castPressTime = Time.time + CastAimSeconds;
+                }
+                if (Time.time < castPressTime || previous.pressActivateEquipment)
+                {
+                    return;   // still aiming, or the button is released first: the press edge is the fire
+                }
+                bodyInputs.pressActivateEquipment = true;
+                castPressTime = -1f;
                 brain.NotifyCastPressed();
                 return;
             }

@@ -196,6 +196,7 @@ namespace TorvoNex.Client
 
             int index = -1;
             if (selection.Count > 0) index = scratch.IndexOf(selection.Heroes[0]);
+            if (index < 0 && direction < 0) index = 0;   // none current: backward starts at the last
             index = (index + direction + scratch.Count) % scratch.Count;
             selection.SetSingle(scratch[index]);
         }
