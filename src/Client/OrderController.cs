@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using TorvoNex.Army;
+using TorvoNex.Net;
 using TorvoNex.Orders;
 using RoR2;
 using UnityEngine;
@@ -752,7 +753,7 @@ namespace TorvoNex.Client
             }
 
             string error = TorvoNex.Army.ArmyService.TryAbility(index, point, targetId);
-            if (error != null && error != "\u0001relayed")
+            if (error != null && error != CommandChannel.Relayed)
             {
                 TorvoNex.UI.Toast.Error(error);
                 return;
@@ -785,7 +786,7 @@ namespace TorvoNex.Client
             }
 
             string error = ArmyService.TryRevive(hero);
-            if (error == "\u0001relayed")
+            if (error == CommandChannel.Relayed)
             {
                 return;
             }
@@ -808,7 +809,7 @@ namespace TorvoNex.Client
         internal void TeleporterAction()
         {
             string message = ArmyService.TryTeleporter();
-            if (message != "\u0001relayed" && !string.IsNullOrEmpty(message))
+            if (message != CommandChannel.Relayed && !string.IsNullOrEmpty(message))
             {
                 TorvoNex.UI.Toast.Show(message);
             }

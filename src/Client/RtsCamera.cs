@@ -30,8 +30,8 @@ internal sealed class RtsCamera : MonoBehaviour, ICameraStateProvider
     internal Camera SceneCam => Rig ? Rig.sceneCam : null;
 
     private Vector2 focusXZ; // commander focus on the battlefield
-    private float yaw = 25f;
-    private float distance = 48f;
+    private float yaw = StartYaw;
+    private float distance = StartDistance;
     private float pitch;
     // The pitch the player chose. The zoom tilt eases `pitch` away from this as you zoom in and
     // back to it as you zoom out, so a change of the settings value is followed toward 'chosen'
@@ -274,7 +274,7 @@ internal sealed class RtsCamera : MonoBehaviour, ICameraStateProvider
         if (sweepTime >= sweepLogAt)
         {
             sweepLogAt += 0.4f;
-            float fineHeight = CameraGround.Height(smoothXZ, 4f);
+            float fineHeight = CameraGround.Height(smoothXZ, CameraGround.FineSigma);
             Plugin.Log.LogInfo($"RtsCamera sweep t={sweepTime:0.0} xz=({smoothXZ.x:0},{smoothXZ.y:0})"
                 + $" wantedY={(FreeCamera ? level : HeightAt(smoothXZ, smoothDistance)):0.0}"
                 + $" shownY={smoothFocus.y:0.0} fineY={fineHeight:0.0}"
@@ -533,7 +533,7 @@ internal sealed class RtsCamera : MonoBehaviour, ICameraStateProvider
     // near it is.
     private float HeightAt(Vector2 xz, float atDistance)
     {
-        float baked = CameraGround.Height(xz, Mathf.Clamp(atDistance * HeightBlur, 4f, MaxHeightSigma));
+        float baked = CameraGround.Height(xz, Mathf.Clamp(atDistance * HeightBlur, CameraGround.FineSigma, MaxHeightSigma));
         if (float.IsNaN(baked))
         {
             float carried = initialised ? smoothHeight : 0f;
@@ -549,7 +549,7 @@ internal sealed class RtsCamera : MonoBehaviour, ICameraStateProvider
 
     private void SetAnchor(Vector3 point)
     {
-        float baked = CameraGround.Height(new Vector2(point.x, point.z), 4f);
+        float baked = CameraGround.Height(new Vector2(point.x, point.z), CameraGround.FineSigma);
         if (float.IsNaN(baked)) return;
         anchorXZ = new Vector2(point.x, point.z);
         anchorOffset = Mathf.Clamp(point.y - baked, -MaxAnchorOffset, MaxAnchorOffset);
