@@ -90,16 +90,16 @@ namespace TorvoNex.Client
             var weight = new float[w * h];
             samples = 0;
 
-            var corners = new List<NodeGraph.LinkIndex>(8);
+            var links = new List<NodeGraph.LinkIndex>(8);
             for (int i = 0; i < nodes.Count; i++)
             {
                 if (!ground.GetNodePosition(nodes[i], out Vector3 p)) continue;
                 Splat(sum, weight, p, 1f);
                 // Walk along each link too, every two metres, half as heavy as
                 // a node. A link only counts when it climbs no more than it runs.
-                corners.Clear();
-                ground.GetActiveNodeLinks(nodes[i], corners);
-                foreach (NodeGraph.LinkIndex lk in corners)
+                links.Clear();
+                ground.GetActiveNodeLinks(nodes[i], links);
+                foreach (NodeGraph.LinkIndex lk in links)
                 {
                     if (!ground.GetNodePosition(ground.GetLinkEndNode(lk), out Vector3 q)) continue;
                     float dx = q.x - p.x;
@@ -113,10 +113,10 @@ namespace TorvoNex.Client
             }
             if (samples == 0) return;
 
-            float[] gs = Fill(sum, weight, w, h);
+            float[] filled = Fill(sum, weight, w, h);
             // The walk level keeps the filled node heights, lightly smoothed,
             // before any raise by big ground.
-            walkLevel = (float[])gs.Clone();
+            walkLevel = (float[])filled.Clone();
             var scratch = new float[w * h];
             for (int i = 0; i < 3; i++) BoxBlur(walkLevel, scratch, w, h, 1);
             int raised = 0;
@@ -130,11 +130,11 @@ namespace TorvoNex.Client
                 for (int x = 0; x < w; x++)
                 {
                     int i = z * w + x;
-                    float walk = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(RockNear, RockFar, walkDist[i]));
-                    if (walk <= 0f) continue;
+                    float fade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(RockNear, RockFar, walkDist[i]));
+                    if (fade <= 0f) continue;
                     float high = BigTop(ox + x * Cell, oz + z * Cell);
-                    if (float.IsNaN(high) || high <= gs[i]) continue;
-                    gs[i] += (Mathf.Min(high, gs[i] + RockReach) - gs[i]) * walk;
+                    if (float.IsNaN(high) || high <= filled[i]) continue;
+                    filled[i] += (Mathf.Min(high, filled[i] + RockReach) - filled[i]) * fade;
                     raised++;
                 }
             }
@@ -144,7 +144,7 @@ namespace TorvoNex.Client
             for (int i = 0; i < BlurRadius.Length; i++)
             {
                 int r = BlurRadius[i];
-                var level = (float[])gs.Clone();
+                var level = (float[])filled.Clone();
                 for (int p = 0; p < 3 && r > 0; p++) BoxBlur(level, temp, w, h, r);
                 levels[i] = level;
                 LevelSigma[i] = r > 0 ? Cell * Mathf.Sqrt(r * (r + 1f)) : 2f;

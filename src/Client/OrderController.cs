@@ -99,7 +99,7 @@ namespace TorvoNex.Client
         private bool labelQueued;
         private string labelText;
 
-        // The builder the preview shows; re-resolved at most twice a second.
+        // The runner the preview shows; re-resolved at most twice a second.
         private GameObject runnerObject;
         private TorvoNex.Army.Hero runnerHero;
         private float runnerAt;
@@ -434,7 +434,7 @@ namespace TorvoNex.Client
         /// <summary>Which hero the preview shows as going. Cached, since it runs every frame.</summary>
         private Hero RunnerPreview(GameObject thing, IReadOnlyList<Hero> heroes)
         {
-            // Re-resolved at most twice a second, so a builder who just died drops off the preview.
+            // Re-resolved at most twice a second, so a runner who just died drops off the preview.
             if (thing == runnerObject && Time.unscaledTime < runnerAt)
             {
                 return runnerHero;
@@ -905,9 +905,9 @@ namespace TorvoNex.Client
             // a toast from the previous click is still up.
             if (!Interactables.Affordable(target))
             {
-                Interactables.TryGetPrice(target, out var c, out int a);
-                TorvoNex.UI.Toast.Error(c == CostTypeIndex.Money
-                    ? Loc.Format("TORVONEX_LOOT_NEEDGOLD", a)
+                Interactables.TryGetPrice(target, out var cost, out int amount);
+                TorvoNex.UI.Toast.Error(cost == CostTypeIndex.Money
+                    ? Loc.Format("TORVONEX_LOOT_NEEDGOLD", amount)
                     : Loc.Get("TORVONEX_LOOT_CANNOTPAY"));
                 return;
             }

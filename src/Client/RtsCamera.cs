@@ -358,18 +358,18 @@ internal sealed class RtsCamera : MonoBehaviour, ICameraStateProvider
             float metersPerSecond = 38f * Settings.CameraPanSpeed.Value * Mathf.Max(0.35f, distance / 45f);
             if (ClientInput.Key(Settings.KeyFastCamera.Value)) metersPerSecond *= 2.2f;
             Quaternion flat = Quaternion.Euler(0f, yaw, 0f);
-            Vector3 wantedPosition = (flat * Vector3.right * pan.x + flat * Vector3.forward * pan.y)
+            Vector3 step = (flat * Vector3.right * pan.x + flat * Vector3.forward * pan.y)
                                      * (metersPerSecond * dt);
-            focusXZ = ClampXZ(focusXZ + new Vector2(wantedPosition.x, wantedPosition.z));
+            focusXZ = ClampXZ(focusXZ + new Vector2(step.x, step.z));
         }
 
         // --- zoom ---
         float scroll = ClientInput.PointerOverUi || ClientInput.KeyboardBlocked ? 0f : ClientInput.Scroll;
         if (Mathf.Abs(scroll) > 0.01f)
         {
-            float wheelSpeed = Mathf.Pow(0.88f, scroll * Settings.CameraZoomSpeed.Value);
+            float zoomFactor = Mathf.Pow(0.88f, scroll * Settings.CameraZoomSpeed.Value);
             float before = distance;
-            distance = Mathf.Clamp(distance * wheelSpeed,
+            distance = Mathf.Clamp(distance * zoomFactor,
                                    Settings.CameraMinDistance.Value, Settings.CameraMaxDistance.Value);
             ZoomTilt(before, distance);
 
@@ -737,9 +737,9 @@ internal sealed class RtsCamera : MonoBehaviour, ICameraStateProvider
             float toHero = offset.magnitude;
             if (toHero < 1.5f) continue;                 // the camera is already on the hero
             if (toHero > 160f) continue;
-            Vector3 stepHeroward = offset / toHero;
+            Vector3 towardHero = offset / toHero;
             // A thick volume rather than a thin ray, stopping a metre short of the hero.
-            int hits = Physics.SphereCastNonAlloc(cameraPosition, 0.25f, stepHeroward, CastBuffer,
+            int hits = Physics.SphereCastNonAlloc(cameraPosition, 0.25f, towardHero, CastBuffer,
                                                   toHero - 1f, RoR2.LayerIndex.world.mask,
                                                   QueryTriggerInteraction.Ignore);
             for (int k = 0; k < hits; k++)
