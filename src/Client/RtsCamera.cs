@@ -359,7 +359,7 @@ internal sealed class RtsCamera : MonoBehaviour, ICameraStateProvider
             if (ClientInput.Key(Settings.KeyFastCamera.Value)) metersPerSecond *= 2.2f;
             Quaternion flat = Quaternion.Euler(0f, yaw, 0f);
             Vector3 step = (flat * Vector3.right * pan.x + flat * Vector3.forward * pan.y)
-                                     * (metersPerSecond * dt);
+                           * (metersPerSecond * dt);
             focusXZ = ClampXZ(focusXZ + new Vector2(step.x, step.z));
         }
 
