@@ -48,7 +48,7 @@ namespace TorvoNex.Dev
             if (!NetworkServer.active || run == null) throw new ConCommandException("Not in a TorvoNex run.");
             if (args.Count < 1) throw new ConCommandException("Usage: hc_order <kind> [dx dz] [heroId ...]");
 
-            var one = args.GetArgString(0).ToLowerInvariant();
+            var kind = args.GetArgString(0).ToLowerInvariant();
             int index = 1;
             Vector3 offset = Vector3.zero;
             if (args.Count >= 3 && float.TryParse(args.GetArgString(1), NumberStyles.Float, CultureInfo.InvariantCulture, out var dx)
@@ -63,7 +63,7 @@ namespace TorvoNex.Dev
             Vector3 point = Formation.SnapToGround(center + offset);
 
             var order = new OrderCommand { HeroIds = ids.ToArray(), Point = point };
-            switch (one)
+            switch (kind)
             {
                 case "move": order.Kind = OrderKind.Move; break;
                 case "amove": order.Kind = OrderKind.AttackMove; break;
@@ -74,7 +74,7 @@ namespace TorvoNex.Dev
                 case "seek": order.Kind = OrderKind.SeekEnemies; break;
                 case "attack":
                 case "attackbig":
-                    var target = PickEnemy(center, biggest: one == "attackbig");
+                    var target = PickEnemy(center, biggest: kind == "attackbig");
                     if (!target) throw new ConCommandException("No enemy to attack.");
                     order.Kind = OrderKind.Attack;
                     order.Focus = true;
@@ -91,7 +91,7 @@ namespace TorvoNex.Dev
                     ids.Remove(leader.Id);
                     order.HeroIds = ids.ToArray();
                     break;
-                default: throw new ConCommandException("Unknown order: " + one);
+                default: throw new ConCommandException("Unknown order: " + kind);
             }
 
             OrderService.Execute(order);

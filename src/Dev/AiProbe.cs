@@ -155,10 +155,10 @@ namespace TorvoNex.Dev
             {
                 For(dealer).dealt += report.damageDealt;
             }
-            Hero taken = HeroMarker.Of(report.victimMaster);
-            if (taken != null)
+            Hero victim = HeroMarker.Of(report.victimMaster);
+            if (victim != null)
             {
-                For(taken).taken += report.damageDealt;
+                For(victim).taken += report.damageDealt;
             }
         }
 
@@ -330,9 +330,9 @@ namespace TorvoNex.Dev
 
                 // Passivity: a hero that recently cast a skill, is fleeing, or holds an order that
                 // forbids the fight is not slacking. Only the rest counts.
-                bool engaging = !brain.Fleeing && FightAllowed(order) &&
-                                Time.time - s.lastSkill >= AttackGraceSeconds;
-                if (engaging)
+                bool passive = !brain.Fleeing && FightAllowed(order) &&
+                               Time.time - s.lastSkill >= AttackGraceSeconds;
+                if (passive)
                 {
                     s.passive += dt;
                     if (vel.sqrMagnitude < StandingSpeed * StandingSpeed)

@@ -1387,9 +1387,9 @@ namespace TorvoNex.Dev
                 if (!m.isValid) continue;
                 string name = MasterCatalog.GetMasterName(m);
                 if (which != "all" && !string.Equals(name, which, StringComparison.OrdinalIgnoreCase)) continue;
-                var pre = MasterCatalog.GetMasterPrefab(m);
-                var ai = pre.GetComponent<BaseAI>();
-                var drivers = pre.GetComponents<AISkillDriver>();
+                var prefab = MasterCatalog.GetMasterPrefab(m);
+                var ai = prefab.GetComponent<BaseAI>();
+                var drivers = prefab.GetComponents<AISkillDriver>();
                 sb.AppendLine($"== {name}  scanState={(ai ? ai.scanState.stateType?.Name : "-")} fullVision={ai?.fullVision} drivers={drivers.Length}");
                 foreach (var d in drivers)
                     sb.AppendLine($"  [{d.customName}] slot={d.skillSlot} ready={d.requireSkillReady} range={d.minDistance:0}-{d.maxDistance:0} "

@@ -35,16 +35,16 @@ namespace TorvoNex.Dev {
 
 		internal static string Report() {
 			float window = Mathf.Max(0.001f, Time.unscaledTime - windowStart);
-			double ToMs = 1000.0 / Stopwatch.Frequency / window;
+			double toMs = 1000.0 / Stopwatch.Frequency / window;
 			int gc = System.GC.CollectionCount(0) - gcStart;
 			long heap = Profiler.GetMonoUsedSizeLong();
 			string result = $"hc_perf: window {window:0.0}s, {frames / window:0} fps = {1000f * window / Mathf.Max(1, frames):0.00} ms/frame "
 				+ $"(worst frame {worstFrame * 1000f:0} ms) | gc0 x{gc}, mono {heap / 1048576f:0.0} MB | per second: "
-				+ $"brains {Brain * ToMs:0.00} ms, executors {Executor * ToMs:0.00} ms, ui {Ui * ToMs:0.00} ms, flow {Flow * ToMs:0.00} ms";
+				+ $"brains {Brain * toMs:0.00} ms, executors {Executor * toMs:0.00} ms, ui {Ui * toMs:0.00} ms, flow {Flow * toMs:0.00} ms";
 
 			StringBuilder parts = new StringBuilder(" | parts:");
 			for (int i = 0; i < Part.Length; i++) {
-				parts.Append(' ').Append(PartNames[i]).Append(' ').Append((Part[i] * ToMs).ToString("0.00"));
+				parts.Append(' ').Append(PartNames[i]).Append(' ').Append((Part[i] * toMs).ToString("0.00"));
 				Part[i] = 0;
 			}
 			result += parts.ToString();

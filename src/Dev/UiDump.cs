@@ -161,9 +161,9 @@ namespace TorvoNex.Dev {
 				} else if (c is Shadow sh) {
 					sb.Append(" color=" + C(sh.effectColor) + " dist=" + V(sh.effectDistance));
 				} else if (c is HealthBar hb) {
-					BindingFlags fi = BindingFlags.Instance | BindingFlags.NonPublic;
-					object style = typeof(HealthBar).GetField("_style", fi)?.GetValue(hb);
-					object allyStyle = typeof(HealthBar).GetField("_allyStyle", fi)?.GetValue(hb);
+					BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+					object style = typeof(HealthBar).GetField("_style", flags)?.GetValue(hb);
+					object allyStyle = typeof(HealthBar).GetField("_allyStyle", flags)?.GetValue(hb);
 					sb.Append(" style=" + Name(style as Object) + " allyStyle=" + Name(allyStyle as Object));
 				}
 				sb.AppendLine();
