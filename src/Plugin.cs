@@ -23,7 +23,7 @@ using UnityEngine;
 
 namespace TorvoNex;
 
-[BepInPlugin(Guid, "TorvoNex", Version)]
+[BepInPlugin(Guid, Name, Version)]
 [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BaseUnityPlugin {
     /// <summary>Keep in sync with the BepInPlugin attribute and the manifest.</summary>

@@ -26,7 +26,7 @@ namespace TorvoNex.Dev
         private static void CcPing(ConCommandArgs args)
         {
             var sb = new StringBuilder();
-            sb.Append("TorvoNex 0.17.0");
+            sb.Append("TorvoNex ").Append(Plugin.Version);
             sb.Append(" | game build ").Append(RoR2Application.GetBuildId());
             sb.Append(" | run=").Append(Run.instance ? Run.instance.name : "none");
             sb.Append(" | scene=").Append(SceneManager.GetActiveScene().name);
@@ -312,7 +312,7 @@ namespace TorvoNex.Dev
             var def = SurvivorCatalog.FindSurvivorDef(args.GetArgString(0));
             if (!def) throw new ConCommandException("Unknown survivor: " + args.GetArgString(0));
             string err = Army.ArmyService.TryRecruit(def, Army.ArmyService.LoadoutFor(def, null));
-            if (err == "\u0001relayed")
+            if (err == Net.CommandChannel.Relayed)
                 UnityEngine.Debug.Log($"TorvoNex: recruit request for {def.cachedName} sent to the server.");
             else
                 UnityEngine.Debug.Log(err == null ? $"TorvoNex: recruited {def.cachedName}." : $"TorvoNex: recruit failed: {err}");
@@ -433,7 +433,7 @@ namespace TorvoNex.Dev
             }
             else fallen = ArmyService.FirstFallen(run.Army.Heroes);
             string err = ArmyService.TryRevive(fallen);
-            UnityEngine.Debug.Log("TorvoNex: revive -> " + (err == null ? "ok" : err == "\u0001relayed" ? "sent" : err));
+            UnityEngine.Debug.Log("TorvoNex: revive -> " + (err == null ? "ok" : err == Net.CommandChannel.Relayed ? "sent" : err));
         }
 
         [ConCommand(commandName = "hc_tp", flags = HostOnly,
@@ -734,7 +734,7 @@ namespace TorvoNex.Dev
             if (from == null || to == null || item == ItemIndex.None) throw new ConCommandException("Unknown hero or item.");
             int count = args.Count > 3 ? Mathf.Max(1, args.GetArgInt(3)) : 1;
             string err = ArmyService.TryMoveItem(from, to, item, count);
-            if (err == "\u0001relayed")
+            if (err == Net.CommandChannel.Relayed)
                 UnityEngine.Debug.Log("TorvoNex: move request sent to the server.");
             else
                 UnityEngine.Debug.Log(err == null ? $"TorvoNex: moved {count} x {args.GetArgString(2)} {from} -> {to}." : "TorvoNex: move failed: " + err);
@@ -745,7 +745,7 @@ namespace TorvoNex.Dev
         private static void CcItemsAuto(ConCommandArgs args)
         {
             string err = ArmyService.RedistributeItems();
-            if (err == "\u0001relayed")
+            if (err == Net.CommandChannel.Relayed)
                 UnityEngine.Debug.Log("TorvoNex: redistribute request sent to the server.");
             else
                 UnityEngine.Debug.Log(err == null ? "TorvoNex: items redistributed." : "TorvoNex: " + err);

@@ -367,7 +367,7 @@ namespace TorvoNex.Mode
             RoR2.UI.LanguageTextMeshController label = button.GetComponent<RoR2.UI.LanguageTextMeshController>();
             if (label)
             {
-                label.token = "TORVONEX_GAMEMODE_NAME";
+                label.token = TorvoNexRun.NameToken;
             }
 
             Plugin.Log.LogInfo("MenuButton: TorvoNex button added to the Extra Game Mode menu.");

@@ -65,7 +65,7 @@ namespace TorvoNex.Mode
             Run run = prefab.GetComponent<Run>();
             if (!run) throw new InvalidOperationException("ClassicRun prefab has no Run component.");
 
-            run.nameToken = "TORVONEX_GAMEMODE_NAME";
+            run.nameToken = TorvoNexRun.NameToken;
             run.userPickable = true;
 
             prefab.AddComponent<TorvoNexRun>();
