@@ -1066,8 +1066,7 @@ namespace TorvoNex.Dev
             if (!nearest) throw new ConCommandException("No enemy on screen.");
             Client.WorldPicker.Project(nearest.corePosition, 1f, out Vector2 screen, out float _);
             UnityEngine.Debug.Log($"TorvoNex: pointer on enemy {nearest.name} at ({screen.x:0},{screen.y:0})");
-            var tracked = nearest;
-            ClientInput.InjectTrack(() => TrackBody(tracked), HasFlag(args, 0, "shift"));
+            ClientInput.InjectTrack(() => TrackBody(nearest), HasFlag(args, 0, "shift"));
         }
 
         private static Vector2? TrackBody(CharacterBody body)
@@ -1090,8 +1089,7 @@ namespace TorvoNex.Dev
                 if (!h.Body) throw new ConCommandException("Hero has no body.");
                 if (!Client.WorldPicker.Project(h.Body.corePosition, 1f, out Vector2 _, out float _))
                     throw new ConCommandException("Hero is behind the camera.");
-                var tracked = h;
-                ClientInput.InjectTrack(() => TrackBody(tracked.Body), false);
+                ClientInput.InjectTrack(() => TrackBody(h.Body), false);
                 return;
             }
             throw new ConCommandException("No such hero.");
