@@ -171,7 +171,5 @@ namespace TorvoNex.Dev
             Client.ClientInput.ScriptedOnly = false;
             Plugin.Log.LogInfo("AutoExec: script finished");
         }
-
-        public AutoExec() { }
     }
 }
