@@ -15,7 +15,7 @@ namespace TorvoNex.Dev
     /// exposed through every HeroBrain) and accumulates per-hero behaviour stats, so a scripted run
     /// can be checked against known answers instead of eyeballed. Server-side, on the fixed-update tick.
     ///
-    /// Attached to the run container through Ensure; the `hc_ai` / `hc_ai_report` convars talk to it.
+    /// Attached to the run container through Ensure; the `hc_ai` command (reset, report, trace) talks to it.
     /// Counters reset when the probe is enabled, so a report always describes one engagement.
     /// </summary>
     internal sealed partial class AiProbe : MonoBehaviour
