@@ -44,8 +44,7 @@ namespace TorvoNex.Army
             if (victim.isChampion || victim.isBoss) chance = Mathf.Max(chance * 4f, 0.6f);
             chance = Mathf.Clamp01(chance * LobbyRules.LootMultiplier);
 
-            CharacterMaster master = PoolMaster;
-            if (!Util.CheckRoll(chance * 100f, master)) return;
+            if (!Util.CheckRoll(chance * 100f, PoolMaster)) return;
 
             PickupIndex pickup = RollPickup(victim);
             if (!pickup.isValid) return;
