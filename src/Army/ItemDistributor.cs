@@ -132,12 +132,12 @@ namespace TorvoNex.Army
             {
                 // The teleport window: the body may be mid-swap while the pass runs.
                 CharacterBody body = hero.Body;
-                string shape = body
+                string bodyState = body
                     ? $"body active={body.gameObject.activeInHierarchy} sceneLoaded={body.gameObject.scene.isLoaded}"
                     : "no body";
                 bool arrived = inv.GetItemCountPermanent(idx) > before;
                 Plugin.Log.LogWarning($"Items: giving {ItemCatalog.GetItemDef(idx)?.name} to {hero} threw "
-                    + $"({error.GetType().Name}: {error.Message}); {shape}, "
+                    + $"({error.GetType().Name}: {error.Message}); {bodyState}, "
                     + $"stage={(Stage.instance ? Stage.instance.sceneDef?.cachedName : "none")}, "
                     + $"unit {(arrived ? "arrived" : "did not arrive")}");
                 if (Settings.VerboseLog.Value) Plugin.Log.LogWarning(error.ToString());
