@@ -532,10 +532,10 @@ namespace TorvoNex.UI
             // HUD: a perspective camera placed well away from everything else.
             hudCamera = NewCamera("TorvoNex.HudCamera", HudDepth, layer);
             hudCamera.transform.position = HudCameraAt;
-            hudCamera.fieldOfView = 60f;
+            hudCamera.fieldOfView = Theme.HudCameraFov;
             hudCamera.nearClipPlane = 0.1f;
             hudCamera.farClipPlane = 49.4f;
-            Hud = NewCameraCanvas("TorvoNex.HUD", owner, hudCamera, 12.35f, layer);
+            Hud = NewCameraCanvas("TorvoNex.HUD", owner, hudCamera, Theme.HudPlaneDistance, layer);
             UiKit.UsePerspectiveCanvas(Hud, hudCamera);
 
             // Top: a canvas above the rest
@@ -543,10 +543,10 @@ namespace TorvoNex.UI
             Top.transform.SetParent(owner, false);
 
             // Anchored into corners, each tilted toward the middle.
-            UpperLeft = Cluster("UpperLeftCluster", new Vector2(0f, 1f), -6f);
-            LowerLeft = Cluster("BottomLeftCluster", new Vector2(0f, 0f), -6f);
-            UpperRight = Cluster("UpperRightCluster", new Vector2(1f, 1f), 6f);
-            LowerRight = Cluster("BottomRightCluster", new Vector2(1f, 0f), 6f);
+            UpperLeft = Cluster("UpperLeftCluster", new Vector2(0f, 1f), -Theme.ClusterTilt);
+            LowerLeft = Cluster("BottomLeftCluster", new Vector2(0f, 0f), -Theme.ClusterTilt);
+            UpperRight = Cluster("UpperRightCluster", new Vector2(1f, 1f), Theme.ClusterTilt);
+            LowerRight = Cluster("BottomRightCluster", new Vector2(1f, 0f), Theme.ClusterTilt);
 
             canvases = new[] { World, Hud, Top };
             groups = new CanvasGroup[canvases.Length];

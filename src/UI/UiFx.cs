@@ -14,7 +14,7 @@ namespace TorvoNex.UI
         private readonly RectTransform rect;
         private float velocity;
         private bool shown;
-        private float scale = 1.1f;
+        private float scale = Theme.HoverScale;
 
         internal HoverOutline(RectTransform owner, Sprite sprite, Vector4 outside)
         {
@@ -42,7 +42,7 @@ namespace TorvoNex.UI
             {
                 this.shown = hover;
                 this.image.enabled = hover;
-                this.scale = 1.1f;
+                this.scale = Theme.HoverScale;
                 this.velocity = 0f;
                 this.rect.localScale = new Vector3(this.scale, this.scale, 1f);
             }
@@ -111,7 +111,7 @@ namespace TorvoNex.UI
 
             this.Open = true;
             this.home = this.moving ? this.home : this.rect.anchoredPosition;
-            this.Start(this.rect.gameObject.activeSelf ? this.group.alpha : 0f, 1f, 0.2f);
+            this.Start(this.rect.gameObject.activeSelf ? this.group.alpha : 0f, 1f, Theme.WindowIn);
             this.rect.gameObject.SetActive(true);
             this.Tick();
         }
@@ -133,7 +133,7 @@ namespace TorvoNex.UI
             }
             else
             {
-                this.Start(this.group.alpha, 0f, 0.12f);
+                this.Start(this.group.alpha, 0f, Theme.WindowOut);
             }
         }
 
@@ -218,7 +218,7 @@ namespace TorvoNex.UI
         internal static void Coin()
         {
             float now = Time.unscaledTime;
-            if (now - UiSound.lastCoin < 0.12f)
+            if (now - UiSound.lastCoin < Theme.CoinSoundGap)
             {
                 return;
             }
@@ -279,7 +279,7 @@ namespace TorvoNex.UI
             header.offsetMin = new Vector2(FrameInset, -HeaderH - FrameInset);
             header.offsetMax = new Vector2(-FrameInset, -FrameInset);
 
-            this.Title = UiKit.NewText("Title", header, "", 30f, Theme.Text, TextAlignmentOptions.MidlineLeft);
+            this.Title = UiKit.NewText("Title", header, "", Theme.SizeWindowTitle, Theme.Text, TextAlignmentOptions.MidlineLeft);
             UiKit.Stretch(this.Title.rectTransform, Pad, 0f, Pad, 0f);
             this.Note = UiKit.NewText("Note", header, "", 18f, Theme.TextSub, TextAlignmentOptions.MidlineRight);
             UiKit.Stretch(this.Note.rectTransform, Pad, 0f, Pad, 0f);
@@ -287,7 +287,7 @@ namespace TorvoNex.UI
             this.Body = UiKit.NewRect("Body", Panel);
             UiKit.Stretch(this.Body, FrameInset + Pad, FrameInset + Pad, FrameInset + Pad, HeaderH + FrameInset + Pad);
 
-            this.fader = new Fader(this.layer, new Vector2(0f, 24f));
+            this.fader = new Fader(this.layer, new Vector2(0f, Theme.WindowPan));
             this.layer.gameObject.SetActive(false);
         }
 
