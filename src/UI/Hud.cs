@@ -178,8 +178,8 @@ namespace TorvoNex.UI {
             internal RectTransform root;
             internal RawImage icon;
             internal TextMeshProUGUI stack;
-            // The item the cell shows, or -1 when it is unused.
-            internal ItemIndex item = (ItemIndex)(-1);
+            // The item the cell shows, or None when it is unused.
+            internal ItemIndex item = ItemIndex.None;
         }
 
         readonly RectTransform root;
@@ -197,7 +197,7 @@ namespace TorvoNex.UI {
         float laidOutWidth = -1f;
         string tipTitle, tipBody;
         Color? tipBar;
-        ItemIndex tipItem = (ItemIndex)(-1);
+        ItemIndex tipItem = ItemIndex.None;
         int tipCount = -1;
 
         internal ArmyItemStrip(Transform parent) {
@@ -223,10 +223,10 @@ namespace TorvoNex.UI {
         /// </summary>
         internal bool Contains(Vector2 screenPoint) => HoveredCell(screenPoint) != null;
 
-        /// <summary>What item the icon under this point is showing, or -1.</summary>
+        /// <summary>What item the icon under this point is showing, or None.</summary>
         internal ItemIndex ItemAt(Vector2 screenPoint) {
             Cell cell = HoveredCell(screenPoint);
-            return cell == null ? (ItemIndex)(-1) : cell.item;
+            return cell == null ? ItemIndex.None : cell.item;
         }
 
         internal void Destroy() {
@@ -293,7 +293,7 @@ namespace TorvoNex.UI {
                 Cell cell = cells[i];
                 bool active = i < cellCount;
                 if (cell.root.gameObject.activeSelf != active) cell.root.gameObject.SetActive(active);
-                if (!active) { cell.item = (ItemIndex)(-1); continue; }
+                if (!active) { cell.item = ItemIndex.None; continue; }
 
                 int r = i / cols, c = i % cols;
                 float rowWidth = Mathf.Min(cols, cellCount - r * cols) * (icon + IconGap) - IconGap;

@@ -28,7 +28,7 @@ namespace TorvoNex.UI
             new Vector4(21, 20, 19, 19), () => Solid(32, 8));
 
         internal static Sprite PlateCut => Load("RoR2/Base/UI/texUICutOffCorner.png",
-            new Vector4(24, 24, 24, 24), () => UiKit.Shape(10f));
+            new Vector4(24, 24, 24, 24), () => UiKit.Shape(UiKit.PanelCut));
 
         internal static Sprite SkillPlate => Load("RoR2/Base/UI/texUICombatHealthbar.png",
             new Vector4(19, 18, 18, 18), () => Solid(32, 8));
@@ -90,7 +90,7 @@ namespace TorvoNex.UI
 
         internal static Sprite DeadChevron => Load("RoR2/Base/UI/texChevronDead.png", Vector4.zero, () => Glyph(TorvoNex.UI.Glyph.Cancel));
 
-        private static readonly Sprite[] glyphs = new Sprite[30];
+        private static readonly Sprite[] glyphs = new Sprite[(int)TorvoNex.UI.Glyph.Count];
 
         internal static Texture SurvivorBackground => LoadTexture("RoR2/Base/Common/texSurvivorBGIcon.png");
 

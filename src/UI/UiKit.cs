@@ -604,7 +604,7 @@ namespace TorvoNex.UI {
 
 
 
-		private static readonly Sprite[] glyphs = new Sprite[30];
+		private static readonly Sprite[] glyphs = new Sprite[(int)Glyph.Count];
 
 
 

@@ -402,7 +402,7 @@ namespace TorvoNex.UI
         {
             Camera cam = camera.SceneCam;
             Vector3 eye = cam.transform.position;
-            const float tagRangeSq = 25600f;
+            const float tagRangeSq = TagRange * TagRange;
             const float tagLift = 1.8f;
             List<PurchaseInteraction> live = InstanceTracker.GetInstancesList<PurchaseInteraction>();
             for (int i = 0; i < live.Count && tagsUsed < TagLimit; i++)
@@ -592,7 +592,7 @@ namespace TorvoNex.UI
                 if (cursor.Preview && cursor.HasPoint && cursor.Runner == null && previews < PreviewLimit)
                 {
                     previews++;
-                    DrawRoute(first, 100, cursor.Queued ? previous : hero, cursor.Point, cursor.Color, RouteStyle.Preview, EndGap);
+                    DrawRoute(first, RouteCache.Preview, cursor.Queued ? previous : hero, cursor.Point, cursor.Color, RouteStyle.Preview, EndGap);
                 }
             }
 
@@ -608,7 +608,7 @@ namespace TorvoNex.UI
                     start = brain.ErrandsEnd(start);
                 }
 
-                DrawRoute(runner, 100, start, cursor.Point, cursor.Color, RouteStyle.Preview, EndGap);
+                DrawRoute(runner, RouteCache.Preview, start, cursor.Point, cursor.Color, RouteStyle.Preview, EndGap);
             }
 
             DrawEdgeTargets();
