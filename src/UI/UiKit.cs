@@ -340,7 +340,7 @@ namespace TorvoNex.UI {
 
 		{
 
-			int key = Mathf.RoundToInt(cut * PanelCut);
+			int key = Mathf.RoundToInt(cut * 10f);
 
 			if (shapes.TryGetValue(key, out Sprite cached) && cached)
 

@@ -494,7 +494,7 @@ namespace TorvoNex.UI
             if (tagsUsed >= tags.Count)
             {
                 PriceTag fresh = new PriceTag { text = UiKit.NewText("Price", tagLayer, string.Empty, 15f, TagGold, TextAlignmentOptions.Center) };
-                fresh.text.rectTransform.sizeDelta = new Vector2(TagRange, 22f);
+                fresh.text.rectTransform.sizeDelta = new Vector2(160f, 22f);
                 fresh.text.enableWordWrapping = false;
                 tags.Add(fresh);
             }
@@ -1600,7 +1600,7 @@ namespace TorvoNex.UI
                     continue;
                 }
 
-                float width = hero != null ? 80f : boss ? 128f : EdgeInset + Mathf.Min(24f, radius * 10f);
+                float width = hero != null ? 80f : boss ? 128f : 40f + Mathf.Min(24f, radius * 10f);
                 float height = hero != null ? 10f : boss ? 11f : 6f;
                 Bar pane = AcquireBar();
                 if (pane.width != width || pane.height != height)
