@@ -543,8 +543,8 @@ namespace TorvoNex.UI
             {
                 RouteGroup group = groups[i];
                 Hero first = group.Members[0];
-                Vector3 hero = group.Feet;
-                Vector3 previous = hero;
+                Vector3 feet = group.Feet;
+                Vector3 previous = feet;
                 OrderKind kind = group.Kind;
                 HeroBrain brain = first.Brain;
                 if (OrderLook(kind, out Color destinationColor, out _) && group.Point0 != Vector3.zero)
@@ -557,7 +557,7 @@ namespace TorvoNex.UI
                         beacons.Want(kind, destination, TargetOf(current, kind), false, destinationColor);
                     }
 
-                    float currentLength = lines ? DrawRoute(first, 0, hero, destination, destinationColor, RouteStyle.Current, EndGap) : RouteLength(first, 0, hero, destination);
+                    float currentLength = lines ? DrawRoute(first, 0, feet, destination, destinationColor, RouteStyle.Current, EndGap) : RouteLength(first, 0, feet, destination);
                     // A destination with a route length gets an edge mark when it is off screen.
                     if (currentLength > 0f)
                     {
@@ -592,7 +592,7 @@ namespace TorvoNex.UI
                 if (cursor.Preview && cursor.HasPoint && cursor.Runner == null && previews < PreviewLimit)
                 {
                     previews++;
-                    DrawRoute(first, RouteCache.Preview, cursor.Queued ? previous : hero, cursor.Point, cursor.Color, RouteStyle.Preview, EndGap);
+                    DrawRoute(first, RouteCache.Preview, cursor.Queued ? previous : feet, cursor.Point, cursor.Color, RouteStyle.Preview, EndGap);
                 }
             }
 
@@ -1026,13 +1026,13 @@ namespace TorvoNex.UI
                 arrowheads.Add(image);
             }
 
-            Image make = arrowheads[arrowheadsUsed++];
-            if (!make.enabled)
+            Image arrowhead = arrowheads[arrowheadsUsed++];
+            if (!arrowhead.enabled)
             {
-                make.enabled = true;
+                arrowhead.enabled = true;
             }
 
-            return make;
+            return arrowhead;
         }
 
         /// <summary>
@@ -1236,14 +1236,14 @@ namespace TorvoNex.UI
         private void DrawPopups()
         {
             float now = Time.unscaledTime;
-            List<Feedback.PopupText> ghosts = Feedback.Popups;
-            for (int i = ghosts.Count - 1; i >= 0; i--)
+            List<Feedback.PopupText> popups = Feedback.Popups;
+            for (int i = popups.Count - 1; i >= 0; i--)
             {
-                Feedback.PopupText popup = ghosts[i];
+                Feedback.PopupText popup = popups[i];
                 float age = now - popup.born;
                 if (age > 1.1f)
                 {
-                    ghosts.RemoveAt(i);
+                    popups.RemoveAt(i);
                     continue;
                 }
 
@@ -1404,10 +1404,10 @@ namespace TorvoNex.UI
             }
 
             // The camera's own pitch, so the ellipse rests on the ground at any angle.
-            float lift = CurrentPitch() * Mathf.Deg2Rad;
-            float pixelsPerUnit = 1f / Mathf.Max(0.0001f, layer.lossyScale.x);
-            float width = Mathf.Max(14f, screenRadius * 2f) * pixelsPerUnit;
-            float height = width * Mathf.Clamp(Mathf.Sin(lift), 0.35f, 1f);
+            float pitch = CurrentPitch() * Mathf.Deg2Rad;
+            float unitsPerPixel = 1f / Mathf.Max(0.0001f, layer.lossyScale.x);
+            float width = Mathf.Max(14f, screenRadius * 2f) * unitsPerPixel;
+            float height = width * Mathf.Clamp(Mathf.Sin(pitch), 0.35f, 1f);
             Image shadow = AcquireArc();
             shadow.color = new Color(0f, 0f, 0f, 0.55f * color.a);
             shadow.rectTransform.sizeDelta = new Vector2(width + 3f, height + 3f);
@@ -1472,9 +1472,9 @@ namespace TorvoNex.UI
 
                 if (ghostsUsed >= ghosts.Count)
                 {
-                    Image pool = UiKit.NewImage("Ghost", layer, UiKit.GlyphSprite(Glyph.Person), Color.white);
-                    pool.preserveAspect = true;
-                    ghosts.Add(pool);
+                    Image fresh = UiKit.NewImage("Ghost", layer, UiKit.GlyphSprite(Glyph.Person), Color.white);
+                    fresh.preserveAspect = true;
+                    ghosts.Add(fresh);
                 }
 
                 Image ghost = ghosts[ghostsUsed++];
@@ -1483,8 +1483,8 @@ namespace TorvoNex.UI
                     ghost.enabled = true;
                 }
 
-                bool youHave = selection.Contains(hero);
-                ghost.color = youHave ? new Color(0.5f, 1f, 0.55f, 0.75f) : new Color(0.55f, 0.85f, 1f, 0.6f);
+                bool selected = selection.Contains(hero);
+                ghost.color = selected ? new Color(0.5f, 1f, 0.55f, 0.75f) : new Color(0.55f, 0.85f, 1f, 0.6f);
                 ghost.rectTransform.sizeDelta = new Vector2(26f, 26f);
                 ghost.rectTransform.position = new Vector3(screen.x, screen.y + 2f * ppu, 0f);
             }
@@ -1594,8 +1594,8 @@ namespace TorvoNex.UI
                 }
 
                 float radius = body.radius;
-                Vector3 pence = core + Vector3.up * (Mathf.Max(1.2f, radius * 1.8f) + 0.6f);
-                if (!WorldPicker.ProjectPoint(cam, pence, out Vector2 screen) || !WorldPicker.IsOnScreen(screen, EdgeInset))
+                Vector3 above = core + Vector3.up * (Mathf.Max(1.2f, radius * 1.8f) + 0.6f);
+                if (!WorldPicker.ProjectPoint(cam, above, out Vector2 screen) || !WorldPicker.IsOnScreen(screen, EdgeInset))
                 {
                     continue;
                 }
@@ -1646,27 +1646,27 @@ namespace TorvoNex.UI
 
                 // A hero's colour says how it is doing, pulsing when low. Allies, bosses,
                 // elites and plain enemies each read in their own colour.
-                Color serves;
+                Color healthColor;
                 if (hero != null)
                 {
-                    float got = health.fullHealth > 0f ? health.health / health.fullHealth : 1f;
-                    serves = got > 0.5f ? HeroHigh : got > 0.25f ? Color.Lerp(HeroMid, HeroHigh, (got - 0.25f) / 0.25f) : Color.Lerp(HeroLow, HeroMid, got / 0.25f);
-                    if (got <= 0.25f)
+                    float ratio = health.fullHealth > 0f ? health.health / health.fullHealth : 1f;
+                    healthColor = ratio > 0.5f ? HeroHigh : ratio > 0.25f ? Color.Lerp(HeroMid, HeroHigh, (ratio - 0.25f) / 0.25f) : Color.Lerp(HeroLow, HeroMid, ratio / 0.25f);
+                    if (ratio <= 0.25f)
                     {
-                        serves *= 0.78f + 0.22f * Mathf.Sin(now * 9f);
+                        healthColor *= 0.78f + 0.22f * Mathf.Sin(now * 9f);
                     }
 
-                    serves.a = 1f;
+                    healthColor.a = 1f;
                 }
                 else
                 {
-                    serves = ours ? AllyColor : boss ? BossColor : body.isElite ? EliteColor : EnemyColor;
+                    healthColor = ours ? AllyColor : boss ? BossColor : body.isElite ? EliteColor : EnemyColor;
                 }
 
-                if (pane.healthColor != serves)
+                if (pane.healthColor != healthColor)
                 {
-                    pane.healthColor = serves;
-                    pane.health.color = serves;
+                    pane.healthColor = healthColor;
+                    pane.health.color = healthColor;
                 }
 
                 Color frameColor = boss ? FrameBoss : FrameDark;
@@ -1681,24 +1681,24 @@ namespace TorvoNex.UI
                     pane.health01 = health01;
                     pane.shield01 = shield01;
                     SetFill(pane.health.rectTransform, 0f, health01);
-                    bool fillBar = health01 > 0.001f;
-                    if (pane.health.enabled != fillBar)
+                    bool fillHealth = health01 > 0.001f;
+                    if (pane.health.enabled != fillHealth)
                     {
-                        pane.health.enabled = fillBar;
+                        pane.health.enabled = fillHealth;
                     }
 
                     SetFill(pane.shield.rectTransform, health01, Mathf.Min(1f, health01 + shield01));
-                    bool fillWard = shield01 > 0.001f;
-                    if (pane.shield.enabled != fillWard)
+                    bool fillShield = shield01 > 0.001f;
+                    if (pane.shield.enabled != fillShield)
                     {
-                        pane.shield.enabled = fillWard;
+                        pane.shield.enabled = fillShield;
                     }
 
                     SetFill(pane.gloss.rectTransform, 0f, Mathf.Min(1f, health01 + shield01), 0.45f);
-                    bool fillSheen = health01 + shield01 > 0.001f;
-                    if (pane.gloss.enabled != fillSheen)
+                    bool fillGloss = health01 + shield01 > 0.001f;
+                    if (pane.gloss.enabled != fillGloss)
                     {
-                        pane.gloss.enabled = fillSheen;
+                        pane.gloss.enabled = fillGloss;
                     }
                 }
 
@@ -1717,13 +1717,13 @@ namespace TorvoNex.UI
                     }
                 }
 
-                bool fillWall = barrier01 > 0.001f;
-                if (pane.barrier.enabled != fillWall)
+                bool fillBarrier = barrier01 > 0.001f;
+                if (pane.barrier.enabled != fillBarrier)
                 {
-                    pane.barrier.enabled = fillWall;
+                    pane.barrier.enabled = fillBarrier;
                 }
 
-                if (fillWall && Mathf.Abs(pane.barrier01 - barrier01) > 0.002f)
+                if (fillBarrier && Mathf.Abs(pane.barrier01 - barrier01) > 0.002f)
                 {
                     pane.barrier01 = barrier01;
                     SetFill(pane.barrier.rectTransform, 0f, barrier01, 0.4f);
@@ -1731,38 +1731,38 @@ namespace TorvoNex.UI
 
                 // Ticks for heroes and bosses: the smallest step that leaves no segment
                 // thinner than six pixels.
-                float need = 0f;
+                float segments = 0f;
                 if (hero != null || boss)
                 {
-                    float need100 = SegmentSteps[SegmentSteps.Length - 1];
+                    float step = SegmentSteps[SegmentSteps.Length - 1];
                     for (int s = 0; s < SegmentSteps.Length; s++)
                     {
                         if (pool / SegmentSteps[s] <= width / 6f)
                         {
-                            need100 = SegmentSteps[s];
+                            step = SegmentSteps[s];
                             break;
                         }
                     }
 
-                    need = pool / need100;
-                    if (need < 1.5f)
+                    segments = pool / step;
+                    if (segments < 1.5f)
                     {
-                        need = 0f;
+                        segments = 0f;
                     }
                 }
 
-                if (Mathf.Abs(pane.segments - need) > 0.01f)
+                if (Mathf.Abs(pane.segments - segments) > 0.01f)
                 {
-                    pane.segments = need;
-                    bool ticksup = need > 0f;
-                    if (pane.ticks.enabled != ticksup)
+                    pane.segments = segments;
+                    bool showTicks = segments > 0f;
+                    if (pane.ticks.enabled != showTicks)
                     {
-                        pane.ticks.enabled = ticksup;
+                        pane.ticks.enabled = showTicks;
                     }
 
-                    if (ticksup)
+                    if (showTicks)
                     {
-                        pane.ticks.uvRect = new Rect(0f, 0f, need, 1f);
+                        pane.ticks.uvRect = new Rect(0f, 0f, segments, 1f);
                     }
                 }
             }
