@@ -65,7 +65,7 @@ namespace TorvoNex.UI
             {
                 Beacon b = beacons[i];
                 if (b.Kind != kind || b.Queued != queued || b.OnTarget != (bool)target) continue;
-                if (target ? ((UnityEngine.Object)b.Target == (UnityEngine.Object)target)
+                if (target ? (b.Target == target)
                            : ((b.Point - point).sqrMagnitude < 25f))
                 {
                     if (b.Seen) return;       // two commands on the same thing: one beacon, drawn once

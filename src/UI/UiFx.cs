@@ -264,15 +264,13 @@ namespace TorvoNex.UI
             var dim = UiKit.NewImage("Dim", this.layer, UiKit.White, Theme.WindowDim, false);
             UiKit.Stretch(dim.rectTransform, 0f, 0f, 0f, 0f);
 
-            var panelImage = UiKit.Sliced("Panel", this.layer, HudArt.ClusterFrame, new Color(1f, 1f, 1f, 0.85f));
-            Panel = panelImage.rectTransform;
+            Panel = UiKit.Sliced("Panel", this.layer, HudArt.ClusterFrame, new Color(1f, 1f, 1f, 0.85f)).rectTransform;
             UiKit.Place(Panel, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, size);
 
             var back = UiKit.NewImage("Back", Panel, UiKit.White, Theme.WindowBody, false);
             UiKit.Stretch(back.rectTransform, FrameInset, FrameInset, FrameInset, FrameInset);
 
-            var headerImage = UiKit.Sliced("Header", Panel, HudArt.CleanPanel, Theme.WindowHeader);
-            RectTransform header = headerImage.rectTransform;
+            RectTransform header = UiKit.Sliced("Header", Panel, HudArt.CleanPanel, Theme.WindowHeader).rectTransform;
             header.anchorMin = new Vector2(0f, 1f);
             header.anchorMax = new Vector2(1f, 1f);
             header.pivot = new Vector2(0.5f, 1f);

@@ -1084,8 +1084,7 @@ namespace TorvoNex.UI
             }
 
             float s = Mathf.Max(0.0001f, layer.lossyScale.x);
-            float pad = EdgeInset * s;
-            float left = pad;
+            float left = EdgeInset * s;
             float right = Screen.width - EdgeInset * s;
             float bottom = EdgeInsetBottom * s;
             float top = Screen.height - EdgeInset * s;
@@ -1526,8 +1525,7 @@ namespace TorvoNex.UI
         {
             if (ringsUsed >= rings.Count)
             {
-                Image ring = UiKit.NewImage("Ring", layer, UiKit.Ring, Color.white);
-                rings.Add(ring);
+                rings.Add(UiKit.NewImage("Ring", layer, UiKit.Ring, Color.white));
             }
 
             Image pick = rings[ringsUsed++];
