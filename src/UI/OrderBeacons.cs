@@ -238,7 +238,7 @@ namespace TorvoNex.UI
                 float rise = 1f - Mathf.Pow(1f - u, 3f);
                 float scaleK = Mathf.Min(m.size, 1.5f);
 
-                // 1) INSTANT: the ground the order landed on, lit up for a beat.
+                // 1) The ground the order landed on, lit up for a beat.
                 if (WorldPicker.Project(m.position, m.size * (0.6f + 2.4f * rise), out Vector2 at, out float edge)
                     && WorldPicker.IsOnScreen(at, 200f))
                 {
@@ -253,7 +253,7 @@ namespace TorvoNex.UI
                     FlashImg(GameArt.Shockwave, at, new Vector2(inner, inner * flat), Fade(m.color, f * 0.5f));
                 }
 
-                // 2) INSTANT: a flat flash dot on screen, bright for the first half.
+                // 2) A flat flash dot on screen, bright for the first half.
                 if (u < 0.5f
                     && WorldPicker.Project(m.position, m.size * (1.2f + 0.8f * u), out Vector2 dotAt, out float dotEdge)
                     && WorldPicker.IsOnScreen(dotAt, 100f))
