@@ -38,10 +38,10 @@ namespace TorvoNex.UI {
         string barracksKey, itemsKey, helpKey;
         string barracksTip, itemsTip, helpTip;
 
-        readonly SkillSlot[] slots = new SkillSlot[4];
-        readonly string[] shownKeys = new string[4];
-        readonly string[] tipBodies = new string[4];
-        readonly string[] tipKeys = new string[4];
+        readonly SkillSlot[] slots = new SkillSlot[CommanderAbilities.Count];
+        readonly string[] shownKeys = new string[CommanderAbilities.Count];
+        readonly string[] tipBodies = new string[CommanderAbilities.Count];
+        readonly string[] tipKeys = new string[CommanderAbilities.Count];
 
         internal AbilityBar(Transform parent) {
             root = UiKit.NewRect("AbilityBar", parent);

@@ -5,6 +5,7 @@ using RoR2.ContentManagement;
 using RoR2.HudOverlay;
 using RoR2.Skills;
 using RoR2.UI;
+using TorvoNex.Army;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
@@ -154,7 +155,7 @@ namespace TorvoNex.UI
             }
         }
 
-        private static readonly Sprite[] abilityIcons = new Sprite[4];
+        private static readonly Sprite[] abilityIcons = new Sprite[CommanderAbilities.Count];
 
         /// <summary>
         /// The art for each ability slot: the airstrike skill's icon for the
@@ -174,7 +175,7 @@ namespace TorvoNex.UI
             Sprite icon = null;
             switch (index)
             {
-                case 0:
+                case CommanderAbilities.Strike:
                     if (!Exists<SkillDef>("RoR2/Base/Captain/CallAirstrike.asset"))
                     {
                         Note("RoR2/Base/Captain/CallAirstrike.asset", null);
@@ -196,9 +197,9 @@ namespace TorvoNex.UI
                     }
                     break;
 
-                case 1: icon = Load("RoR2/Base/Medkit/texMedkitIcon.png", Vector4.zero); break;
-                case 2: icon = Load("RoR2/Base/WardOnLevel/texWarbannerIcon.png", Vector4.zero); break;
-                case 3: icon = Load("RoR2/Base/DeathMark/texDeathMarkIcon.png", Vector4.zero); break;
+                case CommanderAbilities.Medic: icon = Load("RoR2/Base/Medkit/texMedkitIcon.png", Vector4.zero); break;
+                case CommanderAbilities.WarCry: icon = Load("RoR2/Base/WardOnLevel/texWarbannerIcon.png", Vector4.zero); break;
+                case CommanderAbilities.Mark: icon = Load("RoR2/Base/DeathMark/texDeathMarkIcon.png", Vector4.zero); break;
             }
 
             return abilityIcons[index] = icon ? icon : Glyph(CommanderLook.GlyphOf(index));
