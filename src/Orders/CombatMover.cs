@@ -96,8 +96,8 @@ namespace TorvoNex.Orders
                 }
             }
 
-            Vector3 said = path.nextPosition ?? ground;
-            bool line = hasSight && dist < DirectPursuit && Mathf.Abs(rise) < DirectClimb;
+            Vector3 pathPoint = path.nextPosition ?? ground;
+            bool direct = hasSight && dist < DirectPursuit && Mathf.Abs(rise) < DirectClimb;
 
             if (brain.Melee)
             {
@@ -106,7 +106,7 @@ namespace TorvoNex.Orders
                 {
                     plan.Point = ground;
                 }
-                else if (line)
+                else if (direct)
                 {
                     // Fanned out so the squad comes at him from three sides instead
                     // of one.
@@ -114,7 +114,7 @@ namespace TorvoNex.Orders
                 }
                 else
                 {
-                    plan.Point = said;
+                    plan.Point = pathPoint;
                     plan.FollowsPath = true;
                 }
 
@@ -133,8 +133,8 @@ namespace TorvoNex.Orders
                 {
                     // Without a shot, or out of range: straight at the enemy when the
                     // way is clear and level, otherwise along the path.
-                    plan.Point = line ? ground : said;
-                    plan.FollowsPath = !line;
+                    plan.Point = direct ? ground : pathPoint;
+                    plan.FollowsPath = !direct;
                     plan.Approaching = true;
                 }
                 else if (gap < preferred * KiteShare)

@@ -35,7 +35,7 @@ namespace TorvoNex.Orders
 
         private CharacterBody prey;
         private float scanAt;
-        private float best;
+        private float bestDistance;
         private float progressAt;
 
         internal void Reset()
@@ -48,7 +48,7 @@ namespace TorvoNex.Orders
         internal CharacterBody Prey => prey;
 
         /// <summary>A fight on the way is no standstill: the next look measures the progress afresh.</summary>
-        internal void Engaged() => best = float.MaxValue;
+        internal void Engaged() => bestDistance = float.MaxValue;
 
         internal CharacterBody Update(CharacterBody self, Vector3 pos, out bool gaveUp)
         {
@@ -62,17 +62,17 @@ namespace TorvoNex.Orders
                 if (found != prey)
                 {
                     prey = found;
-                    best = float.MaxValue;
+                    bestDistance = float.MaxValue;
                     progressAt = Time.time;
                 }
             }
 
             if (!prey) return null;
 
-            float now = (prey.footPosition - pos).magnitude;
-            if (now < best - ProgressMeters)
+            float distance = (prey.footPosition - pos).magnitude;
+            if (distance < bestDistance - ProgressMeters)
             {
-                best = now;
+                bestDistance = distance;
                 progressAt = Time.time;
             }
             else if (Time.time - progressAt > GiveUpSeconds)

@@ -31,7 +31,7 @@ namespace TorvoNex.Orders
 
         // Not before this time does he try again.
         private float retryAt;
-        private string namedName;
+        private string cachedName;
 
         /// <summary>When he began turning toward the target; negative while not aiming.</summary>
         private float aimingSince = -1f;
@@ -39,7 +39,7 @@ namespace TorvoNex.Orders
         /// <summary>Stock at the moment the aiming began.</summary>
         private int stockBefore = -1;
 
-        private EquipmentIndex namedIndex = EquipmentIndex.None;
+        private EquipmentIndex cachedIndex = EquipmentIndex.None;
 
         /// <summary>
         /// Decides the equipment button for one frame. Returns true when the inputs it
@@ -125,13 +125,13 @@ namespace TorvoNex.Orders
         {
             if (!slot) return null;
             EquipmentIndex index = slot.equipmentIndex;
-            if (index != namedIndex)
+            if (index != cachedIndex)
             {
                 EquipmentDef def = EquipmentCatalog.GetEquipmentDef(index);
-                namedName = def ? def.name : null;
-                namedIndex = index;
+                cachedName = def ? def.name : null;
+                cachedIndex = index;
             }
-            return namedName;
+            return cachedName;
         }
     }
 }

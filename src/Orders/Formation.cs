@@ -66,7 +66,7 @@ namespace TorvoNex.Orders
 
             // Hand the slots out nearest-first, so the heroes already closest to the point
             // choose first.
-            var free = new bool[n];
+            var taken = new bool[n];
             var order = new List<int>(n);
             for (int i = 0; i < n; i++) order.Add(i);
             order.Sort((a, b) =>
@@ -83,11 +83,11 @@ namespace TorvoNex.Orders
                 float bestDist = float.MaxValue;
                 for (int s = 0; s < n; s++)
                 {
-                    if (free[s]) continue;
+                    if (taken[s]) continue;
                     float d = (point + slots[s] - current[hero]).sqrMagnitude;
                     if (d < bestDist) { bestDist = d; best = s; }
                 }
-                free[best] = true;
+                taken[best] = true;
                 result[hero] = SlotOnLevel(point, slots[best], level);
             }
 
@@ -137,25 +137,25 @@ namespace TorvoNex.Orders
             {
                 for (int pass = 0; pass < 2; pass++)
                 {
-                    RingBuffer.Clear();
+                    NodeBuffer.Clear();
                     nodes.FindNodesInRange(origin, minRange, maxRange * (pass + 1),
-                                           HullMask.Human, RingBuffer);
-                    for (int i = 0; i < 12 && RingBuffer.Count > 0; i++)
+                                           HullMask.Human, NodeBuffer);
+                    for (int i = 0; i < 12 && NodeBuffer.Count > 0; i++)
                     {
-                        int k = Random.Range(0, RingBuffer.Count);
-                        var node = RingBuffer[k];
-                        RingBuffer.RemoveAt(k);
-                        if (nodes.GetNodePosition(node, out var raised)
-                            && Mathf.Abs(raised.y - origin.y) <= 4f
-                            && !Occupied(raised, keepClearOf))
+                        int k = Random.Range(0, NodeBuffer.Count);
+                        var node = NodeBuffer[k];
+                        NodeBuffer.RemoveAt(k);
+                        if (nodes.GetNodePosition(node, out var nodePos)
+                            && Mathf.Abs(nodePos.y - origin.y) <= 4f
+                            && !Occupied(nodePos, keepClearOf))
                         {
-                            RingBuffer.Clear();
-                            return raised;
+                            NodeBuffer.Clear();
+                            return nodePos;
                         }
                     }
                 }
             }
-            RingBuffer.Clear();
+            NodeBuffer.Clear();
 
             for (int i = 0; i < 8; i++)
             {
@@ -174,7 +174,7 @@ namespace TorvoNex.Orders
         }
 
         // Scratch list for node searches, cleared before use and on every exit.
-        private static readonly List<NodeGraph.NodeIndex> RingBuffer =
+        private static readonly List<NodeGraph.NodeIndex> NodeBuffer =
             new List<NodeGraph.NodeIndex>(128);
 
         /// <summary>Whether a living hero stands within 2.5 m of <paramref name="p"/>.</summary>
@@ -195,11 +195,11 @@ namespace TorvoNex.Orders
             if (instance && instance.groundNodes)
             {
                 var node = instance.groundNodes.FindClosestNode(p, RoR2.HullClassification.Human, 18f);
-                if (node.nodeIndex != -1 && instance.groundNodes.GetNodePosition(node, out var raised))
+                if (node.nodeIndex != -1 && instance.groundNodes.GetNodePosition(node, out var nodePos))
                 {
                     // Only a node within 24 m is taken.
-                    if ((raised - p).sqrMagnitude <= 576f)
-                        return raised;
+                    if ((nodePos - p).sqrMagnitude <= 576f)
+                        return nodePos;
                 }
             }
 

@@ -105,10 +105,10 @@ namespace TorvoNex.Orders
                 ai.broadNavigationAgent.InvalidatePath();
             }
 
-            Vector3 away = goal - foot;
-            away.y = 0f;
-            if (away.sqrMagnitude < 0.01f) away = body.transform.forward;
-            return Vector3.Cross(Vector3.up, away.normalized) * sideSign;
+            Vector3 toGoal = goal - foot;
+            toGoal.y = 0f;
+            if (toGoal.sqrMagnitude < 0.01f) toGoal = body.transform.forward;
+            return Vector3.Cross(Vector3.up, toGoal.normalized) * sideSign;
         }
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace TorvoNex.Orders
                 ? next.Value
                 : foot + Vector3.ClampMagnitude(goal - foot, TeleportReach);
 
-            var level = wanted;
+            var landing = wanted;
             SceneInfo si = SceneInfo.instance;
             RoR2.Navigation.NodeGraph graph = si ? si.groundNodes : null;
             var node = graph ? graph.FindClosestNode(wanted, body.hullClassification, NodeSearch)
@@ -134,17 +134,17 @@ namespace TorvoNex.Orders
             if (graph && node != RoR2.Navigation.NodeGraph.NodeIndex.invalid
                 && graph.GetNodePosition(node, out var p) && (p - wanted).sqrMagnitude <= NodeSearch * NodeSearch)
             {
-                level = p;
+                landing = p;
             }
             else if (Run.instance)
             {
-                level = Run.instance.FindSafeTeleportPositionSimplified(body.hullClassification, wanted,
+                landing = Run.instance.FindSafeTeleportPositionSimplified(body.hullClassification, wanted,
                     float.NegativeInfinity, float.NegativeInfinity);
             }
 
-            TeleportHelper.TeleportBody(body, level, false);
+            TeleportHelper.TeleportBody(body, landing, false);
             ai.broadNavigationAgent.InvalidatePath();
-            Plugin.Log.LogInfo($"{who}: stuck for long at {foot:0}, hopped to {level:0} on the way to {goal:0}");
+            Plugin.Log.LogInfo($"{who}: stuck for long at {foot:0}, hopped to {landing:0} on the way to {goal:0}");
         }
     }
 }
