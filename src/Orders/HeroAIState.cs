@@ -569,36 +569,36 @@ namespace TorvoNex.Orders
             }
             hasSkillButtonBeenUnheld |= !driverSlotWasDown;
 
-            bool firePrimary = false;
+            bool fireDriverSkill = false;
             if (dominantDriver)
             {
-                firePrimary = driverMeetsConditions && DriverAllowed(dominantDriver);
+                fireDriverSkill = driverMeetsConditions && DriverAllowed(dominantDriver);
                 if (aimConfirmationNeeded && !ai.hasAimConfirmation)
                 {
-                    firePrimary = false;
+                    fireDriverSkill = false;
                 }
                 switch (dominantDriver.buttonPressType)
                 {
                     case AISkillDriver.ButtonPressType.Abstain:
-                        firePrimary = false;
+                        fireDriverSkill = false;
                         break;
                     case AISkillDriver.ButtonPressType.TapContinuous:
-                        firePrimary = firePrimary && !driverSlotWasDown;
+                        fireDriverSkill = fireDriverSkill && !driverSlotWasDown;
                         break;
                     case (AISkillDriver.ButtonPressType)3:
-                        firePrimary &= !hasSkillButtonBeenHeld;   // fire once, ever
+                        fireDriverSkill &= !hasSkillButtonBeenHeld;   // fire once, ever
                         break;
                 }
                 if (dominantDriver.buttonEnsureReleasedForOneSample)
                 {
-                    firePrimary &= hasSkillButtonBeenUnheld;
+                    fireDriverSkill &= hasSkillButtonBeenUnheld;
                 }
             }
-            hasSkillButtonBeenHeld |= firePrimary;
+            hasSkillButtonBeenHeld |= fireDriverSkill;
 
             if (driverSlot != SkillSlot.None)
             {
-                SetPress((int)driverSlot, firePrimary);
+                SetPress((int)driverSlot, fireDriverSkill);
             }
 
             bodyInputs.pressSprint = sprintInFight;
@@ -625,7 +625,7 @@ namespace TorvoNex.Orders
                 }
             }
 
-            if (fallbackFire && !firePrimary && brain && brain.Enemy)
+            if (fallbackFire && !fireDriverSkill && brain && brain.Enemy)
             {
                 Vector3 dir = brain.Enemy.corePosition - bodyInputBank.aimOrigin;
                 if (dir.sqrMagnitude > 0.01f)

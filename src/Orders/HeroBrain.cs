@@ -630,12 +630,12 @@ namespace TorvoNex.Orders
         // tethered to where the fight began.
         private void ThinkAttackMove(Order o, Vector3 destination, CharacterBody self, Vector3 pos, bool patrol)
         {
-            var halt = new Tether(o.engaged ? o.engagedAt : pos, AiTuning.AttackMoveLeash.Value);
-            var found = Pick(self, Search(pos, AiTuning.AttackMoveRange.Value, halt));
+            var leash = new Tether(o.engaged ? o.engagedAt : pos, AiTuning.AttackMoveLeash.Value);
+            var found = Pick(self, Search(pos, AiTuning.AttackMoveRange.Value, leash));
             if (found)
             {
                 if (!o.engaged) { o.engaged = true; o.engagedAt = pos; }
-                Fight(found, halt, false, true, patrol ? "patrol: fighting" : "attack-move: fighting");
+                Fight(found, leash, false, true, patrol ? "patrol: fighting" : "attack-move: fighting");
                 return;
             }
 
@@ -694,8 +694,8 @@ namespace TorvoNex.Orders
             }
 
             // A melee hero looks a little past the spot; a ranged one as far as it shoots.
-            float reserve = Melee ? MeleeHoldReach : AttackRange;
-            float search = radius + Mathf.Max(SkillReach, reserve);
+            float reach = Melee ? MeleeHoldReach : AttackRange;
+            float search = radius + Mathf.Max(SkillReach, reach);
             var q = Search(o.Point, search, spot);
             q.StrictSight = true; // holding the spot fights what comes to it, not what is across the map
             var v = Pick(self, q);
@@ -721,13 +721,13 @@ namespace TorvoNex.Orders
             float dist = (leaderPos - pos).magnitude;
 
             // Deal with what is near the leader, but keep a leash on him.
-            var halt = new Tether(leaderPos, FollowLeash);
+            var leash = new Tether(leaderPos, FollowLeash);
             var found = dist < FollowFightDistance
-                ? Pick(self, Search(leaderPos, FollowAcquire, halt))
+                ? Pick(self, Search(leaderPos, FollowAcquire, leash))
                 : null;
             if (found)
             {
-                Fight(found, halt, false, true, "follow: fighting");
+                Fight(found, leash, false, true, "follow: fighting");
                 return;
             }
 
@@ -742,8 +742,8 @@ namespace TorvoNex.Orders
         {
             var target = o.Target;
             // A teleporter is used whatever its state; anything else only while unused.
-            bool teleporterButton = target && target.GetComponent<TeleporterInteraction>();
-            if (!target || (!teleporterButton && Interactables.IsUsed(target)))
+            bool isTeleporter = target && target.GetComponent<TeleporterInteraction>();
+            if (!target || (!isTeleporter && Interactables.IsUsed(target)))
             {
                 Finish();
                 Stand("interact: nothing left");
@@ -772,7 +772,7 @@ namespace TorvoNex.Orders
                     GoTo(o.reach, pos, SprintBeyond, "interact: walking");
                     return;
                 }
-                if (!teleporterButton)
+                if (!isTeleporter)
                 {
                     // Told by the player: say so, so a silent order is not mistaken for a working one.
                     if (!o.auto) InteractFailed?.Invoke(Hero, target, InteractFailure.Unreachable);
@@ -833,8 +833,8 @@ namespace TorvoNex.Orders
             if (found) { Fight(found, Tether.Free, false, true, "seek chests: fighting"); return; }
 
             Stand("seek chests: looking");
-            if (!loot.PlanSeekTrip(pos, out bool void_, out float cost)) { Finish(); Stand("seek chests: nothing left to buy"); return; }
-            if (!void_) DebugState = $"seek chests: going to one ({cost:0} m)";
+            if (!loot.PlanSeekTrip(pos, out bool waiting, out float distance)) { Finish(); Stand("seek chests: nothing left to buy"); return; }
+            if (!waiting) DebugState = $"seek chests: going to one ({distance:0} m)";
         }
 
         private static bool Arrived(Vector3 pos, Vector3 point)
