@@ -33,29 +33,29 @@ namespace TorvoNex.Orders
         {
             cfg = file;
 
-            ThinkInterval = F("ThinkInterval", 0.2f, 0.05f, 1f,
+            ThinkInterval = BindFloat("ThinkInterval", 0.2f, 0.05f, 1f,
                 "Seconds between two decisions of a hero (lower = quicker reactions, more work per frame).");
-            AssistRange = F("AssistRange", 30f, 0f, 100f,
+            AssistRange = BindFloat("AssistRange", 30f, 0f, 100f,
                 "A hero also fights enemies this close to itself (meters), even beyond the leash of its post.");
-            AttackMoveLeash = F("AttackMoveLeash", 35f, 5f, 150f,
+            AttackMoveLeash = BindFloat("AttackMoveLeash", 35f, 5f, 150f,
                 "Attack-move and patrol: how far (meters) a hero follows a fight from where it began before it walks on.");
-            AttackMoveRange = F("AttackMoveRange", 35f, 5f, 150f,
+            AttackMoveRange = BindFloat("AttackMoveRange", 35f, 5f, 150f,
                 "Attack-move and patrol: enemies within this distance (meters) are fought on the way.");
-            HoldRadius = F("HoldRadius", 6f, 0.5f, 40f,
+            HoldRadius = BindFloat("HoldRadius", 6f, 0.5f, 40f,
                 "Hold position: how far (meters) a hero may stand from its spot before it walks back.");
-            FocusFireWeight = F("FocusFireWeight", 1f, 0f, 5f,
+            FocusFireWeight = BindFloat("FocusFireWeight", 1f, 0f, 5f,
                 "How much heroes prefer the enemy their friends already fight (0 = each picks on its own).");
-            FleeMaxSeconds = F("FleeMaxSeconds", 8f, 1f, 60f,
+            FleeMaxSeconds = BindFloat("FleeMaxSeconds", 8f, 1f, 60f,
                 "Longest a badly hurt hero runs from a fight before it turns back.");
-            FleeCooldownSeconds = F("FleeCooldownSeconds", 12f, 0f, 120f,
+            FleeCooldownSeconds = BindFloat("FleeCooldownSeconds", 12f, 0f, 120f,
                 "After running that long, seconds before the hero may run again.");
-            StuckSeconds = F("StuckSeconds", 1.5f, 0.3f, 10f,
+            StuckSeconds = BindFloat("StuckSeconds", 1.5f, 0.3f, 10f,
                 "Seconds without progress before a walking hero counts as stuck (it jumps and looks for another way).");
-            TeleportAfterSeconds = F("TeleportAfterSeconds", 8f, 2f, 120f,
+            TeleportAfterSeconds = BindFloat("TeleportAfterSeconds", 8f, 2f, 120f,
                 "With UnstuckTeleport: seconds stuck before the hero is moved past the obstacle.");
             UnstuckTeleport = cfg.Bind("AI", "UnstuckTeleport", true,
                 "A hero stuck for TeleportAfterSeconds hops a little way towards its goal.");
-            BurstHoardSeconds = F("BurstHoardSeconds", 4f, 0f, 60f,
+            BurstHoardSeconds = BindFloat("BurstHoardSeconds", 4f, 0f, 60f,
                 "A skill kept for a crowd (\"burst\" in the hero profiles) is used anyway once it has been ready " +
                 "this many seconds in a fight.");
             AutoEquipment = cfg.Bind("AI", "AutoEquipment", true,
@@ -89,7 +89,7 @@ namespace TorvoNex.Orders
             return false;
         }
 
-        private static ConfigEntry<float> F(string key, float value, float min, float max, string description)
+        private static ConfigEntry<float> BindFloat(string key, float value, float min, float max, string description)
         {
             return cfg.Bind("AI", key, value, new ConfigDescription(description, new AcceptableValueRange<float>(min, max)));
         }
