@@ -311,7 +311,7 @@ namespace TorvoNex.Orders
                 steerPoint = goal;   // clear line: steer straight at it
             }
 
-            Vector3? recoveryDir = stuck.Update(footPosition, goal, toGoal.sqrMagnitude > 1.5f * 1.5f,
+            Vector3? recoveryDir = stuck.Update(footPosition, goal, toGoal.sqrMagnitude > ArrivedSlack * ArrivedSlack,
                 ai, body, characterMaster.name);
             brain.Stuck = stuck.Stuck;
             if (recoveryDir != null)
@@ -387,7 +387,7 @@ namespace TorvoNex.Orders
             // Steer at the chosen fight point, offset from the feet to the body's position as in travel.
             Vector3 steerDelta = plan.Point - footPosition;
             steerDelta.y = 0f;
-            if (steerDelta.sqrMagnitude < 0.75f * 0.75f)
+            if (steerDelta.sqrMagnitude < StopDistance * StopDistance)
             {
                 return;
             }

@@ -86,7 +86,7 @@ namespace TorvoNex.Orders
 
             float stuck = now - stuckSince;
             if (stuck > AiTuning.TeleportAfterSeconds.Value && AiTuning.UnstuckTeleport.Value
-                && now - lastTeleport > 6f)
+                && now - lastTeleport > MinTeleportGap)
             {
                 Hop(foot, goal, ai, body, who);
                 lastTeleport = now;
