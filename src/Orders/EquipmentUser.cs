@@ -99,7 +99,7 @@ namespace TorvoNex.Orders
             target = null;
             slot = self ? self.equipmentSlot : null;
             if (!AiTuning.AutoEquipment.Value || brain == null
-                || !brain.AutoSlot[4] || brain.Profile.RuleFor(4) == "never")
+                || !brain.AutoSlot[4] || brain.Profile.RuleFor(4) == HeroProfile.RuleNever)
                 return false;
             if (!slot || slot.stock <= 0) return false;
 

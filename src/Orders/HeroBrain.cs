@@ -405,7 +405,7 @@ namespace TorvoNex.Orders
                 int s = (int)d.skillSlot;
                 // The primary's range is the attack range; any other skill that is not for moving or escaping adds reach.
                 if (d.skillSlot == SkillSlot.Primary) primaryMax = Mathf.Max(primaryMax, d.maxDistance);
-                if (!SkillGate.IsMobility(Profile, s, body) && Profile.RuleFor(s) != "escape") otherMax = Mathf.Max(otherMax, d.maxDistance);
+                if (!SkillGate.IsMobility(Profile, s, body) && Profile.RuleFor(s) != HeroProfile.RuleEscape) otherMax = Mathf.Max(otherMax, d.maxDistance);
             }
             AttackRange = primaryMax > 0f ? Mathf.Clamp(primaryMax, MinAttackRange, MaxAttackRange) : DefaultAttackRange;
             SkillReach = Mathf.Clamp(Mathf.Max(otherMax, AttackRange), MinAttackRange, MaxAttackRange);

@@ -59,17 +59,17 @@ namespace TorvoNex.Orders
             HeroProfile p = brain.Profile;
             switch (p.RuleFor(slot))
             {
-                case "never": return false;
-                case "escape":
+                case HeroProfile.RuleNever: return false;
+                case HeroProfile.RuleEscape:
                     if (!brain.LowHealth && !brain.Fleeing) return false;
                     // An escape is not spent while the driver is chasing its target.
                     if (driver && driver.movementType == AISkillDriver.MovementType.ChaseMoveTarget)
                         return false;
                     break;
-                case "engage":
+                case HeroProfile.RuleEngage:
                     if (!brain.Enemy || brain.TargetDistance < p.engageDistance) return false;
                     break;
-                case "burst":
+                case HeroProfile.RuleBurst:
                     if (brain.EnemiesNear < p.burstEnemies && !brain.TargetIsBig && !Hoarded(slot, brain)) return false;
                     break;
             }
