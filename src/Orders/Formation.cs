@@ -71,9 +71,7 @@ namespace TorvoNex.Orders
             for (int i = 0; i < n; i++) order.Add(i);
             order.Sort((a, b) =>
             {
-                var da = current[a] - point;
-                float sa = da.sqrMagnitude;
-                return sa.CompareTo((current[b] - point).sqrMagnitude);
+                return (current[a] - point).sqrMagnitude.CompareTo((current[b] - point).sqrMagnitude);
             });
 
             var level = SnapToGround(point);

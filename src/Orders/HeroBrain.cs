@@ -821,8 +821,7 @@ namespace TorvoNex.Orders
             if (outOfReach) { Stand("seek enemies: out of reach, next"); return; }
             if (!target) { Stand("seek enemies: none on the map"); return; }
 
-            var destination = target.footPosition;
-            GoTo(destination, pos, SprintBeyond, "seek enemies: going");
+            GoTo(target.footPosition, pos, SprintBeyond, "seek enemies: going");
         }
 
         // Fight what is near, otherwise plan a trip to the next chest; finish when none is left.

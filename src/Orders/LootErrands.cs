@@ -45,7 +45,7 @@ namespace TorvoNex.Orders
         /// gold others haven't claimed and not claimed by another hero.</summary>
         internal int CountChests(Vector3 pos)
         {
-            RoR2.PurchaseInteraction near = NearestChest(pos, out int count);
+            NearestChest(pos, out int count);
             return count;
         }
 
@@ -59,8 +59,7 @@ namespace TorvoNex.Orders
             waiting = Time.time < chestScanAt;   // false until the first scan
             if (waiting) return true;
             chestScanAt = Time.time + SeekScanInterval;
-            int n;
-            RoR2.PurchaseInteraction chest = NearestChest(pos, out n);
+            RoR2.PurchaseInteraction chest = NearestChest(pos, out _);
             if (!chest) return false;
             distance = Vector3.Distance(chest.transform.position, pos);
             float budget = Mathf.Clamp(BaseBudget + distance * LongWayFactor / WalkSpeed, MinBudget, MaxBudget);
