@@ -146,7 +146,7 @@ namespace TorvoNex.Orders
         public float acquireDefensive = 32f;
         public float leashAggressive = 60f;
         public float leashDefensive = 42f;
-        public float retreatHealth = 0.28f;   // fraction; take_cover below this
+        public float retreatHealth = 0.28f;   // fraction; retreat below this
         public float recoverHealth = 0.55f;   // stay in cover until this
         public string primary = "auto";       // never | escape | engage | burst | auto
         public string secondary = "auto";

@@ -32,8 +32,8 @@ namespace TorvoNex.Orders
         // engagedAt is where.
         internal bool engaged;
         internal Vector3 engagedAt;
-        /// <summary>Consecutive seek searches that found nothing unclaimed; a
-        /// finding resets it. Brain-owned.</summary>
+        /// <summary>Times an Attack order's target proved out of reach; the
+        /// order gives up after a few. Brain-owned.</summary>
         internal int unreachableStrikes;
 
         public bool HasPoint

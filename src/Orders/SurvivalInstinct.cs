@@ -12,7 +12,7 @@ namespace TorvoNex.Orders
     ///
     /// I - is this hero about to be killed?
     ///   A hero is only threatened over a short timer: it was hit recently, or
-    ///   a hammer it is aggroed on is actually in hitting distance.
+    ///   an enemy aggroed on it is actually in hitting distance.
     ///
     /// II - where does it run?
     ///   Towards a living hero that is not about to die too. With no such
@@ -28,9 +28,9 @@ namespace TorvoNex.Orders
         static readonly TeamIndex[] HostileTeams = { TeamIndex.Monster, TeamIndex.Lunar, TeamIndex.Void };
 
         // Threat sensing. Gameplay facts about being hit, not about how many
-        // hammers exist, so these stay constants.
+        // enemies exist, so these stay constants.
         const float HitMemory      = 2.5f;   // seconds a landed hit counts as "under attack"
-        const float DangerRadius   = 15f;    // hammer in reach
+        const float DangerRadius   = 15f;    // enemy in reach
         const float MinFleeSeconds = 1.5f;   // never stand round a hit or two
 
         // Where to run. Short goal, re-chosen every so often.
@@ -109,7 +109,7 @@ namespace TorvoNex.Orders
             return Fleeing;
         }
 
-        // Any hammer aggroed on this hero that can do hurt right now.
+        // Any enemy aggroed on this hero that can do hurt right now.
         static bool Threatened(CharacterBody self, HealthComponent hc)
         {
             if (hc.timeSinceLastHit < HitMemory) return true;
