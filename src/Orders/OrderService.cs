@@ -25,7 +25,7 @@ namespace TorvoNex.Orders
                 return;
             }
             string reason = CommandChannel.SendOrder(command);
-            if (reason != "\u0001relayed") Toast.Show(reason);
+            if (reason != CommandChannel.Relayed) Toast.Show(reason);
         }
 
         internal static void Execute(OrderCommand command)
