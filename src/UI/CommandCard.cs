@@ -298,8 +298,8 @@ namespace TorvoNex.UI
             }
             // Auto state only for a skill the hero has.
             bool? auto = hero != null && has ? (hero.NetAutoMask & (1 << s.index)) != 0 : (bool?)null;
-            bool cast = s.slot.Refresh(mouse, has, left, total, charges, auto, out _);
-            if (cast && has) ShowSkillTooltip(s, body, auto ?? true);
+            bool hovered = s.slot.Refresh(mouse, has, left, total, charges, auto, out _);
+            if (hovered && has) ShowSkillTooltip(s, body, auto ?? true);
             if (!s.slot.Clicked(click)) return;
             control.Perform(s.act, ClientInput.Alt || s.slot.OverCheckbox(mouse));
         }

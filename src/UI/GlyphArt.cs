@@ -383,9 +383,9 @@ namespace TorvoNex.UI
                 const double degreesPerRadian = 180.0 / Math.PI;
                 Draw((x, y) =>
                 {
-                    float cos = x - cx, sin = y - cy;
-                    float rho = (float)Math.Sqrt(cos * cos + sin * sin);
-                    float d = Math.Abs(((float)(Math.Atan2(sin, cos) * degreesPerRadian) - mid + 540) % 360 - 180);
+                    float dx = x - cx, dy = y - cy;
+                    float rho = (float)Math.Sqrt(dx * dx + dy * dy);
+                    float d = Math.Abs(((float)(Math.Atan2(dy, dx) * degreesPerRadian) - mid + 540) % 360 - 180);
                     float ringDistance = w * 0.5f - Math.Abs(rho - r);
                     float angleDistance = (half - d) * (float)(Math.PI / 180) * Math.Max(rho, 1f);
                     return Edge(Math.Min(ringDistance, angleDistance));

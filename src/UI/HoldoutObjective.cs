@@ -415,9 +415,9 @@ namespace TorvoNex.UI
             if (hovered is SurvivorDef d)
             {
                 string flavor = d.descriptionToken != null ? Language.GetString(d.descriptionToken).TrimStart() : "";
-                int break_ = flavor.IndexOfAny(LineBreaks);
-                if (break_ > 0)
-                    flavor = flavor.Substring(0, break_);
+                int lineEnd = flavor.IndexOfAny(LineBreaks);
+                if (lineEnd > 0)
+                    flavor = flavor.Substring(0, lineEnd);
                 detail.text = "<color=#FFFFFF>" + HeroName(d) + "</color>  " + flavor;
                 return;
             }

@@ -193,9 +193,9 @@ namespace TorvoNex.UI
         private void RefreshMarks(Rect r)
         {
             List<IInteractable> tracked = InterfaceInstanceTracker<IInteractable>.GetInstancesList();
-            for (int instance = 0; instance < tracked.Count; instance++)
+            for (int i = 0; i < tracked.Count; i++)
             {
-                MonoBehaviour behaviour = tracked[instance] as MonoBehaviour;
+                MonoBehaviour behaviour = tracked[i] as MonoBehaviour;
                 if (!behaviour || !behaviour.isActiveAndEnabled) continue;
                 GameObject go = behaviour.gameObject;
                 InteractKind kind = Interactables.KindOf(go);

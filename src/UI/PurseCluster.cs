@@ -99,12 +99,12 @@ internal sealed class PurseCluster
         int price = state.NextHeroPrice();
         bool full = heroes.Count >= state.ArmyLimit;
         bool affordable = state.Gold >= (uint)price;
-        int armyKey0 = ((alive * 64 + heroes.Count) * 64 + state.ArmyLimit) * 4
+        int armyKeyNow = ((alive * 64 + heroes.Count) * 64 + state.ArmyLimit) * 4
             + (full ? 2 : 0) + (affordable ? 1 : 0);
-        armyKey0 = armyKey0 * 31 + price;
-        if (armyKey0 != armyKey)
+        armyKeyNow = armyKeyNow * 31 + price;
+        if (armyKeyNow != armyKey)
         {
-            armyKey = armyKey0;
+            armyKey = armyKeyNow;
             army.text = alive < heroes.Count
                 ? string.Format("<color={0}>{1}</color>/{2}", "#FE7C7C", alive, heroes.Count)
                 : string.Format("{0}/{1}", alive, heroes.Count);

@@ -181,8 +181,8 @@ internal sealed class SkillSlot
         {
             active = true;
             readyFrame.enabled = true;
-            const float WithdrawnPulseSpeed = 8f;
-            float pulse = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * WithdrawnPulseSpeed);
+            const float ActivePulseSpeed = 8f;
+            float pulse = 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * ActivePulseSpeed);
             readyFrame.color = new Color(1f, 1f, 1f, 0.45f + 0.55f * pulse);
         }
         else if (active)
