@@ -59,7 +59,7 @@ namespace TorvoNex.UI
         {
             root = UiKit.NewRect("CommandCard", parent);
             UiKit.Place(root,
-                new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-16f, 16f),
+                new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-Theme.Margin, Theme.Margin),
                 new Vector2(Width, Height));
 
             // ORDERS are things the player asks the army to do; 15 of them,

@@ -294,7 +294,7 @@ namespace TorvoNex.UI
             {
                 noteKey = noteKeyNow;
                 window.Note.text = Loc.Format("TORVONEX_BARRACKS_NOTE", nextPrice, gold,
-                    gold >= (uint)nextPrice ? "#FFFCC4" : "#FE7C7C");
+                    gold >= (uint)nextPrice ? Theme.HexMoney : Theme.HexDeath);
             }
 
             // Status is re-resolved a few times a second rather than every frame.
@@ -391,7 +391,7 @@ namespace TorvoNex.UI
                 string cost = price < 0
                     ? Loc.Format("TORVONEX_UPGRADE_LEVEL", max, max) + "  " + Loc.Get("TORVONEX_UPGRADE_MAXSHORT")
                     : Loc.Format("TORVONEX_UPGRADE_LEVEL", level, max) + "  <color="
-                        + (buyable ? "#FFFCC4" : "#FE7C7C") + ">$" + price + "</color>";
+                        + (buyable ? Theme.HexMoney : Theme.HexDeath) + ">$" + price + "</color>";
                 button.Label.text = name + "\n<size=72%><style=cSub>" + cost + "</style></size>";
             }
             bool hovered = button.Refresh(mouse, price > 0);

@@ -61,7 +61,7 @@ namespace TorvoNex.UI
         {
             root = UiKit.Sliced("Minimap", parent, HudArt.ClusterFrame, Theme.ClusterFrame).rectTransform;
             float size = Settings.MinimapSize.Value;
-            UiKit.Place(root, new Vector2(0, 0), new Vector2(0, 0), new Vector2(16f, 16f),
+            UiKit.Place(root, new Vector2(0, 0), new Vector2(0, 0), new Vector2(Theme.Margin, Theme.Margin),
                 new Vector2(size + 8f, size + 8f));
 
             RectTransform back = UiKit.Sliced("Back", root, HudArt.Plate, MapBack).rectTransform;

@@ -43,7 +43,7 @@ internal sealed class PurseCluster
     {
         var frame = UiKit.Sliced("Purse", parent, HudArt.ClusterFrame, Theme.ClusterFrame);
         root = frame.rectTransform;
-        UiKit.Place(root, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(16f, -16f), new Vector2(Width, Height));
+        UiKit.Place(root, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(Theme.Margin, -Theme.Margin), new Vector2(Width, Height));
 
         var ramp = UiKit.NewRawImage("MoneyRamp", root, HudArt.MoneyRamp, Theme.MoneyStrip);
         if (!ramp.texture)
@@ -51,7 +51,7 @@ internal sealed class PurseCluster
         UiKit.Place(ramp.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(6f, -6f), new Vector2(232f, MoneyH));
         var symbol = UiKit.NewText("Dollar", ramp.rectTransform, "$", 32f, Theme.Money, TextAlignmentOptions.MidlineLeft);
         UiKit.Stretch(symbol.rectTransform, 8f, 0f, 8f, 0f);
-        gold = UiKit.NewText("Gold", ramp.rectTransform, "", 28f, Theme.Money, TextAlignmentOptions.MidlineRight);
+        gold = UiKit.NewText("Gold", ramp.rectTransform, "", Theme.SizeMoney, Theme.Money, TextAlignmentOptions.MidlineRight);
         UiKit.Stretch(gold.rectTransform, 36f, 0f, 10f, 0f);
 
         var armyRow = UiKit.NewRect("ArmyRow", root);
@@ -106,11 +106,11 @@ internal sealed class PurseCluster
         {
             armyKey = armyKeyNow;
             army.text = alive < heroes.Count
-                ? string.Format("<color={0}>{1}</color>/{2}", "#FE7C7C", alive, heroes.Count)
+                ? string.Format("<color={0}>{1}</color>/{2}", Theme.HexDeath, alive, heroes.Count)
                 : string.Format("{0}/{1}", alive, heroes.Count);
             hire.text = full
                 ? Loc.Get("TORVONEX_PURSE_FULL")
-                : Loc.Format("TORVONEX_PURSE_HIRE", affordable ? "#FFFCC4" : "#FE7C7C", price);
+                : Loc.Format("TORVONEX_PURSE_HIRE", affordable ? Theme.HexMoney : Theme.HexDeath, price);
             key.Set(UiKit.KeyText(Settings.KeyBarracks.Value));
         }
 

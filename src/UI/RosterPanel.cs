@@ -51,7 +51,7 @@ internal sealed class RosterPanel
     internal RosterPanel(Transform parent)
     {
         root = UiKit.NewRect("Roster", parent);
-        UiKit.Place(root, new(0f, 1f), new(0f, 1f), new(16f, -(PurseCluster.Bottom + 12f)), new(Width, 600f));
+        UiKit.Place(root, new(0f, 1f), new(0f, 1f), new(Theme.Margin, -(PurseCluster.Bottom + 12f)), new(Width, 600f));
         try
         {
             cardPrefab = Addressables.LoadAssetAsync<GameObject>(AllyCardKey).WaitForCompletion();
@@ -406,7 +406,7 @@ internal sealed class RosterPanel
                 c.order.enabled = false;
                 // The price is coloured by affordability.
                 c.revive.text = Loc.Format("TORVONEX_ROSTER_REVIVE",
-                    affordable ? "#FFFCC4" : "#FE7C7C", revivePrice);
+                    affordable ? Theme.HexMoney : Theme.HexDeath, revivePrice);
             }
         }
 

@@ -47,7 +47,7 @@ internal sealed class SkillSlot
         UiKit.Stretch(readyFrame.rectTransform, -2, -2, -2, -2);
         icon = UiKit.NewImage("Icon", Root, null, Color.white);
         icon.preserveAspect = true;
-        UiKit.Stretch(icon.rectTransform, 3, 3, 3, 3);
+        UiKit.Stretch(icon.rectTransform, IconInset, IconInset, IconInset, IconInset);
         // Where the cooldown material and its remap texture are available, the cooldown is drawn
         // with them; otherwise a black radial fill stands in.
         Material remapMaterial = HudArt.CooldownMaterial;
@@ -55,13 +55,13 @@ internal sealed class SkillSlot
         {
             remap = UiKit.NewRawImage("Cooldown", Root, HudArt.CooldownRemap, new Color(1f, 1f, 1f, 0f));
             remap.material = remapMaterial;
-            UiKit.Stretch(remap.rectTransform, 3, 3, 3, 3);
+            UiKit.Stretch(remap.rectTransform, IconInset, IconInset, IconInset, IconInset);
             remap.enabled = false;
         }
         else
         {
             sweep = UiKit.NewImage("Cooldown", Root, UiKit.White, new Color(0, 0, 0, 0.62f));
-            UiKit.Stretch(sweep.rectTransform, 3, 3, 3, 3);
+            UiKit.Stretch(sweep.rectTransform, IconInset, IconInset, IconInset, IconInset);
             sweep.type = Image.Type.Filled;
             sweep.fillMethod = Image.FillMethod.Radial360;
             // Counter-clockwise from 12 o'clock.

@@ -59,9 +59,9 @@ internal sealed class ToastView
             strip.gameObject.SetActive(false);
             return;
         }
-        float alpha = age < 0.15f ? age / 0.15f
-                    : age < 0.15f + Theme.ToastHold ? 1f
-                    : 1f - (age - 0.15f - Theme.ToastHold) / 0.4f;
+        float alpha = age < Theme.ToastIn ? age / Theme.ToastIn
+                    : age < Theme.ToastIn + Theme.ToastHold ? 1f
+                    : 1f - (age - Theme.ToastIn - Theme.ToastHold) / Theme.ToastOut;
         alpha = Mathf.Clamp01(alpha);
         if (alpha == lastAlpha || (Mathf.Abs(alpha - lastAlpha) < 0.02f && alpha < 1f && alpha > 0f))
         {

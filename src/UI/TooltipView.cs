@@ -80,7 +80,7 @@ namespace TorvoNex.UI {
 
 			root.anchorMin = root.anchorMax = Vector2.zero;
 
-			root.sizeDelta = new Vector2(400f, 80f);
+			root.sizeDelta = new Vector2(Theme.TooltipWidth, 80f);
 
 
 
@@ -96,11 +96,11 @@ namespace TorvoNex.UI {
 
 			titleStrip.rectTransform.pivot = new Vector2(0.5f, 1f);
 
-			title = UiKit.NewText("Title", titleStrip.rectTransform, "", 22f,
+			title = UiKit.NewText("Title", titleStrip.rectTransform, "", Theme.SizeTooltipTitle,
 
 				Theme.Text, TextAlignmentOptions.CaplineLeft);
 
-			UiKit.Stretch(title.rectTransform, 12f, 0f, 12f);
+			UiKit.Stretch(title.rectTransform, Theme.TooltipPad, 0f, Theme.TooltipPad);
 
 			title.enableWordWrapping = true;
 
@@ -114,11 +114,11 @@ namespace TorvoNex.UI {
 
 			bodyStrip.anchorMax = new Vector2(1f, 1f);
 
-			body = UiKit.NewText("Body", bodyStrip, "", 18f, Theme.TextBody,
+			body = UiKit.NewText("Body", bodyStrip, "", Theme.SizeBody, Theme.TextBody,
 
 				TextAlignmentOptions.TopLeft);
 
-			UiKit.Stretch(body.rectTransform, 12f, 12f, 12f, 12f);
+			UiKit.Stretch(body.rectTransform, Theme.TooltipPad, Theme.TooltipPad, Theme.TooltipPad, Theme.TooltipPad);
 
 			body.enableWordWrapping = true;
 
@@ -252,7 +252,7 @@ namespace TorvoNex.UI {
 
 			height = titleHeight + bodyHeight;
 
-			root.sizeDelta = new Vector2(400f, height);
+			root.sizeDelta = new Vector2(Theme.TooltipWidth, height);
 
 		}
 
@@ -274,11 +274,11 @@ namespace TorvoNex.UI {
 
 			bool up = cursor.y > screen.y * 0.5f;
 
-			float x = right ? cursor.x - Offset - 400f : cursor.x + Offset;
+			float x = right ? cursor.x - Offset - Theme.TooltipWidth : cursor.x + Offset;
 
 			float y = up ? cursor.y - Offset : cursor.y + Offset + height;
 
-			x = Mathf.Clamp(x, 4f, Mathf.Max(4f, screen.x - 400f - 4f));
+			x = Mathf.Clamp(x, 4f, Mathf.Max(4f, screen.x - Theme.TooltipWidth - 4f));
 
 			y = Mathf.Clamp(y, height + 4f, Mathf.Max(height + 4f, screen.y - 4f));
 
