@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using TorvoNex.Army;
 using TorvoNex.Client;
 using TorvoNex.Mode;
+using TorvoNex.Orders;
 using RoR2;
 using RoR2.Skills;
 using TMPro;
@@ -238,13 +239,13 @@ namespace TorvoNex.UI
                 case OrderController.Act.Patrol: return control.Mode == OrderController.Pending.Patrol;
                 case OrderController.Act.Rally: return control.Mode == OrderController.Pending.Rally;
                 case OrderController.Act.Focus: return control.Mode == OrderController.Pending.Focus;
-                case OrderController.Act.StanceAggressive: return first != null && first.NetStance == 0;
-                case OrderController.Act.StanceDefensive: return first != null && first.NetStance == 1;
-                case OrderController.Act.StancePassive: return first != null && first.NetStance == 2;
-                case OrderController.Act.Hold: return first != null && first.NetOrderKind == 5;
-                case OrderController.Act.SeekEnemies: return first != null && first.NetOrderKind == 11;
-                case OrderController.Act.SeekChests: return first != null && first.NetOrderKind == 12;
-                case OrderController.Act.Retreat: return first != null && first.NetOrderKind == 7;
+                case OrderController.Act.StanceAggressive: return first != null && (Stance)first.NetStance == Stance.Aggressive;
+                case OrderController.Act.StanceDefensive: return first != null && (Stance)first.NetStance == Stance.Defensive;
+                case OrderController.Act.StancePassive: return first != null && (Stance)first.NetStance == Stance.Passive;
+                case OrderController.Act.Hold: return first != null && (OrderKind)first.NetOrderKind == OrderKind.Hold;
+                case OrderController.Act.SeekEnemies: return first != null && (OrderKind)first.NetOrderKind == OrderKind.SeekEnemies;
+                case OrderController.Act.SeekChests: return first != null && (OrderKind)first.NetOrderKind == OrderKind.SeekChests;
+                case OrderController.Act.Retreat: return first != null && (OrderKind)first.NetOrderKind == OrderKind.Retreat;
                 default: return false;
             }
         }

@@ -367,7 +367,7 @@ namespace TorvoNex.UI
                 return;
             }
             string err = Army.ArmyService.TryRecruit(c.def, Army.ArmyService.LoadoutFor(c.def, null));
-            if (err == "\u0001relayed")
+            if (err == Net.CommandChannel.Relayed)
                 return;
             if (err != null)
                 Toast.Error(err);
