@@ -79,8 +79,8 @@ namespace TorvoNex.UI
             AddOrder(0, 1, OrderController.Act.Stop, HudArt.Glyph(Glyph.Stop), "TORVONEX_CMD_STOP", () => Settings.KeyStop.Value);
             AddOrder(1, 1, OrderController.Act.Hold, HudArt.Glyph(Glyph.Hold), "TORVONEX_CMD_HOLD", () => Settings.KeyHold.Value);
             AddOrder(2, 1, OrderController.Act.Retreat, HudArt.Glyph(Glyph.Retreat), "TORVONEX_CMD_RETREAT", () => Settings.KeyRetreat.Value);
-            AddOrder(3, 1, OrderController.Act.Rally, HudArt.Glyph(Glyph.Rally), "TORVONEX_CMD_RALLY", () => Settings.KeyRally.Value, @global: true);
-            AddOrder(4, 1, OrderController.Act.Formation, HudArt.Glyph(Glyph.Formation), "TORVONEX_CMD_FORMATION", () => Settings.KeyFormationCycle.Value, @global: true);
+            AddOrder(3, 1, OrderController.Act.Rally, HudArt.Glyph(Glyph.Rally), "TORVONEX_CMD_RALLY", () => Settings.KeyRally.Value, global: true);
+            AddOrder(4, 1, OrderController.Act.Formation, HudArt.Glyph(Glyph.Formation), "TORVONEX_CMD_FORMATION", () => Settings.KeyFormationCycle.Value, global: true);
 
             // Behaviour and the two upkeep orders.
             AddOrder(0, 2, OrderController.Act.StanceAggressive, HudArt.Glyph(Glyph.Aggressive), "TORVONEX_CMD_STANCE_AGGRESSIVE", () => Settings.KeyStanceAggressive.Value);
@@ -197,7 +197,7 @@ namespace TorvoNex.UI
             }
         }
 
-        static Hero FirstAlive(System.Collections.Generic.IReadOnlyList<Hero> chosen)
+        static Hero FirstAlive(IReadOnlyList<Hero> chosen)
         {
             for (int i = 0; i < chosen.Count; i++) if (chosen[i].IsAlive) return chosen[i];
             return chosen.Count > 0 ? chosen[0] : null;
@@ -320,7 +320,7 @@ namespace TorvoNex.UI
                         Tooltip.KeyHint(UiKit.KeyText(Settings.KeyToggleAuto.Value) + "+" + s.shownKey));
             }
             Tooltip.Show(s.name, skillTip,
-                s.index == 4 ? (Color?)(Color)ColorCatalog.GetColor((ColorCatalog.ColorIndex)33) : Tooltip.SurvivorBar(body));
+                s.index == 4 ? (Color)ColorCatalog.GetColor((ColorCatalog.ColorIndex)33) : Tooltip.SurvivorBar(body));
         }
 
         /// <summary>Reads the secondary, utility or special skill of the body.</summary>
