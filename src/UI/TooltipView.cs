@@ -18,7 +18,7 @@ namespace TorvoNex.UI {
 
 	/// The shared hover tooltip: a chamfered panel with an accent title strip above a dark body strip.
 
-	/// One instance per HUD scope; it reads the <see cref="Tooltip"/> request its widgets set during their <c>Sync</c>
+	/// One instance per HUD scope; it reads the <see cref="Tooltip"/> request its widgets set during their <c>Tick</c>
 
 	/// phase, so it must tick after them. The panel only ever appears where and when a widget asks, so a screen
 
@@ -168,7 +168,7 @@ namespace TorvoNex.UI {
 
 			// The request dies with its source beneath it: a pool player moving on, a frame hidden mid-hover.
 
-			// Nothing waits for the next Sync to clear it, so a screen that stops asking cannot leave a panel.
+			// Nothing waits for the next Tick to clear it, so a screen that stops asking cannot leave a panel.
 
 			Tooltip.Clear();
 
