@@ -9,5 +9,5 @@ using System.Reflection;
 #else
 [assembly: AssemblyConfiguration("Release")]
 #endif
-[assembly: AssemblyFileVersion("0.17.0")]
-[assembly: AssemblyInformationalVersion("0.17.0+" + ThisAssembly.Git.Commit + (ThisAssembly.Git.IsDirty ? ".dirty" : ""))]
+[assembly: AssemblyFileVersion(TorvoNex.Plugin.Version)]
+[assembly: AssemblyInformationalVersion(TorvoNex.Plugin.Version + "+" + ThisAssembly.Git.Commit + (ThisAssembly.Git.IsDirty ? ".dirty" : ""))]
